@@ -1,0 +1,59 @@
+using Microsoft.Xna.Framework.Graphics;
+
+namespace FenmeNia
+{
+    /// <summary>
+    /// A screen mode. Equality compares size and refresh rate only; aspect ratio is ignored.
+    /// </summary>
+    public class Resolution
+    {
+        public int Width;
+        public int Height;
+        public int RefreshRate;
+        public float AspectRatio;
+
+        public Resolution()
+        {
+        }
+
+        public Resolution(int width, int height, float aspectRatio, int refreshRate)
+        {
+            this.Width = width;
+            this.Height = height;
+            this.AspectRatio = aspectRatio;
+            this.RefreshRate = refreshRate;
+        }
+
+        public Resolution(int width, int height)
+        {
+            this.Width = width;
+            this.Height = height;
+            // For example, 1280x720 gives 1.777...
+            this.AspectRatio = (float)width / (float)height;
+            // Zero marks a refresh rate that was not given.
+            this.RefreshRate = 0;
+        }
+
+        public Resolution(DisplayMode display)
+        {
+            this.Width = display.Width;
+            this.Height = display.Height;
+            this.AspectRatio = display.AspectRatio;
+            this.RefreshRate = display.RefreshRate;
+        }
+
+        /// <summary>
+        /// Compares fields without a null check, so comparing with a null Resolution throws
+        /// NullReferenceException.
+        /// </summary>
+        public static bool operator ==(Resolution r1, Resolution r2)
+        {
+            return r1.Height == r2.Height && r1.Width == r2.Width && r1.RefreshRate == r2.RefreshRate;
+        }
+
+        public static bool operator !=(Resolution r1, Resolution r2)
+        {
+            return r1.Height != r2.Height || r1.Width != r2.Width || r1.RefreshRate != r2.RefreshRate;
+        }
+    }
+}
