@@ -16,6 +16,7 @@ namespace MasterServerClient
 		RoleCheckFailed,
 		VersionCheckFailed,
 		AlreadyConnected,
+		Disconnected,
 	}
 
     public class AccountEventArgs : EventArgs

@@ -299,6 +299,7 @@ namespace PurchaseServer
                             if (result)
                             {
                                 buffer.Write((byte)PSMessageType.PurchaseAcknowledgement);
+                                buffer.Write(result);
                             }
                             else if (localOutputMessage == "Not enough currency!")
                             {

@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Threading;
+using Lidgren.Network;
+using MasterServerClient;
+using MasterServerCommon;
+using Xunit;
+
+// The real master-server client against the stand-in master/account servers, on loopback.
+public class MasterClientTests : IClassFixture<MasterClientTests.StandIn>
+{
+	public class StandIn : IDisposable
+	{
+		private readonly MasterServerStandIn.MasterServer m_server;
+		private readonly Thread m_thread;
+
+		public StandIn()
+		{
+			string dir = Directory.CreateTempSubdirectory().FullName;
+			File.WriteAllText(Path.Combine(dir, "masterserver.txt"), "master: 127.0.0.23 14343\nmotd: 127.0.0.24 24818\naccount: 127.0.0.25 24817\n" +
+				"version: 1.2.0.0\nupdate: rsync://127.0.0.23/pub/ secret\nroles: player server\n");
+			File.WriteAllText(Path.Combine(dir, "accounts.txt"), "alice pw1 player\nbob pw2 player\ncarol pw3 player\ndave pw4 server\nerin pw5 player\n");
+			m_server = new MasterServerStandIn.MasterServer(Path.Combine(dir, "masterserver.txt"));
+			m_server.Start();
+			m_thread = new Thread(m_server.Run);
+			m_thread.Start();
+		}
+
+		public void Dispose()
+		{
+			m_server.Stop();
+			m_thread.Join();
+		}
+	}
+
+	class Client : NetMasterClient<PSNetGameInfo>, IDisposable
+	{
+		public readonly NetPeer Peer;
+		public PSNetGameInfo GameInfo;
+		public readonly List<NetMasterClientStatus> Seen = new List<NetMasterClientStatus>();
+
+		public Client(NetPeer peer) : base(peer)
+		{
+			Peer = peer;
+			StatusChanged += (s, e) => Seen.Add(Status);
+		}
+
+		public static Client Create()
+		{
+			NetPeer peer = new NetPeer(new NetConfiguration("Plain Sight Game"));
+			peer.SetMessageTypeEnabled(NetMessageType.UnconnectedData, true);
+			peer.Start(IPAddress.Loopback);
+			return new Client(peer);
+		}
+
+		public override PSNetGameInfo GetHostingInfo() { return GameInfo; }
+		public override void Output(string str) { }
+
+		public void Pump()
+		{
+			NetBuffer buffer = Peer.CreateBuffer();
+			NetMessageType type;
+			NetConnection conn;
+			IPEndPoint ep;
+			while (Peer.ReadMessage(buffer, out type, out conn, out ep))
+				if (type == NetMessageType.UnconnectedData)
+					HandleMessage(buffer, ep);
+			Heartbeat();
+		}
+
+		public void Dispose()
+		{
+			Disconnect();
+			Peer.Shutdown("done");
+		}
+	}
+
+	static readonly List<IPEndPoint> s_masters = new List<IPEndPoint> { new IPEndPoint(IPAddress.Parse("127.0.0.23"), 14343) };
+
+	static bool Until(Func<bool> done, params Client[] clients)
+	{
+		for (Stopwatch watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < 5000; Thread.Sleep(5))
+		{
+			foreach (Client c in clients)
+				c.Pump();
+			if (done())
+				return true;
+		}
+		return false;
+	}
+
+	[Fact]
+	public void ListedAccountSignsIn()
+	{
+		using (Client c = Client.Create())
+		{
+			c.Connect(s_masters, "alice", "pw1", "1.2.0.0");
+			Assert.True(Until(() => c.IsConnected, c));
+			Assert.Equal(NetMasterClientStatus.Authenticated, c.Status);
+		}
+	}
+
+	[Fact]
+	public void WrongPasswordFails()
+	{
+		using (Client c = Client.Create())
+		{
+			c.Connect(s_masters, "bob", "wrong", "1.2.0.0");
+			Assert.True(Until(() => c.Seen.Contains(NetMasterClientStatus.AuthenticationFailed), c));
+			Assert.False(c.IsConnected);
+		}
+	}
+
+	[Fact]
+	public void OldVersionGetsUpdate()
+	{
+		using (Client c = Client.Create())
+		{
+			c.Connect(s_masters, "carol", "pw3", "1.1.0.0");
+			Assert.True(Until(() => c.Seen.Contains(NetMasterClientStatus.VersionCheckFailed), c));
+			Assert.Equal("rsync://127.0.0.23/pub/ secret", c.m_versionResponse);
+			Assert.False(c.IsConnected);
+		}
+	}
+
+	[Fact]
+	public void HostedGameIsListedAndPinged()
+	{
+		using (Client host = Client.Create())
+		using (Client browser = Client.Create())
+		{
+			host.GameInfo = new PSNetGameInfo { ServerName = "Dave's Game", CurrentMapName = "Cube Root", MaxPlayers = 8, RuleSetType = 2, IsDedicated = true };
+			host.Connect(s_masters, "dave", "pw4", "1.2.0.0");
+			Assert.True(Until(() => host.IsConnected, host));
+			host.SendHostingUpdate();
+			browser.Connect(s_masters, "erin", "pw5", "1.2.0.0");
+			Assert.True(Until(() => browser.IsConnected, host, browser));
+			browser.FetchMasterList();
+			Assert.True(Until(() => browser.Games.Count > 0 && browser.Games[0].PingStatus == NetGamePingStatus.Improving, host, browser));
+			PSNetGameInfo game = browser.Games[0];
+			Assert.Equal("Dave's Game", game.ServerName);
+			Assert.Equal("Cube Root", game.CurrentMapName);
+			Assert.Equal(new IPEndPoint(IPAddress.Loopback, host.Peer.Configuration.Port), game.RemoteEndpoint);
+			Assert.True(JoinToken.VerifyJoinToken(game.ReceivedJoinToken, host.GameInfo.JoinTokenSecret, IPAddress.Loopback));
+		}
+	}
+
+	[Fact]
+	public void SerialQueryIsRefused()
+	{
+		using (Client c = Client.Create())
+		{
+			AccountEventArgs result = null;
+			c.SerialResult += (s, e) => result = e;
+			string fail;
+			Assert.True(c.QuerySerial("AAAA BBBB CCCC DDDD", new IPEndPoint(IPAddress.Parse("127.0.0.25"), 24817), out fail));
+			Assert.True(Until(() => result != null, c));
+			Assert.NotEqual(1, result.Result);
+			Assert.Equal(NMSResponseMessage.INVALID_AUTHENTICATION, result.Response);
+		}
+	}
+}
