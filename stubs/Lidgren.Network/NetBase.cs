@@ -27,7 +27,7 @@ namespace Lidgren.Network
 		private readonly Dictionary<IPEndPoint, double[]> m_punching = new Dictionary<IPEndPoint, double[]>();
 		internal readonly HashSet<ulong> m_discovered = new HashSet<ulong>();
 		internal readonly ulong m_id = BitConverter.ToUInt64(Guid.NewGuid().ToByteArray(), 0);
-		internal long m_sentPackets, m_sentBytes, m_receivedPackets, m_receivedBytes; internal double m_dbgLast; internal System.Net.EndPoint m_dbgFrom; internal byte m_dbgType;
+		private long m_sentPackets, m_sentBytes, m_receivedPackets, m_receivedBytes;
 
 		protected NetBase(NetConfiguration config)
 		{
@@ -53,6 +53,16 @@ namespace Lidgren.Network
 			NetBuffer packet = new NetBuffer(message.LengthBytes + 4);
 			packet.Write(c_unconnected);
 			packet.WritePayload(message);
+			lock (m_lock)
+				SendRaw(packet, to);
+		}
+
+		// Tells the peer at "to" about "introduced" (the master server's introduction); it punches towards it.
+		public void SendNatIntroduction(IPEndPoint to, IPEndPoint introduced)
+		{
+			NetBuffer packet = new NetBuffer();
+			packet.Write(c_natIntroduction);
+			packet.Write(introduced);
 			lock (m_lock)
 				SendRaw(packet, to);
 		}
@@ -262,17 +272,18 @@ namespace Lidgren.Network
 			{
 				try
 				{
+					// Socket calls never overlap: receives and sends both run under m_lock.
 					if (m_socket.Poll(Math.Max(1, RunSleep) * 1000, SelectMode.SelectRead))
 					{
-						while (m_socket.Available > 0)
+						lock (m_lock)
 						{
-							EndPoint from = new IPEndPoint(IPAddress.Any, 0);
-							int length = m_socket.ReceiveFrom(buffer, ref from);
-							byte[] data = new byte[length];
-							Buffer.BlockCopy(buffer, 0, data, 0, length);
-							lock (m_lock)
+							while (m_socket.Available > 0)
 							{
-								m_receivedPackets++; if (((IPEndPoint)from).Port != 34817) { m_dbgLast = NetTime.Now; m_dbgFrom = from; m_dbgType = data[0]; }
+								EndPoint from = new IPEndPoint(IPAddress.Any, 0);
+								int length = m_socket.ReceiveFrom(buffer, ref from);
+								byte[] data = new byte[length];
+								Buffer.BlockCopy(buffer, 0, data, 0, length);
+								m_receivedPackets++;
 								m_receivedBytes += length;
 								try
 								{
@@ -305,11 +316,10 @@ namespace Lidgren.Network
 			byte type = packet.ReadByte();
 			NetConnection conn;
 			m_byEndPoint.TryGetValue(from, out conn);
-			NetMessage msg;
 			switch (type)
 			{
 				case c_unconnected:
-					msg = packet.ReadPayload(NetMessageType.UnconnectedData);
+					NetMessage msg = packet.ReadPayload(NetMessageType.UnconnectedData);
 					msg.EndPoint = from;
 					Enqueue(msg);
 					break;
@@ -328,11 +338,12 @@ namespace Lidgren.Network
 						Enqueue(new NetMessage { Type = NetMessageType.DiscoveryResponse, Data = new byte[0], EndPoint = from });
 					break;
 				case c_natIntroduction:
-					// the caller reads the introduced endpoint that follows the type byte
-					msg = new NetMessage { Type = NetMessageType.NatIntroduction, Data = Skip(packet.ToArray()), EndPoint = from };
-					msg.Bits = msg.Data.Length * 8;
-					m_punching[packet.ReadIPEndPoint()] = new double[] { now, 0 };
-					Enqueue(msg);
+					// the caller reads the introduced endpoint; punching towards it runs until ceased or 10 s
+					IPEndPoint introduced = packet.ReadIPEndPoint();
+					NetBuffer body = new NetBuffer();
+					body.Write(introduced);
+					m_punching[introduced] = new double[] { now, 0 };
+					Enqueue(new NetMessage { Type = NetMessageType.NatIntroduction, Data = body.ToArray(), Bits = body.LengthBits, EndPoint = from });
 					break;
 				case c_punch:
 					break;
@@ -344,13 +355,6 @@ namespace Lidgren.Network
 						conn.HandlePacket(type, packet, now);
 					break;
 			}
-		}
-
-		private static byte[] Skip(byte[] data)
-		{
-			byte[] rest = new byte[data.Length - 1];
-			Buffer.BlockCopy(data, 1, rest, 0, rest.Length);
-			return rest;
 		}
 
 		private void HandleConnect(NetBuffer packet, IPEndPoint from, NetConnection conn, double now)

@@ -148,7 +148,6 @@ namespace Lidgren.Network
 			}
 			if (now - m_lastHeard > timeout)
 			{
-				Console.WriteLine("DEBUGTIMEOUT " + m_owner.m_config.Port + " " + m_remoteEndPoint + " now " + now + " heard " + m_lastHeard + " ping " + m_lastPing + " unacked " + m_unacked.Count + " recv " + m_owner.m_receivedPackets + " lastother " + m_owner.m_dbgLast + " " + m_owner.m_dbgFrom + " t" + m_owner.m_dbgType);
 				m_owner.SetStatus(this, NetConnectionStatus.Disconnected, "Connection timed out");
 				return;
 			}

@@ -240,7 +240,10 @@ namespace MasterServerStandIn
 					IPEndPoint hostEp = m_buffer.ReadIPEndPoint();
 					Session hosting;
 					if (m_sessions.TryGetValue(hostEp, out hosting) && hosting.Hosting != null)
-						Log("Introduction of " + ep + " to " + hostEp + " asked; the network library offers no introduction to send");
+					{
+						m_master.SendNatIntroduction(ep, hostEp);
+						m_master.SendNatIntroduction(hostEp, ep);
+					}
 					break;
 
 				case NMSMessageType.Disconnected:
