@@ -39,7 +39,7 @@ namespace FenmeNia
             this.Width = display.Width;
             this.Height = display.Height;
             this.AspectRatio = display.AspectRatio;
-            this.RefreshRate = display.RefreshRate;
+            this.RefreshRate = 60; // MonoGame modes carry no refresh rate
         }
 
         /// <summary>

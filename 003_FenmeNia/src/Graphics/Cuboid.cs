@@ -52,12 +52,12 @@ namespace FenmeNia.Graphics
             vertices[13].Normal = Vector3.Normalize(vertices[13].Position);
 
             // Creating the buffer again replaces the shared cube for every later call to Draw.
-            m_vBuffer = new VertexBuffer(device, VertexPositionNormalTexture.SizeInBytes * vertices.Length, BufferUsage.WriteOnly);
+            m_vBuffer = new VertexBuffer(device, typeof(VertexPositionNormalTexture), vertices.Length, BufferUsage.WriteOnly);
 
             m_vBuffer.SetData(vertices);
 
 
-            m_vertexDeclaration = new VertexDeclaration(device, VertexPositionNormalTexture.VertexElements);
+            m_vertexDeclaration = VertexPositionNormalTexture.VertexDeclaration;
         }
         /// <summary>
         /// Draws nothing until GenerateVertices has run. The effect must already be active, because
@@ -69,10 +69,9 @@ namespace FenmeNia.Graphics
             {
                 // Draw model.
                 effect.Parameters["World"].SetValue(world);
-                effect.CommitChanges();
+                effect.CurrentTechnique.Passes[0].Apply();
 
-                device.Vertices[0].SetSource(m_vBuffer, 0, VertexPositionNormalTexture.SizeInBytes);
-                device.VertexDeclaration = m_vertexDeclaration;
+                device.SetVertexBuffer(m_vBuffer);
                 // 12 primitives matches the 14-vertex strip: 14 minus 2 gives 12.
                 device.DrawPrimitives(PrimitiveType.TriangleStrip, 0, 12);
             }

@@ -74,17 +74,17 @@ namespace FenmeNia.IO
             return padState[i].ThumbSticks.Left.Y < -0.3f;
         }
 
-        public static bool MenuLeft(int i)
+        public static bool MenuLeft(int i = 0)
         {
             return padState[i].ThumbSticks.Left.X < -0.3f;
         }
 
-        public static bool MenuRight(int i)
+        public static bool MenuRight(int i = 0)
         {
             return padState[i].ThumbSticks.Left.X > 0.3f;
         }
 
-        public static bool MenuSelect(int i)
+        public static bool MenuSelect(int i = 0)
         {
             if (isInputAllowed)
             {
@@ -132,7 +132,7 @@ namespace FenmeNia.IO
         /// Bound move keys override the left stick on their axis, and diagonals are scaled to unit
         /// length while smaller stick deflection is kept.
         /// </summary>
-        public static Vector2 Move(int i)
+        public static Vector2 Move(int i = 0)
         {
             Vector2 moveDirection = Vector2.Zero;
             if (isInputAllowed)
@@ -160,7 +160,7 @@ namespace FenmeNia.IO
             return moveDirection;
         }
 
-        public static Vector2 CameraMove(int i)
+        public static Vector2 CameraMove(int i = 0)
         {
             Vector2 moveDirection = Vector2.Zero;
             if (isInputAllowed)
@@ -243,7 +243,7 @@ namespace FenmeNia.IO
 
         }
 
-        public static bool TestActionSinglePress(string name, byte padNumber)
+        public static bool TestActionSinglePress(string name, byte padNumber = 0)
         {
             if (isInputAllowed)
                 return Global.config.m_inputMap.TestSinglePress(name, padNumber);
@@ -275,9 +275,15 @@ namespace FenmeNia.IO
                             map = Global.CapsMap;
                         break;
                     case InputType.Alphanumeric:
+                    case InputType.AlphaNumericDash:
                         // Sized from LowerCaseMap but filled from CapsMap when Shift is held, so
                         // the two maps need the same number of rows.
-                        map = new string[Global.NumberMap.GetLength(0) + Global.LowerCaseMap.GetLength(0),2];
+                        map = new string[Global.NumberMap.GetLength(0) + Global.LowerCaseMap.GetLength(0) + (type == InputType.AlphaNumericDash ? 1 : 0),2];
+                        if (type == InputType.AlphaNumericDash)
+                        {
+                            map[map.GetLength(0) - 1, 0] = "OemMinus";
+                            map[map.GetLength(0) - 1, 1] = "-";
+                        }
                         for (int i = 0; i < Global.NumberMap.GetLength(0); i++)
                         {
                             map[i, 0] = Global.NumberMap[i, 0];

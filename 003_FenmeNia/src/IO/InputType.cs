@@ -10,5 +10,6 @@ namespace FenmeNia.IO
         Alphanumeric,
         IPAddress,
         All,
+        AlphaNumericDash,
     }
 }

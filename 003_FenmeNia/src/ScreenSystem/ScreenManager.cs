@@ -187,7 +187,7 @@ namespace FenmeNia.ScreenSystem
             get { return totalTime; }
         }
 
-        ResolveTexture2D m_screenshotTexture;
+        Texture2D m_screenshotTexture;
         bool m_printScreen = false;
 
         public ScreenManager(Game game) : base(game)
@@ -213,13 +213,13 @@ namespace FenmeNia.ScreenSystem
         {
             // Fewer than three simultaneous render targets turns off the multiple-render-target
             // path globally.
-            if (GraphicsDevice.GraphicsDeviceCapabilities.MaxSimultaneousRenderTargets < 3)
+            if (GraphicsDevice.GraphicsProfile != GraphicsProfile.HiDef)
                 Global.CanUseMRT = false;
 
             // When the adapter cannot create HalfSingle textures in the current display format,
             // the graphics quality option is turned off and greyed out so it cannot be turned back
             // on.
-            if (!GraphicsAdapter.DefaultAdapter.CheckDeviceFormat(DeviceType.Hardware, GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.Format, TextureUsage.None, QueryUsages.None, ResourceType.Texture2D, SurfaceFormat.HalfSingle))
+            if (!GraphicsAdapter.DefaultAdapter.IsProfileSupported(GraphicsProfile.HiDef))
             {
                 Global.devData.gfxQuality.active = false;
                 Global.devData.gfxQuality.isGrayedOut = true;
@@ -241,10 +241,10 @@ namespace FenmeNia.ScreenSystem
             // assigned.
             try
             {
-                audioEngine = new AudioEngine("Content\\Sounds\\Plain Sounds.xgs");
-                soundBank = new SoundBank(audioEngine, "Content\\Sounds\\PS_SoundBank_01.xsb");
-                waveBank = new WaveBank(audioEngine, "Content\\Sounds\\PS_WaveBank_01.xwb");
-                waveBankAmbience = new WaveBank(audioEngine, "Content\\Sounds\\PS_WaveBank_02_Ambience.xwb");
+                audioEngine = new AudioEngine(Path.Combine("Content", "Sounds", "Plain Sounds.xgs"));
+                soundBank = new SoundBank(audioEngine, Path.Combine("Content", "Sounds", "PS_SoundBank_01.xsb"));
+                waveBank = new WaveBank(audioEngine, Path.Combine("Content", "Sounds", "PS_WaveBank_01.xwb"));
+                waveBankAmbience = new WaveBank(audioEngine, Path.Combine("Content", "Sounds", "PS_WaveBank_02_Ambience.xwb"));
                 listener = new AudioListener();
             }
             catch (Exception)
@@ -260,7 +260,7 @@ namespace FenmeNia.ScreenSystem
 
             // The screenshot target must match the back buffer size and format for
             // ResolveBackBuffer. DisplayChanged rebuilds it for the same reason.
-            m_screenshotTexture = new ResolveTexture2D(GraphicsDevice, GraphicsDevice.PresentationParameters.BackBufferWidth, GraphicsDevice.PresentationParameters.BackBufferHeight, 1, GraphicsDevice.PresentationParameters.BackBufferFormat);
+            m_screenshotTexture = new Texture2D(GraphicsDevice, GraphicsDevice.PresentationParameters.BackBufferWidth, GraphicsDevice.PresentationParameters.BackBufferHeight);
             // Screens added before the device existed skipped LoadContent in AddScreen, so they
             // are loaded here.
             foreach (GameScreen screen in gameScreens)
@@ -482,12 +482,15 @@ namespace FenmeNia.ScreenSystem
             {
                 // The flag is cleared before saving, so a failed save is not retried every frame.
                 m_printScreen = false;
-                GraphicsDevice.ResolveBackBuffer(m_screenshotTexture);
+                Color[] backBuffer = new Color[m_screenshotTexture.Width * m_screenshotTexture.Height];
+                GraphicsDevice.GetBackBufferData(backBuffer);
+                m_screenshotTexture.SetData(backBuffer);
                 if (!Directory.Exists("Screenshots"))
                     Directory.CreateDirectory("Screenshots");
                 // File names come from the local file time in 100-nanosecond units, so two shots
                 // in one frame are the only way to reuse a name.
-                m_screenshotTexture.Save(string.Format("Screenshots/{0}.png", DateTime.Now.ToFileTime()), ImageFileFormat.Png);
+                using (Stream file = File.Create(string.Format("Screenshots/{0}.png", DateTime.Now.ToFileTime())))
+                    m_screenshotTexture.SaveAsPng(file, m_screenshotTexture.Width, m_screenshotTexture.Height);
             }
         }
 
@@ -680,7 +683,7 @@ namespace FenmeNia.ScreenSystem
         /// </summary>
         public static void DrawFlourishBox(Rectangle boxRegion, byte alpha, bool drawTitle)
         {
-            Color backColour = new Color(0, 0, 0, alpha);
+            Color backColour = new Color(0, 0, 0, (int)alpha);
 
             Rectangle topRect = new Rectangle(boxRegion.X + InfoBox[4].Width - Tab[3].Width*2 + 3, boxRegion.Y,
                 boxRegion.Width - InfoBox[4].Width * 2 + Tab[3].Width*2 + 4,InfoBox[4].Height - Tab[3].Width*2 - 1);
@@ -783,7 +786,7 @@ namespace FenmeNia.ScreenSystem
                 // before the screens are told about the change.
                 LoadGraphics();
 
-                m_screenshotTexture = new ResolveTexture2D(GraphicsDevice, GraphicsDevice.PresentationParameters.BackBufferWidth, GraphicsDevice.PresentationParameters.BackBufferHeight, 1, GraphicsDevice.PresentationParameters.BackBufferFormat);
+                m_screenshotTexture = new Texture2D(GraphicsDevice, GraphicsDevice.PresentationParameters.BackBufferWidth, GraphicsDevice.PresentationParameters.BackBufferHeight);
                 for (int i = 0; i < gameScreens.Count; i++)
                 {
                     gameScreens[i].DisplayChanged();

@@ -2,12 +2,10 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 
-using FenmeNia.LevelElements;
 using FenmeNia.Entities.CollisionShapes;
 #endregion
 
@@ -160,7 +158,27 @@ namespace FenmeNia.Collision.CollisionTests
             shape2CollisionNormal = Vector3.Zero;
             intersection = 0;
 
-            return (sbyte)0;
+            // Any separating axis means no collision; otherwise the axis of least overlap gives the
+            // normal and the depth. Cross products of parallel axes vanish and are skipped.
+            int minAxis = -1;
+            for (int i = 0; i < 15; i++)
+            {
+                if (separatingAxes[i].LengthSquared() < 1e-6f)
+                    continue;
+                separatingAxes[i].Normalize();
+                if (AreBoxesSeparated(out overlapDepth[i], ref separatingAxes[i], box1, box2))
+                    return (sbyte)0;
+                if (minAxis == -1 || overlapDepth[i] < overlapDepth[minAxis])
+                    minAxis = i;
+            }
+
+            // The normal points from box 1 towards box 2.
+            shape1CollisionNormal = separatingAxes[minAxis];
+            if (Vector3.Dot(box2.GetCentre() - box1.GetCentre(), shape1CollisionNormal) < 0)
+                shape1CollisionNormal = -shape1CollisionNormal;
+            shape2CollisionNormal = -shape1CollisionNormal;
+            intersection = overlapDepth[minAxis];
+            return (sbyte)1;
         }
     }
 }

@@ -163,9 +163,9 @@ namespace FenmeNia.Entities.CollisionShapes
                     Vector2.Zero);
             }
 
-            // The buffer size is the vertex stride times 8 vertices.
+            // The buffer holds the 8 vertices.
             vBuffer = new VertexBuffer(device,
-                VertexPositionNormalTexture.SizeInBytes * vertices.Length,
+                typeof(VertexPositionNormalTexture), vertices.Length,
                 BufferUsage.WriteOnly);
             vBuffer.SetData(vertices);
             numVertices = vertices.Length;

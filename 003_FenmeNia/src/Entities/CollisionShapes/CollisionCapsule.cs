@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using FenmeNia.Cameras;
 
 namespace FenmeNia.Entities.CollisionShapes
 {

@@ -71,31 +71,27 @@ namespace FenmeNia.Entities.CollisionShapes
             // shape's transform and colour.
             effect.Parameters["World"].SetValue(currentWorld);
             EffectParameterManager.SetParameter(ref effect, EffectParameterName.Color, color);
-            effect.CommitChanges();
+            effect.CurrentTechnique.Passes[0].Apply();
 
-            // Stream 0 uses the VertexPositionNormalTexture stride, so vertex buffers must hold
-            // that vertex type.
-            device.Vertices[0].SetSource(vertices, 0, VertexPositionNormalTexture.SizeInBytes);
-            // The shared declaration must be created through SetVertexDeclaration before any draw.
-            device.VertexDeclaration = vertexDeclaration;
+            // Vertex buffers must hold VertexPositionNormalTexture vertices.
+            device.SetVertexBuffer(vertices);
             device.Indices = indices;
             device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, numVertices, 0, numTriangles);
         }
 
         protected static void DrawIndexedTriangleList(GraphicsDevice device, ref Effect effect, VertexBuffer vertices, IndexBuffer indices, int numVertices, int numTriangles)
         {
-            device.Vertices[0].SetSource(vertices, 0, VertexPositionNormalTexture.SizeInBytes);
-            device.VertexDeclaration = vertexDeclaration;
+            device.SetVertexBuffer(vertices);
             device.Indices = indices;
             // The caller sets the effect parameters; they are only committed here.
-            effect.CommitChanges();
+            effect.CurrentTechnique.Passes[0].Apply();
             device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, numVertices, 0, numTriangles);
         }
 
         public static void SetVertexDeclaration(GraphicsDevice device)
         {
             // One declaration is shared by all shapes; calling this again replaces it.
-            vertexDeclaration = new VertexDeclaration(device, VertexPositionNormalTexture.VertexElements);
+            vertexDeclaration = VertexPositionNormalTexture.VertexDeclaration;
         }
         public virtual void SaveToFile(BinaryWriter writer)
         {

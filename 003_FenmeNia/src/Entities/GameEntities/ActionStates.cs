@@ -25,6 +25,10 @@ namespace FenmeNia.Entities.GameEntities
         Cling = 4096,
         Landing = 8192,
         Slam = 16384,
-        Boost = 32768
+        Boost = 32768,
+        Sprinting = 65536,
+        Crouching = 131072,
+        // A jump started while slowed keeps the velocity it had.
+        SlowedDown = 262144
     };
 }

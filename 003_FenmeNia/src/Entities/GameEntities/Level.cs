@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using AdvancedModelSystem;
-using FenmeNia.Graphics.Textures;
 using FenmeNia.Entities.Cameras;
 using FenmeNia.Graphics.Particles;
 

@@ -9,7 +9,6 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Storage;
 using AdvancedModelSystem;
 using FenmeNia.Entities.CollisionShapes;
 using System.IO;
@@ -242,6 +241,9 @@ namespace FenmeNia.Entities.GameEntities
                 curStackIndex--;
                 endStackIndex = curStackIndex;
             }
+            // A root that is itself a leaf never enters the loop; ending the stack here stops the
+            // descent from visiting it again.
+            endStackIndex = curStackIndex;
         }
         /// <summary>
         /// Find the closest triangle in a Leaf

@@ -2,7 +2,6 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using FenmeNia.ScreenSystem;
-using FenmeNia.ResourceManagement;
 
 namespace FenmeNia.Graphics.Bloom
 {
@@ -134,10 +133,10 @@ namespace FenmeNia.Graphics.Bloom
             height /= 2;
 
 
-            renderTarget1 = new RenderTarget2D(ScreenManager.GraphicsDevice, width, height, 1, format,
-                                                    pp.MultiSampleType, pp.MultiSampleQuality);
-            renderTarget2 = new RenderTarget2D(ScreenManager.GraphicsDevice, width, height, 1, format,
-                                                    pp.MultiSampleType, pp.MultiSampleQuality);
+            renderTarget1 = new RenderTarget2D(ScreenManager.GraphicsDevice, width, height, false, format,
+                                                    DepthFormat.None, pp.MultiSampleCount, RenderTargetUsage.DiscardContents);
+            renderTarget2 = new RenderTarget2D(ScreenManager.GraphicsDevice, width, height, false, format,
+                                                    DepthFormat.None, pp.MultiSampleCount, RenderTargetUsage.DiscardContents);
             // Draw does nothing until this flag is set, so a component whose content failed to
             // load never touches the null targets.
             isDrawable = true;
@@ -185,7 +184,7 @@ namespace FenmeNia.Graphics.Bloom
             }
             // Pass 1: draw the scene into rendertarget 1, using a
             // shader that extracts only the brightest parts of the image.
-            ScreenManager.GraphicsDevice.SetRenderTarget(0, renderTarget1);
+            ScreenManager.GraphicsDevice.SetRenderTarget(renderTarget1);
 
             // This pass reads the scene through the quad renderer rather than a sprite batch
             // texture, so it always runs the extract effect whatever ShowBuffer is.
@@ -196,9 +195,9 @@ namespace FenmeNia.Graphics.Bloom
             // using a shader to apply a horizontal gaussian blur filter.
             SetBlurEffectParameters(1.0f / renderTarget1.Width, 0);
 
-            ScreenManager.GraphicsDevice.SetRenderTarget(0, renderTarget2);
+            ScreenManager.GraphicsDevice.SetRenderTarget(renderTarget2);
 
-            DrawFullscreenQuad(renderTarget1.GetTexture(), renderTarget2,
+            DrawFullscreenQuad(renderTarget1, renderTarget2,
                                 gaussianBlurEffect,
                                 IntermediateBuffer.BlurredHorizontally);
 
@@ -206,19 +205,19 @@ namespace FenmeNia.Graphics.Bloom
             // using a shader to apply a vertical gaussian blur filter.
             SetBlurEffectParameters(0, 1.0f / renderTarget1.Height);
 
-            ScreenManager.GraphicsDevice.SetRenderTarget(0, renderTarget1);
+            ScreenManager.GraphicsDevice.SetRenderTarget(renderTarget1);
 
-            DrawFullscreenQuad(renderTarget2.GetTexture(), renderTarget1,
+            DrawFullscreenQuad(renderTarget2, renderTarget1,
                                 gaussianBlurEffect,
                                 IntermediateBuffer.BlurredBothWays);
 
             // Pass 4: draw the final image to the back buffer.
-            ScreenManager.GraphicsDevice.SetRenderTarget(0, null);
+            ScreenManager.GraphicsDevice.SetRenderTarget(null);
 
             Viewport viewport = ScreenManager.GraphicsDevice.Viewport;
             // The last pass draws at the viewport size, so the half-size blurred image is
             // stretched back to full screen.
-            DrawFullscreenQuad(renderTarget1.GetTexture(), viewport.Width, viewport.Height,
+            DrawFullscreenQuad(renderTarget1, viewport.Width, viewport.Height,
                                bloomCombineEffect, IntermediateBuffer.FinalResult);
             #endregion
         }
@@ -244,33 +243,14 @@ namespace FenmeNia.Graphics.Bloom
             SpriteBatch spriteBatch = ScreenManager.SpriteBatch;
             // No blending, so each pass fully overwrites its target instead of accumulating over
             // the last frame.
-            spriteBatch.Begin(SpriteBlendMode.None, SpriteSortMode.Deferred, SaveStateMode.None);
-
             // Stages later than ShowBuffer are drawn without their effect, which copies the
             // previous stage's image straight through so intermediate results can be inspected.
-            if (showBuffer >= currentBuffer)
-            {
-                // Begin the current effect.
-                effect.Begin();
-
-                // The first pass when the effect is begun is the current
-                // bloom stage.  Draw using that Technique.
-                effect.CurrentTechnique.Passes[0].Begin();
-            }
+            spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.Opaque, null, null, null, showBuffer >= currentBuffer ? effect : null);
 
             // Draw the quad.
             spriteBatch.Draw(texture, new Rectangle(0, 0, width, height), Color.White);
 
             spriteBatch.End();
-
-            // Effect passes must be ended in the reverse order of beginning, and only when they
-            // were begun above.
-            if (showBuffer >= currentBuffer)
-            {
-                // End the current effect.
-                effect.CurrentTechnique.Passes[0].End();
-                effect.End();
-            }
         }
 
 

@@ -53,7 +53,7 @@ namespace FenmeNia.Graphics.Particles
             // Shared point-sprite and blend states are set once for all systems. Depth writes are
             // off so particles do not hide each other.
             if (particleSystems.Count > 0)
-                SetGlobalRenderState(ScreenManager.GraphicsDevice.RenderState);
+                SetGlobalRenderState(ScreenManager.GraphicsDevice);
             for (int a = 0; a < particleSystems.Count; a++)
             {
                 particleSystems[a].SetCamera(camera.View, camera.Projection);
@@ -61,21 +61,14 @@ namespace FenmeNia.Graphics.Particles
             }
             // Point sprites and depth writes are restored afterwards, even when no system drew, so
             // later geometry renders normally.
-            ScreenManager.GraphicsDevice.RenderState.PointSpriteEnable = false;
-            ScreenManager.GraphicsDevice.RenderState.DepthBufferWriteEnable = true;
+            ScreenManager.GraphicsDevice.DepthStencilState = DepthStencilState.Default;
         }
 
-        private static void SetGlobalRenderState(RenderState renderState)
+        private static void SetGlobalRenderState(GraphicsDevice device)
         {
-            renderState.PointSpriteEnable = true;
-            renderState.PointSizeMin = 0.001f;
-            renderState.PointSizeMax = 2048.0f;
-            renderState.AlphaBlendEnable = true;
-            renderState.AlphaTestEnable = true;
-            renderState.AlphaFunction = CompareFunction.Greater;
-            renderState.ReferenceAlpha = 0;
-            renderState.DepthBufferEnable = true;
-            renderState.DepthBufferWriteEnable = false;
+            // Particles are quads now (no point sprites); alpha test and blending come from the
+            // particle effect and each system's blend state.
+            device.DepthStencilState = DepthStencilState.DepthRead;
         }
     }
 }

@@ -3,6 +3,7 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Graphics.PackedVector;
 
 
 namespace FenmeNia.Graphics.Particles
@@ -25,6 +26,8 @@ namespace FenmeNia.Graphics.Particles
         private ParticleVertex[] particles;
         private DynamicVertexBuffer vertexBuffer;
         private VertexDeclaration vertexDeclaration;
+        private IndexBuffer indexBuffer;
+        private BlendState blendState;
 
         private int firstActiveParticle;
         private int firstNewParticle;
@@ -97,15 +100,13 @@ namespace FenmeNia.Graphics.Particles
             // This is a virtual call from a constructor, so the derived class's constructor body
             // has not run yet.
             InitializeSettings(m_settings);
-            particles = new ParticleVertex[m_settings.MaxParticles];
+            particles = new ParticleVertex[m_settings.MaxParticles * 4];
             LoadParticleEffect(content);
-            vertexDeclaration = new VertexDeclaration(FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice, ParticleVertex.VertexElements);
+            vertexDeclaration = new VertexDeclaration(ParticleVertex.VertexElements);
             
-            // Assumes 32 bytes per vertex, the same stride used in Draw and
-            // AddNewParticlesToVertexBuffer. All of them must change together.
-            int size = 32 * particles.Length;
-
-            vertexBuffer = new DynamicVertexBuffer(FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice, size, BufferUsage.Points | BufferUsage.WriteOnly);
+            // Four vertices per particle (a quad, as MonoGame has no point sprites).
+            vertexBuffer = new DynamicVertexBuffer(FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice, vertexDeclaration, particles.Length, BufferUsage.WriteOnly);
+            CreateQuads();
             ParticleManager.RegisterParticleSystem(this);
         }
 
@@ -114,14 +115,33 @@ namespace FenmeNia.Graphics.Particles
             // Settings are copied rather than initialized, so particleType must not have been
             // unloaded; Unload sets its settings to null.
             m_settings.CloneSettings(particleType.m_settings);
-            particles = new ParticleVertex[m_settings.MaxParticles];
+            particles = new ParticleVertex[m_settings.MaxParticles * 4];
             LoadParticleEffect(content);
-            vertexDeclaration = new VertexDeclaration(FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice, ParticleVertex.VertexElements);
+            vertexDeclaration = new VertexDeclaration(ParticleVertex.VertexElements);
 
-            int size = 32 * particles.Length;
-
-            vertexBuffer = new DynamicVertexBuffer(FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice, size, BufferUsage.Points | BufferUsage.WriteOnly);
+            vertexBuffer = new DynamicVertexBuffer(FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice, vertexDeclaration, particles.Length, BufferUsage.WriteOnly);
+            CreateQuads();
             ParticleManager.RegisterParticleSystem(this);
+        }
+
+        /// <summary>
+        /// Gives each particle's four vertices their corners and indexes them as two triangles.
+        /// </summary>
+        private void CreateQuads()
+        {
+            ushort[] indices = new ushort[m_settings.MaxParticles * 6];
+            int[] corners = { 0, 1, 2, 0, 2, 3 };
+            for (int i = 0; i < m_settings.MaxParticles; i++)
+            {
+                particles[i * 4].Corner = new Short2(-1, -1);
+                particles[i * 4 + 1].Corner = new Short2(1, -1);
+                particles[i * 4 + 2].Corner = new Short2(1, 1);
+                particles[i * 4 + 3].Corner = new Short2(-1, 1);
+                for (int j = 0; j < 6; j++)
+                    indices[i * 6 + j] = (ushort)(i * 4 + corners[j]);
+            }
+            indexBuffer = new IndexBuffer(FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice, IndexElementSize.SixteenBits, indices.Length, BufferUsage.WriteOnly);
+            indexBuffer.SetData(indices);
         }
 
         private void LoadParticleEffect(ContentManager content)
@@ -130,7 +150,7 @@ namespace FenmeNia.Graphics.Particles
             
             // Content loads of the same asset are shared, so each system clones the effect to keep
             // its own parameter values.
-            particleEffect = effect.Clone(FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice);
+            particleEffect = effect.Clone();
 
             EffectParameterCollection parameters = particleEffect.Parameters;
 
@@ -183,6 +203,8 @@ namespace FenmeNia.Graphics.Particles
 
             if (vertexBuffer != null)
                 vertexBuffer.Dispose();
+            if (indexBuffer != null)
+                indexBuffer.Dispose();
             if (vertexDeclaration != null)
                 vertexDeclaration.Dispose();
 
@@ -219,17 +241,17 @@ namespace FenmeNia.Graphics.Particles
             // Particles not yet uploaded are never retired.
             while (firstActiveParticle != firstNewParticle)
             {
-                float particleAge = currentTime - particles[firstActiveParticle].Time;
+                float particleAge = currentTime - particles[firstActiveParticle * 4].Time;
 
                 if (particleAge < particleDuration)
                     break;
 
                 // Time is reused to hold the draw count at retirement.
-                particles[firstActiveParticle].Time = drawCounter;
+                particles[firstActiveParticle * 4].Time = drawCounter;
 
                 firstActiveParticle++;
 
-                if (firstActiveParticle >= particles.Length)
+                if (firstActiveParticle >= m_settings.MaxParticles)
                     firstActiveParticle = 0;
             }
         }
@@ -238,7 +260,7 @@ namespace FenmeNia.Graphics.Particles
         {
             while (firstRetiredParticle != firstActiveParticle)
             {
-                int age = drawCounter - (int)particles[firstRetiredParticle].Time;
+                int age = drawCounter - (int)particles[firstRetiredParticle * 4].Time;
 
                 // Uploads use NoOverwrite, so a slot is held for three Draw calls before it is
                 // freed. For example, a particle retired at draw 10 is freed at draw 13.
@@ -247,7 +269,7 @@ namespace FenmeNia.Graphics.Particles
 
                 firstRetiredParticle++;
 
-                if (firstRetiredParticle >= particles.Length)
+                if (firstRetiredParticle >= m_settings.MaxParticles)
                     firstRetiredParticle = 0;
             }
         }
@@ -264,41 +286,34 @@ namespace FenmeNia.Graphics.Particles
             if (firstActiveParticle != firstFreeParticle)
             {
                 // Blend states are set on every draw because other drawing can change them.
-                SetParticleRenderStates(FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice.RenderState);
+                SetParticleRenderStates(FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice);
 
                 effectTimeParameter.SetValue(currentTime);
 
-                FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice.Vertices[0].SetSource(vertexBuffer, 0, 32);
-
-                FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice.VertexDeclaration = vertexDeclaration;
-
-                particleEffect.Begin();
+                FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice.SetVertexBuffer(vertexBuffer);
+                FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice.Indices = indexBuffer;
 
                 for (int i = 0; i < particleEffect.CurrentTechnique.Passes.Count; i++)
                 {
-                    particleEffect.CurrentTechnique.Passes[i].Begin();
+                    particleEffect.CurrentTechnique.Passes[i].Apply();
 
-                    // When the live range wraps past the array end, it is drawn as two point
-                    // lists: from active to the end, then from 0 to free.
+                    // When the live range wraps past the array end, it is drawn in two parts:
+                    // from active to the end, then from 0 to free (two triangles per particle).
                     if (firstActiveParticle < firstFreeParticle)
                     {
-                        FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice.DrawPrimitives(PrimitiveType.PointList, firstActiveParticle,
-                                                          firstFreeParticle - firstActiveParticle);
+                        FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, firstActiveParticle * 6,
+                                                          (firstFreeParticle - firstActiveParticle) * 2);
                     }
                     else
                     {
-                        FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice.DrawPrimitives(PrimitiveType.PointList, firstActiveParticle,
-                                                          particles.Length - firstActiveParticle);
+                        FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, firstActiveParticle * 6,
+                                                          (m_settings.MaxParticles - firstActiveParticle) * 2);
                         if (firstFreeParticle > 0)
                         {
-                            FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice.DrawPrimitives(PrimitiveType.PointList, 0, firstFreeParticle);
+                            FenmeNia.ScreenSystem.ScreenManager.GraphicsDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, firstFreeParticle * 2);
                         }
                     }
-
-                    particleEffect.CurrentTechnique.Passes[i].End();
                 }
-
-                particleEffect.End();
             }
 
             // Counts every call, even when nothing was drawn, so retired particles still age.
@@ -307,27 +322,27 @@ namespace FenmeNia.Graphics.Particles
 
         private void AddNewParticlesToVertexBuffer()
         {
-            int stride = 32;
+            int stride = ParticleVertex.SizeInBytes;
 
             if (firstNewParticle < firstFreeParticle)
             {
-                // The byte offset is the index times the stride; for example, index 10 starts at
-                // byte 320.
-                vertexBuffer.SetData(firstNewParticle * stride, particles,
-                                     firstNewParticle,
-                                     firstFreeParticle - firstNewParticle,
+                // The byte offset is the vertex index times the stride; for example, particle 10
+                // starts at byte 10 * 4 * 36 = 1440.
+                vertexBuffer.SetData(firstNewParticle * stride * 4, particles,
+                                     firstNewParticle * 4,
+                                     (firstFreeParticle - firstNewParticle) * 4,
                                      stride, SetDataOptions.NoOverwrite);
             }
             else
             {
-                vertexBuffer.SetData(firstNewParticle * stride, particles,
-                                     firstNewParticle,
-                                     particles.Length - firstNewParticle,
+                vertexBuffer.SetData(firstNewParticle * stride * 4, particles,
+                                     firstNewParticle * 4,
+                                     (m_settings.MaxParticles - firstNewParticle) * 4,
                                      stride, SetDataOptions.NoOverwrite);
 
                 if (firstFreeParticle > 0)
                 {
-                    vertexBuffer.SetData(0, particles, 0, firstFreeParticle,
+                    vertexBuffer.SetData(0, particles, 0, firstFreeParticle * 4,
                                          stride, SetDataOptions.NoOverwrite);
                 }
             }
@@ -337,11 +352,13 @@ namespace FenmeNia.Graphics.Particles
         }
 
 
-        private void SetParticleRenderStates(RenderState renderState)
+        private void SetParticleRenderStates(GraphicsDevice device)
         {
-            renderState.AlphaBlendOperation = m_settings.BlendFunction;
-            renderState.SourceBlend = m_settings.SourceBlend;
-            renderState.DestinationBlend = m_settings.DestinationBlend;
+            if (blendState == null)
+                blendState = new BlendState { ColorBlendFunction = m_settings.BlendFunction, AlphaBlendFunction = m_settings.BlendFunction,
+                    ColorSourceBlend = m_settings.SourceBlend, AlphaSourceBlend = m_settings.SourceBlend,
+                    ColorDestinationBlend = m_settings.DestinationBlend, AlphaDestinationBlend = m_settings.DestinationBlend };
+            device.BlendState = blendState;
         }
 
         public void SetCamera(Matrix view, Matrix projection)
@@ -413,7 +430,7 @@ namespace FenmeNia.Graphics.Particles
         {
             int nextFreeParticle = firstFreeParticle + 1;
 
-            if (nextFreeParticle >= particles.Length)
+            if (nextFreeParticle >= m_settings.MaxParticles)
                 nextFreeParticle = 0;
 
             // One slot is always left empty so free never reaches retired. When the ring is full,
@@ -438,11 +455,14 @@ namespace FenmeNia.Graphics.Particles
                                            (byte)FastRandom.Instance.Next(255),
                                            (byte)FastRandom.Instance.Next(255));
 
-            particles[firstFreeParticle].Position = position;
-            particles[firstFreeParticle].Velocity = velocity;
-            particles[firstFreeParticle].Random = randomValues;
-            // Stamped with the current clock. It reaches the GPU only on the next Draw.
-            particles[firstFreeParticle].Time = currentTime;
+            for (int i = firstFreeParticle * 4; i < firstFreeParticle * 4 + 4; i++)
+            {
+                particles[i].Position = position;
+                particles[i].Velocity = velocity;
+                particles[i].Random = randomValues;
+                // Stamped with the current clock. It reaches the GPU only on the next Draw.
+                particles[i].Time = currentTime;
+            }
 
             firstFreeParticle = nextFreeParticle;
         }

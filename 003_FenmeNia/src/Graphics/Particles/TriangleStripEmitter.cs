@@ -30,12 +30,12 @@ namespace FenmeNia.Graphics.Particles
 			this.timeBetweenVertices = 1.0f / verticesPerSecond;
 			slashPointers = new List<ShortPair>();
 			
-			vertexBuffer = new DynamicVertexBuffer(ScreenManager.GraphicsDevice, VertexPositionColor.SizeInBytes * swordTrailVertices.Length, BufferUsage.WriteOnly);
-			basicEffect = new BasicEffect(ScreenManager.GraphicsDevice, null);
+			vertexBuffer = new DynamicVertexBuffer(ScreenManager.GraphicsDevice, typeof(VertexPositionColor), swordTrailVertices.Length, BufferUsage.WriteOnly);
+			basicEffect = new BasicEffect(ScreenManager.GraphicsDevice);
 			basicEffect.Alpha = 1.0f;
 			basicEffect.VertexColorEnabled = true;
 
-			this.basicEffectVertexDeclaration = new VertexDeclaration(ScreenManager.GraphicsDevice, VertexPositionColor.VertexElements);
+			this.basicEffectVertexDeclaration = VertexPositionColor.VertexDeclaration;
 		}
 
         public void Unload()
@@ -183,7 +183,6 @@ namespace FenmeNia.Graphics.Particles
 
 				AddVerticesToBuffer();
 
-				basicEffect.Begin();
 				{
 					for (int i = 0; i < slashPointers.Count; i++)
 					{
@@ -191,12 +190,11 @@ namespace FenmeNia.Graphics.Particles
 						short verticesToDraw = sp.GetRange(swordTrailVertices.Length);
 						if (verticesToDraw >= 3)
 						{
-							ScreenManager.GraphicsDevice.VertexDeclaration = this.basicEffectVertexDeclaration;
-							ScreenManager.GraphicsDevice.Vertices[0].SetSource(this.vertexBuffer, 0, VertexPositionColor.SizeInBytes);
+							ScreenManager.GraphicsDevice.SetVertexBuffer(this.vertexBuffer);
 
 							foreach (EffectPass pass in this.basicEffect.CurrentTechnique.Passes)
 							{
-								pass.Begin();
+								pass.Apply();
 								{
 									// The buffer holds vertices from the oldest slash's start
 									// onward, so each slash starts at its ring distance from that
@@ -205,12 +203,10 @@ namespace FenmeNia.Graphics.Particles
 									// triangles.
 									ScreenManager.GraphicsDevice.DrawPrimitives(PrimitiveType.TriangleStrip, sp.startIndex >= slashPointers[0].startIndex ? (sp.startIndex - slashPointers[0].startIndex) : (swordTrailVertices.Length - slashPointers[0].startIndex + sp.startIndex), verticesToDraw - 2);
 								}
-								pass.End();
 							}
 						}
 					}
 				}
-				basicEffect.End();
 			}
 		}
 
@@ -226,7 +222,7 @@ namespace FenmeNia.Graphics.Particles
 					swordTrailVertices,
 					slashPointers[0].startIndex,
 					slashPointers[slashPointers.Count - 1].endIndex - slashPointers[0].startIndex + 1,
-					VertexPositionColor.SizeInBytes);
+					VertexPositionColor.VertexDeclaration.VertexStride);
 			}
 			else
 			{
@@ -236,17 +232,17 @@ namespace FenmeNia.Graphics.Particles
 					swordTrailVertices,
 					slashPointers[0].startIndex,
 					swordTrailVertices.Length - slashPointers[0].startIndex,
-					VertexPositionColor.SizeInBytes);
+					VertexPositionColor.VertexDeclaration.VertexStride);
 
 				//Thanks to the slash pairs, we can assume the last slash range!
 				if (slashPointers[slashPointers.Count - 1].endIndex > 0)
 				{
 					this.vertexBuffer.SetData<VertexPositionColor>(
-						VertexPositionColor.SizeInBytes * (swordTrailVertices.Length - slashPointers[0].startIndex),
+						VertexPositionColor.VertexDeclaration.VertexStride * (swordTrailVertices.Length - slashPointers[0].startIndex),
 						swordTrailVertices,
 						0,
 						slashPointers[slashPointers.Count - 1].endIndex + 1,
-						VertexPositionColor.SizeInBytes);
+						VertexPositionColor.VertexDeclaration.VertexStride);
 				}
 			}
 		}

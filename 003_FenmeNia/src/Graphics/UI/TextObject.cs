@@ -42,7 +42,7 @@ namespace FenmeNia.Graphics.UI
         /// Constructor for TextObject using a provided rectangle. 
         /// WrapText will wrap the text to fit in the provided rectangle if true
         /// </summary>
-        public TextObject(string text, Rectangle region, bool wrapText)
+        public TextObject(string text, Rectangle region, bool wrapText = false)
             : base(region)
         {
             m_text = text;
@@ -68,7 +68,7 @@ namespace FenmeNia.Graphics.UI
         /// Overloaded constructor for TextObject taking a specified font and controlling whether the text can be highlighted
         /// WrapText will wrap the text to fit in the provided rectangle if true
         /// </summary>
-        public TextObject(string text, Rectangle region, SpriteFont font, bool isHighlightable, bool wrapText)
+        public TextObject(string text, Rectangle region, SpriteFont font, bool isHighlightable = false, bool wrapText = false)
             : base(region)
         {
             m_text = text;
@@ -89,7 +89,7 @@ namespace FenmeNia.Graphics.UI
         /// <summary>
         /// Overloaded constructor for TextObject taking a specified position, font and whether the text can be highlighted
         /// </summary>
-        public TextObject(string text, Vector2 position, SpriteFont font, bool isHighlightable)
+        public TextObject(string text, Vector2 position, SpriteFont font, bool isHighlightable = false)
             : base(new Rectangle((int)position.X, (int)position.Y, (int)font.MeasureString(text).X, (int)font.MeasureString(text).Y))
         {
             m_text = text;

@@ -1,0 +1,7 @@
+namespace FenmeNia
+{
+    public interface IStatistics
+    {
+        void GetSteamStats();
+    }
+}
