@@ -3,7 +3,6 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Storage;
 using Microsoft.Xna.Framework.Content;
 using Lidgren.Network;
 using PlainSight;
@@ -83,7 +82,7 @@ namespace PlainSight
             Vector2 position = new Vector2(region.Left + 10, region.Top + 25);
             // The entry box starts right after the measured "GameName: " title. Its width is sized
             // to 18 wide characters.
-            gameNameEntry = new TextEntryObject(gameName, new Vector2(position.X + ScreenManager.TextFont.MeasureString(Global.m_UIText["GameName"] + ": ").X, position.Y), (int)ScreenManager.TextFont.MeasureString("MMMMMMMMMMMMMMMMMM").X, false, true, InputType.Lobby, TextEntryObject.TitlePosition.Left);
+            gameNameEntry = new TextEntryObject(gameName, new Vector2(position.X + ScreenManager.TextFont.MeasureString(Global.m_UIText["GameName"] + ": ").X, position.Y), (int)ScreenManager.TextFont.MeasureString("MMMMMMMMMMMMMMMMMM").X, false, true, InputType.All, TextEntryObject.TitlePosition.Left);
             menuItems.Add(gameNameEntry);
             position.X = gameNameEntry.Region.Right + 10;
             ToggleObject lanToggle = new ToggleObject(LANOnly, position);
@@ -98,7 +97,7 @@ namespace PlainSight
             position.X += pwToggle.Region.Width + 10;
             // The password entry is not added to menuItems. It stays disabled until the password
             // toggle flips it.
-            passwordEntry = new TextEntryObject(password, position, (int)(region.Width * 0.6f), false, true, InputType.Lobby, TextEntryObject.TitlePosition.Right);
+            passwordEntry = new TextEntryObject(password, position, (int)(region.Width * 0.6f), false, true, InputType.All, TextEntryObject.TitlePosition.Right);
             passwordEntry.IsEnabled = false;
 
             position.X = region.Left + 10;

@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.Content;
 using FenmeNia;
 using FenmeNia.ScreenSystem;
-using FenmeNia.Audio;
 using FenmeNia.Graphics.UI;
 using FenmeNia.IO;
 

@@ -6,8 +6,6 @@ using Microsoft.Xna.Framework.Input;
 using FenmeNia;
 using FenmeNia.ScreenSystem;
 using FenmeNia.Graphics.UI;
-using FenmeNia.Input;
-using FenmeNia.Utilities;
 
 namespace PlainSight
 {

@@ -366,10 +366,10 @@ namespace PlainSight
 
             PSCharacterState victimState = victim.StateStack.PeekState();
 
-            if (!ActionStateHelper.Test(victimState.Actions, ActionStates.Recoiling))
+            if (!ActionStateHelper.Test(victimState.Actions, ActionStates.Dead))
             {
                 victim.SetVelocity(Global.SafeNormalise(attacker.CurrentFrameState.Velocity) * attacker.Character.Scale);
-                victim.SetActive(ActionStates.Knockback);
+                victim.SetActive(ActionStates.Jump);
             }
 
             //Removed flag

@@ -42,7 +42,7 @@ namespace PlainSight
             Vector2 SelectorPos = new Vector2(startPos.X, startPos.Y + ScreenManager.TitleFont.LineSpacing);
             // The entry edits devData.displayName directly, so typed text is kept even after
             // Cancel.
-            displayName = new TextEntryObject(Global.devData.displayName, SelectorPos, ScreenManager.ScreenWidth / 4, false, true, InputType.Text, TextEntryObject.TitlePosition.Left);
+            displayName = new TextEntryObject(Global.devData.displayName, SelectorPos, ScreenManager.ScreenWidth / 4, false, true, InputType.All, TextEntryObject.TitlePosition.Left);
             menuItems.Add(displayName);
 
             SelectorPos.Y += ScreenManager.TextFont.LineSpacing * 1.5f;
@@ -57,11 +57,11 @@ namespace PlainSight
             menuItems.Add(weaponSelector);
 
             SelectorPos.Y += ScreenManager.TextFont.LineSpacing * 1.5f;
-            TriggerObject cancelObj = new TriggerObject(Global.m_UIText["Cancel"], SelectorPos, ButtonTypes.Standard);
+            TriggerObject cancelObj = new TriggerObject(Global.m_UIText["Cancel"], SelectorPos, ButtonTypes.Normal);
             cancelObj.triggerFired += Back;
             SelectorPos.X += cancelObj.Region.Width + ScreenManager.TextFont.LineSpacing;
             // OK is placed to the right of Cancel, spaced by one line height.
-            TriggerObject okObj = new TriggerObject(Global.m_UIText["OK"], SelectorPos, ButtonTypes.Standard);
+            TriggerObject okObj = new TriggerObject(Global.m_UIText["OK"], SelectorPos, ButtonTypes.Normal);
             okObj.triggerFired += Confirm;
             // OK is added before Cancel, which sets their order in menuItems.
             menuItems.Add(okObj);

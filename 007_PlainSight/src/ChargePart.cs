@@ -111,7 +111,7 @@ namespace PlainSight
         public void Draw(ref Effect effect)
         {
             EffectParameterManager.SetParameter(ref effect, (int)EffectParameterName.Transparency, 1.0f);
-            m_part.DrawBatched(ref effect, Vector4.One);
+            m_part.DrawBatched(ref effect, Vector4.One, false);
         }
 
         #region Subclasses

@@ -1,12 +1,9 @@
 using FenmeNia;
 using FenmeNia.Entities.GameEntities;
-using Helpers.Networking;
-using Helpers.Networking.MasterServer;
 using Lidgren.Network;
 using Microsoft.Xna.Framework;
 using System;
 using System.Collections.Generic;
-using PlainSight.GameServerHandlers;
 using GameEntities = FenmeNia.Entities.GameEntities;
 
 namespace PlainSight

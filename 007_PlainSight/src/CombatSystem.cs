@@ -1,15 +1,9 @@
 using Microsoft.Xna.Framework;
 using FenmeNia;
 using FenmeNia.Collision;
-using FenmeNia.Collision.BSps;
-using FenmeNia.Collision.Spatial;
-using FenmeNia.Dynamics;
-using FenmeNia.Dynamics.RigidBodies;
-using FenmeNia.Dynamics.Forces;
 using FenmeNia.Entities;
 using FenmeNia.Entities.GameEntities;
 using FenmeNia.Entities.CollisionShapes;
-using FenmeNia.Entities.GameEntities.Attachables;
 
 namespace PlainSight
 {
@@ -68,7 +62,7 @@ namespace PlainSight
                 {
                     attackerState = players[i].StateStack.PeekState();
 
-                    if (attackerState.LockTarget != 255 && players[attackerState.LockTarget] != null && attackerState.IsActive(ActionStates.Attack) && !attackerState.IsActive(ActionStates.PostAttack))
+                    if (attackerState.LockTarget != 255 && players[attackerState.LockTarget] != null && attackerState.IsActive(ActionStates.Attack) && !attackerState.IsActive(ActionStates.AttackFlourish))
                     {
                         bool blocked = false;
 
@@ -112,7 +106,7 @@ namespace PlainSight
 
                             // A target that is recovering from an attack or is stunned cannot be
                             // hit again.
-                            if (players[attackerState.LockTarget].Character.IsActive && !victimState.IsActive(ActionStates.PostAttack) && !victimState.IsActive(ActionStates.Stunned))
+                            if (players[attackerState.LockTarget].Character.IsActive && !victimState.IsActive(ActionStates.AttackFlourish) && !victimState.IsActive(ActionStates.Dead))
                             {
                                 squaredDistanceBetweenPlayers = (players[i].Character.OuterCollisionSphere.actualState.Position - players[attackerState.LockTarget].Character.OuterCollisionSphere.actualState.Position).LengthSquared();
 
@@ -149,7 +143,7 @@ namespace PlainSight
             // hit.
             for (int i = 0; i < nbrOfMeshPartsIntersecting; i++)
             {
-                MeshPart currentMeshPart = Level.Instance.MeshPartOctree.MeshParts[meshPartIndices[i]];
+                MeshPartEntity currentMeshPart = Level.Instance.MeshPartOctree.MeshParts[meshPartIndices[i]];
                 // This assumes the first collision shape of every octree mesh part is a
                 // CollisionMesh.
                 CollisionMesh collisionMesh = (CollisionMesh)currentMeshPart.CollisionShapes[0];
@@ -197,7 +191,7 @@ namespace PlainSight
                     {
                         // This is scored only outside horde mode, when the attacker is at max
                         // unbanked score and hits a stealthed victim.
-                        if (NetManager.Instance.GameInfo.RuleSetType != (byte)GameRuleSetTypes.HordeMode && victimState.ActivePowerUp == PowerUpType.Stealth && attackerState.UnbankedScore == PSScoring.MaxScore)
+                        if (NetManager.Instance.GameInfo.RuleSetType != (byte)RuleSetTypes.RedVersusBlues && victimState.ActivePowerUp == PowerUpType.Stealth && attackerState.UnbankedScore == PSScoring.MaxScore)
                         {
                             CurrentGame.GameScreen.Server.SendAchievementToClient(player1.PlayerIndex, EAchievements.ACH_HATE_CRIME);
                         }

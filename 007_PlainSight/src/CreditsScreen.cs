@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework.Graphics;
 using FenmeNia;
 using FenmeNia.ScreenSystem;
 using FenmeNia.Graphics.UI;
-using FenmeNia.InputSystem;
 
 namespace PlainSight
 {
@@ -22,9 +21,9 @@ namespace PlainSight
         {
             // These flags are static on the base class, so they stay set for later screens until
             // another screen resets them.
-            PlainSight.BaseListMenuScreen.logo = false;
-            PlainSight.BaseListMenuScreen.fadeCentre = false;
-            PlainSight.BaseListMenuScreen.fadeLeft = true;
+            BaseListMenuScreen.logo = false;
+            BaseListMenuScreen.fadeCentre = false;
+            BaseListMenuScreen.fadeLeft = true;
         }
 
         public override void LoadContent()
@@ -98,7 +97,7 @@ namespace PlainSight
 
             // Back sits at the bottom left, one and a half text lines above the screen edge.
             Vector2 drawPoint = new Vector2(5f, ScreenManager.ScreenHeight - ScreenManager.TextFont.LineSpacing*1.5f);
-            back = new TriggerObject(Global.m_UIText["Back"], drawPoint, ButtonTypes.NoCenter);
+            back = new TriggerObject(Global.m_UIText["Back"], drawPoint, ButtonTypes.Normal);
             back.triggerFired += new EventHandler(Back);
             menuItems.Add(back);
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
@@ -378,7 +377,7 @@ namespace PlainSight
             // Header
             Vector2 stringSize = ScreenManager.HudFont.MeasureString(m_headerText);
             ScreenManager.DrawOutlinedString(ScreenManager.HudFont, m_headerText, new Vector2(m_positions[(int)ScreenElements.kHeader].X - stringSize.X * 0.5f, m_positions[(int)ScreenElements.kHeader].Y),
-                Color.White, Color.TransparentBlack);
+                Color.White, Color.Transparent);
             
             // draw Score values:
             // Points:
@@ -387,25 +386,25 @@ namespace PlainSight
             // Labels end at their position, since their full width is subtracted, while the
             // numbers beside them are centred on theirs.
             ScreenManager.DrawOutlinedString(ScreenManager.HudSmallFont, pointsString, new Vector2(m_positions[(int)ScreenElements.kTopBox].X + m_positions[(int)ScreenElements.kPoints].X - stringSize.X, m_positions[(int)ScreenElements.kTopBox].Y + m_positions[(int)ScreenElements.kPoints].Y),
-                Color.White, Color.TransparentBlack);
+                Color.White, Color.Transparent);
 
             // Number:
             string pointsNoString = m_lastUnbankedScore.ToString();
             stringSize = ScreenManager.HudSmallFont.MeasureString(pointsNoString);
             ScreenManager.DrawOutlinedString(ScreenManager.HudSmallFont, pointsNoString, new Vector2(m_positions[(int)ScreenElements.kTopBox].X + m_positions[(int)ScreenElements.kPointsNo].X - stringSize.X *0.5f, m_positions[(int)ScreenElements.kTopBox].Y + m_positions[(int)ScreenElements.kPointsNo].Y),
-                Color.White, Color.TransparentBlack);
+                Color.White, Color.Transparent);
             
             // Multipliers:
             string multipliersString = m_deathScreenText["Multipliers"];
             stringSize = ScreenManager.HudSmallFont.MeasureString(multipliersString);
             ScreenManager.DrawOutlinedString(ScreenManager.HudSmallFont, multipliersString, new Vector2(m_positions[(int)ScreenElements.kTopBox].X + m_positions[(int)ScreenElements.kMultipliers].X - stringSize.X, m_positions[(int)ScreenElements.kTopBox].Y + m_positions[(int)ScreenElements.kMultipliers].Y),
-                Color.White, Color.TransparentBlack);
+                Color.White, Color.Transparent);
 
             // Number:
             string multipliersNoString = "X" + m_chainKillMultiplier;
             stringSize = ScreenManager.HudSmallFont.MeasureString(multipliersNoString);
             ScreenManager.DrawOutlinedString(ScreenManager.HudSmallFont, multipliersNoString, new Vector2(m_positions[(int)ScreenElements.kTopBox].X + m_positions[(int)ScreenElements.kMultipliersNo].X - stringSize.X * 0.5f, m_positions[(int)ScreenElements.kTopBox].Y + m_positions[(int)ScreenElements.kMultipliersNo].Y),
-                Color.White, Color.TransparentBlack);
+                Color.White, Color.Transparent);
             
             // Detonation multipliers:
             string detonationString = m_deathScreenText["DetonationPoints"];
@@ -420,34 +419,34 @@ namespace PlainSight
             }
             stringSize = spriteFont.MeasureString(detonationString);
             ScreenManager.DrawOutlinedString(spriteFont, detonationString, new Vector2(m_positions[(int)ScreenElements.kTopBox].X + m_positions[(int)ScreenElements.kDetonationPoints].X - stringSize.X, m_positions[(int)ScreenElements.kTopBox].Y + m_positions[(int)ScreenElements.kDetonationPoints].Y),
-                Color.White, Color.TransparentBlack);
+                Color.White, Color.Transparent);
 
             // Number:
             float totalScore = m_lastUnbankedScore * m_chainKillMultiplier * m_noKilledByMeltdown;
             string totalPointsString = totalScore.ToString();
             stringSize = ScreenManager.HudMedFont.MeasureString(totalPointsString);
             ScreenManager.DrawOutlinedString(ScreenManager.HudMedFont, totalPointsString, new Vector2(m_positions[(int)ScreenElements.kTopBox].X + m_positions[(int)ScreenElements.kDetonationPointsNo].X + stringSize.X*0.5f, m_positions[(int)ScreenElements.kTopBox].Y + m_positions[(int)ScreenElements.kDetonationPointsNo].Y),
-                Color.White, Color.TransparentBlack);
+                Color.White, Color.Transparent);
             
             // Statistics header:
             string ygsString = m_deathScreenText["GameStatistics"];
             stringSize = spriteFont.MeasureString(ygsString);
             ScreenManager.DrawOutlinedString(spriteFont, ygsString, new Vector2(m_positions[(int)ScreenElements.kTopBox].X + m_positions[(int)ScreenElements.kYourGameStats].X, m_positions[(int)ScreenElements.kTopBox].Y + m_positions[(int)ScreenElements.kYourGameStats].Y),
-                Color.White, Color.TransparentBlack);
+                Color.White, Color.Transparent);
 
             // Kills
             int killsNo = stats.GetMatchCount(PSStatistics.Counts.Kill) + stats.GetMatchCount(PSStatistics.Counts.ExplodeKill);
             string killsString = m_deathScreenText["Kills"] + " " + killsNo;
             stringSize = ScreenManager.HudSmallFont.MeasureString(killsString);
             ScreenManager.DrawOutlinedString(ScreenManager.HudSmallFont, killsString, new Vector2(m_positions[(int)ScreenElements.kTopBox].X + m_positions[(int)ScreenElements.kKills].X, m_positions[(int)ScreenElements.kTopBox].Y + m_positions[(int)ScreenElements.kKills].Y),
-                Color.White, Color.TransparentBlack);
+                Color.White, Color.Transparent);
 
             // Deaths
             int deathsNo = stats.GetMatchCount(PSStatistics.Counts.Death) + stats.GetMatchCount(PSStatistics.Counts.ExplodeDeath);
             string deathsString = m_deathScreenText["Deaths"]  + " " + deathsNo;
             stringSize = ScreenManager.HudSmallFont.MeasureString(deathsString);
             ScreenManager.DrawOutlinedString(ScreenManager.HudSmallFont, deathsString, new Vector2(m_positions[(int)ScreenElements.kTopBox].X + m_positions[(int)ScreenElements.kDeaths].X, m_positions[(int)ScreenElements.kTopBox].Y + m_positions[(int)ScreenElements.kDeaths].Y),
-                Color.White, Color.TransparentBlack);
+                Color.White, Color.Transparent);
 
             // Easy prey:
             string easyPreyName = "LookNoob";
@@ -485,7 +484,7 @@ namespace PlainSight
                     newColumnX += nameColumnsSize;
                 }
                 ScreenManager.DrawOutlinedString(ScreenManager.HudSmallFont, names[i], new Vector2(newColumnX, newColumnY),
-                Color.White, Color.TransparentBlack);
+                Color.White, Color.Transparent);
 
                 if (nameColumnsSize < ScreenManager.HudSmallFont.MeasureString(names[i]).X)
                 {
@@ -499,11 +498,11 @@ namespace PlainSight
             string multNumber = "X" + m_noKilledByMeltdown;
             stringSize = ScreenManager.HudSmallFont.MeasureString(multNumber);
             ScreenManager.DrawOutlinedString(ScreenManager.HudSmallFont, multNumber, new Vector2(m_positions[(int)ScreenElements.kTopBox].X + m_positions[(int)ScreenElements.kDetonationMultiplierNo].X - stringSize.X * 0.5f, m_positions[(int)ScreenElements.kTopBox].Y + m_positions[(int)ScreenElements.kDetonationMultiplierNo].Y),
-                Color.White, Color.TransparentBlack);
+                Color.White, Color.Transparent);
 
             stringSize = ScreenManager.HudSmallFont.MeasureString(detMultString);
             ScreenManager.DrawOutlinedString(ScreenManager.HudSmallFont, detMultString, new Vector2(m_positions[(int)ScreenElements.kTopBox].X + m_positions[(int)ScreenElements.kDetonationMultiplier].X - stringSize.X, m_positions[(int)ScreenElements.kTopBox].Y + m_positions[(int)ScreenElements.kDetonationMultiplier].Y),
-                Color.White, Color.TransparentBlack);
+                Color.White, Color.Transparent);
 
             // draw bottom box:
             ScreenManager.SpriteBatch.Draw(m_meltdownTextures[1], new Rectangle((int)m_positions[(int)ScreenElements.kBottomBox].X,
@@ -515,7 +514,7 @@ namespace PlainSight
             string killedByYouString = m_deathScreenText["killedByYou"];
             stringSize = spriteFont.MeasureString(killedByYouString);
             ScreenManager.DrawOutlinedString(spriteFont, killedByYouString, new Vector2(m_positions[(int)ScreenElements.kTopBox].X + m_positions[(int)ScreenElements.kKilledByMeltdown].X, m_positions[(int)ScreenElements.kTopBox].Y + m_positions[(int)ScreenElements.kKilledByMeltdown].Y),
-                Color.White, Color.TransparentBlack);
+                Color.White, Color.Transparent);
 
             // Tip
             if (tipText != null)
@@ -539,7 +538,7 @@ namespace PlainSight
             }
             stringSize = ScreenManager.HudFont.MeasureString(pressSpaceToExitString);
             ScreenManager.DrawOutlinedString(ScreenManager.HudFont, pressSpaceToExitString, new Vector2(m_positions[(int)ScreenElements.kSpaceToExit].X - stringSize.X*0.5f, m_positions[(int)ScreenElements.kSpaceToExit].Y),
-                Color.White, Color.TransparentBlack);
+                Color.White, Color.Transparent);
 
         }
 

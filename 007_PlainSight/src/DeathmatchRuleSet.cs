@@ -5,7 +5,6 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
@@ -244,7 +243,7 @@ namespace PlainSight
 
             // Inform the clients
             NetBuffer message = NetManager.Instance.Peer.CreateBuffer();
-            message.Write((byte)PlainSightMessage.RuleUpdate);
+            message.Write((byte)NetworkOperations.RuleUpdate);
             message.Write((byte)DMMessage.TeamChange);
             message.Write(playerIndex);
             CurrentGame.GameScreen.Server.SendRuleUpdateToAll(message);
@@ -308,7 +307,7 @@ namespace PlainSight
                 for (byte j = 0; j < m_teams[i].TeamMembers.Count; j++)
                 {
                     // Check if they are exploding first
-                    if (!CurrentGame.GameScreen.Characters[m_teams[i].TeamMembers[j]].TestActionState(ActionStates.Exploding))
+                    if (!CurrentGame.GameScreen.Characters[m_teams[i].TeamMembers[j]].TestActionState(ActionStates.Detonate))
                     {
 
                         // Stealth overrides the score or team tint: the character fades toward a
@@ -430,10 +429,10 @@ namespace PlainSight
 
             PSCharacterState state = victim.StateStack.PeekState();
 
-            if (!ActionStateHelper.Test(state.Actions, ActionStates.Blocking))
+            if (!ActionStateHelper.Test(state.Actions, ActionStates.Block))
             {
                 victim.SetVelocity(Global.SafeNormalise(attacker.CurrentFrameState.Velocity) * attacker.Character.Scale);
-                victim.SetActive(ActionStates.Pushed);
+                victim.SetActive(ActionStates.Jump);
             }
         }
 
@@ -493,7 +492,7 @@ namespace PlainSight
                 m_teams[banker.TeamID].BankedScore += prevBankedScore;
                 // Sized for the header byte, rule byte, team ID and float score.
                 NetBuffer message = NetManager.Instance.Peer.CreateBuffer(sizeof(byte) + sizeof(byte) + sizeof(byte) + sizeof(float));
-                message.Write((byte)PlainSightMessage.RuleUpdate);
+                message.Write((byte)NetworkOperations.RuleUpdate);
                 message.Write((byte)DMMessage.TeamScoreUpdate);
                 message.Write(banker.TeamID);
                 message.Write(m_teams[banker.TeamID].BankedScore);

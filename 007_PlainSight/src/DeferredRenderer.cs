@@ -48,6 +48,7 @@ namespace PlainSight
 
         // Declarations
         VertexDeclaration laserVertDeclaration;
+        static readonly BlendState lightBlend = new BlendState { ColorSourceBlend = Blend.One, ColorDestinationBlend = Blend.One, AlphaSourceBlend = Blend.One, AlphaDestinationBlend = Blend.One };
 
         public DeferredRenderer()
         {
@@ -116,12 +117,12 @@ namespace PlainSight
             SurfaceFormat surfaceFormat = (Global.devData.gfxQuality.active) ? SurfaceFormat.HalfVector4 : SurfaceFormat.Color;
 
             //space out the render targets by depth, normals and colour
-            mainRenderTargets[0] = new RenderTarget2D(ScreenManager.GraphicsDevice, ScreenManager.GraphicsDevice.PresentationParameters.BackBufferWidth, ScreenManager.GraphicsDevice.PresentationParameters.BackBufferHeight, 1, surfaceFormat);
-            mainRenderTargets[1] = new RenderTarget2D(ScreenManager.GraphicsDevice, ScreenManager.GraphicsDevice.PresentationParameters.BackBufferWidth, ScreenManager.GraphicsDevice.PresentationParameters.BackBufferHeight, 1, surfaceFormat);
-            mainRenderTargets[2] = new RenderTarget2D(ScreenManager.GraphicsDevice, ScreenManager.GraphicsDevice.PresentationParameters.BackBufferWidth, ScreenManager.GraphicsDevice.PresentationParameters.BackBufferHeight, 1, surfaceFormat);
+            mainRenderTargets[0] = new RenderTarget2D(ScreenManager.GraphicsDevice, ScreenManager.GraphicsDevice.PresentationParameters.BackBufferWidth, ScreenManager.GraphicsDevice.PresentationParameters.BackBufferHeight, false, surfaceFormat, DepthFormat.Depth24);
+            mainRenderTargets[1] = new RenderTarget2D(ScreenManager.GraphicsDevice, ScreenManager.GraphicsDevice.PresentationParameters.BackBufferWidth, ScreenManager.GraphicsDevice.PresentationParameters.BackBufferHeight, false, surfaceFormat, DepthFormat.Depth24);
+            mainRenderTargets[2] = new RenderTarget2D(ScreenManager.GraphicsDevice, ScreenManager.GraphicsDevice.PresentationParameters.BackBufferWidth, ScreenManager.GraphicsDevice.PresentationParameters.BackBufferHeight, false, surfaceFormat, DepthFormat.Depth24);
 
             // Create the scene RT
-            sceneRenderTarget = new RenderTarget2D(ScreenManager.GraphicsDevice, ScreenManager.GraphicsDevice.PresentationParameters.BackBufferWidth, ScreenManager.GraphicsDevice.PresentationParameters.BackBufferHeight, 1, surfaceFormat);
+            sceneRenderTarget = new RenderTarget2D(ScreenManager.GraphicsDevice, ScreenManager.GraphicsDevice.PresentationParameters.BackBufferWidth, ScreenManager.GraphicsDevice.PresentationParameters.BackBufferHeight, false, surfaceFormat, DepthFormat.Depth24);
 
             //half pixel
             halfPixel.X = 0.5f / ScreenManager.GraphicsDevice.PresentationParameters.BackBufferWidth;
@@ -179,7 +180,7 @@ namespace PlainSight
             levelEffect = content.Load<Effect>("Effects/MRT_Level_Effect");
             characterEffect = content.Load<Effect>("Effects/MRT_Character_Effect");
             edgeEnhance = content.Load<Effect>("Effects/MRT_EdgeEnhance_PP");
-            basicEffect = new BasicEffect(ScreenManager.GraphicsDevice, null);
+            basicEffect = new BasicEffect(ScreenManager.GraphicsDevice);
 
             basicEffect.Alpha = 1.0f;
             basicEffect.AmbientLightColor = new Vector3(0.75f, 0.75f, 0.75f);
@@ -235,7 +236,7 @@ namespace PlainSight
             whiteLaser = content.Load<Texture2D>("Textures/laser_white");
 
             // Laser Vertex Declaration to match texture
-            laserVertDeclaration = new VertexDeclaration(ScreenManager.GraphicsDevice, VertexPositionColorTexture.VertexElements);
+            laserVertDeclaration = new VertexDeclaration(VertexPositionColorTexture.VertexDeclaration.GetVertexElements());
         }
 
         /// <summary>
@@ -298,17 +299,17 @@ namespace PlainSight
             // targets; XNA 3.1 returns undefined content from GetTexture while a target is still
             // bound. Order of the three textures must match the MRT slots set in SetGBuffer: 0
             // depth, 1 normal, 2 colour.
-            depthMapParameter.SetValue(mainRenderTargets[0].GetTexture());
-            normalMapParameter.SetValue(mainRenderTargets[1].GetTexture());
-            colourMapParameter.SetValue(mainRenderTargets[2].GetTexture());
+            depthMapParameter.SetValue(mainRenderTargets[0]);
+            normalMapParameter.SetValue(mainRenderTargets[1]);
+            colourMapParameter.SetValue(mainRenderTargets[2]);
 
             //Change the render states for the lights passes
-            ScreenManager.GraphicsDevice.RenderState.DepthBufferWriteEnable = false;
+            ScreenManager.GraphicsDevice.DepthStencilState = DepthStencilState.DepthRead;
 
             // Clears only the colour of sceneRenderTarget to zero before lights add into it; depth
             // and stencil are left as they are. The light passes must come after this clear, since
             // the point lights blend additively.
-            ScreenManager.GraphicsDevice.Clear(ClearOptions.Target, Color.TransparentBlack, 0, 0);
+            ScreenManager.GraphicsDevice.Clear(ClearOptions.Target, Color.Transparent, 0, 0);
             // Directional light first writes the base lit image; the point lights then add on top
             // with One/One blending, so swapping the two would let the full-screen quad overwrite
             // the point light output.
@@ -344,9 +345,7 @@ namespace PlainSight
         {
             // Binds depth, normal and colour targets together so one draw writes all three outputs
             // of the level and character effects.
-            ScreenManager.GraphicsDevice.SetRenderTarget(0, mainRenderTargets[0]);
-            ScreenManager.GraphicsDevice.SetRenderTarget(1, mainRenderTargets[1]);
-            ScreenManager.GraphicsDevice.SetRenderTarget(2, mainRenderTargets[2]);
+            ScreenManager.GraphicsDevice.SetRenderTargets(mainRenderTargets[0], mainRenderTargets[1], mainRenderTargets[2]);
         }
 
         /// <summary>
@@ -355,13 +354,11 @@ namespace PlainSight
         void ClearGBuffer()
         {
             // Turn off rasterizer and blend states
-            ScreenManager.GraphicsDevice.RenderState.AlphaBlendEnable = false;
-            ScreenManager.GraphicsDevice.RenderState.AlphaTestEnable = false;
-            ScreenManager.GraphicsDevice.RenderState.StencilEnable = false;
-            ScreenManager.GraphicsDevice.RenderState.ColorWriteChannels = ColorWriteChannels.All;
+            ScreenManager.GraphicsDevice.BlendState = BlendState.Opaque;
+            ScreenManager.GraphicsDevice.DepthStencilState = DepthStencilState.None;
             // Counter-clockwise faces are culled for normal scene geometry; DrawPointLights flips
             // this temporarily and restores it.
-            ScreenManager.GraphicsDevice.RenderState.CullMode = CullMode.CullCounterClockwiseFace;
+            ScreenManager.GraphicsDevice.RasterizerState = RasterizerState.CullCounterClockwise;
 
             // clear the G-Buffer to a default value, in this case, the background
             clearBufferEffect.CurrentTechnique = clearBufferEffect.Techniques[0];
@@ -375,24 +372,22 @@ namespace PlainSight
         /// </summary>
         void ResolveGBuffer()
         {
-            ScreenManager.GraphicsDevice.SetRenderTarget(0, sceneRenderTarget);
+            ScreenManager.GraphicsDevice.SetRenderTarget(sceneRenderTarget);
             // Unbinding slots 1 and 2 ends multiple render target output; leaving them bound would
             // let the light passes keep writing into the normal and colour buffers they are
             // reading.
-            ScreenManager.GraphicsDevice.SetRenderTarget(1, null);
-            ScreenManager.GraphicsDevice.SetRenderTarget(2, null);
         }
 
         public void SetColourMap()
         {
             // set up the colour map for the directional pass
-            colourMapParameter.SetValue(mainRenderTargets[2].GetTexture());
+            colourMapParameter.SetValue(mainRenderTargets[2]);
         }
 
         public void DrawColourMap()
         {
-            ScreenManager.SpriteBatch.Begin(SpriteBlendMode.None);
-            ScreenManager.SpriteBatch.Draw(mainRenderTargets[2].GetTexture(), Vector2.Zero, Color.White);
+            ScreenManager.SpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.Opaque);
+            ScreenManager.SpriteBatch.Draw(mainRenderTargets[2], Vector2.Zero, Color.White);
             ScreenManager.SpriteBatch.End();
         }
 
@@ -404,8 +399,7 @@ namespace PlainSight
         void DrawScene()
         {
             //Set our render states
-            ScreenManager.GraphicsDevice.RenderState.DepthBufferEnable = true;
-            ScreenManager.GraphicsDevice.RenderState.DepthBufferWriteEnable = true;
+            ScreenManager.GraphicsDevice.DepthStencilState = DepthStencilState.Default;
 
             //draw the level
             GameplayScreen.Instance.Camera.DrawSceneAmbient();
@@ -424,7 +418,7 @@ namespace PlainSight
             {
                 // if we are active, alive and not hidden, draw our attachables
                 if (GameplayScreen.Instance.Characters[i].IsActive && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Dead) &&
-                    !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Hidden))
+                    !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Detonate))
                     GameplayScreen.Instance.Characters[i].DrawAttachables();
             }
         }
@@ -438,19 +432,17 @@ namespace PlainSight
         void BatchDrawSceneWithEffect()
         {
             //Set our render states
-            ScreenManager.GraphicsDevice.RenderState.DepthBufferEnable = true;
-            ScreenManager.GraphicsDevice.RenderState.DepthBufferWriteEnable = true;
+            ScreenManager.GraphicsDevice.DepthStencilState = DepthStencilState.Default;
 
             //Set the technique for the level
             levelEffect.CurrentTechnique = levelEffect.Techniques["Phong"];
-            levelEffect.Begin();
 
             //Draw the level
             for (int pass = 0; pass < levelEffect.CurrentTechnique.Passes.Count; pass++)
             {
                 // Every draw below happens inside each pass, so a technique with several passes
                 // draws the whole level that many times.
-                levelEffect.CurrentTechnique.Passes[pass].Begin();
+                levelEffect.CurrentTechnique.Passes[pass].Apply();
 
                 //Draw the map
                 GameplayScreen.Instance.Camera.BatchDrawSceneAmbient(ref levelEffect);
@@ -488,9 +480,9 @@ namespace PlainSight
                 for (byte i = 0; i < GameplayScreen.Instance.Characters.Length; ++i)
                 {
                     // if the player is active and alive
-                    if (GameplayScreen.Instance.Characters[i].IsActive && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Dead) && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Hidden))
+                    if (GameplayScreen.Instance.Characters[i].IsActive && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Dead) && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Detonate))
                     {
-                        GameplayScreen.Instance.Characters[i].BatchDrawAttachables(ref levelEffect);
+                        GameplayScreen.Instance.Characters[i].BatchDrawAttachables(ref levelEffect, false);
                     }
                 }
 
@@ -498,20 +490,14 @@ namespace PlainSight
                 for (byte i = 0; i < GameplayScreen.Instance.Characters.Length; ++i)
                 {
                     // Because it just adds a white total white quad then set it straight up again
-                    if (GameplayScreen.Instance.Characters[i].IsActive && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Dead) && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Hidden))
+                    if (GameplayScreen.Instance.Characters[i].IsActive && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Dead) && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Detonate))
                     {
                         // A second draw of the same attachables with the extra flag set, run only
                         // after all first draws have finished.
                         GameplayScreen.Instance.Characters[i].BatchDrawAttachables(ref levelEffect, true);
                     }
                 }
-
-                //End the pass
-                levelEffect.CurrentTechnique.Passes[pass].End();
             }
-
-            //End the effect as we no longer need it for the char passes
-            levelEffect.End();
         }
 
         /// <summary>
@@ -527,7 +513,7 @@ namespace PlainSight
             for (byte i = 0; i < GameplayScreen.Instance.Characters.Length; ++i)
             {
                 // if the player is active and alive
-                if (GameplayScreen.Instance.Characters[i].IsActive && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Dead) && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Hidden))
+                if (GameplayScreen.Instance.Characters[i].IsActive && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Dead) && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Detonate))
                     GameplayScreen.Instance.Characters[i].DrawAmbient();
             }
         }
@@ -542,12 +528,11 @@ namespace PlainSight
         {
             //Set the technique and the maps for the technique
             characterEffect.CurrentTechnique = characterEffect.Techniques["Phong"];
-            characterEffect.Begin();
 
             //draw the MRT version of each character.
             for (int pass = 0; pass < characterEffect.CurrentTechnique.Passes.Count; pass++)
             {
-                characterEffect.CurrentTechnique.Passes[pass].Begin();
+                characterEffect.CurrentTechnique.Passes[pass].Apply();
 
                 //Bind the diffuse map
                 EffectParameterManager.SetParameter(ref characterEffect, EffectParameterName.DiffuseMap, ref characterDiffuseMap);
@@ -555,9 +540,9 @@ namespace PlainSight
                 for (byte i = 0; i < GameplayScreen.Instance.Characters.Length; ++i)
                 {
                     // if the player is active and alive
-                    if (GameplayScreen.Instance.Characters[i].IsActive && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Dead) && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Hidden))
+                    if (GameplayScreen.Instance.Characters[i].IsActive && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Dead) && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Detonate))
                     {
-                        GameplayScreen.Instance.Characters[i].BatchDrawAmbient(ref characterEffect);
+                        GameplayScreen.Instance.Characters[i].BatchDrawAmbient(ref characterEffect, false);
                     }
                 }
 
@@ -567,18 +552,12 @@ namespace PlainSight
                 for (byte i = 0; i < GameplayScreen.Instance.Characters.Length; ++i)
                 {
                     // if the player is active and alive
-                    if (GameplayScreen.Instance.Characters[i].IsActive && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Dead) && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Hidden))
+                    if (GameplayScreen.Instance.Characters[i].IsActive && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Dead) && !GameplayScreen.Instance.Characters[i].TestActionState(ActionStates.Detonate))
                     {
                         GameplayScreen.Instance.Characters[i].BatchDrawAmbient(ref characterEffect, true);
                     }
                 }
-
-                //End the pass
-                characterEffect.CurrentTechnique.Passes[pass].End();
             }
-
-            //End the effect as its not longer necessary for these bones
-            characterEffect.End();
         }
 
         /// <summary>
@@ -595,22 +574,16 @@ namespace PlainSight
         void DrawPointLights()
         {
             //Alpha blend
-            ScreenManager.GraphicsDevice.RenderState.AlphaBlendEnable = true;
-            ScreenManager.GraphicsDevice.RenderState.AlphaBlendOperation = BlendFunction.Add;
-            ScreenManager.GraphicsDevice.RenderState.SourceBlend = Blend.One;
-            ScreenManager.GraphicsDevice.RenderState.DestinationBlend = Blend.One;
-            ScreenManager.GraphicsDevice.RenderState.SeparateAlphaBlendEnabled = false;
+            ScreenManager.GraphicsDevice.BlendState = lightBlend;
 
             //Set the depth buffer read only
-            ScreenManager.GraphicsDevice.RenderState.DepthBufferEnable = false;
-            ScreenManager.GraphicsDevice.RenderState.DepthBufferWriteEnable = false;
+            ScreenManager.GraphicsDevice.DepthStencilState = DepthStencilState.None;
 
             //Change the cull mode so we render the inside of the sphere
-            ScreenManager.GraphicsDevice.RenderState.CullMode = CullMode.CullClockwiseFace;
+            ScreenManager.GraphicsDevice.RasterizerState = RasterizerState.CullClockwise;
 
             //Draw the point lights
-            pointLightEffect.Begin();
-            pointLightEffect.CurrentTechnique.Passes[0].Begin();
+            pointLightEffect.CurrentTechnique.Passes[0].Apply();
 
             //We want to draw the characters furthest away from the camera first and
             //move closer towards the player. 
@@ -621,16 +594,12 @@ namespace PlainSight
                     GameplayScreen.Instance.Characters[i].Light.Draw(ScreenManager.GraphicsDevice, ref pointLightEffect, GameplayScreen.Instance.Camera);
             }
 
-            //End the pass and the effect
-            pointLightEffect.CurrentTechnique.Passes[0].End();
-            pointLightEffect.End();
-
             //Reset render states
-            ScreenManager.GraphicsDevice.RenderState.CullMode = CullMode.CullCounterClockwiseFace;
+            ScreenManager.GraphicsDevice.RasterizerState = RasterizerState.CullCounterClockwise;
             // Restores the cull, depth and blend states the G-buffer passes expect at the start of
             // the next frame; depth writes stay off until the scene pass turns them on.
-            ScreenManager.GraphicsDevice.RenderState.DepthBufferEnable = true;
-            ScreenManager.GraphicsDevice.RenderState.AlphaBlendEnable = false;
+            ScreenManager.GraphicsDevice.DepthStencilState = DepthStencilState.DepthRead;
+            ScreenManager.GraphicsDevice.BlendState = BlendState.Opaque;
         }
 
         /// <summary>
@@ -639,12 +608,10 @@ namespace PlainSight
         void DrawDropShadows()
         {
             //Set standard alpha blending
-            ScreenManager.GraphicsDevice.RenderState.SourceBlend = Blend.SourceAlpha;
-            ScreenManager.GraphicsDevice.RenderState.DestinationBlend = Blend.InverseSourceAlpha;
+            ScreenManager.GraphicsDevice.BlendState = BlendState.NonPremultiplied;
 
             //Shadow shader
-            shadowEffect.Begin();
-            shadowEffect.CurrentTechnique.Passes[0].Begin();
+            shadowEffect.CurrentTechnique.Passes[0].Apply();
 
             // The inverse view is recomputed on every call from the camera.
             shadowEffect.Parameters["InvertView"].SetValue(Matrix.Invert(GameplayScreen.Instance.Camera.View));
@@ -663,9 +630,6 @@ namespace PlainSight
                     Cuboid.Draw(ScreenManager.GraphicsDevice, ref shadowEffect, Matrix.CreateScale(new Vector3(1, 50, 1)) * GameplayScreen.Instance.Characters[i].CurrentWorld);
                 }
             }
-
-            shadowEffect.CurrentTechnique.Passes[0].End();
-            shadowEffect.End();
         }
 
         /// <summary>
@@ -677,10 +641,10 @@ namespace PlainSight
             // because the lighting passes read it earlier in the frame and now draw into
             // sceneRenderTarget. The colour map parameter is repointed at the lit scene so the
             // filter samples that instead of the raw albedo.
-            ScreenManager.GraphicsDevice.SetRenderTarget(0, mainRenderTargets[2]);
+            ScreenManager.GraphicsDevice.SetRenderTarget(mainRenderTargets[2]);
 
             //Set the scene render target as the texture
-            colourMapParameter.SetValue(sceneRenderTarget.GetTexture());
+            colourMapParameter.SetValue(sceneRenderTarget);
 
             //Draw the full screen quad
             QuadRenderer.DrawFullscreen(ScreenManager.GraphicsDevice, ref edgeEnhance);

@@ -6,7 +6,6 @@ using System.Text;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 
@@ -82,13 +81,13 @@ namespace PlainSight
             startPosLower.Y = ScreenManager.ScreenHeight - ScreenManager.TextFont.LineSpacing * 2;
 
             //setup buttons
-            accept = new TriggerObject("I Accept", startPosLower, ButtonTypes.Default);
+            accept = new TriggerObject("I Accept", startPosLower, ButtonTypes.Normal);
             accept.triggerFired += new EventHandler(Accept);
             
             // Places Cancel the same distance from the right edge as Accept is from the left. The
             // space is two button caps plus the width of the label.
             startPosLower.X = ScreenManager.ScreenWidth - startPos.X - ((ScreenManager.ButtonDefault[0].Width * 2) + (int)ScreenManager.ButtonFont.MeasureString(Global.m_UIText["Cancel"]).X);
-            cancel = new TriggerObject(Global.m_UIText["Cancel"], startPosLower, ButtonTypes.Default);
+            cancel = new TriggerObject(Global.m_UIText["Cancel"], startPosLower, ButtonTypes.Normal);
             cancel.triggerFired += new EventHandler(Cancel);
 
             //size of text area
@@ -190,7 +189,7 @@ namespace PlainSight
             ParentScreenManager.AddScreen(new SplashScreen());
             // The following screens are added before this one is removed, so the screen stack is
             // never empty.
-            ParentScreenManager.RemoveScreen(this);
+            ParentScreenManager.RemoveScreen(this, true);
         }
 
         void Cancel(object sender, EventArgs e)

@@ -13,10 +13,12 @@ using Lidgren.Network;
 using FenmeNia;
 using FenmeNia.IO;
 using FenmeNia.ScreenSystem;
+using MessageBox = FenmeNia.ScreenSystem.MessageBox;
 using FenmeNia.Entities;
 using FenmeNia.Entities.Cameras;
 using FenmeNia.Entities.CollisionShapes;
 using FenmeNia.Entities.Lighting;
+using DirectionalLight = FenmeNia.Entities.Lighting.DirectionalLight;
 using FenmeNia.Graphics;
 using FenmeNia.Graphics.Particles;
 using FenmeNia.Collision;
@@ -313,7 +315,7 @@ namespace PlainSight
         {
             objectEffect = ContentManager.Load<Effect>("Effects/MRT_Transparency");
 
-            basicEffect = new BasicEffect(GraphicsDevice, null);
+            basicEffect = new BasicEffect(GraphicsDevice);
             basicEffect.Alpha = 1.0f;
             basicEffect.AmbientLightColor = new Vector3(0.75f, 0.75f, 0.75f);
             basicEffect.VertexColorEnabled = true;
@@ -338,7 +340,7 @@ namespace PlainSight
         {
             redLaser = ContentManager.Load<Texture2D>("Textures/laser_red");
             whiteLaser = ContentManager.Load<Texture2D>("Textures/laser_white");
-            laserVertDeclaration = new VertexDeclaration(GraphicsDevice, VertexPositionColorTexture.VertexElements);
+            laserVertDeclaration = new VertexDeclaration(VertexPositionColorTexture.VertexDeclaration.GetVertexElements());
         }
 
         private void UnloadTextures()
@@ -1702,27 +1704,22 @@ namespace PlainSight
 		/// </summary>
 		private void DrawTransparentObjects()
 		{
-			GraphicsDevice.RenderState.AlphaBlendEnable = true;
-			GraphicsDevice.RenderState.AlphaTestEnable = true;
-			GraphicsDevice.RenderState.BlendFunction = BlendFunction.Add;
-			GraphicsDevice.RenderState.SourceBlend = Blend.SourceAlpha;
-			GraphicsDevice.RenderState.DestinationBlend = Blend.InverseSourceAlpha;
+			GraphicsDevice.BlendState = BlendState.NonPremultiplied;
 			
 			objectEffect.CurrentTechnique = objectEffect.Techniques["Standard"];
-			objectEffect.Begin();
-			objectEffect.CurrentTechnique.Passes[0].Begin();
+			objectEffect.CurrentTechnique.Passes[0].Apply();
 			
 			camera.DrawTransparentScene(ref objectEffect);
 			
 			for(int i = Characters.Length - 1; i >= 0; i--)
 			{
-				if(Characters[i].IsActive && Characters[i].TestActionState(ActionStates.DetonateCharging))
+				if(Characters[i].IsActive && Characters[i].TestActionState(ActionStates.DetonateCharge))
 				{
 					Characters[i].DrawDetonationChargeBeams(ref objectEffect);
 				}
 			}
 
-			GraphicsDevice.RenderState.CullMode = CullMode.None;
+			GraphicsDevice.RasterizerState = RasterizerState.CullNone;
 			for (int i = Characters.Length - 1; i >= 0; i--)
 			{
                 if (Characters[i].IsActive && Characters[i].RepulsionVisible)
@@ -1731,41 +1728,30 @@ namespace PlainSight
                 }
 			}	
 
-			GraphicsDevice.RenderState.CullMode = CullMode.CullCounterClockwiseFace;
-			
-			objectEffect.CurrentTechnique.Passes[0].End();
-			objectEffect.End();
+			GraphicsDevice.RasterizerState = RasterizerState.CullCounterClockwise;
 			
 			// Draw the Pulses
 			objectEffect.CurrentTechnique = objectEffect.Techniques["Pulse"];
-			objectEffect.Begin();
-			objectEffect.CurrentTechnique.Passes[0].Begin();
+			objectEffect.CurrentTechnique.Passes[0].Apply();
 			Level.Instance.DrawPulses(ref objectEffect);
-			objectEffect.CurrentTechnique.Passes[0].End();
-			objectEffect.End();
 			
 			// Draw Solid Colour Meshes
 			objectEffect.CurrentTechnique = objectEffect.Techniques["Solid_Colour"];
-			objectEffect.Begin();
-			objectEffect.CurrentTechnique.Passes[0].Begin();
+			objectEffect.CurrentTechnique.Passes[0].Apply();
 			
 			for(int i = Characters.Length - 1; i >= 0; i--)
 			{
-				if(Characters[i].IsActive && Characters[i].TestActionState(ActionStates.DetonateDischarged))
+				if(Characters[i].IsActive && Characters[i].TestActionState(ActionStates.Detonate))
 				{
 					Characters[i].DrawExplosion(GraphicsDevice, ref objectEffect);
 				}
 			}
-			
-			objectEffect.CurrentTechnique.Passes[0].End();
-			objectEffect.End();
 		
 			// Draw FX that use the BloomShader
 			
 			objectEffect.CurrentTechnique = objectEffect.Techniques["Colour"];
 			
-			objectEffect.Begin();
-            objectEffect.CurrentTechnique.Passes[0].Begin();
+            objectEffect.CurrentTechnique.Passes[0].Apply();
 
 
             // Draw enemy target lock warning
@@ -1796,16 +1782,13 @@ namespace PlainSight
                 }
             }
 
-            GraphicsDevice.RenderState.CullMode = CullMode.None;
+            GraphicsDevice.RasterizerState = RasterizerState.CullNone;
             
             Level.Instance.DrawZoneObjects(ref objectEffect, 1);
 
-            GraphicsDevice.RenderState.CullMode = CullMode.CullCounterClockwiseFace;
+            GraphicsDevice.RasterizerState = RasterizerState.CullCounterClockwise;
 
             Level.Instance.DrawZoneObjects(ref objectEffect, 2);
-
-			objectEffect.CurrentTechnique.Passes[0].End();
-			objectEffect.End();
            
             // award achievement for many warnings
             // hack! Challengers get their medal for rules typeId 4
@@ -1816,8 +1799,7 @@ namespace PlainSight
 
 			objectEffect.CurrentTechnique = objectEffect.Techniques["Rayleigh"];
 			
-			objectEffect.Begin();
-			objectEffect.CurrentTechnique.Passes[0].Begin();
+			objectEffect.CurrentTechnique.Passes[0].Apply();
 			
             for(int i = Characters.Length - 1; i >= 0; i--)
             {
@@ -1829,9 +1811,6 @@ namespace PlainSight
 
             foreach (TriggerPoint tp in Level.Instance.TriggerPoints)
                 tp.Draw(GraphicsDevice, ref objectEffect);
-
-            objectEffect.CurrentTechnique.Passes[0].End();
-			objectEffect.End();
 		}
 
         private Matrix RotateToFace(Vector3 O, Vector3 P, Vector3 U)
@@ -2009,18 +1988,14 @@ namespace PlainSight
             // The declaration has to match VertexPositionColorTexture before DrawUserPrimitives is
             // called. A declaration left over from an earlier draw would make the vertex data be
             // read wrongly.
-            GraphicsDevice.VertexDeclaration = laserVertDeclaration;          
            
-            objectEffect.Begin();
-            objectEffect.CurrentTechnique.Passes[0].Begin();
-            GraphicsDevice.DrawUserPrimitives<VertexPositionColorTexture>(PrimitiveType.TriangleList, laser, 0, 2);
-            objectEffect.CurrentTechnique.Passes[0].End();
-            objectEffect.End();
+            objectEffect.CurrentTechnique.Passes[0].Apply();
+            GraphicsDevice.DrawUserPrimitives<VertexPositionColorTexture>(PrimitiveType.TriangleList, laser, 0, 2, laserVertDeclaration);
         }
 
 		private void DrawSwordTrails()
 		{
-			ScreenManager.GraphicsDevice.RenderState.CullMode = CullMode.None;
+			ScreenManager.GraphicsDevice.RasterizerState = RasterizerState.CullNone;
 			for(int i = Characters.Length - 1; i >= 0; i--)
 			{
 				if(Characters[i].IsActive)
@@ -2028,7 +2003,7 @@ namespace PlainSight
 					Characters[i].DrawSwordTrail(camera);
 				}
 			}
-			ScreenManager.GraphicsDevice.RenderState.CullMode = CullMode.CullCounterClockwiseFace;
+			ScreenManager.GraphicsDevice.RasterizerState = RasterizerState.CullCounterClockwise;
 		}
 		
 		public void SetEnvironmentLights(Effect effect)
@@ -2059,7 +2034,7 @@ namespace PlainSight
 
                 // Render target 0 must go back to the back buffer before bloom or the colour map
                 // can be drawn to the screen.
-                GraphicsDevice.SetRenderTarget(0, null);
+                GraphicsDevice.SetRenderTarget(null);
 
                 // Bloom!
                 if (Global.devData.bloom.active && bloom != null && bloom.isDrawable)

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using FenmeNia;
-using FenmeNia.Input;
 using FenmeNia.Graphics;
 using FenmeNia.Graphics.UI;
 using FenmeNia.ScreenSystem;
-using FenmeNia.Utilities;
 using Lidgren.Network;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;

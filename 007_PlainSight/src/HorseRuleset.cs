@@ -6,10 +6,8 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Storage;
 using FenmeNia;
 using FenmeNia.ScreenSystem;
-using FenmeNia.Gamepad;
 using FenmeNia.Entities.GameEntities;
 using FenmeNia.Entities.CollisionShapes;
 using FenmeNia.Collision.CollisionTests;
@@ -258,7 +256,7 @@ namespace PlainSight
         public void SendRoundInfo()
         {
             NetBuffer message = NetManager.Instance.Peer.CreateBuffer(16);
-            message.Write((byte)MessageOption.Rule);
+            message.Write((byte)NetworkOperations.RuleUpdate);
             message.Write((byte)RoundState.Join);
             
             message.Write(roundTimeStart);
@@ -304,7 +302,7 @@ namespace PlainSight
 
                         // Send update to clients
                         NetBuffer nwMessage = NetManager.Instance.Peer.CreateBuffer(sizeof(byte) * 2);
-                        nwMessage.Write((byte)MessageOption.Rule);
+                        nwMessage.Write((byte)NetworkOperations.RuleUpdate);
                         nwMessage.Write((byte)RoundState.Start);
                         CurrentGame.GameScreen.Server.SendRuleUpdateToAll(nwMessage);
                     }
@@ -361,7 +359,7 @@ namespace PlainSight
         {
             // The size is only an initial capacity for the buffer.
             NetBuffer nwMessage = NetManager.Instance.Peer.CreateBuffer((int)(sizeof(byte) * 3) + sizeof(double));
-            nwMessage.Write((byte)MessageOption.Rule);
+            nwMessage.Write((byte)NetworkOperations.RuleUpdate);
             nwMessage.Write((byte)RoundState.UpdateTick);
 
             // Field order must match ReceiveUpdateTick: remaining time as a double, then state as
@@ -699,7 +697,7 @@ namespace PlainSight
             roundTimeStart = ScreenManager.TotalTime;
 
             NetBuffer nwMessage = NetManager.Instance.Peer.CreateBuffer((int)(sizeof(byte) * 3) + sizeof(double));
-            nwMessage.Write((byte)MessageOption.Rule);
+            nwMessage.Write((byte)NetworkOperations.RuleUpdate);
             nwMessage.Write((byte)RoundState.NextRound);
 
             // These fields are read back in the NextRound case, in this order: start time, then
@@ -800,7 +798,7 @@ namespace PlainSight
             attacker.AttackSuccess(victim, 1.0f, true);
 
             PSCharacterState cur_victim = victim.StateStack.PeekState();
-            bool bounceAttackActive = ActionStateHelper.Test(cur_victim.Actions, ActionStates.StrikeActive);
+            bool bounceAttackActive = ActionStateHelper.Test(cur_victim.Actions, ActionStates.Dead);
 
             if(!bounceAttackActive)
             {
@@ -808,7 +806,7 @@ namespace PlainSight
                 Vector3 normVelocity = Global.SafeNormalise(hitVelocity);
 
                 victim.SetVelocity(normVelocity);
-                victim.SetActive(ActionStates.Stun);
+                victim.SetActive(ActionStates.Jump);
             }
         }
 
@@ -870,7 +868,7 @@ namespace PlainSight
 
                             // send out tag info
                             NetBuffer msg = NetManager.Instance.Peer.CreateBuffer((sizeof(byte) * 3) + sizeof(float));
-                            msg.Write((byte)MessageOption.Rule);
+                            msg.Write((byte)NetworkOperations.RuleUpdate);
                             msg.Write((byte)RoundState.PlayerTag);
                             // These fields are read back in the PlayerTag case as holder id, then
                             // score as a float.

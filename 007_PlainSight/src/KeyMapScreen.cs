@@ -34,12 +34,12 @@ namespace PlainSight
 			}
 
 			currentPos.Y = currentPos.Y + ScreenManager.TextFont.LineSpacing;
-            TriggerObject cancelButton = new TriggerObject(Global.m_UIText["Cancel"], currentPos, ButtonTypes.LIST_BUTTON);
+            TriggerObject cancelButton = new TriggerObject(Global.m_UIText["Cancel"], currentPos, ButtonTypes.Normal);
 			cancelButton.triggerFired += Cancel;
 			menuItems.Add( cancelButton );
 
 			currentPos.X = cancelButton.Region.Right + 10;
-            TriggerObject okButton = new TriggerObject(Global.m_UIText["Save"], currentPos, ButtonTypes.LIST_BUTTON);
+            TriggerObject okButton = new TriggerObject(Global.m_UIText["Save"], currentPos, ButtonTypes.Normal);
 			okButton.triggerFired += Confirm;
 			menuItems.Add( okButton );
 		}

@@ -1,18 +1,12 @@
 using FenmeNia;
 using FenmeNia.ScreenSystem;
-using FenmeNia.InputSystem;
-using FenmeNia.Maths;
 using FenmeNia.Graphics;
 using FenmeNia.Graphics.UI;
 using FenmeNia.Entities;
 using FenmeNia.Entities.GameEntities;
-using FenmeNia.Network;
-using FenmeNia.Audio;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using PurchaseServer.DataHandling;
-using PurchaseServer.Messages;
 
 namespace PlainSight
 {

@@ -5,9 +5,7 @@ using Microsoft.Xna.Framework.Graphics;
 
 using FenmeNia;
 using FenmeNia.Graphics;
-using FenmeNia.Core;
 using FenmeNia.IO;
-using FenmeNia.BESound;
 using FenmeNia.ScreenSystem;
 
 namespace PlainSight

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using FenmeNia;
 using FenmeNia.ScreenSystem;
+using MessageBox = FenmeNia.ScreenSystem.MessageBox;
 using Microsoft.Xna.Framework;
 using FenmeNia.Graphics.UI;
 using Microsoft.Xna.Framework.Graphics;
@@ -9,7 +10,6 @@ using Microsoft.Xna.Framework.Input;
 using FenmeNia.IO;
 using MasterServerClient;
 using System.Threading;
-using FenmeNia.Audio;
 
 namespace PlainSight
 {
@@ -67,8 +67,8 @@ namespace PlainSight
                 ScreenManager.ScreenWidth / 4,
                 false, 
                 true,
-                InputType.Key,
-                TextEntryObject.TitlePosition.left);
+                InputType.AlphaNumericDash,
+                TextEntryObject.TitlePosition.Left);
 
             position.Y += username.Region.Height + 10;
 
@@ -78,8 +78,8 @@ namespace PlainSight
                 ScreenManager.ScreenWidth / 4,
                 true, 
                 true,
-                InputType.Char,
-                TextEntryObject.TitlePosition.left);
+                InputType.All,
+                TextEntryObject.TitlePosition.Left);
             password.triggerFired += new EventHandler(ConnectToMasterServer);
 
             if (Global.devData.autoLogin.active)
@@ -94,30 +94,30 @@ namespace PlainSight
             position.X = startPos.X + 30;
             position.Y += password.Region.Height + 10;
             
-            login = new TriggerObject(Global.m_UIText["Login"], new Rectangle((int)position.X, (int)position.Y, width, height), ButtonTypes.Single);
+            login = new TriggerObject(Global.m_UIText["Login"], new Rectangle((int)position.X, (int)position.Y, width, height), ButtonTypes.Normal);
             login.triggerFired += new EventHandler(ConnectToMasterServer);
 
             position.X = password.Region.Right - width;
 
             TriggerObject
-                quit = new TriggerObject(Global.m_UIText["Quit"], new Rectangle((int)position.X, (int)position.Y, width, height), ButtonTypes.Single);
+                quit = new TriggerObject(Global.m_UIText["Quit"], new Rectangle((int)position.X, (int)position.Y, width, height), ButtonTypes.Normal);
             quit.triggerFired += new EventHandler(Quit);
 
             position.X = startPos.X + 30;
             position.Y += ScreenManager.TextFont.LineSpacing + 7;
-            skip = new TriggerObject(Global.m_UIText["LANOnly"], new Rectangle((int)position.X, (int)position.Y, width, height), ButtonTypes.Single);
+            skip = new TriggerObject(Global.m_UIText["LANOnly"], new Rectangle((int)position.X, (int)position.Y, width, height), ButtonTypes.Normal);
             skip.triggerFired += new EventHandler(SkipToLAN);
 
             position.Y += (ScreenManager.TextFont.LineSpacing * 2);
             TriggerObject
-                register = new TriggerObject(Global.m_UIText["Register"], new Rectangle((int)position.X, (int)position.Y, width, height), ButtonTypes.Single);
+                register = new TriggerObject(Global.m_UIText["Register"], new Rectangle((int)position.X, (int)position.Y, width, height), ButtonTypes.Normal);
             register.triggerFired += new EventHandler(registerAccount);
 
             position.Y += ScreenManager.TextFont.LineSpacing + 7;
 
             width = (int)(2 * ScreenManager.ButtonDefault[0].Width + ScreenManager.ButtonFont.MeasureString("Lost Password").X);
             TriggerObject
-                lostPassword = new TriggerObject("Lost Password", new Rectangle((int)position.X, (int)position.Y, width, height), ButtonTypes.Single);
+                lostPassword = new TriggerObject("Lost Password", new Rectangle((int)position.X, (int)position.Y, width, height), ButtonTypes.Normal);
             lostPassword.triggerFired += new EventHandler(ForgottenPassword);
 
             m_flagsTex = ContentManager.Load<Texture2D>("Content/Textures/Flags/allflags");
@@ -306,7 +306,7 @@ namespace PlainSight
 
             switch (NetManager.Instance.MasterClient.Status)
             {
-                case NetMasterClientStatus.MasterServerPatched:
+                case NetMasterClientStatus.Authenticated:
                     if (Global.devData.autoLogin.active)
                     {
                         Global.devData.password = password.CurrentString;
@@ -334,23 +334,23 @@ namespace PlainSight
 
                     fadeCentre = true;
                     break;
-                case NetMasterClientStatus.LoginFailed:
+                case NetMasterClientStatus.AuthenticationFailed:
                     ParentScreenManager.RemoveScreensToCount(2, true);
                     ParentScreenManager.AddScreen(
                         new MessageBox(Global.m_UIText["LoginFailed"]));
                     password.CurrentString = "";
                     password.HasInputFocus = true;
                     break;
-                case NetMasterClientStatus.NotRegistered:
+                case NetMasterClientStatus.RoleCheckFailed:
                     ParentScreenManager.RemoveScreensToCount(2, true);
                     ParentScreenManager.AddScreen(
                         new MessageBox(Global.m_UIText["NotRegistered"]));
                     break;
-                case NetMasterClientStatus.NotPatched:
+                case NetMasterClientStatus.VersionCheckFailed:
                     ParentScreenManager.RemoveScreensToCount(1, true);
                     ParentScreenManager.AddScreen(new UpdaterScreen());
                      break;
-                case NetMasterClientStatus.AlreadyLoggedIn:
+                case NetMasterClientStatus.AlreadyConnected:
                     ParentScreenManager.RemoveScreensToCount(2, true);
                     ParentScreenManager.AddScreen(
                         new MessageBox(Global.m_UIText["AlreadyLoggedIn"]));

@@ -9,12 +9,10 @@ using Microsoft.Xna.Framework.Audio;
 using Lidgren.Network;
 using Lidgren.Network.Xna;
 using FenmeNia;
-using FenmeNia.Utilities;
-using FenmeNia.Audio;
 using FenmeNia.Entities;
 using FenmeNia.Entities.GameEntities;
 using FenmeNia.ScreenSystem;
-using FenmeNia.UI;
+using MessageBox = FenmeNia.ScreenSystem.MessageBox;
 using PurchaseServer;
 
 
@@ -151,9 +149,9 @@ namespace PlainSight
             m_gameInfo = new MasterServerCommon.PSNetGameInfo();
             m_masterServerClient.GameInfo = GameInfo;
 
-            m_messageEndPoint = new IPEndPoint(NetUtility.Resolve("203.0.113.38"), 24818);
+            m_messageEndPoint = new IPEndPoint(NetUtility.Resolve(PSConstants.motdIP), 24818);
 
-            m_purchaseEndPoint = new IPEndPoint(NetUtility.Resolve("203.0.113.41"), 2000);
+            m_purchaseEndPoint = new IPEndPoint(NetUtility.Resolve(PSConstants.purchaseIP), 2000);
 		}
 
         private void MasterServerStatusChanged(object sender, EventArgs e)
@@ -172,7 +170,7 @@ namespace PlainSight
         {
             NetBuffer buffer = Instance.Peer.CreateBuffer();
 
-            buffer.Write((byte)PSMessageType.BalanceRequest);
+            buffer.Write((byte)PSMessageType.CurrencyStatusRequest);
             buffer.Write(LocalPlayerName);
 
             m_peer.SendOutOfBandMessage(buffer, m_purchaseEndPoint);
@@ -182,7 +180,7 @@ namespace PlainSight
         {
             NetBuffer buffer = Instance.Peer.CreateBuffer();
 
-            buffer.Write((byte)PSMessageType.UserExists);
+            buffer.Write((byte)PSMessageType.UserExistsRequest);
             buffer.Write(LocalPlayerName);
 
             m_peer.SendOutOfBandMessage(buffer, m_purchaseEndPoint);
@@ -192,7 +190,7 @@ namespace PlainSight
         {
             NetBuffer buffer = Instance.Peer.CreateBuffer();
 
-            buffer.Write((byte)PSMessageType.CreateUser);
+            buffer.Write((byte)PSMessageType.CreateUserRequest);
             buffer.Write(LocalPlayerName);
 
             m_peer.SendOutOfBandMessage(buffer, m_purchaseEndPoint);
@@ -202,7 +200,7 @@ namespace PlainSight
         {
             NetBuffer buffer = Instance.Peer.CreateBuffer();
 
-            buffer.Write((byte)PSMessageType.CheckInventory);
+            buffer.Write((byte)PSMessageType.PurchaseStatusRequest);
             buffer.Write(LocalPlayerName);
 
             m_peer.SendOutOfBandMessage(buffer, m_purchaseEndPoint);
@@ -212,7 +210,7 @@ namespace PlainSight
         {
             NetBuffer buffer = Instance.Peer.CreateBuffer();
 
-            buffer.Write((byte)PSMessageType.UpdateBalance);
+            buffer.Write((byte)PSMessageType.CurrencyUpdate);
             buffer.Write(LocalPlayerName);
             buffer.Write(newValue);
 
@@ -354,7 +352,7 @@ namespace PlainSight
                         PSLog.Info("ServerDiscovered; handle this?");
                         break;
                     case NetMessageType.NatIntroduction:
-                        if ((m_masterServerClient.Status == MasterServerClient.NetMasterClientStatus.Idle) &&
+                        if ((m_masterServerClient.Status == MasterServerClient.NetMasterClientStatus.Authenticated) &&
                              (ep.Equals(m_masterServerClient.CurrentMasterServerEndPoint)))
                         {
                             IPEndPoint intro = m_readBuffer.ReadIPEndPoint();
@@ -376,19 +374,19 @@ namespace PlainSight
 
             switch (type)
             {
-                case PSMessageType.UserExists:
+                case PSMessageType.UserExistsAcknowledgement:
                     bool exists = buffer.ReadBoolean();
 
                     if (!exists)
                         CreatePurchaceUser();
                     break;
-                case PSMessageType.BalanceUpdate:
+                case PSMessageType.UserCreatedAcknowledgement:
                     bool updated = buffer.ReadBoolean();
 
                     if (!updated)
                         PSLog.Info("Failed PixelStar Balance Update.");
                     break;
-                case PSMessageType.CheckInventory:
+                case PSMessageType.PurchaseStatusRequest:
                     int numOwnedPerks = buffer.ReadInt32();
 
                     ulong[] ownedPerks = new ulong[numOwnedPerks];
@@ -402,7 +400,7 @@ namespace PlainSight
                         BuyPPerkScreen.ReceivedServerResponse();
                     }
                     break;
-                case PSMessageType.PurchaseInprogress:
+                case PSMessageType.CurrencyAcknowledgement:
                     bool purchasing = buffer.ReadBoolean();
 
                     if (!purchasing)
@@ -415,7 +413,7 @@ namespace PlainSight
                         GetPurchaseCurrency();
                     }
                     break;
-                case PSMessageType.PurchaseCompleted:
+                case PSMessageType.PurchaseAcknowledgement:
                     bool completed = buffer.ReadBoolean();
 
                     if (!completed)
@@ -425,7 +423,7 @@ namespace PlainSight
                         BuyPPerkScreen.ReceivedServerResponse();
                     }
                     break;
-                case PSMessageType.BalanceRequest:
+                case PSMessageType.CurrencyStatusRequest:
                     m_playerCurrency = buffer.ReadInt32();
 
                     BuyPPerkScreen.ReceivedServerResponse();
@@ -597,7 +595,7 @@ namespace PlainSight
                         if (CurrentGame.GameScreen != null && CurrentGame.GameScreen.Server != null)
                         {
                             if (id < CurrentGame.GameScreen.Server.Players.Length && CurrentGame.GameScreen.Server.Players[id] != null
-                                && (CurrentGame.GameScreen.Server.Players[id].CurrentFrameState.Actions & PlayerAction.Ready) == PlayerAction.Ready)
+                                && (CurrentGame.GameScreen.Server.Players[id].CurrentFrameState.Actions & ActionStates.Dead) == ActionStates.Dead)
                             {
                                 CurrentGame.GameScreen.Server.Players[id].Spawnable = true;
                             }
@@ -852,7 +850,7 @@ namespace PlainSight
         public bool LoginToMasterServer(string username, string password)
         {
             List<IPEndPoint> masters = new List<IPEndPoint>();
-            masters.Add(new IPEndPoint(NetUtility.Resolve("203.0.113.42"), 14343));
+            masters.Add(new IPEndPoint(NetUtility.Resolve(PSConstants.masterIP), 14343));
             while (masters.Contains(null)) {
                 masters.Remove(null);
             }
@@ -1008,7 +1006,7 @@ namespace PlainSight
                 if (m_localIsHosting && !IsOnePlayerGame)
                 {
                     NetBuffer buffer = Peer.CreateBuffer(1);
-                    buffer.Write((byte)NetworkOperations.HostDone);
+                    buffer.Write((byte)NetworkOperations.Disconnect);
 
                     ((NetServer)m_peer).SendToAll(buffer, NetChannel.ReliableInOrder2);
                     for (int i = 0; i < ((NetServer)m_peer).Connections.Count; ++i)
@@ -1048,7 +1046,7 @@ namespace PlainSight
             CurrentGame.GameScreen.CurrentRoundStarted = PSTime.Now - now;
             CurrentGame.GameScreen.CurrentRoundLength = length;
 
-            if (status == GameRoundStatus.Starting)
+            if (status == GameRoundStatus.WaitingForPlayers)
             {
                 CurrentGame.GameScreen.RuleSet.Reset();
             }
@@ -1220,7 +1218,7 @@ namespace PlainSight
 
                         while (ActiveCharacters < m_maxBots)
                         {
-                            CurrentGame.GameScreen.Server.AddBot(ActiveCharacters);
+                            CurrentGame.GameScreen.Server.AddBot(ActiveCharacters, -1);
                         }
                         while (ActiveCharacters > GameInfo.NumberOfPlayers && ActiveCharacters > m_maxBots)
                         {

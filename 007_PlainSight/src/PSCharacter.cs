@@ -679,17 +679,17 @@ namespace PlainSight
                 poweredUpShieldEmitter.UpdateRegularTimed(elapsedTime, boneTranslation.Translation, CurrentState.Velocity, false, m_scaleValue);
             }
 
-            if (TestActionState(ActionStates.CombatFlourish))
+            if (TestActionState(ActionStates.AttackFlourish))
             {
                 feetEmitters.UpdateRegularSpaced(elapsedTime, actualState.Position, true, m_scaleValue);
             }
-            else if (TestActionState(ActionStates.CombatAttack))
+            else if (TestActionState(ActionStates.Attack))
             {
                 feetEmitters.ResetPosition(actualState.Position);
             }
 
             //charging
-            if (TestActionState(ActionStates.CombatDetonateCharge))
+            if (TestActionState(ActionStates.Charging))
             {
                 //if not fully charged
                 if ((float)CurrentState.ChargeTicks < MaxChargeTicks * m_scaleValue)
@@ -762,12 +762,12 @@ namespace PlainSight
                     attachables[0].actualState.Position - attachables[0].actualState.Right * 2 * m_scaleValue,
                     attachables[0].actualState.Right, CurrentState.Velocity, m_scaleValue);
             }
-            else if (TestActionState(ActionStates.CombatAttack) || TestActionState(ActionStates.CombatFlourish))
+            else if (TestActionState(ActionStates.Attack) || TestActionState(ActionStates.AttackFlourish))
             {
                 swordStrip.UpdateCurrentSlash(attachables[0].actualState.Position - attachables[0].actualState.Right * 1.5f,
                     attachables[0].actualState.Right, m_scaleValue, colour);
             }
-            else if (TestActionState(ActionStates.CombatDash))
+            else if (TestActionState(ActionStates.Dash))
             {
                 swordStrip.UpdateCurrentSlash(outerCollisionSphere.actualState.Position, actualState.Up, m_scaleValue, colour);
             }
@@ -778,7 +778,7 @@ namespace PlainSight
 
         private void UpdateExplosion()
         {
-            if (CurrentState.IsActive(ActionStates.Explode))
+            if (CurrentState.IsActive(ActionStates.Detonate))
             {
                 float size;
                 size = CurrentState.ExplosionSize();
@@ -820,7 +820,7 @@ namespace PlainSight
                 blockShield.Scale = m_scaleValue;
                 return;
             }
-            if (TestActionState(ActionStates.CombatBlock))
+            if (TestActionState(ActionStates.Block))
             {
                 // Outside of blocking the shield keeps its last scale. Drawing is gated separately
                 // in DrawBlockShield.
@@ -1365,7 +1365,7 @@ namespace PlainSight
                     GameplayScreen.Instance.Camera.IsAbleToMove = false;
                 
                 EndJammer();
-                Died(wasState.IsActive(ActionStates.Explode));
+                Died(wasState.IsActive(ActionStates.Detonate));
             }
         }
 
@@ -1447,7 +1447,7 @@ namespace PlainSight
             {
                 Respawned();
             }
-            else if (state.IsActive(ActionStates.Explode) && !wasState.IsActive(ActionStates.Explode))
+            else if (state.IsActive(ActionStates.Detonate) && !wasState.IsActive(ActionStates.Detonate))
             {
                 if (IsLocal)
                 {
@@ -1479,9 +1479,9 @@ namespace PlainSight
                         myGameplay.PlayerVisualDetonation(PlayerIndex);
                 }
             }
-            else if (state.IsActive(ActionStates.CombatAttack) != wasState.IsActive(ActionStates.CombatAttack))
+            else if (state.IsActive(ActionStates.Attack) != wasState.IsActive(ActionStates.Attack))
             {
-                if (state.IsActive(ActionStates.CombatAttack))
+                if (state.IsActive(ActionStates.Attack))
                 {
                     if (IsLocal)
                     {
@@ -1490,7 +1490,7 @@ namespace PlainSight
                     currentAttack = "";
                     // Starting an attack from the ground allows the quick attack. An attack from
                     // the air cuts the fall loop.
-                    if (!wasState.IsActive(ActionStates.Jumping) && !wasState.IsActive(ActionStates.Falling))
+                    if (!wasState.IsActive(ActionStates.Jump) && !wasState.IsActive(ActionStates.Fall))
                     {
                         doShortDashAttack = true;
                     }
@@ -1504,18 +1504,18 @@ namespace PlainSight
                     }
                 }
                 else if (IsLocal && CurrentGame.GameScreen.Local.m_redLockon &&
-                    !state.IsActive(ActionStates.CombatDetonate) && !state.IsActive(ActionStates.Repelled) &&
-                    !state.IsActive(ActionStates.CombatFlourish) && !state.IsActive(ActionStates.Dead))
+                    !state.IsActive(ActionStates.DetonateCharge) && !state.IsActive(ActionStates.Repelled) &&
+                    !state.IsActive(ActionStates.AttackFlourish) && !state.IsActive(ActionStates.Dead))
                 {
                     GameplayScreen.Instance.UI.Bling.TriggerBling(BlingType.kMessage, "MISS");
                 }
             }
-            else if (IsLocal && state.IsActive(ActionStates.CombatDash) && !wasState.IsActive(ActionStates.CombatDash))
+            else if (IsLocal && state.IsActive(ActionStates.Dash) && !wasState.IsActive(ActionStates.Dash))
             {
                 PSStatistics.Instance.IncrementCount(PSStatistics.Counts.Dash);
             }
-            else if (state.IsActive(ActionStates.Jumping) && !wasState.IsActive(ActionStates.Jumping) ||
-                state.IsActive(ActionStates.Flying) && !wasState.IsActive(ActionStates.Flying))
+            else if (state.IsActive(ActionStates.Jump) && !wasState.IsActive(ActionStates.Jump) ||
+                state.IsActive(ActionStates.JumpDouble) && !wasState.IsActive(ActionStates.JumpDouble))
             {
                 if (IsLocal)
                 {
@@ -1529,16 +1529,16 @@ namespace PlainSight
                 }
             }
             //slamming
-            else if (state.IsActive(ActionStates.CombatStop) ^ wasState.IsActive(ActionStates.CombatStop))
+            else if (state.IsActive(ActionStates.Slam) ^ wasState.IsActive(ActionStates.Slam))
             {
-                if (state.IsActive(ActionStates.CombatStop))
+                if (state.IsActive(ActionStates.Slam))
                 {
                     if (IsLocal)
                     {
                         PSStatistics.Instance.IncrementCount(PSStatistics.Counts.Slam);
                     }
                 }
-                else if (!state.IsActive(ActionStates.Dead) && !state.IsActive(ActionStates.CombatDetonate) &&
+                else if (!state.IsActive(ActionStates.Dead) && !state.IsActive(ActionStates.DetonateCharge) &&
                     m_perkSystem.HasPerk("MegaPerkEvasive") && !m_activeMegaPerkEvasive)
                 {
                     // The timer counts up in SetActualState and re-arms the perk after 60 seconds.
@@ -1551,11 +1551,11 @@ namespace PlainSight
 
             // Checked independently of the chain above. A charge that is released into a block
             // rather than into an attack or a dash counts as a critical release.
-            if (!state.IsActive(ActionStates.CombatDetonateCharge) && wasState.IsActive(ActionStates.CombatDetonateCharge) &&
-                !state.IsActive(ActionStates.CombatAttack) && !state.IsActive(ActionStates.CombatDash))
+            if (!state.IsActive(ActionStates.Charging) && wasState.IsActive(ActionStates.Charging) &&
+                !state.IsActive(ActionStates.Attack) && !state.IsActive(ActionStates.Dash))
             {
                 //"critical"
-                if (state.IsActive(ActionStates.CombatBlock))
+                if (state.IsActive(ActionStates.Block))
                 {
                     GameplayScreen myGameplay = CurrentGame.GameScreen as GameplayScreen;
                     if (myGameplay != null)
@@ -1589,7 +1589,7 @@ namespace PlainSight
 
             this.ApplyChangesToWorld();
 
-            if (!TestActionState(ActionStates.CombatAttack | ActionStates.CombatDetonate | ActionStates.Explode | ActionStates.Cling))
+            if (!TestActionState(ActionStates.Attack | ActionStates.DetonateCharge | ActionStates.Detonate | ActionStates.Cling))
             {
                 //Interpolate to the new rotation so it's nice and smooth
                 dummyRotation = Quaternion.Slerp(dummyRotation, actualState.Rotation, elapsedTime * 3.0f);
@@ -1666,7 +1666,7 @@ namespace PlainSight
 
 
                 // Trails freeze while exploding.
-                if ((CurrentState.Actions & ActionStates.Explode) == 0)
+                if ((CurrentState.Actions & ActionStates.Detonate) == 0)
                 {
                     UpdateTrails(elapsedTime);
                 }
@@ -1716,7 +1716,7 @@ namespace PlainSight
         public override void CollisionResponse(Vector3 oldVel, ref Vector3 position, ref Vector3 velocity, ref Quaternion rotation, ref ActionStates actions, ref Vector3 collisionNormal, ref float intersection, CollisionTypes collisionType, float timeElapsed)
         {
             // No collision response while detonating or exploding, or for limbo contacts.
-            if (ActionStateHelper.Test(actions, ActionStates.CombatDetonate | ActionStates.Explode) ||
+            if (ActionStateHelper.Test(actions, ActionStates.DetonateCharge | ActionStates.Detonate) ||
                 collisionType == CollisionTypes.Limbo)
                 return;
 
@@ -1731,8 +1731,8 @@ namespace PlainSight
             newNormal = Vector3.Dot(velocity, collisionNormal) * collisionNormal;
             velocity = velocity - newNormal;
 
-            if (ActionStateHelper.Test(actions, ActionStates.Jumping | ActionStates.Falling) &&
-                !ActionStateHelper.Test(actions, ActionStates.CombatAttack | ActionStates.CombatFlourish | ActionStates.Repelled) &&
+            if (ActionStateHelper.Test(actions, ActionStates.Jump | ActionStates.Fall) &&
+                !ActionStateHelper.Test(actions, ActionStates.Attack | ActionStates.AttackFlourish | ActionStates.Repelled) &&
                 collisionType != CollisionTypes.Bounce)
             {
                 float gravityDot = Vector3.Dot(-CurrentState.GravityDirection, collisionNormal);
@@ -1744,17 +1744,17 @@ namespace PlainSight
                 if (gravityDot < 0.3f && gravityDot > -0.3f &&
                     forwardDot < -0.3f)
                 {
-                    if ((actions & (ActionStates.CombatBlock | ActionStates.Jumping)) == 0)
+                    if ((actions & (ActionStates.Block | ActionStates.Jump)) == 0)
                     {
-                        if (ActionStateHelper.Test(actions, ActionStates.CombatDetonateCharge))
+                        if (ActionStateHelper.Test(actions, ActionStates.Charging))
                         {
                             // Clinging keeps a detonation charge that is in progress and drops
                             // every other action.
-                            actions = ActionStates.Wallhanging | ActionStates.Cling | ActionStates.CombatDetonateCharge;
+                            actions = ActionStates.Landing | ActionStates.Cling | ActionStates.Charging;
                         }
                         else
                         {
-                            actions = ActionStates.Wallhanging | ActionStates.Cling;
+                            actions = ActionStates.Landing | ActionStates.Cling;
                         }
 
                         velocity = Vector3.Zero;
@@ -1763,10 +1763,10 @@ namespace PlainSight
                 }
                 else if (gravityDot > 0.6f)
                 {
-                    ActionStates tempAction = actions & (ActionStates.CombatStop | ActionStates.CombatBlock
-                        | ActionStates.CombatDash | ActionStates.CombatDetonateCharge);
+                    ActionStates tempAction = actions & (ActionStates.Slam | ActionStates.Block
+                        | ActionStates.Dash | ActionStates.Charging);
 
-                    actions = ActionStates.Wallhanging | tempAction;
+                    actions = ActionStates.Landing | tempAction;
                 }
             }
 
@@ -1898,7 +1898,7 @@ namespace PlainSight
 
             if (PlayerIndex == CurrentGame.GameScreen.LocalPlayerIndex)
             {
-                if (TestActionState(ActionStates.Falling))
+                if (TestActionState(ActionStates.Fall))
                 {
                     if (!fallLoop.IsPlaying)
                     {
@@ -1918,7 +1918,7 @@ namespace PlainSight
                     fallLoop.Stop(AudioStopOptions.AsAuthored);
                 }
 
-                if (TestActionState(ActionStates.CombatDetonateCharge))
+                if (TestActionState(ActionStates.Charging))
                 {
                     if (!chargeLoop.IsPlaying)
                     {
@@ -1944,7 +1944,7 @@ namespace PlainSight
             // One-shot action sounds play only on the frame a new animation was blended in.
             if (playActionSound)
             {
-                if (TestActionState(ActionStates.CombatAttack))
+                if (TestActionState(ActionStates.Attack))
                 {
                     if (currentAttack == "attack_quick")
                     {
@@ -1960,11 +1960,11 @@ namespace PlainSight
                         ScreenManager.soundBank.PlayCue("emote_attack_" + sizeString, ScreenManager.listener, emitter);
                     }
                 }
-                else if (TestActionState(ActionStates.CombatDash))
+                else if (TestActionState(ActionStates.Dash))
                 {
                     ScreenManager.soundBank.PlayCue("Dash", ScreenManager.listener, emitter);
                 }
-                else if (TestActionState(ActionStates.CombatFlourish))
+                else if (TestActionState(ActionStates.AttackFlourish))
                 {
                     ScreenManager.soundBank.PlayCue("Flourish", ScreenManager.listener, emitter);
 
@@ -1973,7 +1973,7 @@ namespace PlainSight
                         ScreenManager.soundBank.PlayCue("emote_flourish_" + sizeString, ScreenManager.listener, emitter);
                     }
                 }
-                else if (TestActionState(ActionStates.CombatBlock))
+                else if (TestActionState(ActionStates.Block))
                 {
                     ScreenManager.soundBank.PlayCue("shield_rise", ScreenManager.listener, emitter);
 
@@ -1982,7 +1982,7 @@ namespace PlainSight
                         ScreenManager.soundBank.PlayCue("emote_block_" + sizeString, ScreenManager.listener, emitter);
                     }
                 }
-                else if (TestActionState(ActionStates.Wallhanging))
+                else if (TestActionState(ActionStates.Landing))
                 {
                     fallLoop.Stop(AudioStopOptions.Immediate);
 
@@ -2005,7 +2005,7 @@ namespace PlainSight
                         }
                     }
                 }
-                else if (TestActionState(ActionStates.Explode))
+                else if (TestActionState(ActionStates.Detonate))
                 {
                     ScreenManager.soundBank.PlayCue("explode_" + sizeString, ScreenManager.listener, emitter);
 
@@ -2014,7 +2014,7 @@ namespace PlainSight
                         ScreenManager.soundBank.PlayCue("emote_explode_" + sizeString, ScreenManager.listener, emitter);
                     }
                 }
-                else if (TestActionState(ActionStates.CombatDetonate))
+                else if (TestActionState(ActionStates.DetonateCharge))
                 {
                     ScreenManager.soundBank.PlayCue("pre_explode", ScreenManager.listener, emitter);
 
@@ -2023,11 +2023,11 @@ namespace PlainSight
                         ScreenManager.soundBank.PlayCue("emote_build_explode_" + sizeString, ScreenManager.listener, emitter);
                     }
                 }
-                else if (TestActionState(ActionStates.Jumping))
+                else if (TestActionState(ActionStates.Jump))
                 {
                     ScreenManager.soundBank.PlayCue("jump_" + sizeString, ScreenManager.listener, emitter);
 
-                    if (TestActionState(ActionStates.Flying))
+                    if (TestActionState(ActionStates.JumpDouble))
                     {
                         if (FastRandom.Instance.Chance(0.3f))
                         {
@@ -2346,7 +2346,7 @@ namespace PlainSight
         private void UpdateMovementState(ref MovementStates state, bool isLocal)
         {
             Vector3 movement;
-            if (TestActionState(ActionStates.Jumping))
+            if (TestActionState(ActionStates.Jump))
             {
                 // While jumping, the direction comes from stick input, not velocity, and there is
                 // no idle cutoff.
@@ -2450,14 +2450,14 @@ namespace PlainSight
             }
 
             //animation selection
-            if (TestActionState(ActionStates.CombatDetonate))
+            if (TestActionState(ActionStates.DetonateCharge))
             {
                 animationBlended = animationManager.BlendNewAnimation("detonate",
                     PSConstants.combatAnimationSpeeds[6],
                     PSConstants.combatBlendRates[6], false, false, true,
                     ref currentFrame);
             }
-            else if (TestActionState(ActionStates.CombatAttack))
+            else if (TestActionState(ActionStates.Attack))
             {
                 if (currentAttack == "")
                 {
@@ -2511,7 +2511,7 @@ namespace PlainSight
                         break;
                 }
             }
-            else if (TestActionState(ActionStates.CombatDash))
+            else if (TestActionState(ActionStates.Dash))
             {
                 if (currentDash == "")
                 {
@@ -2547,7 +2547,7 @@ namespace PlainSight
                     swordStrip.AddNewSlash(base.OuterCollisionSphere.actualState.Position, actualState.Up, m_scaleValue, colour);
                 }
             }
-            else if (TestActionState(ActionStates.CombatFlourish))
+            else if (TestActionState(ActionStates.AttackFlourish))
             {
                 stringBuilder.Remove(0, stringBuilder.Length);
                 stringBuilder.Append("flourish");
@@ -2562,9 +2562,9 @@ namespace PlainSight
                      PSConstants.flourishBlendRates[3 * attackAnimationID + flourishAnimationID],
                      false, true, true, ref currentFrame);
             }
-            else if (TestActionState(ActionStates.CombatBlock))
+            else if (TestActionState(ActionStates.Block))
             {
-                if (TestActionState(ActionStates.Falling) || TestActionState(ActionStates.Jumping))
+                if (TestActionState(ActionStates.Fall) || TestActionState(ActionStates.Jump))
                 {
                     animationBlended = animationManager.BlendNewAnimation("block_air",
                         PSConstants.combatAnimationSpeeds[3],
@@ -2586,14 +2586,14 @@ namespace PlainSight
                     PSConstants.combatBlendRates[4], false, false, true,
                     ref currentFrame);
             }
-            else if (TestActionState(ActionStates.CombatSlam))
+            else if (TestActionState(ActionStates.Boost))
             {
                 animationBlended = animationManager.BlendNewAnimation("jump_rocket",
                     PSConstants.combatAnimationSpeeds[4],
                     PSConstants.combatBlendRates[4], false, false, true,
                     ref currentFrame);
             }
-            else if (TestActionState(ActionStates.Wallhanging))
+            else if (TestActionState(ActionStates.Landing))
             {
                 if (TestActionState(ActionStates.Cling))
                 {
@@ -2636,7 +2636,7 @@ namespace PlainSight
                     }
                 }
             }
-            else if (TestActionState(ActionStates.CombatStop))
+            else if (TestActionState(ActionStates.Slam))
             {
                 animationBlended = animationManager.BlendNewAnimation("stop",
                     PSConstants.miscAnimationSpeeds[6],
@@ -2650,7 +2650,7 @@ namespace PlainSight
                     PSConstants.miscBlendRates[6], true, false, true,
                     ref currentFrame);
             }
-            else if (TestActionState(ActionStates.Jumping))
+            else if (TestActionState(ActionStates.Jump))
             {
                 //hack fix here
                 if (jumpDirection == MovementStates.None)
@@ -2658,7 +2658,7 @@ namespace PlainSight
                     UpdateMovementState(ref jumpDirection, true);
                 }
 
-                if (TestActionState(ActionStates.Flying))
+                if (TestActionState(ActionStates.JumpDouble))
                 {
                     switch (jumpDirection)
                     {
@@ -2727,7 +2727,7 @@ namespace PlainSight
                     }
                 }
             }
-            else if (TestActionState(ActionStates.Falling))
+            else if (TestActionState(ActionStates.Fall))
             {
                 animationBlended = animationManager.BlendNewAnimation("fall",
                     PSConstants.jumpAnimationSpeeds[12],
@@ -3100,7 +3100,7 @@ namespace PlainSight
                 blockShield.Draw(ref device, ref effect, colour);
                 return;
             }
-            if ((CurrentState.Actions & ActionStates.CombatBlock) != 0)
+            if ((CurrentState.Actions & ActionStates.Block) != 0)
             {
                 EffectParameterManager.SetParameter(ref effect, EffectParameterName.Alpha, ShieldCharge);
                 blockShield.Draw(ref device, ref effect, colour);

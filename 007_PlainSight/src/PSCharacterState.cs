@@ -152,7 +152,7 @@ namespace PlainSight
         {
             // Jumping, dashing and the terminate state all count as airborne, which changes drag,
             // steering and boost refill.
-            get { return (m_actions & (ActionStates.BasicJump | ActionStates.TerminateImmediately | ActionStates.Dashing)) != 0; }
+            get { return (m_actions & (ActionStates.Jump | ActionStates.Fall | ActionStates.Dash)) != 0; }
         }
 
         /// <summary>
@@ -674,7 +674,7 @@ namespace PlainSight
             {
                 // A frozen state only moves its clock forward. No gravity, alignment, timers,
                 // collision or charge updates run for that step.
-                if (IsActive(ActionStates.Frozen))
+                if (IsActive(ActionStates.Dead))
                 {
                     m_timeTick += ticksPerStep;
                     continue;
@@ -690,7 +690,7 @@ namespace PlainSight
                 Global.SafeNormalise(ref m_rotation);
                 #region Actions
                 // update the block duration, speed is unimportant, as it only is reasonable on non-prediction state
-                if ((m_actions & ActionStates.Blocked) != 0)
+                if ((m_actions & ActionStates.Block) != 0)
                 {
                     if (m_blockTicks < m_owner.ShieldDurationTicks)
                     {
@@ -717,7 +717,7 @@ namespace PlainSight
                         m_blockTicks = 0;
                     }
                 }
-                if ((m_actions & ActionStates.Boosting) == 0)
+                if ((m_actions & ActionStates.Boost) == 0)
                 {
                     // Boost only refills on the ground, one tick per step, up to the cap of 96
                     // that the constructors and Extrapolate also use.
@@ -736,19 +736,19 @@ namespace PlainSight
                     }
                     if (m_boostTicks <= 0)
                     {
-                        m_actions &= ~ActionStates.Boosting;
+                        m_actions &= ~ActionStates.Boost;
                     }
                 }
-                if ((m_actions & (ActionStates.ChargeForAttack | ActionStates.ChargeForDetonate)) == 0)
+                if ((m_actions & (ActionStates.Charging | ActionStates.DetonateCharge)) == 0)
                 {
                     // since floating point operations are not fully deterministic, we need to reduce potential mispredictions
                     // by stopping all particles from moving when not involved in a collision.
-                    if (NetManager.Instance.IsHosting && ((m_actions & (ActionStates.ReplicationContact | ActionStates.TerminateImmediately | ActionStates.BasicJump)) == 0) && (float)(ScreenManager.TotalTicks - CurrentGame.GameScreen.Server.Players[m_owner.PlayerIndex].LastCollisionTick) > 10.0f * m_owner.ReducedScale)
+                    if (NetManager.Instance.IsHosting && ((m_actions & (ActionStates.Cling | ActionStates.Fall | ActionStates.Jump)) == 0) && (float)(ScreenManager.TotalTicks - CurrentGame.GameScreen.Server.Players[m_owner.PlayerIndex].LastCollisionTick) > 10.0f * m_owner.ReducedScale)
                     {
-                        m_actions |= ActionStates.TerminateImmediately;
+                        m_actions |= ActionStates.Fall;
                     }
                     // accelerate gravity, but not when boosting or attacking
-                    if ((m_actions & (ActionStates.Boosting | ActionStates.Attacking)) == 0)
+                    if ((m_actions & (ActionStates.Boost | ActionStates.Attack)) == 0)
                     {
                         m_velocity += GravityDirection * (90.0f * timeStep);
                     }
@@ -758,7 +758,7 @@ namespace PlainSight
                     CheckActionDurations(timeStep);
                     // damp movement input to reflect slower production time
                     float decay = 1.0f;
-                    if ((m_actions & (ActionStates.ReplicationContact | ActionStates.Repel | ActionStates.Blocked | ActionStates.Detonating | ActionStates.Attacking)) != 0)
+                    if ((m_actions & (ActionStates.Cling | ActionStates.Repelled | ActionStates.Block | ActionStates.AttackFlourish | ActionStates.Attack)) != 0)
                     {
                         // No steering is allowed while in contact, repelled, blocking, detonating
                         // or attacking. Airborne steering is cut to 40 %.
@@ -781,7 +781,7 @@ namespace PlainSight
                     m_velocity += m_movementInput.X * Right * m_owner.MovementAcceleration * timeStep * decay;
                     m_velocity += m_movementInput.Y * Forward * m_owner.MovementAcceleration * timeStep * decay;
                     // dampen movement on ground and in the air
-                    if ((IsAirborne || IsActive(ActionStates.Repel)) && !IsActive(ActionStates.Attacking))
+                    if ((IsAirborne || IsActive(ActionStates.Repelled)) && !IsActive(ActionStates.Attack))
                     {
                         // Light drag of 0.6 per second applies in the air or while repelled.
                         // Ground drag below is 2.5 per second and is skipped during attacks, so
@@ -790,7 +790,7 @@ namespace PlainSight
                     }
                     else
                     {
-                        if ((m_actions & ActionStates.Attacking) == 0)
+                        if ((m_actions & ActionStates.Attack) == 0)
                         {
                             m_velocity -= m_velocity * (2.5f * timeStep);
                             // terminate forces on movement when velocity becomes small
@@ -804,7 +804,7 @@ namespace PlainSight
                         }
                     }
                     ApplySuctionEffects(timeStep);
-                    if (IsActive(ActionStates.ReplicationContact))
+                    if (IsActive(ActionStates.Cling))
                     {
                         // Replication contact pins the character. Velocity is zeroed after
                         // suction, so nothing can move it in this step.
@@ -818,7 +818,7 @@ namespace PlainSight
                 // The shared action timer only counts while one of these timed actions is active.
                 // CheckActionDurations reads it, so its start-of-action branches fire while it is
                 // still 0.
-                if ((m_actions & (ActionStates.ReceivedAttack | ActionStates.Landing | ActionStates.ChargeForDetonate | ActionStates.ChargeForAttack | ActionStates.Repel | ActionStates.Detonating | ActionStates.Attacking | ActionStates.Dashing | ActionStates.BasicJump)) != 0)
+                if ((m_actions & (ActionStates.Slam | ActionStates.Landing | ActionStates.DetonateCharge | ActionStates.Charging | ActionStates.Repelled | ActionStates.AttackFlourish | ActionStates.Attack | ActionStates.Dash | ActionStates.Jump)) != 0)
                 {
                     m_actionDurationTicks++;
                 }
@@ -835,7 +835,7 @@ namespace PlainSight
                     Global.SafeNormalise(ref m_rotation);
                 }
                 #region charge and scale updates
-                if ((m_actions & ActionStates.ChargeForDash) != 0)
+                if ((m_actions & ActionStates.Charging) != 0)
                 {
                     m_chargeTicks++;
                 }
@@ -843,7 +843,7 @@ namespace PlainSight
                 {
                     // Charge is kept through a dash or an attack, because both read m_chargeTicks
                     // through TicksToCharge after charging ends.
-                    if (!IsActive(ActionStates.Dashing) && !IsActive(ActionStates.Attacking))
+                    if (!IsActive(ActionStates.Dash) && !IsActive(ActionStates.Attack))
                     {
                         m_chargeTicks = 0;
                     }
@@ -852,7 +852,7 @@ namespace PlainSight
                 #region terminate movement on landing if not commanded
                 // Landing without input, dash, attack or repel stops the body dead. This runs
                 // after collision, which may have set Landing in this same step.
-                if (((m_actions & ActionStates.Landing) != 0) && (m_actions & (ActionStates.Dashing | ActionStates.Attacking | ActionStates.Repel)) == 0 && m_movementInput == Vector2.Zero)
+                if (((m_actions & ActionStates.Landing) != 0) && (m_actions & (ActionStates.Dash | ActionStates.Attack | ActionStates.Repelled)) == 0 && m_movementInput == Vector2.Zero)
                 {
                     m_velocity = Vector3.Zero;
                 }
@@ -874,7 +874,7 @@ namespace PlainSight
             // Only the first matching action is handled per call, in this order: received attack,
             // jump, dash, attack, detonation, repel, landing. An earlier flag hides the later
             // ones.
-            if ((m_actions & ActionStates.ReceivedAttack) != 0)
+            if ((m_actions & ActionStates.Slam) != 0)
             {
                 if (m_actionDurationTicks == 0)
                 {
@@ -887,18 +887,18 @@ namespace PlainSight
                 {
                     // XOR clears the flag here, because this branch is only reached when the flag
                     // is set.
-                    m_actions ^= ActionStates.ReceivedAttack;
+                    m_actions ^= ActionStates.Slam;
                 }
                 return;
             }
-            if ((m_actions & ActionStates.BasicJump) != 0)
+            if ((m_actions & ActionStates.Jump) != 0)
             {
                 // A jump lasts 24 ticks. After that it hands over to TerminateImmediately, which
                 // keeps IsAirborne true.
                 if (m_actionDurationTicks > 24)
                 {
-                    m_actions ^= ActionStates.BasicJump;
-                    m_actions |= ActionStates.TerminateImmediately;
+                    m_actions ^= ActionStates.Jump;
+                    m_actions |= ActionStates.Fall;
                     return;
                 }
                 if (m_actionDurationTicks == 0)
@@ -922,7 +922,7 @@ namespace PlainSight
                 }
                 return;
             }
-            if ((m_actions & ActionStates.Dashing) != 0)
+            if ((m_actions & ActionStates.Dash) != 0)
             {
                 // start the dash, pay for it with your charge.
                 if (m_actionDurationTicks == 0)
@@ -939,13 +939,13 @@ namespace PlainSight
                 }
                 else if (m_actionDurationTicks > 20)
                 {
-                    m_actions ^= ActionStates.Dashing;
-                    m_actions |= ActionStates.TerminateImmediately;
+                    m_actions ^= ActionStates.Dash;
+                    m_actions |= ActionStates.Fall;
                     m_lockTarget = 255;
                 }
                 return;
             }
-            if ((m_actions & ActionStates.Attacking) != 0)
+            if ((m_actions & ActionStates.Attack) != 0)
             {
                 if (m_actionDurationTicks == 0)
                 {
@@ -963,7 +963,7 @@ namespace PlainSight
                     // until a host state clears it.
                     if (NetManager.Instance.IsHosting && m_actionDurationTicks > 30)
                     {
-                        m_actions ^= ActionStates.Attacking;
+                        m_actions ^= ActionStates.Attack;
                         m_lockTarget = 255;
                         // Facing is restored from the owner's DummyRotation when an attack or
                         // detonation ends.
@@ -972,7 +972,7 @@ namespace PlainSight
                 }
                 return;
             }
-            if ((m_actions & ActionStates.Detonating) != 0)
+            if ((m_actions & ActionStates.AttackFlourish) != 0)
             {
                 if (m_actionDurationTicks == 0)
                 {
@@ -980,16 +980,16 @@ namespace PlainSight
                 }
                 if (NetManager.Instance.IsHosting && m_actionDurationTicks > 30)
                 {
-                    m_actions ^= ActionStates.Detonating;
+                    m_actions ^= ActionStates.AttackFlourish;
                     m_rotation = m_owner.DummyRotation;
                 }
                 return;
             }
-            if ((m_actions & ActionStates.Repel) != 0)
+            if ((m_actions & ActionStates.Repelled) != 0)
             {
                 if (NetManager.Instance.IsHosting && m_actionDurationTicks > m_owner.RepelMaxTicks)
                 {
-                    m_actions ^= ActionStates.Repel;
+                    m_actions ^= ActionStates.Repelled;
                 }
                 return;
             }
@@ -1020,7 +1020,7 @@ namespace PlainSight
                 {
                     if (cube.m_perkSystem.HasPerk("MegaPerkOffensive"))
                     {
-                        if ((cube.CurrentState.Actions & ActionStates.ChargeForAttack) != 0)
+                        if ((cube.CurrentState.Actions & ActionStates.Charging) != 0)
                         {
                             // The pull radius grows with the puller's unbanked score scale, and
                             // the test compares squared lengths to avoid a square root. The pull
@@ -1060,7 +1060,7 @@ namespace PlainSight
             Entity.EntityState es = ToEntityState();
             // While the character is not charging, dashing or attacking, the charge shown is reset
             // to 10, the minimum a dash would cost.
-            if (!IsActive(ActionStates.ChargeForDash) && !IsActive(ActionStates.Dashing) && !IsActive(ActionStates.Attacking))
+            if (!IsActive(ActionStates.Charging) && !IsActive(ActionStates.Dash) && !IsActive(ActionStates.Attack))
             {
                 m_chargeTicks = 10;
             }

@@ -10,7 +10,6 @@ using Microsoft.Xna.Framework;
 using FenmeNia;
 using FenmeNia.ScreenSystem;
 using FenmeNia.Entities.GameEntities;
-using FenmeNia.Entities.GameEntities.CharacterActions;
 
 namespace PlainSight
 {
@@ -295,8 +294,8 @@ namespace PlainSight
             if ((this.m_changeTypes & PSCharacterStateChangeTypes.Actions) == PSCharacterStateChangeTypes.Actions)
             {
                 // This is for charging
-                if (!toState.IsActive(ActionStates.BasicAttack)
-                    && ( this.m_actions & ActionStates.BasicAttack) == ActionStates.BasicAttack)
+                if (!toState.IsActive(ActionStates.Charging)
+                    && ( this.m_actions & ActionStates.Charging) == ActionStates.Charging)
                 {
                     // A charge counter starts only on the tick BasicAttack turns on. If it is
                     // already active, the counter keeps running instead of restarting at 10.
@@ -308,8 +307,8 @@ namespace PlainSight
                     toState.ActionDurationTicks = 0;
                 }
                 // Make sure you can't cancel the cooldown
-                if (!toState.IsActive(ActionStates.SpecialAttackCooldown)
-                    && !toState.IsActive(ActionStates.BasicAttackCooldown))
+                if (!toState.IsActive(ActionStates.Detonate)
+                    && !toState.IsActive(ActionStates.AttackFlourish))
                 {
                     // While either cooldown is active, incoming actions are dropped entirely, so
                     // the cooldown flags stay until something else clears them. The charge and

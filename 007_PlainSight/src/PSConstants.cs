@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
 using FenmeNia;
@@ -9,6 +10,33 @@ namespace PlainSight
     {
         public static string selfIP = "";
         public static int hostingPort = 24816;
+
+        // The service addresses; services.txt beside the executable (key:value lines) may point them elsewhere.
+        public static string motdIP = "203.0.113.38";
+        public static string purchaseIP = "203.0.113.41";
+        public static string masterIP = "203.0.113.42";
+        public static string accountIP = "203.0.113.10";
+
+        public static void ReadServiceAddresses(string filename)
+        {
+            if (!File.Exists(filename))
+                return;
+            foreach (string line in File.ReadAllLines(filename))
+            {
+                string[] split = line.Split(':');
+                if (split.Length < 2 || line.StartsWith("//"))
+                    continue;
+                string value = split[1].Trim();
+                switch (split[0].Trim().ToLowerInvariant())
+                {
+                    case "selfip": selfIP = value; break;
+                    case "motdip": motdIP = value; break;
+                    case "purchaseip": purchaseIP = value; break;
+                    case "masterip": masterIP = value; break;
+                    case "accountip": accountIP = value; break;
+                }
+            }
+        }
 
 
         /// <summary>

@@ -330,7 +330,7 @@ namespace PlainSight
             // The first change carries Invincible, so a newly created local character starts in
             // the respawning state and the action logic in Update is skipped until that flag
             // clears.
-            m_inProgressChange = new PSCharacterStateChange(ScreenManager.TotalTicks, false, Vector3.Zero, Vector2.Zero, 0, Quaternion.Identity, Vector3.Zero, 255, 255, ActionStates.Invincible);
+            m_inProgressChange = new PSCharacterStateChange(ScreenManager.TotalTicks, false, Vector3.Zero, Vector2.Zero, 0, Quaternion.Identity, Vector3.Zero, 255, 255, ActionStates.Dead);
             m_playerNum = playerNum;
 
             // Pick a random AI behaviour.
@@ -426,7 +426,7 @@ namespace PlainSight
                     // While sprinting, exploding, charging or light attacking the body keeps its
                     // heading, but the dummy rotation below still turns, so view and body can
                     // drift apart.
-                    if (0 == (change.Actions & (ActionStates.Sprinting | ActionStates.Exploding | ActionStates.Charging | ActionStates.LightAttack)))
+                    if (0 == (change.Actions & (ActionStates.Sprinting | ActionStates.Detonate | ActionStates.DetonateCharge | ActionStates.Attack)))
                     {
                         change.RotationChange *= deltaRotation;
                         change.ActivateChange(PSCharacterStateChangeTypes.Rotation);
@@ -474,10 +474,10 @@ namespace PlainSight
             }
 
             // logic begin
-            if (0 == (change.Actions & (ActionStates.Slamming | ActionStates.Exploding | ActionStates.Charging | ActionStates.Triggered | ActionStates.Stunned | ActionStates.LightAttack | ActionStates.Invincible)))
+            if (0 == (change.Actions & (ActionStates.Slam | ActionStates.Detonate | ActionStates.DetonateCharge | ActionStates.Detonate | ActionStates.Dead | ActionStates.Attack | ActionStates.Dead)))
             {
                 // Character is able to act (not slamming, detonating, light attacking or respawning)
-                bool isMidJump = (0 != (change.Actions & ActionStates.Jumping));
+                bool isMidJump = (0 != (change.Actions & ActionStates.Jump));
 
                 bool doJump;
                 bool doJumpDown;
@@ -487,7 +487,7 @@ namespace PlainSight
                 {
                     // A jump needs a fresh press, not a held button; the Slamming test here is
                     // always true inside this block, which already excludes slamming.
-                    doJump = (InputState.TestActionSinglePress("Jump", 0) == true) && (mouseLocked) && (0 == (change.Actions & ActionStates.Slamming));
+                    doJump = (InputState.TestActionSinglePress("Jump", 0) == true) && (mouseLocked) && (0 == (change.Actions & ActionStates.Slam));
                     doJumpDown = InputState.TestActionDown("Jump", 0);
                     doDoubleJump = (doJump == true) && (pses.HasPerk("Jump1"));
 
@@ -508,18 +508,18 @@ namespace PlainSight
                     // again.
                     if ((pses.HasPerk("Jump3")==true) && (m_hasTripleJumped==true))
                     {
-                        if (0==(change.Actions & ActionStates.Boosting))
+                        if (0==(change.Actions & ActionStates.Boost))
                         {
                             
                         if (CurrentFrameState.CanStartBoost() == true)
                             {
-                                change.Actions |= ActionStates.Boosting;
+                                change.Actions |= ActionStates.Boost;
                                 change.ActivateChange(PSCharacterStateChangeTypes.Actions);
                             }
                         }
                     }
                     // In the air: extra jumps.
-                    else if (0 != (change.Actions & ActionStates.Falling))
+                    else if (0 != (change.Actions & ActionStates.Fall))
                     {
                      
 
@@ -527,23 +527,23 @@ namespace PlainSight
                         {
                             // The third jump needs Jump2 and a double jump already taken in this
                             // airtime.
-                            if ((m_hasTripleJumped==false) && (pses.HasPerk("Jump2")==true) && (0 != (change.Actions & ActionStates.DoubleJumping)))
+                            if ((m_hasTripleJumped==false) && (pses.HasPerk("Jump2")==true) && (0 != (change.Actions & ActionStates.JumpDouble)))
                             {
 
 
-                                    change.Actions |= (ActionStates.Jumping);
+                                    change.Actions |= (ActionStates.Jump);
                                     // XOR clears Falling only because this branch is entered with
                                     // Falling set; on a state without it, XOR would set it.
-                                    change.Actions ^= (ActionStates.Falling);
+                                    change.Actions ^= (ActionStates.Fall);
                                     change.ActivateChange(PSCharacterStateChangeTypes.Actions);
                                     m_hasTripleJumped = true;
 
 
                             }
-                            else if ((m_doubleJumpEnabled == true) && (0 == (change.Actions & ActionStates.DoubleJumping)))
+                            else if ((m_doubleJumpEnabled == true) && (0 == (change.Actions & ActionStates.JumpDouble)))
                             {
-                                change.Actions |= (ActionStates.DoubleJumping | ActionStates.Jumping);
-                                change.Actions ^= ActionStates.Falling;
+                                change.Actions |= (ActionStates.JumpDouble | ActionStates.Jump);
+                                change.Actions ^= ActionStates.Fall;
                                 change.ActivateChange(PSCharacterStateChangeTypes.Actions);
                                 m_doubleJumpEnabled = false;
                             }
@@ -567,7 +567,7 @@ namespace PlainSight
                                     change.Actions ^= ActionStates.Sprinting;
                                 }
 
-                                change.Actions |= ActionStates.Jumping;
+                                change.Actions |= ActionStates.Jump;
                                 change.ActivateChange(PSCharacterStateChangeTypes.Actions);
                                 // This also blocks a double jump until the button has been
                                 // released.
@@ -583,16 +583,16 @@ namespace PlainSight
                     {
                         // Letting go of jump mid-jump turns the jump into a fall; Jumping is known
                         // to be set here, so XOR clears it.
-                        change.Actions ^= ActionStates.Jumping;
-                        change.Actions |= ActionStates.Falling;
+                        change.Actions ^= ActionStates.Jump;
+                        change.Actions |= ActionStates.Fall;
                         change.ActivateChange(PSCharacterStateChangeTypes.Actions);
                     }
                     m_doubleJumpEnabled = true;
 
                     // Stop any start boost if release
-                    if (0 != (change.Actions & ActionStates.Boosting))
+                    if (0 != (change.Actions & ActionStates.Boost))
                     {
-                        change.Actions ^= ActionStates.Boosting;
+                        change.Actions ^= ActionStates.Boost;
                         change.ActivateChange(PSCharacterStateChangeTypes.Actions);
                     }
                 }
@@ -600,14 +600,14 @@ namespace PlainSight
 
                 // Slam only runs for the session's own local player; bots in this process never
                 // slam.
-                if ((0 != (change.Actions & (ActionStates.Jumping | ActionStates.Falling | ActionStates.HeavyAttack))) &&
+                if ((0 != (change.Actions & (ActionStates.Jump | ActionStates.Fall | ActionStates.Dash))) &&
                     InputState.TestActionSinglePress("Slam", 0) == true && PlayerIndex == CurrentGame.GameScreen.LocalPlayerIndex)
                 {
                     
                     // AND with Attacking keeps only the Attacking bit, clearing every other action
                     // flag before the slam flags are set.
-                    change.Actions &= ActionStates.Attacking;
-                    change.Actions |= ActionStates.Falling | ActionStates.Slamming;
+                    change.Actions &= ActionStates.Charging;
+                    change.Actions |= ActionStates.Fall | ActionStates.Slam;
                     change.ActivateChange(PSCharacterStateChangeTypes.Actions);
 
                 }
@@ -641,11 +641,11 @@ namespace PlainSight
                     doShield = m_ai.block;
                 }
 
-                if (0 != (change.Actions & ActionStates.Blocking))
+                if (0 != (change.Actions & ActionStates.Block))
                 {
                     if (false == doShield)
                     {
-                        change.Actions ^= ActionStates.Blocking;
+                        change.Actions ^= ActionStates.Block;
                         change.ActivateChange(PSCharacterStateChangeTypes.Actions);
                     }
                 }
@@ -656,7 +656,7 @@ namespace PlainSight
                     if (0 != (change.Actions & ActionStates.Sprinting))
                     {
                         change.Actions ^= ActionStates.Sprinting;
-                        change.Actions |= ActionStates.Falling;
+                        change.Actions |= ActionStates.Fall;
                         change.ActivateChange(PSCharacterStateChangeTypes.Actions);
                         moveVec.Y = moveVec.Y - 0.3f;
                         change.MovementInput = moveVec;
@@ -666,7 +666,7 @@ namespace PlainSight
                     // still cancelled.
                     if (pses.HasPerk("Shield1"))
                     {
-                        change.Actions |= ActionStates.Blocking;
+                        change.Actions |= ActionStates.Block;
                         change.ActivateChange(PSCharacterStateChangeTypes.Actions);
                     }
 
@@ -688,7 +688,7 @@ namespace PlainSight
                 bool removeLockOn = (InputState.TestActionDown("LockChange", 0) == true) && true == mouseLocked;
                 // A new target is only searched for when not attacking and not locked on; while
                 // attacking, closestVictim stays null.
-                if ((0 == (change.Actions & (ActionStates.HeavyAttack | ActionStates.Attacking))) && (change.LockedOn == 255))
+                if ((0 == (change.Actions & (ActionStates.Dash | ActionStates.Charging))) && (change.LockedOn == 255))
                 {
                     // Find a target to lock on to.
                     float dot = 0, score = 0, closestScore = float.MinValue;
@@ -698,7 +698,7 @@ namespace PlainSight
                     {
                         // Candidates are other active characters on another team that are not
                         // respawning.
-                        if (null != psc && LocalChar.PlayerIndex != psc.PlayerIndex && psc.TeamID != LocalChar.TeamID && psc.IsActive && !psc.CurrentState.IsActive(ActionStates.Invincible))
+                        if (null != psc && LocalChar.PlayerIndex != psc.PlayerIndex && psc.TeamID != LocalChar.TeamID && psc.IsActive && !psc.CurrentState.IsActive(ActionStates.Dead))
                         {
                             LocalChar.targetSegment.Origin = LocalChar.OuterCollisionSphere.actualState.Position;
                             LocalChar.targetSegment.Delta = psc.OuterCollisionSphere.actualState.Position - LocalChar.OuterCollisionSphere.actualState.Position;
@@ -814,7 +814,7 @@ namespace PlainSight
 
                 if(doAttack)
                 {
-                    if (0 != (change.Actions & ActionStates.Attacking))
+                    if (0 != (change.Actions & ActionStates.Charging))
                     {
                         // Lock release, camera tracking and hit prediction while holding an attack
                         // only run for the session's own local player.
@@ -865,10 +865,10 @@ namespace PlainSight
                             }
                         }
                     }
-                    else if (0 == (change.Actions & ActionStates.HeavyAttack))
+                    else if (0 == (change.Actions & ActionStates.Dash))
                     {
                         // start charging an attack
-                        change.Actions |= ActionStates.Attacking;
+                        change.Actions |= ActionStates.Charging;
                         change.ActiveChanges |= PSCharacterStateChangeTypes.Actions;
 
                         if (null != closestVictim)
@@ -886,20 +886,20 @@ namespace PlainSight
                 }
                 else
                 {
-                    if (0 != (change.Actions & ActionStates.Attacking))
+                    if (0 != (change.Actions & ActionStates.Charging))
                     {
                         // Raising the shield while charging cancels the attack without striking.
                         if (doShield)
                         {
-                            change.Actions &= ~ActionStates.Attacking;
+                            change.Actions &= ~ActionStates.Charging;
                             change.ActivateChange(PSCharacterStateChangeTypes.Actions);
                         }
                         else if (change.LockedOn != 255)
                         {
                             // Releasing the attack with a lock makes a light attack toward the
                             // target; with none, a heavy attack in a direction.
-                            change.Actions |= ActionStates.LightAttack;
-                            change.Actions &= ~(ActionStates.Sprinting | ActionStates.Attacking | ActionStates.Jumping);
+                            change.Actions |= ActionStates.Attack;
+                            change.Actions &= ~(ActionStates.Sprinting | ActionStates.Charging | ActionStates.Jump);
                             change.ActivateChange(PSCharacterStateChangeTypes.Actions);
                             if (CurrentFrameState.ActivePowerUp == PowerUpType.PowerAttack)
                             {
@@ -910,13 +910,13 @@ namespace PlainSight
                         }
                         else
                         {
-                            change.Actions |= ActionStates.HeavyAttack;
-                            change.Actions &= ~(ActionStates.Crouching | ActionStates.Sprinting | ActionStates.Attacking | ActionStates.Jumping);
+                            change.Actions |= ActionStates.Dash;
+                            change.Actions &= ~(ActionStates.Crouching | ActionStates.Sprinting | ActionStates.Charging | ActionStates.Jump);
                             change.ActivateChange(PSCharacterStateChangeTypes.Actions);
                             // Sprinting was cleared just above, so only Falling or Jumping choose
                             // the camera forward as the heavy attack direction; on the ground it
                             // uses the body forward.
-                            if (CurrentGame.GameScreen.Characters[PlayerIndex].Camera != null && 0 != (change.Actions & (ActionStates.Sprinting | ActionStates.Falling | ActionStates.Jumping)))
+                            if (CurrentGame.GameScreen.Characters[PlayerIndex].Camera != null && 0 != (change.Actions & (ActionStates.Sprinting | ActionStates.Fall | ActionStates.Jump)))
                             {
                                 change.JumpDirection = CurrentGame.GameScreen.Characters[PlayerIndex].Camera.actualState.Forward;
 
@@ -947,12 +947,12 @@ namespace PlainSight
             {
                 // Charging needs more than 1.0 unbanked score and replaces every other action
                 // flag.
-                if (CurrentFrameState.UnbankedScore > 1.0f && 0 == (change.Actions & (ActionStates.Exploding | ActionStates.Charging | ActionStates.Triggered)))
+                if (CurrentFrameState.UnbankedScore > 1.0f && 0 == (change.Actions & (ActionStates.Detonate | ActionStates.DetonateCharge | ActionStates.Detonate)))
                 {
                     // Starting a detonation clears the kill list for this life.
                     LastKills.Clear();
 
-                    change.Actions = ActionStates.Charging;
+                    change.Actions = ActionStates.DetonateCharge;
                     change.ActiveChanges |= PSCharacterStateChangeTypes.Actions;
 
                     // reset target
@@ -964,10 +964,10 @@ namespace PlainSight
             {
                 // With DetonateSpeed3, letting go of detonate while charging (and only charging)
                 // explodes at once.
-                if (pses.HasPerk("DetonateSpeed3") && (change.Actions == ActionStates.Charging) && CurrentFrameState.ActivePowerUp != PowerUpType.Big)
+                if (pses.HasPerk("DetonateSpeed3") && (change.Actions == ActionStates.DetonateCharge) && CurrentFrameState.ActivePowerUp != PowerUpType.Big)
                 {
 
-                    change.Actions = ActionStates.Exploding;
+                    change.Actions = ActionStates.Detonate;
                     change.ActiveChanges |= PSCharacterStateChangeTypes.Actions;
                 }
             }
@@ -978,7 +978,7 @@ namespace PlainSight
 
 
             // When a respawn has been initiated, start a countdown to allow respawn after delay.
-            if (CurrentFrameState.IsActive(ActionStates.Invincible) != m_lastReactedState.IsActive(ActionStates.Invincible))
+            if (CurrentFrameState.IsActive(ActionStates.Dead) != m_lastReactedState.IsActive(ActionStates.Dead))
             {
                 // Only if new state is !invincible?
                 m_nextRespawnAllowed = now + c_respawnDelayAfterDeath;
@@ -1001,7 +1001,7 @@ namespace PlainSight
             #region Camera reaction
             if(LocalChar.PlayerIndex == CurrentGame.GameScreen.LocalPlayerIndex)
             {
-                if (0 != (change.Actions & ActionStates.Exploding))
+                if (0 != (change.Actions & ActionStates.Detonate))
                 {
                     LocalChar.Camera.PullOut(1.0f + PSScoring.GetScale(CurrentFrameState.UnbankedScore));
                 }
@@ -1014,7 +1014,7 @@ namespace PlainSight
                         LocalChar.Camera.PullIn(1.0f);
                     }
                 }
-                else if (0 != (change.Actions & (ActionStates.LightAttack | ActionStates.HeavyAttack)))
+                else if (0 != (change.Actions & (ActionStates.Attack | ActionStates.Dash)))
                 {
                         LocalChar.Camera.WidenViewAngle(1.2f + (PSScoring.GetScale(CurrentFrameState.UnbankedScore) / 6.0f), 6.0f * timeElapsed);
                         LocalChar.Camera.PullIn(1.0f + CurrentFrameState.TicksToCharge(LocalChar.Scale));
@@ -1151,7 +1151,7 @@ namespace PlainSight
                 CurrentGame.GameScreen.Client.Self.AddChange(change);
 
                 NetBuffer buffer = NetManager.Instance.Peer.CreateBuffer();
-                buffer.Write((byte)(MessageType.PlayerChange));
+                buffer.Write((byte)(NetworkOperations.StateChange));
                 change.Encode(buffer);
 
                 // Unreliable in-order sends can be lost, which is why the movement input is resent

@@ -191,7 +191,7 @@ namespace PlainSight
         {
             // The bot blocks when its shield needs more than 0.1 ticks to charge, and evades
             // otherwise.
-            if (currentTarget.TestActionState(ActionStates.Shooting) && !currentState.IsActive(ActionStates.Shooting))
+            if (currentTarget.TestActionState(ActionStates.Attack) && !currentState.IsActive(ActionStates.Attack))
             {
                 if (FastRandom.Instance.Chance(behaviour.blockProbability))
                 {
@@ -206,7 +206,7 @@ namespace PlainSight
                     return true;
                 }
             }
-            if (currentTarget.TestActionState(ActionStates.PerkVoid) || this.currentState.IsActive(ActionStates.PerkFlameSword))
+            if (currentTarget.TestActionState(ActionStates.DetonateCharge) || this.currentState.IsActive(ActionStates.DetonateCharge))
             {
                 if (FastRandom.Instance.Chance(behaviour.blockProbability))
                 {
@@ -249,7 +249,7 @@ namespace PlainSight
             {
                 m_jump = false;
             }
-            else if (currentState.IsActive(ActionStates.Airborne))
+            else if (currentState.IsActive(ActionStates.Fall))
             {
                 m_jump = false;
             }
@@ -310,11 +310,11 @@ namespace PlainSight
 
             m_detonate = false;
             currentState = CurrentGame.GameScreen.Server.Players[playerNum].CurrentFrameState;
-            bool isGrounded = (((uint)change.Actions & (uint)ActionStates.Grounded) == (uint)ActionStates.Grounded);
-            bool isAirborne = (((uint)change.Actions & (uint)ActionStates.Airborne) == (uint)ActionStates.Airborne);
+            bool isGrounded = (((uint)change.Actions & (uint)ActionStates.Landing) == (uint)ActionStates.Landing);
+            bool isAirborne = (((uint)change.Actions & (uint)ActionStates.Fall) == (uint)ActionStates.Fall);
             // A rejected rotation triggers a jump, and the update stops there so the bot does not
             // loop trying to turn.
-            bool shouldJump = (((uint)change.Actions & (uint)ActionStates.RotationRequestRejected) == (uint)ActionStates.RotationRequestRejected);
+            bool shouldJump = (((uint)change.Actions & (uint)ActionStates.Cling) == (uint)ActionStates.Cling);
 
             // A rise in unbanked score arms a possible detonation.
             if (score < (int)currentState.UnbankedScore)
@@ -354,9 +354,9 @@ namespace PlainSight
             change = nchange;
 
             currentState = CurrentGame.GameScreen.Server.Players[playerNum].CurrentFrameState;
-            bool isGrounded = (((uint)change.Actions & (uint)ActionStates.Grounded) == (uint)ActionStates.Grounded);
-            bool isAirborne = (((uint)change.Actions & (uint)ActionStates.Airborne) == (uint)ActionStates.Airborne);
-            bool shouldJump = (((uint)change.Actions & (uint)ActionStates.RotationRequestRejected) == (uint)ActionStates.RotationRequestRejected);
+            bool isGrounded = (((uint)change.Actions & (uint)ActionStates.Landing) == (uint)ActionStates.Landing);
+            bool isAirborne = (((uint)change.Actions & (uint)ActionStates.Fall) == (uint)ActionStates.Fall);
+            bool shouldJump = (((uint)change.Actions & (uint)ActionStates.Cling) == (uint)ActionStates.Cling);
 
             RotateTo(elapsedTime); // only needs to update once every like 16 ms, there's no point in doing it every update
 
@@ -446,7 +446,7 @@ namespace PlainSight
 
             foreach (PSCharacter character in CurrentGame.GameScreen.Characters)
             {
-                if (character != null && psCharSelf != character && character.IsActive && !character.CurrentState.IsActive(ActionStates.Spawning))
+                if (character != null && psCharSelf != character && character.IsActive && !character.CurrentState.IsActive(ActionStates.Dead))
                 {
 
                     // if close enough, include the culm.
@@ -458,7 +458,7 @@ namespace PlainSight
            
             // Example: two nearby out of 4 gives 0.5, plus half of a 0.4 score fraction gives 0.7,
             // which is then compared with the threshold.
-            if (nearFactor + 0.5f * PlainSight.PSScoring.GetFractionOfMaxScore(currentState.UnbankedScore) > behaviour.requiredProximityPercentageDetonate)
+            if (nearFactor + 0.5f * PSScoring.GetFractionOfMaxScore(currentState.UnbankedScore) > behaviour.requiredProximityPercentageDetonate)
             {
                 return true;
             }
@@ -479,7 +479,7 @@ namespace PlainSight
             float lowest = 642.00006f;
             foreach (PSCharacter character in CurrentGame.GameScreen.Characters)
             {
-                if (psCharSelf != character && character != null && character.IsActive && !character.CurrentState.IsActive(ActionStates.Spawning))
+                if (psCharSelf != character && character != null && character.IsActive && !character.CurrentState.IsActive(ActionStates.Dead))
                 {
                     if(psCharSelf.TeamID == character.TeamID)
                     {

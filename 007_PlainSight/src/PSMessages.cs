@@ -19,7 +19,7 @@ namespace PlainSight
         public static NetBuffer EncodeInitialiseClient(PSServer server, byte playerIndex)
         {
             NetBuffer outBuffer = NetManager.Instance.Peer.CreateBuffer();
-            outBuffer.Write((byte)NetGameMessage.GameInitialise);
+            outBuffer.Write((byte)NetworkOperations.InitialiseClient);
             outBuffer.Write(NetManager.Instance.GameInfo.CurrentMapName);
             outBuffer.Write(playerIndex);
             outBuffer.Write(CurrentGame.GameScreen.Characters[playerIndex].TeamID);
@@ -97,7 +97,7 @@ namespace PlainSight
         public static NetBuffer EncodeAddPlayer(PSServerCharacter character)
         {
             NetBuffer outBuffer = NetManager.Instance.Peer.CreateBuffer();
-            outBuffer.Write((byte)NetGameMessage.GameNewPlayer);
+            outBuffer.Write((byte)NetworkOperations.AddPlayer);
             outBuffer.Write(character.PlayerIndex);
             outBuffer.Write(character.TeamID);
             outBuffer.Write(character.Character.Name);
@@ -114,7 +114,7 @@ namespace PlainSight
         public static NetBuffer EncodeRemovePlayer(byte playerIndex, bool wasKicked)
         {
             NetBuffer outBuffer = NetManager.Instance.Peer.CreateBuffer();
-            outBuffer.Write((byte)NetGameMessage.GameRemovePlayer);
+            outBuffer.Write((byte)NetworkOperations.RemovePlayer);
             outBuffer.Write(playerIndex);
             outBuffer.Write(wasKicked);
             return outBuffer;
@@ -126,7 +126,7 @@ namespace PlainSight
         public static NetBuffer EncodeRoundTime(GameRoundStatus status, double roundAge, double totalRoundLength)
         {
             NetBuffer outBuffer = NetManager.Instance.Peer.CreateBuffer();
-            outBuffer.Write((byte)NetGameMessage.RoundTime);
+            outBuffer.Write((byte)NetworkOperations.UpdateRoundTime);
             outBuffer.Write((byte)status);
             outBuffer.Write((float)roundAge);
             outBuffer.Write((float)totalRoundLength);

@@ -3,16 +3,11 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Net;
-using Microsoft.Xna.Framework.Storage;
-using FenmeNia.StateManagement;
 using FenmeNia.ScreenSystem;
 using FenmeNia.Physics;
 using FenmeNia.Entities.GameEntities;
-using FenmeNia.Input;
 using FenmeNia;
 using Lidgren.Network;
 using System.IO;
@@ -184,7 +179,7 @@ namespace PlainSight
             }
 
             // Power stops building while the local player is spawning.
-            if (!((GameplayScreen)CurrentGame.GameScreen).Local.CurrentFrameState.IsActive(ActionStates.Spawning))
+            if (!((GameplayScreen)CurrentGame.GameScreen).Local.CurrentFrameState.IsActive(ActionStates.Dead))
             {
                 if (m_power < 100) m_power += 0.016666668f;
             }

@@ -6,7 +6,6 @@ using Lidgren.Network.Xna;
 using FenmeNia.Physics;
 using FenmeNia.Entities;
 using FenmeNia.Entities.GameEntities;
-using FenmeNia.Physics.GeometryPartitioning;
 using FenmeNia.ScreenSystem;
 using FenmeNia;
 using MasterServerCommon;
@@ -95,7 +94,7 @@ namespace PlainSight
                 {
                     state = player.StateStack.PeekState();
                     //detonation
-                    if (state.IsActive(ActionStates.kDetonateCharge))
+                    if (state.IsActive(ActionStates.DetonateCharge))
                     {
                         if ((!player.Character.m_perkSystem.HasPerk("DetonateSpeed3")) && (state.ActionDurationTicks >= player.Character.DetonateChargeTicks))
                         {
@@ -103,7 +102,7 @@ namespace PlainSight
                         }
                     }
                     //detonation damage
-                    if (state.IsActive(ActionStates.kDetonateExplode))
+                    if (state.IsActive(ActionStates.Detonate))
                     {
                         //apply blastwave scale
                         float blastWaveSize = player.CurrentFrameState.ExplosionSize();
@@ -118,19 +117,19 @@ namespace PlainSight
                         float blastSquared = blastWaveSize * blastWaveSize;
                         foreach (PSServerCharacter victim in Players)
                         {
-                            if (victim != null && victim != player && victim.CurrentFrameState.ActivePowerUp != PowerUpType.Freeze)
+                            if (victim != null && victim != player && victim.CurrentFrameState.ActivePowerUp != PowerUpType.ConstantShield)
                             {
-                                bool validAction = (victim.CurrentFrameState.Actions & ActionStates.kDead) == 0 && (victim.CurrentFrameState.Actions & ActionStates.kDetonateExplode) == 0;
+                                bool validAction = (victim.CurrentFrameState.Actions & ActionStates.Dead) == 0 && (victim.CurrentFrameState.Actions & ActionStates.Detonate) == 0;
                                 if (validAction && Vector3.DistanceSquared(player.Character.OuterCollisionSphere.actualState.Position, victim.Character.OuterCollisionSphere.actualState.Position) < blastSquared)
                                 {
                                     //do other checks to test if it hit them
                                     if (victim.Character.m_perkSystem.HasPerk("MegaPerkDefensive") &&
-                                        (victim.CurrentFrameState.Actions & ActionStates.kBlocking) != 0)
+                                        (victim.CurrentFrameState.Actions & ActionStates.Block) != 0)
                                     {
                                         //knock them away in proportion to my power
                                         victim.SetVelocity(Global.SafeNormalise(victim.CurrentFrameState.Position - player.CurrentFrameState.Position) * PSScoring.GetScale(player.CurrentFrameState.UnbankedScore) * (100f));
                                         //achievement
-                                        if (NetManager.Instance.GameInfo.RuleSetType != (byte)PSRuleSetType.kOriginal)
+                                        if (NetManager.Instance.GameInfo.RuleSetType != (byte)RuleSetTypes.RedVersusBlues)
                                         {
                                             SendAchievementToClient(victim.PlayerIndex, EAchievements.ACH_BLOCK_MELTDOWN);
                                         }
@@ -157,13 +156,13 @@ namespace PlainSight
                         }
                     }
                     //respawn
-                    if (state.IsActive(ActionStates.kDead))
+                    if (state.IsActive(ActionStates.Dead))
                     {
                         if (now > player.NextSpawn && player.Spawnable && player.HasRespawnData)
                         {
                             player.Character.Reset();
 
-                            state.Actions = ActionStates.kSpawning;
+                            state.Actions = ActionStates.None;
 
                             if (player.CurrentFrameState == null)
                             {
@@ -185,8 +184,8 @@ namespace PlainSight
                     {
                         //unlock if victim is dead, not locking, or too far away
                         if (Players[state.LockTarget] == null ||
-                            Players[state.LockTarget].CurrentFrameState.IsActive(ActionStates.kDead) ||
-                            (!state.IsActive(ActionStates.kTargeting) && !state.IsActive(ActionStates.kLockFlying)))
+                            Players[state.LockTarget].CurrentFrameState.IsActive(ActionStates.Dead) ||
+                            (!state.IsActive(ActionStates.Charging) && !state.IsActive(ActionStates.Attack)))
                         {
                             state.LockTarget = 255;
                         }
@@ -233,7 +232,7 @@ namespace PlainSight
                         }
                         if (player.CurrentFrameState.ActivePowerUp != PowerUpType.ChainDetonate &&
                             player.CurrentFrameState.ActivePowerUp != PowerUpType.None &&
-                            NetManager.Instance.GameInfo.RuleSetType != (byte)PSRuleSetType.kOriginal)
+                            NetManager.Instance.GameInfo.RuleSetType != (byte)RuleSetTypes.RedVersusBlues)
                         {
                             player.PowerUpCounter--;
                         }
@@ -260,9 +259,9 @@ namespace PlainSight
                             else
                             {
                                 // Adjust timestamp to target time at their end
-                                state.TimeTick = (uint)((now + receipient.TimeOffset) / PSClient.FIXED_UPDATE_INTERVAL);
+                                state.TimeTick = (uint)((now + receipient.TimeOffset) / PSConstants.TickSpan);
                                 NetBuffer message = NetManager.Instance.Peer.CreateBuffer();
-                                message.Write((byte)NetworkMessageType.kUpdatePlayer);
+                                message.Write((byte)NetworkOperations.ServerCorrectionState);
                                 state.Encode(message, false);
                                 ((NetServer)NetManager.Instance.Peer).SendMessage(message, receipient.Connection, NetChannel.UnreliableInOrder1);
                             }
@@ -280,7 +279,7 @@ namespace PlainSight
                         {
                             // Player proxy updates to send to receiver
                             NetBuffer playerUpdates = NetManager.Instance.Peer.CreateBuffer();
-                            playerUpdates.Write((byte)NetworkMessageType.kUpdateTeam);
+                            playerUpdates.Write((byte)NetworkOperations.ProxyUpdate);
                             foreach (PSServerCharacter p in Players)
                             {
                                 if (b != p && p != null)
@@ -366,7 +365,7 @@ namespace PlainSight
                 return;
 
             NetBuffer message = NetManager.Instance.Peer.CreateBuffer(14);
-            message.Write((byte)NetworkMessageType.kUpdatePowerup);
+            message.Write((byte)NetworkOperations.UpdatePowerUp);
             message.Write(powerUpIndex);
             message.WriteHalfPrecision(Level.Instance.PowerUps[powerUpIndex].actualState.Position);
             message.WriteHalfPrecision(Level.Instance.PowerUps[powerUpIndex].actualState.Velocity);
@@ -399,7 +398,7 @@ namespace PlainSight
                 Players[playerIndex].SetPowerUp(powerUp, false);
             }
             NetBuffer message = NetManager.Instance.Peer.CreateBuffer(3);
-            message.Write((byte)NetworkMessageType.kPickupPowerup);
+            message.Write((byte)NetworkOperations.PickupPowerUp);
             message.Write(powerUpIndex);
             message.Write(playerIndex);
             //powerup timing settings
@@ -408,7 +407,7 @@ namespace PlainSight
             {
                 Players[playerIndex].PowerUpCounter = 60 * 30;
             }
-            else if (powerUp == PowerUpType.Freeze)
+            else if (powerUp == PowerUpType.ConstantShield)
             {
                 Players[playerIndex].PowerUpCounter = 800;
             }
@@ -458,7 +457,7 @@ namespace PlainSight
 
             PSServerCharacter character = sender.Tag as PSServerCharacter;
 
-            double messageTime = (double)change.ChangeTick * PSClient.FIXED_UPDATE_INTERVAL + ((double)sender.AverageRoundtripTime / 2f);
+            double messageTime = (double)change.ChangeTick * PSConstants.TickSpan + ((double)sender.AverageRoundtripTime / 2f);
 
             double now = ScreenManager.TotalTime;
             float timeOffsetLocal = (float)(messageTime - now);
@@ -674,7 +673,7 @@ namespace PlainSight
             }
             {
                 NetBuffer message = NetManager.Instance.Peer.CreateBuffer();
-                message.Write((byte)NetworkMessageType.kNextMap);
+                message.Write((byte)NetworkOperations.ChangeMap);
                 message.Write(m_nextMap);
                 ((NetServer)NetManager.Instance.Peer).SendToAll(message, NetChannel.ReliableUnordered);
 
@@ -831,7 +830,7 @@ namespace PlainSight
         public void SendPerkBoughtToAll(byte playerIndex, string chatString)
         {
             NetBuffer message = NetManager.Instance.Peer.CreateBuffer();
-            message.Write((byte)NetworkMessageType.kBuyPerk);
+            message.Write((byte)NetworkOperations.BuyPerk);
             message.Write(playerIndex);
             message.Write(chatString);
             for (int i = 0; i < Players.Length; i++)
@@ -847,7 +846,7 @@ namespace PlainSight
         {
             NetBuffer message = NetManager.Instance.Peer.CreateBuffer(
                 System.Text.Encoding.UTF8.GetByteCount(chatString) + 3);
-            message.Write((byte)NetworkMessageType.kChatString);
+            message.Write((byte)NetworkOperations.ChatMessage);
             message.Write(playerIndex);
             message.Write(chatString);
             for (int i = 0; i < Players.Length; i++)
@@ -863,7 +862,7 @@ namespace PlainSight
         {
             NetBuffer message = NetManager.Instance.Peer.CreateBuffer(
                 System.Text.Encoding.UTF8.GetByteCount(chatString) + 3);
-            message.Write((byte)NetworkMessageType.kChatString);
+            message.Write((byte)NetworkOperations.ChatMessage);
             message.Write(playerIndex);
             message.Write(chatString);
             for (int i = 0; i < Players.Length; i++)
@@ -894,7 +893,7 @@ namespace PlainSight
                     Players[playerIndex].Connection.Status == NetConnectionStatus.Connected)
                 {
                     NetBuffer message = NetManager.Instance.Peer.CreateBuffer(2);
-                    message.Write((byte)NetworkMessageType.kAchievement);
+                    message.Write((byte)NetworkOperations.Achievement);
                     message.Write((byte)achievement);
                     Players[playerIndex].Connection.SendMessage(message, NetChannel.ReliableUnordered);
                 }
@@ -934,7 +933,7 @@ namespace PlainSight
         public void DetonationKillMessage(byte detonatorIndex, byte bankTargetIndex, byte victimIndex)
         {
             NetBuffer message = NetManager.Instance.Peer.CreateBuffer(4);
-            message.Write((byte)NetworkMessageType.kLocalPlayerKilledPlayerWithCombo);
+            message.Write((byte)NetworkOperations.DetonationDeath);
             message.Write(detonatorIndex);
             message.Write(bankTargetIndex);
             message.Write(victimIndex);
@@ -948,7 +947,7 @@ namespace PlainSight
                     Players[detonatorIndex].Connection.Status == NetConnectionStatus.Connected)
             {
                 NetBuffer message = NetManager.Instance.Peer.CreateBuffer(1);
-                message.Write((byte)NetworkMessageType.kLocalPlayerDetonationEnded);
+                message.Write((byte)NetworkOperations.DetonationComplete);
                 Players[detonatorIndex].Connection.SendMessage(message, NetChannel.UnreliableInOrder1);
             }
         }

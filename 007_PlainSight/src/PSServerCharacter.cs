@@ -134,7 +134,7 @@ namespace PlainSight
 
             // Set the start state
             CurrentFrameState.UnbankedScore = 1.0f;
-            CurrentFrameState.Actions = ActionStates.Grounded;
+            CurrentFrameState.Actions = ActionStates.Dead;
             DetonationVictims = new List<PSServerCharacter>();
             StateStack = new AuthoritativeStack<PSCharacterState>(CurrentFrameState, 32, 1.0 / 60.0);
 
@@ -163,7 +163,7 @@ namespace PlainSight
                 tempState = StateStack.PeekState();
 
                 // Don't accept action changes while grounded or repelling
-                if ((tempState.Actions & (ActionStates.Repel | ActionStates.Grounded)) == 0)
+                if ((tempState.Actions & (ActionStates.Repelled | ActionStates.Dead)) == 0)
                     StateStack.Add(change);
             }
         }
@@ -179,7 +179,7 @@ namespace PlainSight
         public void BeginExplosion()
         {
             tempState = StateStack.PeekState();
-            tempState.Actions = ActionStates.Exploded;
+            tempState.Actions = ActionStates.Detonate;
             tempState.Velocity = Vector3.Zero;
             tempState.ActionDurationTicks = 0;
         }
@@ -187,10 +187,10 @@ namespace PlainSight
         public void Die()
         {
             tempState = StateStack.PeekState();
-            if ((Character.IsPlayerControlled && NetManager.Instance.GameInfo.RuleSetType != RuleSetTypes.Survival) || PlayerIndex == CurrentGame.GameScreen.LocalPlayerIndex)
+            if ((Character.IsPlayerControlled && NetManager.Instance.GameInfo.RuleSetType != (byte)RuleSetTypes.Survival) || PlayerIndex == CurrentGame.GameScreen.LocalPlayerIndex)
                 Spawnable = false;
             tempState.MovementInput = Vector2.Zero;
-            tempState.Actions = ActionStates.Grounded;
+            tempState.Actions = ActionStates.Dead;
             tempState.Velocity = Vector3.Zero;
             tempState.UnbankedScore = 1.0f;
             tempState.ActivePowerUp = PowerUpType.None;
@@ -360,7 +360,7 @@ namespace PlainSight
         /// </summary>
         public void IncrementKillChainCombo()
         {
-            if (NetManager.Instance.GameInfo.RuleSetType == RuleSetTypes.Kamikaze)
+            if (NetManager.Instance.GameInfo.RuleSetType == (byte)RuleSetTypes.Kamikaze)
                 return;
             m_chainKills += 1;
             if (m_comboStacks.Length == m_killMultiplier)
@@ -384,16 +384,16 @@ namespace PlainSight
                 float absorptionScore = PSScoring.GetAbsorbedScore(victim);
                 tempState.UnbankedScore += absorptionScore * scoreMultiplier;
 
-                if (NetManager.Instance.GameInfo.RuleSetType != RuleSetTypes.Kamikaze)
+                if (NetManager.Instance.GameInfo.RuleSetType != (byte)RuleSetTypes.Kamikaze)
                     tempState.UnbankedScore = PSScoring.ClampScore(tempState.UnbankedScore);
 
                 if (absorptionScore >= victimState.UnbankedScore)
                 {
-                    if (victimState.IsActive(ActionStates.Repel))
+                    if (victimState.IsActive(ActionStates.Repelled))
                         CurrentGame.GameScreen.Server.SendAchievementToClient(this.PlayerIndex, EAchievements.ACH_KILL_REPELLED);
-                    else if (victimState.IsActive(ActionStates.Rewind))
+                    else if (victimState.IsActive(ActionStates.DetonateCharge))
                         CurrentGame.GameScreen.Server.SendAchievementToClient(this.PlayerIndex, EAchievements.ACH_KILL_DETONATOR);
-                    else if (victimState.IsActive(ActionStates.ApproachWindUp))
+                    else if (victimState.IsActive(ActionStates.Attack))
                         CurrentGame.GameScreen.Server.SendAchievementToClient(this.PlayerIndex, EAchievements.ACH_KILL_ATTACKER);
                     if (victim.Character.IsBeingJammed())
                         CurrentGame.GameScreen.Server.SendAchievementToClient(this.PlayerIndex, EAchievements.ACH_KILL_JAMMED);
@@ -409,7 +409,7 @@ namespace PlainSight
             }
             else
             {
-                victimState.Actions = ActionStates.Repel;
+                victimState.Actions = ActionStates.Repelled;
                 victimState.Velocity = tempState.Velocity;
             }
             m_character.PlayGrowth();
@@ -428,16 +428,16 @@ namespace PlainSight
 
             CurrentFrameState.LockTarget = 255;
             CurrentFrameState.PotentialTarget = 255;
-            tempState.Actions &= ~ActionStates.ApproachWindUp;
+            tempState.Actions &= ~ActionStates.Attack;
             tempState.LockTarget = 255;
             tempState.PotentialTarget = 255;
 
             victim.CurrentFrameState.LockTarget = 255;
-            victimState.Actions &= ~ActionStates.ApproachWindUp;
+            victimState.Actions &= ~ActionStates.Attack;
             victimState.LockTarget = 255;
             victimState.PotentialTarget = 255;
 
-            tempState.Actions |= ActionStates.Recover;
+            tempState.Actions |= ActionStates.AttackFlourish;
             tempState.ActionDurationTicks = 0; 
             tempState.Velocity = victimState.Up * 75f;
 
@@ -447,7 +447,7 @@ namespace PlainSight
         private void SendAttackInfo(byte victimIndex, bool victimDied)
         {
             NetBuffer outBuffer = NetManager.Instance.Peer.CreateBuffer(sizeof(byte) * 3 + sizeof(bool));
-            outBuffer.Write((byte)NetGameMessage.Attack);
+            outBuffer.Write((byte)NetworkOperations.AttackSuccessful);
             outBuffer.Write(this.PlayerIndex);
             outBuffer.Write(victimIndex);
             outBuffer.Write(victimDied);

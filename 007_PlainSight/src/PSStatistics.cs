@@ -1,8 +1,6 @@
 using System.IO;
-using System.Runtime.Remoting;
 using FenmeNia;
 using Microsoft.Xna.Framework;
-using FenmeNia.Entities.GameEntities.Character;
 
 namespace PlainSight
 {
@@ -583,6 +581,7 @@ namespace PlainSight
 			// A fresh instance is created first, so a missing file yields all-zero figures. That
 			// state is then written out as the new file.
 			Instance = new PSStatistics();
+			Global.Statistics = Instance;
 			try
 			{
 				using (FileStream fs = new FileStream("Content/pss.bin", FileMode.Open))

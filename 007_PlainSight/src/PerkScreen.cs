@@ -346,7 +346,7 @@ namespace PlainSight
 
             m_positions[(int)ScreenElements.kBackground] = new Vector2(0.0f * m_screenResRatioX, 0.0f * m_screenResRatioY);
 
-            m_text = new WrappedText(ScreenManager.HudSmallFont, m_perkText["SEL"], new Vector2(0.0f, 0.0f), wordW, false, WrappedText.Alignment.Center);
+            m_text = new WrappedText(ScreenManager.HudSmallFont, m_perkText["SEL"], new Vector2(0.0f, 0.0f), wordW, false, WrappedText.Alignment.Centre);
 
             m_positions[(int)ScreenElements.kCollectedExpPoints] = new Vector2(310.0f * m_screenResRatioX, 535.0f * m_screenResRatioY);
             
@@ -585,7 +585,7 @@ namespace PlainSight
         {
             // Draw the cost
             Vector2 measure = ScreenManager.HudMedFont.MeasureString(cost);
-            ScreenManager.DrawOutlinedString(ScreenManager.HudMedFont, cost, new Vector2(m_positions[(int)ScreenElements.kCost].X - measure.X , m_positions[(int)ScreenElements.kCost].Y - measure.Y * 0.5f), Color.White, Color.TransparentBlack);
+            ScreenManager.DrawOutlinedString(ScreenManager.HudMedFont, cost, new Vector2(m_positions[(int)ScreenElements.kCost].X - measure.X , m_positions[(int)ScreenElements.kCost].Y - measure.Y * 0.5f), Color.White, Color.Transparent);
 
             // Wrap width scales with the horizontal ratio, so line breaks stay the same across
             // resolutions. A new WrappedText is built on each hover draw.
@@ -645,13 +645,13 @@ namespace PlainSight
             string perkPoints = perkSystem.GetPoints().ToString();
             // The point total is centred on the kCollectedExpPoints anchor.
             Vector2 measure = ScreenManager.HudFont.MeasureString(perkPoints);
-            ScreenManager.DrawOutlinedString(ScreenManager.HudFont, perkPoints, new Vector2(m_positions[(int)ScreenElements.kCollectedExpPoints].X - measure.X * 0.5f, m_positions[(int)ScreenElements.kCollectedExpPoints].Y - measure.Y * 0.5f), Color.White, Color.TransparentBlack);
+            ScreenManager.DrawOutlinedString(ScreenManager.HudFont, perkPoints, new Vector2(m_positions[(int)ScreenElements.kCollectedExpPoints].X - measure.X * 0.5f, m_positions[(int)ScreenElements.kCollectedExpPoints].Y - measure.Y * 0.5f), Color.White, Color.Transparent);
 
             // Draw SPACE TO EXIT
             string spaceText = m_perkText["EXIT"];
             measure = ScreenManager.HudFont.MeasureString(spaceText);
             // The exit text is centred horizontally only. Its top edge sits on the anchor's Y.
-            ScreenManager.DrawOutlinedString(ScreenManager.HudFont, spaceText, new Vector2(m_positions[(int)ScreenElements.kSpaceToExit].X - measure.X * 0.5f, m_positions[(int)ScreenElements.kSpaceToExit].Y), Color.White, Color.TransparentBlack);
+            ScreenManager.DrawOutlinedString(ScreenManager.HudFont, spaceText, new Vector2(m_positions[(int)ScreenElements.kSpaceToExit].X - measure.X * 0.5f, m_positions[(int)ScreenElements.kSpaceToExit].Y), Color.White, Color.Transparent);
         }
 
         public override void Draw3D()

@@ -1,9 +1,7 @@
 using FenmeNia;
-using FenmeNia.Input;
 using FenmeNia.Graphics;
 using FenmeNia.Graphics.UI;
 using FenmeNia.ScreenSystem;
-using FenmeNia.Utilities;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;

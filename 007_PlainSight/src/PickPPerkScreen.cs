@@ -6,7 +6,6 @@ using FenmeNia;
 using FenmeNia.ScreenSystem;
 using FenmeNia.Graphics.UI;
 using PlainSight;
-using FenmeNia.Networking;
 using Lidgren.Network;
 
 namespace PlainSight
@@ -534,7 +533,7 @@ namespace PlainSight
                           if (priceString != null)
                           {
                               var size = ScreenManager.HudFont.MeasureString(priceString);
-                              ScreenManager.DrawOutlinedString(ScreenManager.HudSmallFont, priceString, new Vector2(m_perkSlots[i].m_position.X , m_perkSlots[i].m_position.Y ), Color.White, Color.TransparentBlack);
+                              ScreenManager.DrawOutlinedString(ScreenManager.HudSmallFont, priceString, new Vector2(m_perkSlots[i].m_position.X , m_perkSlots[i].m_position.Y ), Color.White, Color.Transparent);
                           }
                       }
                     }                                      

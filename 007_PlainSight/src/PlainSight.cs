@@ -10,15 +10,12 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Microsoft.Xna.Framework.Storage;
 
 using FenmeNia;
 using FenmeNia.IO;
 using FenmeNia.ScreenSystem;
-using System.Drawing;
 using MasterServerCommon;
 using MasterServerClient;
-using System.Windows.Forms;
 #endregion
 
 namespace PlainSight
@@ -30,11 +27,10 @@ namespace PlainSight
     {
         public GraphicsDeviceManager graphics;
         ContentManager content;
-        static private Bitmap cur;
+        static private Texture2D cur;
 
         private ScreenManager manager;
-        private static IntPtr ptr;
-        private static Cursor c;
+        private static MouseCursor c;
 
         public void LoadConfigs()
         {
@@ -66,6 +62,8 @@ namespace PlainSight
             LoadConfigs();
 
             graphics = new GraphicsDeviceManager(this);
+            // The multiple-render-target path needs the HiDef profile.
+            if (GraphicsAdapter.DefaultAdapter.IsProfileSupported(GraphicsProfile.HiDef)) graphics.GraphicsProfile = GraphicsProfile.HiDef;
             graphics.IsFullScreen = Global.devData.fullScreen.active;
             PSConstants.SetRuleSetDescriptions(); // used from here.
             PSConstants.SetLevelDescriptions(); // used from here.
@@ -73,7 +71,6 @@ namespace PlainSight
             NetManager.Instance.GetMessageOfTheDay();
 
             SurfaceFormat format = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.Format;
-            int refreshRate = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.RefreshRate;
 
             // Populate display modes
             foreach (DisplayMode supported in GraphicsAdapter.DefaultAdapter.SupportedDisplayModes)
@@ -123,12 +120,6 @@ namespace PlainSight
             graphics.PreferredBackBufferHeight = Global.devData.currentResolution.Height;
             graphics.PreferMultiSampling = false; // this setting makes things look bad.
 
-            // The cursor and the mouse hook use Window.Handle, which already exists in the
-            // constructor before Initialize.
-            PlainSight.SetCursor(this);
-            Control win = Control.FromHandle(Window.Handle);
-            win.MouseMove += new MouseEventHandler(PlainSight_MouseMove);
-
             this.Exiting += PlainSight_Exiting;
 
             // The handler runs before each device creation or reset, including the ApplyChanges
@@ -149,7 +140,7 @@ namespace PlainSight
 
             manager = new ScreenManager(this);
             manager.ChangeDisplayNow += new EventHandler(SetDisplaySettings);
-            ScreenManager.textInput = new TextInput(Window.Handle);
+            ScreenManager.textInput = new TextInput(Window);
 
             Components.Add(manager);
 
@@ -176,27 +167,31 @@ namespace PlainSight
             if (cur == null)
             {
                 string curLoc = Path.GetFullPath("Content/Textures/UI/cursor.bmp");
-                // The bitmap is cached in a static field. Each call still creates a new icon
-                // handle and Cursor from it.
-                cur = new Bitmap(curLoc, true);
-                cur.MakeTransparent();
+                // The texture is cached in a static field. Each call still creates a new
+                // MouseCursor from it.
+                using (Stream s = File.OpenRead(curLoc)) cur = Texture2D.FromStream(game.GraphicsDevice, s);
+                // As Bitmap.MakeTransparent: the bottom-left pixel's colour becomes transparent.
+                Color[] px = new Color[cur.Width * cur.Height];
+                cur.GetData(px);
+                Color key = px[px.Length - cur.Width];
+                for (int i = 0; i < px.Length; i++) if (px[i] == key) px[i] = Color.Transparent;
+                cur.SetData(px);
             }
 
-            ptr = cur.GetHicon();
-            c = new Cursor(ptr);
+            // The hot spot is the centre, as it was for the icon handle made from the bitmap.
+            c = MouseCursor.FromTexture2D(cur, cur.Width / 2, cur.Height / 2);
 
-            Control.FromHandle(game.Window.Handle).Cursor = c;
+            Mouse.SetCursor(c);
             game.IsMouseVisible = true;
         }
 
         /// <summary>
         /// event method, which updates the mouse position
         /// </summary>
-        /// <param name="sender"></param>
         /// <param name="e"></param>
-        void PlainSight_MouseMove(object sender, MouseEventArgs e)
+        void PlainSight_MouseMove(MouseState e)
         {
-            // The position comes from the WinForms event, in client coordinates of the game
+            // The position comes from MonoGame's mouse state, in client coordinates of the game
             // window.
             FenmeNia.IO.InputState.mousePos.X = e.X;
             FenmeNia.IO.InputState.mousePos.Y = e.Y;
@@ -211,6 +206,8 @@ namespace PlainSight
         /// </summary>
         protected override void Initialize()
         {
+            // The cursor texture needs the graphics device, which exists from here on.
+            PlainSight.SetCursor(this);
             base.Initialize();
         }
 
@@ -238,6 +235,7 @@ namespace PlainSight
         /// <param name="gameTime">Provides a snapshot of timing values.</param>
         protected override void Update(GameTime gameTime)
         {
+            PlainSight_MouseMove(Mouse.GetState());
             //Get input state
             if (IsActive)
             {
@@ -267,7 +265,7 @@ namespace PlainSight
             // Nothing is drawn while the window is inactive.
             if (IsActive)
             {
-                graphics.GraphicsDevice.Clear(Microsoft.Xna.Framework.Graphics.Color.Black);
+                graphics.GraphicsDevice.Clear(Microsoft.Xna.Framework.Color.Black);
 
                 base.Draw(gameTime);
             }
@@ -293,12 +291,7 @@ namespace PlainSight
 
         private void graphics_PreparingDeviceSettings(object sender, PreparingDeviceSettingsEventArgs e)
         {
-            if (Global.devData.fullScreen.active)
-            {
-                // The stored refresh rate is applied only in full screen. Windowed mode uses the
-                // desktop rate.
-                e.GraphicsDeviceInformation.PresentationParameters.FullScreenRefreshRateInHz = Global.devData.currentResolution.RefreshRate;
-            }
+            // MonoGame has no refresh-rate setting: full screen runs at the desktop's rate.
             if (manager != null)
             {
                 manager.DisplayChanged();

@@ -2,7 +2,6 @@ using Microsoft.Xna.Framework;
 using FenmeNia.Collision;
 using FenmeNia.Entities.GameEntities;
 using FenmeNia.ScreenSystem;
-using Microsoft.Xna.Framework.Storage;
 
 namespace PlainSight
 {
@@ -15,7 +14,7 @@ namespace PlainSight
             PSCharacter player, int numberOfLoops, float elapsedTime)
         {
             //possible Collision if the player is still alive and not in a flying state
-            if (player.IsActive && !ActionStateHelper.Test(actions, ActionStates.FlyState))
+            if (player.IsActive && !ActionStateHelper.Test(actions, ActionStates.Dead))
             {
                 // Runs the world test again each time there is a collision, up to numberOfLoops
                 // times, so that the response to one contact can be checked against other
@@ -31,7 +30,7 @@ namespace PlainSight
                     if (!bCollided)
                     {
                         //no collision in the first iteration and no fall attack: indicate no collision
-                        if ((i == 0) && !ActionStateHelper.Test(actions, ActionStates.FallAttackState))
+                        if ((i == 0) && !ActionStateHelper.Test(actions, ActionStates.Slam))
                             contactMeshPart = -1;
                         break;
                     }
@@ -91,7 +90,7 @@ namespace PlainSight
             ref ActionStates actions, PSCharacter[] players, int playerID, float elapsedTime)
         {
             //can't collide if inactive
-            if (players[playerID].IsActive && !players[playerID].TestActionState(ActionStates.FlyState))
+            if (players[playerID].IsActive && !players[playerID].TestActionState(ActionStates.Dead))
             {
                 //test against all players
                 for (byte i = 0; i < players.Length; ++i)
@@ -100,7 +99,7 @@ namespace PlainSight
                     if (i != playerID)
                     {
                         //player hit other player directly
-                        if (players[i].IsActive && !players[i].TestActionState(ActionStates.FlyState))
+                        if (players[i].IsActive && !players[i].TestActionState(ActionStates.Dead))
                             BasicCollisionSystem.TestTargetWithSingleEntity(oldPos, oldVel, ref pos, ref velocity, ref rotation, ref actions,
                                                                         players[playerID], players[i], CollisionTypes.PlayerWithPlayer, elapsedTime);
                     }

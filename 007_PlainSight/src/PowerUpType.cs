@@ -1,7 +1,8 @@
 namespace PlainSight
 {
     /// <summary>
-    /// Powerup kinds. None has the last value, 7.
+    /// Powerup kinds. None is 7; Vacuum and VoidDome (the suck-bomb and void zones) only name HUD
+    /// icon slots.
     /// </summary>
     public enum PowerUpType
     {
@@ -13,5 +14,7 @@ namespace PlainSight
         Big = 5,
         Unlock = 6,
         None = 7,
+        Vacuum = 8,
+        VoidDome = 9,
     }
 }

@@ -139,7 +139,7 @@ namespace PlainSight
                     ServerFindNextPromotedPlayer();
    
                     NetBuffer msg = NetManager.Instance.Peer.CreateBuffer(3);
-                    msg.Write((byte)NetMessageID.RuleUpdate);
+                    msg.Write((byte)NetworkOperations.RuleUpdate);
                     msg.Write((byte)MessageTypes.NewRed);
                     // TeamMembers[0] is the single red player; every message and lookup in this
                     // ruleset treats index 0 as the monster.
@@ -223,7 +223,7 @@ namespace PlainSight
             if (NetManager.Instance.ActiveCharacters > 1)
             {
                 NetBuffer msg = NetManager.Instance.Peer.CreateBuffer(4);
-                msg.Write((byte)NetMessageID.RuleUpdate);
+                msg.Write((byte)NetworkOperations.RuleUpdate);
                 msg.Write((byte)MessageTypes.JoinedGame);
                 msg.Write(Teams[redID].TeamMembers[0]);
                 // Each joiner adds two lives to red, but never more than two per active character.
@@ -382,7 +382,7 @@ namespace PlainSight
                     attacker.AttackSuccess(victim, 0, false);
 
                     NetBuffer msg = NetManager.Instance.Peer.CreateBuffer(3);
-                    msg.Write((byte)NetMessageID.RuleUpdate);
+                    msg.Write((byte)NetworkOperations.RuleUpdate);
                     msg.Write((byte)MessageTypes.HitsLeftChange);
                     msg.Write(m_redHitsLeft);
 
@@ -398,7 +398,7 @@ namespace PlainSight
                     ServerRelegatePlayer(victim.PlayerIndex);
 
                     NetBuffer msg = NetManager.Instance.Peer.CreateBuffer(3);
-                    msg.Write((byte)NetMessageID.RuleUpdate);
+                    msg.Write((byte)NetworkOperations.RuleUpdate);
                     msg.Write((byte)MessageTypes.NewRed);
                     msg.Write(m_teams[redID].TeamMembers[0]);
 
@@ -537,7 +537,7 @@ namespace PlainSight
 
             // If the promoted player is mid-detonation, the flag stops that explosion's completion
             // from relegating them.
-            if ((CurrentGame.GameScreen.Characters[p].CurrentState.Actions & (PlayerActions.DetonateCharge | PlayerActions.Detonate)) != 0)
+            if ((CurrentGame.GameScreen.Characters[p].CurrentState.Actions & (ActionStates.DetonateCharge | ActionStates.Detonate)) != 0)
             {
                 m_newRedDetonating = true;
             }
@@ -593,7 +593,7 @@ namespace PlainSight
                     ServerRelegatePlayer(victim.PlayerIndex);
 
                     NetBuffer msg = NetManager.Instance.Peer.CreateBuffer(3);
-                    msg.Write((byte)NetMessageID.RuleUpdate);
+                    msg.Write((byte)NetworkOperations.RuleUpdate);
                     msg.Write((byte)MessageTypes.NewRed);
                     msg.Write(m_teams[redID].TeamMembers[0]);
 
@@ -638,7 +638,7 @@ namespace PlainSight
                     ServerRelegatePlayer(detonator.PlayerIndex);
 
                     NetBuffer msg = NetManager.Instance.Peer.CreateBuffer(3);
-                    msg.Write((byte)NetMessageID.RuleUpdate);
+                    msg.Write((byte)NetworkOperations.RuleUpdate);
                     msg.Write((byte)MessageTypes.NewRed);
                     msg.Write(m_teams[redID].TeamMembers[0]);
 
@@ -765,7 +765,7 @@ namespace PlainSight
             if (m_teams[redID].TeamMembers.Count > 0)
             {
                 // The hat is hidden while red is invisible or detonating.
-                if ((CurrentGame.GameScreen.Characters[m_teams[redID].TeamMembers[0]].CurrentState.Actions & (PlayerActions.Invisibility | PlayerActions.Detonate)) == 0)
+                if ((CurrentGame.GameScreen.Characters[m_teams[redID].TeamMembers[0]].CurrentState.Actions & (ActionStates.Dead | ActionStates.Detonate)) == 0)
                 {
                     m_botzillaHat.DrawBatched(ref effect, Vector4.One, false);
                 }

@@ -11,6 +11,7 @@ using Lidgren.Dynamics;
 using FenmeNia;
 using FenmeNia.IO;
 using FenmeNia.ScreenSystem;
+using MessageBox = FenmeNia.ScreenSystem.MessageBox;
 using FenmeNia.Graphics.UI;
 
 using System.Timers;
@@ -114,7 +115,7 @@ namespace PlainSight
             // outstanding at a time.
             timeOutTimer = new System.Timers.Timer(5000);
             timeOutTimer.Elapsed += new ElapsedEventHandler(TimeOutTimer_Elapsed);
-            acctServerEndpoint = new IPEndPoint(NetUtility.Resolve("203.0.113.10"), 24817);
+            acctServerEndpoint = new IPEndPoint(NetUtility.Resolve(PSConstants.accountIP), 24817);
 
         }
 
@@ -156,7 +157,7 @@ namespace PlainSight
             this.registerInfo = new TextObject(registerText["WELC_ACC"] + " \n \n ", new Rectangle((int)position.X, (int)position.Y, boxRegion.Width - 30 - 30/*paddingSides*/, 100), true);
             position.Y = registerInfo.Region.Bottom + 10;
             position.X = registerInfo.Region.Left + 20;
-            this.demoButton = new TriggerObject(registerText["MAKE_DEMO"], new Rectangle((int)position.X, (int)position.Y, buttonWidth, buttonHeight), ButtonTypes.Long);
+            this.demoButton = new TriggerObject(registerText["MAKE_DEMO"], new Rectangle((int)position.X, (int)position.Y, buttonWidth, buttonHeight), ButtonTypes.Normal);
             this.demoButton.triggerFired += new EventHandler(this.CreateDemo);
 
             position.Y = demoButton.Region.Bottom + ScreenManager.TextFont.LineSpacing;
@@ -164,7 +165,7 @@ namespace PlainSight
             this.registerInfo2 = new TextObject(registerText["REG_2"], new Rectangle((int)position.X, (int)position.Y, boxRegion.Width - 30 - 30/*paddingSides*/, 100), true);
             position.Y = registerInfo2.Region.Bottom + 10;
             position.X = registerInfo2.Region.Left + 20;
-            this.fullButton = new TriggerObject(registerText["REG_FULL"], new Rectangle((int)position.X, (int)position.Y, buttonWidth, buttonHeight), ButtonTypes.Long);
+            this.fullButton = new TriggerObject(registerText["REG_FULL"], new Rectangle((int)position.X, (int)position.Y, buttonWidth, buttonHeight), ButtonTypes.Normal);
             this.fullButton.triggerFired += new EventHandler(this.RegisterGame);
 
             //serial page
@@ -175,14 +176,14 @@ namespace PlainSight
             int textWidth = (int)ScreenManager.ButtonFont.MeasureString("0000000").X * 4;
             int labelWidth = (int)ScreenManager.ButtonFont.MeasureString("l.").X;
 
-            this.serial1 = new TextEntryObject(serialText1, position, textWidth, false, true, InputType.Letters, TextEntryObject.TitlePosition.Above, labelWidth);
+            this.serial1 = new TextEntryObject(serialText1, position, textWidth, false, true, InputType.AlphabeticOnly, TextEntryObject.TitlePosition.Above, labelWidth);
 
             //button ok
             this.ResetUIPosition(Global.m_UIText["OK"]);
 
             position.Y = serial1.Region.Bottom + 10;
             position.X += 20;
-            this.OKButtonSerial = new TriggerObject(Global.m_UIText["OK"], new Rectangle((int)position.X, (int)position.Y, buttonWidth, buttonHeight), ButtonTypes.Long);
+            this.OKButtonSerial = new TriggerObject(Global.m_UIText["OK"], new Rectangle((int)position.X, (int)position.Y, buttonWidth, buttonHeight), ButtonTypes.Normal);
             this.OKButtonSerial.triggerFired += new EventHandler(this.SerialEntered);
 
             position.Y = OKButtonSerial.Region.Bottom + ScreenManager.TextFont.LineSpacing;
@@ -198,7 +199,7 @@ namespace PlainSight
             //button ok
             position.Y = username.Region.Bottom + 10;
             position.X += 20;
-            this.OKButtonUsername = new TriggerObject(Global.m_UIText["OK"], new Rectangle((int)position.X, (int)position.Y, buttonWidth, buttonHeight), ButtonTypes.Long);
+            this.OKButtonUsername = new TriggerObject(Global.m_UIText["OK"], new Rectangle((int)position.X, (int)position.Y, buttonWidth, buttonHeight), ButtonTypes.Normal);
             this.OKButtonUsername.triggerFired += new EventHandler(this.UsernameEntered);
 
             position.Y = OKButtonUsername.Region.Bottom + ScreenManager.TextFont.LineSpacing;
@@ -212,12 +213,12 @@ namespace PlainSight
             this.passwordInfo1 = new TextObject(registerText["REG_7"] + " \n \n " + registerText["REG_8"], new Rectangle((int)position.X, (int)position.Y, boxRegion.Width - 30 - 30/*paddingSides*/, 100), true);
             this.passwordInfo2 = new TextObject(registerText["REG_9"] + " \n \n " + registerText["REG_10"], new Rectangle((int)position.X, (int)position.Y, boxRegion.Width - 30 - 30/*paddingSides*/, 100), true);
             position.Y = passwordInfo2.Region.Bottom + ScreenManager.TextFont.LineSpacing;
-            this.password = new TextEntryObject(passwordText, position, boxRegion.Width / 3, false, true, InputType.Letters, TextEntryObject.TitlePosition.Above);
+            this.password = new TextEntryObject(passwordText, position, boxRegion.Width / 3, false, true, InputType.AlphabeticOnly, TextEntryObject.TitlePosition.Above);
 
             // The confirm field is right-aligned with the info text, on the same row as the
             // password field.
             position.X = passwordInfo2.Region.Right - password.Region.Width;
-            this.passwordConfirm = new TextEntryObject(passwordConfirmText, position, boxRegion.Width / 3, false, true, InputType.Letters, TextEntryObject.TitlePosition.Above);
+            this.passwordConfirm = new TextEntryObject(passwordConfirmText, position, boxRegion.Width / 3, false, true, InputType.AlphabeticOnly, TextEntryObject.TitlePosition.Above);
 
             position.X = boxRegion.Left + (boxRegion.Width - 60) / 2;
             this.passwordInfo3 = new TextObject(Global.m_UIText["LostPassword"], new Rectangle((int)position.X, (int)position.Y, (boxRegion.Width - 60) / 2, 100), true);
@@ -227,7 +228,7 @@ namespace PlainSight
             // startPos.X + 30 is the left padding used by ResetUIPosition, and the extra 20
             // indents the button to match the other OK buttons.
             position.X = startPos.X + 30 + 20;
-            this.OKButtonPassword = new TriggerObject(Global.m_UIText["OK"], new Rectangle((int)position.X, (int)position.Y, buttonWidth, buttonHeight), ButtonTypes.Long);
+            this.OKButtonPassword = new TriggerObject(Global.m_UIText["OK"], new Rectangle((int)position.X, (int)position.Y, buttonWidth, buttonHeight), ButtonTypes.Normal);
             this.OKButtonPassword.triggerFired += new EventHandler(this.PasswordEntered);
 
 
@@ -243,7 +244,7 @@ namespace PlainSight
 
             position.Y = email.Region.Bottom + 10;
             position.X = startPos.X + 30 + 20;
-            this.OKButtonEmail = new TriggerObject(Global.m_UIText["OK"], new Rectangle((int)position.X, (int)position.Y, buttonWidth, buttonHeight), ButtonTypes.Long);
+            this.OKButtonEmail = new TriggerObject(Global.m_UIText["OK"], new Rectangle((int)position.X, (int)position.Y, buttonWidth, buttonHeight), ButtonTypes.Normal);
             this.OKButtonEmail.triggerFired += new EventHandler(this.EmailEntered);
 
             //back button
@@ -252,7 +253,7 @@ namespace PlainSight
             // page.
             position.Y = boxRegion.Bottom;
             position.Y += ScreenManager.TextFont.LineSpacing;
-            this.backButton = new TriggerObject(Global.m_UIText["Back"], position, ButtonTypes.Long);
+            this.backButton = new TriggerObject(Global.m_UIText["Back"], position, ButtonTypes.Normal);
             this.backButton.triggerFired += new EventHandler(this.Back);
 
 

@@ -1,7 +1,8 @@
 namespace PlainSight
 {
     /// <summary>
-    /// Game modes. Tutorial is numbered after Total.
+    /// Game modes. Tutorial is numbered after Total; Survival and Kamikaze are tested by
+    /// PSServerCharacter but no menu or server setting chooses them.
     /// </summary>
     public enum RuleSetTypes
     {
@@ -13,5 +14,7 @@ namespace PlainSight
         CTF = 5,
         Total = 6,
         Tutorial = 7,
+        Survival = 8,
+        Kamikaze = 9,
     }
 }

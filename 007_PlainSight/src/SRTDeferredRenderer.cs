@@ -6,6 +6,7 @@ using FenmeNia;
 using FenmeNia.Graphics;
 using FenmeNia.Entities.GameEntities;
 using FenmeNia.Entities;
+using ScreenSystem = FenmeNia.ScreenSystem;
 
 namespace PlainSight
 {
@@ -40,6 +41,7 @@ namespace PlainSight
         private Texture2D orangeLaser;
         private Texture2D whiteLaser;
         private VertexDeclaration laserVertDeclaration;
+        private static readonly BlendState lightBlend = new BlendState { ColorSourceBlend = Blend.One, ColorDestinationBlend = Blend.One, AlphaSourceBlend = Blend.One, AlphaDestinationBlend = Blend.One };
 
         #endregion
         #region Construction
@@ -107,27 +109,27 @@ namespace PlainSight
             mainRenderTargets[0] = new RenderTarget2D(ScreenSystem.ScreenManager.GraphicsDevice,
                 ScreenSystem.ScreenManager.GraphicsDevice.PresentationParameters.BackBufferWidth,
                 ScreenSystem.ScreenManager.GraphicsDevice.PresentationParameters.BackBufferHeight,
-                1,      // Number of MIP maps to generate
-                Global.devData.gfxQuality.active ? SurfaceFormat.HalfVector4 : SurfaceFormat.Color);       // Preferred surface format
+                false,  // No MIP maps
+                Global.devData.gfxQuality.active ? SurfaceFormat.HalfVector4 : SurfaceFormat.Color, DepthFormat.Depth24);       // Preferred surface format
 
             mainRenderTargets[1] = new RenderTarget2D(ScreenSystem.ScreenManager.GraphicsDevice,
                 ScreenSystem.ScreenManager.GraphicsDevice.PresentationParameters.BackBufferWidth,
                 ScreenSystem.ScreenManager.GraphicsDevice.PresentationParameters.BackBufferHeight,
-                1,      // Number of MIP maps to generate
-                Global.devData.gfxQuality.active ? SurfaceFormat.HalfVector4 : SurfaceFormat.Color); // Preferred surface format
+                false,  // No MIP maps
+                Global.devData.gfxQuality.active ? SurfaceFormat.HalfVector4 : SurfaceFormat.Color, DepthFormat.Depth24, 0, RenderTargetUsage.PreserveContents); // Preferred surface format
 
             mainRenderTargets[2] = new RenderTarget2D(ScreenSystem.ScreenManager.GraphicsDevice,
                 ScreenSystem.ScreenManager.GraphicsDevice.PresentationParameters.BackBufferWidth,
                 ScreenSystem.ScreenManager.GraphicsDevice.PresentationParameters.BackBufferHeight,
-                1,      // Number of MIP maps to generate
-                Global.devData.gfxQuality.active ? SurfaceFormat.HalfVector4 : SurfaceFormat.Color);       // Preferred surface format
+                false,  // No MIP maps
+                Global.devData.gfxQuality.active ? SurfaceFormat.HalfVector4 : SurfaceFormat.Color, DepthFormat.Depth24, 0, RenderTargetUsage.PreserveContents);       // Preferred surface format
             
             // Intermediate render targets for post process effects
             sceneRenderTarget = new RenderTarget2D(ScreenSystem.ScreenManager.GraphicsDevice,
                 ScreenSystem.ScreenManager.GraphicsDevice.PresentationParameters.BackBufferWidth,
                 ScreenSystem.ScreenManager.GraphicsDevice.PresentationParameters.BackBufferHeight,
-                1,      // Number of MIP maps to generate
-                Global.devData.gfxQuality.active ? SurfaceFormat.HalfVector4 : SurfaceFormat.Color); // Preferred surface format
+                false,  // No MIP maps
+                Global.devData.gfxQuality.active ? SurfaceFormat.HalfVector4 : SurfaceFormat.Color, DepthFormat.Depth24); // Preferred surface format
 
             // calculate half-pixel for effect files
             halfPixel.X = 0.5f / ScreenSystem.ScreenManager.GraphicsDevice.PresentationParameters.BackBufferWidth;
@@ -185,7 +187,7 @@ namespace PlainSight
             edgeEnhance = content.Load<Effect>("Effects/MRT_EdgeEnhance_PP");
 
             // Debug stuff
-            basicEffect = new BasicEffect(ScreenSystem.ScreenManager.GraphicsDevice, null);
+            basicEffect = new BasicEffect(ScreenSystem.ScreenManager.GraphicsDevice);
             basicEffect.Alpha = 1.0f;
             basicEffect.AmbientLightColor = new Vector3(0.75f, 0.75f, 0.75f);
             basicEffect.VertexColorEnabled = true;
@@ -238,7 +240,7 @@ namespace PlainSight
             orangeLaser = content.Load<Texture2D>("Textures/laser_orange");
             whiteLaser = content.Load<Texture2D>("Textures/laser_white");
 
-            laserVertDeclaration = new VertexDeclaration(ScreenSystem.ScreenManager.GraphicsDevice, VertexPositionColorTexture.VertexElements);
+            laserVertDeclaration = new VertexDeclaration(VertexPositionColorTexture.VertexDeclaration.GetVertexElements());
         }
 
         private void UnloadTextures()
@@ -281,16 +283,16 @@ namespace PlainSight
             ResolveGBuffer();
 
             // Send color, normal, depth maps into the graphics card ...
-            depthMapParameter.SetValue(mainRenderTargets[0].GetTexture());
-            normalMapParameter.SetValue(mainRenderTargets[1].GetTexture());
-            colourMapParameter.SetValue(mainRenderTargets[2].GetTexture());
+            depthMapParameter.SetValue(mainRenderTargets[0]);
+            normalMapParameter.SetValue(mainRenderTargets[1]);
+            colourMapParameter.SetValue(mainRenderTargets[2]);
 
             // Lighting is screen-space, so depth writes stay off and the scene's depth buffer is
             // kept for the sky draw.
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.DepthBufferWriteEnable = false;
+            ScreenSystem.ScreenManager.GraphicsDevice.DepthStencilState = DepthStencilState.DepthRead;
             // Lighting passes add into this target, so it has to start from transparent black each
             // frame.
-            ScreenSystem.ScreenManager.GraphicsDevice.Clear(ClearOptions.Target, Color.TransparentBlack, 0.0f, 0);
+            ScreenSystem.ScreenManager.GraphicsDevice.Clear(ClearOptions.Target, Color.Transparent, 0.0f, 0);
 
             DrawDirectionalLight();
             DrawPointLights();
@@ -305,17 +307,18 @@ namespace PlainSight
         /// </summary>
         public void BatchDraw()
         {
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.DepthBufferEnable = true;
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.DepthBufferWriteEnable = true;
+            ScreenSystem.ScreenManager.GraphicsDevice.DepthStencilState = DepthStencilState.Default;
             BatchDrawSceneWithEffect(0);
             BatchDrawCharactersWithEffect(0);
 
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.DepthBufferWriteEnable = false;
-            ScreenSystem.ScreenManager.GraphicsDevice.SetRenderTarget(0, mainRenderTargets[1]);
+            // Each target has its own depth buffer here, so passes 1 and 2 rebuild depth in theirs.
+            ScreenSystem.ScreenManager.GraphicsDevice.SetRenderTarget(mainRenderTargets[1]);
+            ScreenSystem.ScreenManager.GraphicsDevice.Clear(ClearOptions.DepthBuffer, Color.Transparent, 1.0f, 0);
             BatchDrawSceneWithEffect(1);
             BatchDrawCharactersWithEffect(1);
 
-            ScreenSystem.ScreenManager.GraphicsDevice.SetRenderTarget(0, mainRenderTargets[2]);
+            ScreenSystem.ScreenManager.GraphicsDevice.SetRenderTarget(mainRenderTargets[2]);
+            ScreenSystem.ScreenManager.GraphicsDevice.Clear(ClearOptions.DepthBuffer, Color.Transparent, 1.0f, 0);
             BatchDrawSceneWithEffect(2);
             BatchDrawCharactersWithEffect(2);
         }
@@ -347,49 +350,46 @@ namespace PlainSight
         private void ClearGBuffer()
         {
             //-- Settings
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.AlphaBlendEnable = false;
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.AlphaTestEnable = false;
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.StencilEnable = false;
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.ColorWriteChannels = ColorWriteChannels.All;
+            ScreenSystem.ScreenManager.GraphicsDevice.BlendState = BlendState.Opaque;
+            ScreenSystem.ScreenManager.GraphicsDevice.DepthStencilState = DepthStencilState.None;
             // Counter-clockwise culling is the state the G-buffer passes expect; DrawPointLights
             // changes it and puts it back.
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.CullMode = CullMode.CullCounterClockwiseFace;
+            ScreenSystem.ScreenManager.GraphicsDevice.RasterizerState = RasterizerState.CullCounterClockwise;
 
             //-- Clearing Passes
             clearBufferEffect.CurrentTechnique = clearBufferEffect.Techniques["NormalClear"];
-            ScreenSystem.ScreenManager.GraphicsDevice.SetRenderTarget(0, mainRenderTargets[1]);
+            ScreenSystem.ScreenManager.GraphicsDevice.SetRenderTarget(mainRenderTargets[1]);
             QuadRenderer.DrawScreenAligned(ScreenSystem.ScreenManager.GraphicsDevice, ref clearBufferEffect, -Vector2.One, Vector2.One);
 
             clearBufferEffect.CurrentTechnique = clearBufferEffect.Techniques["ColorClear"];
-            ScreenSystem.ScreenManager.GraphicsDevice.SetRenderTarget(0, mainRenderTargets[2]);
+            ScreenSystem.ScreenManager.GraphicsDevice.SetRenderTarget(mainRenderTargets[2]);
             QuadRenderer.DrawScreenAligned(ScreenSystem.ScreenManager.GraphicsDevice, ref clearBufferEffect, -Vector2.One, Vector2.One);
 
             clearBufferEffect.CurrentTechnique = clearBufferEffect.Techniques["DepthClear"];
-            ScreenSystem.ScreenManager.GraphicsDevice.SetRenderTarget(0, mainRenderTargets[0]);
+            ScreenSystem.ScreenManager.GraphicsDevice.SetRenderTarget(mainRenderTargets[0]);
             QuadRenderer.DrawScreenAligned(ScreenSystem.ScreenManager.GraphicsDevice, ref clearBufferEffect, -Vector2.One, Vector2.One);
         }
 
         private void ResolveGBuffer()
         {
-            ScreenSystem.ScreenManager.GraphicsDevice.SetRenderTarget(0, sceneRenderTarget);
+            ScreenSystem.ScreenManager.GraphicsDevice.SetRenderTarget(sceneRenderTarget);
         }
 
         public void SetColourMap()
         {
-            colourMapParameter.SetValue(mainRenderTargets[2].GetTexture());
+            colourMapParameter.SetValue(mainRenderTargets[2]);
         }
 
         public void DrawColourMap()
         {
-            ScreenSystem.ScreenManager.SpriteBatch.Begin(SpriteBlendMode.None);
-            ScreenSystem.ScreenManager.SpriteBatch.Draw(mainRenderTargets[2].GetTexture(), Vector2.Zero, Color.White);
+            ScreenSystem.ScreenManager.SpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.Opaque);
+            ScreenSystem.ScreenManager.SpriteBatch.Draw(mainRenderTargets[2], Vector2.Zero, Color.White);
             ScreenSystem.ScreenManager.SpriteBatch.End();
         }
 
         private void DrawScene()
         {
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.DepthBufferEnable = true;
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.DepthBufferWriteEnable = true;
+            ScreenSystem.ScreenManager.GraphicsDevice.DepthStencilState = DepthStencilState.Default;
 
             GameplayScreen.Instance.Camera.DrawSceneAmbient();
 
@@ -404,7 +404,7 @@ namespace PlainSight
             // Draw Characters as a Batch (Objects drawn at the front are occluded)
             for (byte c = 0; c < GameplayScreen.Instance.Characters.Length; c++)
             {
-                if (GameplayScreen.Instance.Characters[c].IsActive && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.WaitingForSpawn) && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.Exploding))
+                if (GameplayScreen.Instance.Characters[c].IsActive && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.Dead) && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.Detonate))
                     GameplayScreen.Instance.Characters[c].DrawAttachables();
             }
         }
@@ -416,8 +416,7 @@ namespace PlainSight
         private void BatchDrawSceneWithEffect(int passNo)
         {
             levelEffect.CurrentTechnique = levelEffect.Techniques["Phong"];
-            levelEffect.Begin();
-            levelEffect.CurrentTechnique.Passes[passNo].Begin();
+            levelEffect.CurrentTechnique.Passes[passNo].Apply();
 
             Level.Instance.BatchDrawAmbient(ref levelEffect, GameplayScreen.Instance.Camera);
             RobotPieceController.Draw(ref levelEffect);
@@ -435,7 +434,7 @@ namespace PlainSight
 
                 for (byte c = 0; c < GameplayScreen.Instance.Characters.Length; c++)
                 {
-                    if (GameplayScreen.Instance.Characters[c].IsActive && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.WaitingForSpawn) && GameplayScreen.Instance.Characters[c].IsBeingJammed())
+                    if (GameplayScreen.Instance.Characters[c].IsActive && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.Dead) && GameplayScreen.Instance.Characters[c].IsBeingJammed())
                         GameplayScreen.Instance.Characters[c].DrawConfusedStars(ref levelEffect);
                 }
             }
@@ -444,7 +443,7 @@ namespace PlainSight
             // set is drawn before any of their second set.
             for (byte c = 0; c < GameplayScreen.Instance.Characters.Length; c++)
             {
-                if (GameplayScreen.Instance.Characters[c].IsActive && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.WaitingForSpawn) && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.Exploding))
+                if (GameplayScreen.Instance.Characters[c].IsActive && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.Dead) && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.Detonate))
                 {
                     GameplayScreen.Instance.Characters[c].BatchDrawAttachables(ref levelEffect, false);
                 }
@@ -452,21 +451,18 @@ namespace PlainSight
 
             for (byte c = 0; c < GameplayScreen.Instance.Characters.Length; c++)
             {
-                if (GameplayScreen.Instance.Characters[c].IsActive && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.WaitingForSpawn) && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.Exploding))
+                if (GameplayScreen.Instance.Characters[c].IsActive && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.Dead) && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.Detonate))
                 {
                     GameplayScreen.Instance.Characters[c].BatchDrawAttachables(ref levelEffect, true);
                 }
             }
-
-            levelEffect.CurrentTechnique.Passes[passNo].End();
-            levelEffect.End();
         }
 
         private void DrawCharacters()
         {
             for (byte c = 0; c < GameplayScreen.Instance.Characters.Length; c++)
             {
-                if (GameplayScreen.Instance.Characters[c].IsActive && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.WaitingForSpawn) && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.Exploding))
+                if (GameplayScreen.Instance.Characters[c].IsActive && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.Dead) && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.Detonate))
                     GameplayScreen.Instance.Characters[c].DrawAmbient();
             }
         }
@@ -478,8 +474,7 @@ namespace PlainSight
         private void BatchDrawCharactersWithEffect(int passNo)
         {
             characterEffect.CurrentTechnique = characterEffect.Techniques["Phong"];
-            characterEffect.Begin();
-            characterEffect.CurrentTechnique.Passes[passNo].Begin();
+            characterEffect.CurrentTechnique.Passes[passNo].Apply();
                 
             // Color Mapping
             EffectParameterManager.SetParameter(ref characterEffect, EffectParameterName.DiffuseTexture, ref characterDiffuseMap);
@@ -487,19 +482,16 @@ namespace PlainSight
             // Draw Characters as a Batch (Objects drawn at the front are occluded)
             for (byte c = 0; c < GameplayScreen.Instance.Characters.Length; c++)
             {
-                if (GameplayScreen.Instance.Characters[c].IsActive && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.WaitingForSpawn) && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.Exploding))
+                if (GameplayScreen.Instance.Characters[c].IsActive && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.Dead) && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.Detonate))
                     GameplayScreen.Instance.Characters[c].BatchDrawAmbient(ref characterEffect, false);
             }
 
             EffectParameterManager.SetParameter(ref characterEffect, EffectParameterName.DiffuseTexture, ref characterEmissiveMap);
             for (byte c = 0; c < GameplayScreen.Instance.Characters.Length; c++)
             {
-                if (GameplayScreen.Instance.Characters[c].IsActive && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.WaitingForSpawn) && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.Exploding))
+                if (GameplayScreen.Instance.Characters[c].IsActive && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.Dead) && !GameplayScreen.Instance.Characters[c].TestActionState(ActionStates.Detonate))
                     GameplayScreen.Instance.Characters[c].BatchDrawAmbient(ref characterEffect, true);
             }
-            
-            characterEffect.CurrentTechnique.Passes[passNo].End();
-            characterEffect.End();
         }
 
         #endregion
@@ -517,50 +509,40 @@ namespace PlainSight
         private void DrawPointLights()
         {
             // RenderState
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.AlphaBlendEnable = true;
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.AlphaBlendOperation = BlendFunction.Add;
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.SourceBlend = Blend.One;
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.DestinationBlend = Blend.One;
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.SeparateAlphaBlendEnabled = false;
+            ScreenSystem.ScreenManager.GraphicsDevice.BlendState = lightBlend;
 
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.DepthBufferEnable = false;
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.DepthBufferWriteEnable = false;
+            ScreenSystem.ScreenManager.GraphicsDevice.DepthStencilState = DepthStencilState.None;
             // Clockwise culling draws the light volumes' back faces so a light still shows when
             // the camera is inside it.
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.CullMode = CullMode.CullClockwiseFace;
+            ScreenSystem.ScreenManager.GraphicsDevice.RasterizerState = RasterizerState.CullClockwise;
 
             // Effect pass
-            pointLightEffect.Begin();
-            pointLightEffect.CurrentTechnique.Passes[0].Begin();
+            pointLightEffect.CurrentTechnique.Passes[0].Apply();
                 // Lights are drawn for characters waiting neither to spawn; exploding characters
                 // still emit light, unlike in the geometry passes.
                 for (int p = GameplayScreen.Instance.Characters.Length - 1; p >= 0; p--)
                 {
-                    if (GameplayScreen.Instance.Characters[p].IsActive && !GameplayScreen.Instance.Characters[p].TestActionState(ActionStates.WaitingForSpawn))
+                    if (GameplayScreen.Instance.Characters[p].IsActive && !GameplayScreen.Instance.Characters[p].TestActionState(ActionStates.Dead))
                         GameplayScreen.Instance.Characters[p].Light.Draw(ScreenSystem.ScreenManager.GraphicsDevice, ref pointLightEffect, GameplayScreen.Instance.Camera);
                 }
-            pointLightEffect.CurrentTechnique.Passes[0].End();
-            pointLightEffect.End();
 
             // Restores the states the G-buffer passes rely on; blend factors stay One/One until
             // changed again.
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.CullMode = CullMode.CullCounterClockwiseFace;
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.DepthBufferEnable = true;
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.AlphaBlendEnable = false;
+            ScreenSystem.ScreenManager.GraphicsDevice.RasterizerState = RasterizerState.CullCounterClockwise;
+            ScreenSystem.ScreenManager.GraphicsDevice.DepthStencilState = DepthStencilState.DepthRead;
+            ScreenSystem.ScreenManager.GraphicsDevice.BlendState = BlendState.Opaque;
         }
 
         private void DrawDropShadows()
         {
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.SourceBlend = Blend.SourceAlpha;
-            ScreenSystem.ScreenManager.GraphicsDevice.RenderState.DestinationBlend = Blend.InverseSourceAlpha;
+            ScreenSystem.ScreenManager.GraphicsDevice.BlendState = BlendState.NonPremultiplied;
 
-            shadowEffect.Begin();
-            shadowEffect.CurrentTechnique.Passes[0].Begin();
+            shadowEffect.CurrentTechnique.Passes[0].Apply();
             shadowEffect.Parameters["InvertView"].SetValue(Matrix.Invert(GameplayScreen.Instance.Camera.View));
 
             for (int p = GameplayScreen.Instance.Characters.Length - 1; p >= 0; p--)
             {
-                if (GameplayScreen.Instance.Characters[p].IsActive && !GameplayScreen.Instance.Characters[p].TestActionState(ActionStates.WaitingForSpawn))
+                if (GameplayScreen.Instance.Characters[p].IsActive && !GameplayScreen.Instance.Characters[p].TestActionState(ActionStates.Dead))
                 {
                     shadowEffect.Parameters["scale"].SetValue(GameplayScreen.Instance.Characters[p].Scale * 0.5f);
                     // The unit cuboid is stretched 50 times along Y into a tall column under the
@@ -568,9 +550,6 @@ namespace PlainSight
                     Cuboid.Draw(ScreenSystem.ScreenManager.GraphicsDevice, ref shadowEffect, Matrix.CreateScale(new Vector3(1, 50, 1)) * GameplayScreen.Instance.Characters[p].CurrentWorld);
                 }
             }
-
-            shadowEffect.CurrentTechnique.Passes[0].End();
-            shadowEffect.End();
         }
 
         /// <summary>
@@ -579,8 +558,8 @@ namespace PlainSight
         /// </summary>
         private void DrawEdgeEnhancement()
         {
-            ScreenSystem.ScreenManager.GraphicsDevice.SetRenderTarget(0, mainRenderTargets[2]);
-            colourMapParameter.SetValue(sceneRenderTarget.GetTexture());
+            ScreenSystem.ScreenManager.GraphicsDevice.SetRenderTarget(mainRenderTargets[2]);
+            colourMapParameter.SetValue(sceneRenderTarget);
             QuadRenderer.DrawFullscreen(ScreenSystem.ScreenManager.GraphicsDevice, ref edgeEnhance);
         }
 

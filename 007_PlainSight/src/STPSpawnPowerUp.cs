@@ -1,28 +1,14 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Net;
-using Microsoft.Xna.Framework.Storage;
 
 using FenmeNia;
 using FenmeNia.Physics;
 using FenmeNia.Entities;
 using FenmeNia.Entities.GameEntities;
-using FenmeNia.Entities.GameEntities.Blocks;
-using FenmeNia.Entities.PhysicsEntities;
-using FenmeNia.Entities.PhysicsEntities.DebrisBits;
-using FenmeNia.Entities.PhysicsEntities.PowerUps;
-using FenmeNia.Entities.PhysicsEntities.Projectiles;
-using FenmeNia.Entities.PhysicsEntities.Projectiles.Weapons;
-using FenmeNia.Interface.HUD;
-using FenmeNia.Screens;
-using FenmeNia.Screens.Scenarios.ShootingRange;
 using FenmeNia.ScreenSystem;
-using FenmeNia.Settings;
-using R3D;
 
 namespace PlainSight
 {

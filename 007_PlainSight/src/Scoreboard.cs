@@ -2,6 +2,7 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
+using FenmeNia.Entities.GameEntities;
 
 namespace PlainSight
 {
@@ -193,7 +194,7 @@ namespace PlainSight
             }
 
             // Exploding takes precedence over Alive or Dead, since it is checked last.
-            if ((player.CurrentState.Actions & CharacterActions.kExplode) != 0 || (player.CurrentState.Actions & CharacterActions.kDetonate) != 0)
+            if ((player.CurrentState.Actions & ActionStates.Detonate) != 0 || (player.CurrentState.Actions & ActionStates.DetonateCharge) != 0)
             {
                 status = FenmeNia.Global.m_UIText["Exploding"];
             }

@@ -3,7 +3,6 @@ using AdvancedModelSystem;
 using Microsoft.Xna.Framework;
 using FenmeNia.Entities.GameEntities;
 using FenmeNia.Entities;
-using FenmeNia.UserData;
 
 namespace PlainSight
 {

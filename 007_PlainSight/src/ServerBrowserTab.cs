@@ -152,7 +152,7 @@ namespace PlainSight
             gridRect = new Rectangle((int)gridPosition.X, (int)gridPosition.Y,
                 width,
                 (int)ScreenManager.TextFont.MeasureString(Global.m_UIText["Latency"]).Y);
-            columns[(int)ColumnTypes.kLatency] = new TriggerObject(Global.m_UIText["Latency"], gridRect, FenmeNia.Graphics.UI.ButtonTypes.kText);
+            columns[(int)ColumnTypes.kLatency] = new TriggerObject(Global.m_UIText["Latency"], gridRect, FenmeNia.Graphics.UI.ButtonTypes.None);
             columns[(int)ColumnTypes.kLatency].triggerFired += new EventHandler(LatencySort);
             // Player Count
             width = (int)(region.Width * m_columnScreenPercentage[(int)ColumnTypes.kPlayerCount]);
@@ -162,7 +162,7 @@ namespace PlainSight
             gridRect = new Rectangle((int)gridPosition.X, (int)gridPosition.Y,
                 width,
                 (int)ScreenManager.TextFont.MeasureString(Global.m_UIText["Players"]).Y);
-            columns[(int)ColumnTypes.kPlayerCount] = new TriggerObject(Global.m_UIText["Players"] + " (Bots)", gridRect, FenmeNia.Graphics.UI.ButtonTypes.kText);
+            columns[(int)ColumnTypes.kPlayerCount] = new TriggerObject(Global.m_UIText["Players"] + " (Bots)", gridRect, FenmeNia.Graphics.UI.ButtonTypes.None);
             columns[(int)ColumnTypes.kPlayerCount].triggerFired += new EventHandler(PlayersSort);
             // Map Name
             width = (int)(region.Width * m_columnScreenPercentage[(int)ColumnTypes.kMapName]);
@@ -170,7 +170,7 @@ namespace PlainSight
             gridRect = new Rectangle((int)gridPosition.X, (int)gridPosition.Y,
                 width,
                 (int)ScreenManager.TextFont.MeasureString(Global.m_UIText["CurrentMap"]).Y);
-            columns[(int)ColumnTypes.kMapName] = new TriggerObject(Global.m_UIText["CurrentMap"], gridRect, FenmeNia.Graphics.UI.ButtonTypes.kText);
+            columns[(int)ColumnTypes.kMapName] = new TriggerObject(Global.m_UIText["CurrentMap"], gridRect, FenmeNia.Graphics.UI.ButtonTypes.None);
             columns[(int)ColumnTypes.kMapName].triggerFired += new EventHandler(MapNameSort);
 
             // Game type
@@ -181,7 +181,7 @@ namespace PlainSight
             gridRect = new Rectangle((int)gridPosition.X, (int)gridPosition.Y,
                 (int)(columns[(int)ColumnTypes.kMapName].Region.Left - gridPosition.X),
                 (int)ScreenManager.TextFont.MeasureString(Global.m_UIText["GameTypes"]).Y);
-            columns[(int)ColumnTypes.kGameType] = new TriggerObject(Global.m_UIText["GameTypes"], gridRect, FenmeNia.Graphics.UI.ButtonTypes.kText);
+            columns[(int)ColumnTypes.kGameType] = new TriggerObject(Global.m_UIText["GameTypes"], gridRect, FenmeNia.Graphics.UI.ButtonTypes.None);
             columns[(int)ColumnTypes.kGameType].triggerFired += new EventHandler(GameTypeSort);
 
             // The 40 pixels taken off make room for the left margin; the width again runs up to
@@ -191,7 +191,7 @@ namespace PlainSight
             gridRect = new Rectangle((int)gridPosition.X, (int)gridPosition.Y,
                 (int)(columns[(int)ColumnTypes.kGameType].Region.Left - gridPosition.X),
                 (int)ScreenManager.TextFont.MeasureString(Global.m_UIText["GameName"]).Y);
-            columns[(int)ColumnTypes.kGameName] = new TriggerObject(Global.m_UIText["GameName"], gridRect, FenmeNia.Graphics.UI.ButtonTypes.kText);
+            columns[(int)ColumnTypes.kGameName] = new TriggerObject(Global.m_UIText["GameName"], gridRect, FenmeNia.Graphics.UI.ButtonTypes.None);
             columns[(int)ColumnTypes.kGameName].triggerFired += new EventHandler(GameNameSort);
 
             // The columns must be the first five menuItems; every row lookup below assumes rows
@@ -208,12 +208,12 @@ namespace PlainSight
             // Buttons sit along the bottom edge, 10 pixels up; their top also becomes the lower
             // bound of the table area.
             gridPosition.Y = region.Bottom - ScreenManager.ButtonDefault[0].Height - 10;
-            refresh = new TriggerObject(Global.m_UIText["RefreshAll"], gridPosition, FenmeNia.Graphics.UI.ButtonTypes.kRegular);
+            refresh = new TriggerObject(Global.m_UIText["RefreshAll"], gridPosition, FenmeNia.Graphics.UI.ButtonTypes.Normal);
             refresh.triggerFired += new EventHandler(Refresh);
 
             // Connect button setup
             gridPosition.X = region.Right - (ScreenManager.ButtonDefault[0].Width * 2 + (int)ScreenManager.ButtonFont.MeasureString(Global.m_UIText["Connect"]).X ) - 10;
-            connect = new TriggerObject(Global.m_UIText["Connect"], gridPosition, FenmeNia.Graphics.UI.ButtonTypes.kRegular);
+            connect = new TriggerObject(Global.m_UIText["Connect"], gridPosition, FenmeNia.Graphics.UI.ButtonTypes.Normal);
             connect.triggerFired +=new EventHandler(Connect);
             // Connect and quick refresh stay grayed out until a game row is selected.
             connect.IsGrayedOut = true;
@@ -221,7 +221,7 @@ namespace PlainSight
             // Quick Refresh button setup
             gridPosition.X = gridPosition.X -(ScreenManager.ButtonDefault[0].Width * 2 + 
                 (int)ScreenManager.ButtonFont.MeasureString(Global.m_UIText["QuickRefresh"]).X + ScreenManager.TextFont.LineSpacing);
-            quickRefresh = new TriggerObject(Global.m_UIText["QuickRefresh"], gridPosition, FenmeNia.Graphics.UI.ButtonTypes.kRegular);
+            quickRefresh = new TriggerObject(Global.m_UIText["QuickRefresh"], gridPosition, FenmeNia.Graphics.UI.ButtonTypes.Normal);
             quickRefresh.triggerFired += new EventHandler(QuickRefresh);
             quickRefresh.IsGrayedOut = true;
 
@@ -550,8 +550,8 @@ namespace PlainSight
                 // On LAN every discovered game is shown in full; through the master server only
                 // hosts that have answered are.
                 if (Global.devData.LANServers.active
-                    || currentGames[w].PingStatus == NetGamePingStatus.kHostMixedData
-                    || currentGames[w].PingStatus == NetGamePingStatus.kHostResponded)
+                    || currentGames[w].PingStatus == NetGamePingStatus.Improving
+                    || currentGames[w].PingStatus == NetGamePingStatus.PingResolved)
                 {
                     // The bot count shown is the free bot slots left. For example, MaxBots 8 with
                     // 3 players shows 5, and never goes below 0.
@@ -564,12 +564,12 @@ namespace PlainSight
                     colText[(int)ColumnTypes.kGameType] = GetGameTypeName(currentGames[w].RuleSetType);
                     // Marks the latency of hosts whose data came partly from the master server and
                     // partly from the host.
-                    if (currentGames[w].PingStatus == NetGamePingStatus.kHostMixedData)
+                    if (currentGames[w].PingStatus == NetGamePingStatus.Improving)
                         colText[(int)ColumnTypes.kLatency] += " (*)";
                     rows[w] = new TableRowObject(columns, colText, w, visibleRowCount, true, ScreenManager.ButtonFont);
                     rows[w].triggerFired +=new EventHandler(SelectGame);
                 }
-                else if (currentGames[w].PingStatus == NetGamePingStatus.kHostPunchRequested)
+                else if (currentGames[w].PingStatus == NetGamePingStatus.RemotePingRequestSent)
                 {
                     colText[(int)ColumnTypes.kMapName] = Global.m_UIText["AttemptContactHost"];
 
@@ -578,7 +578,7 @@ namespace PlainSight
 
                     rows[w] = new TableRowObject(columns, colText, w, visibleRowCount, false, ScreenManager.ButtonFont);
                 }
-                else if (currentGames[w].PingStatus == NetGamePingStatus.kHostPunching)
+                else if (currentGames[w].PingStatus == NetGamePingStatus.PunchThroughPingRequestSent)
                 {
                     colText[(int)ColumnTypes.kMapName] = Global.m_UIText["AttemptNATPunchthrough"];
 
@@ -587,7 +587,7 @@ namespace PlainSight
 
                     rows[w] = new TableRowObject(columns, colText, w, visibleRowCount, false, ScreenManager.ButtonFont);
                 }
-                else if (currentGames[w].PingStatus == NetGamePingStatus.kHostFailed)
+                else if (currentGames[w].PingStatus == NetGamePingStatus.Failed)
                 {
                     colText[(int)ColumnTypes.kMapName] = Global.m_UIText["HostBehindFirewall"];
 

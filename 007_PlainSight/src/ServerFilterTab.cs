@@ -5,13 +5,10 @@ using UI = FenmeNia.Graphics.UI;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Lidgren.Network;
 using FenmeNia;
-using FenmeNia.NetSystem;
-using MasterServer;
 
 namespace PlainSight
 {
@@ -36,37 +33,37 @@ namespace PlainSight
             //server types
             menuItems.Add(new UI.SwitcherObject(Global.devData.LANServers, start));
             // Toggles sit to the right of the "ServerTypes:" label width plus two spaces.
-            start.X += Global.screenManager.TextFont.MeasureString(Global.m_UIText["ServerTypes"] + ":  ").X;
-            start.Y += Global.screenManager.TextFont.LineSpacing;
+            start.X += ScreenManager.TextFont.MeasureString(Global.m_UIText["ServerTypes"] + ":  ").X;
+            start.Y += ScreenManager.TextFont.LineSpacing;
             UI.ToggleObject reg = new UI.ToggleObject(Global.devData.RegularServers, start);
             // Each of the regular and dedicated toggles re-enables the other when both end up off,
             // so at least one server type stays selected.
             reg.triggerFired += new EventHandler(CheckDedicated);
             menuItems.Add(reg);
             // The next toggle is placed after the width of the one just added plus three spaces.
-            start.X += menuItems[menuItems.Count-1].Region.Width + Global.screenManager.TextFont.MeasureString("   ").X;
+            start.X += menuItems[menuItems.Count-1].Region.Width + ScreenManager.TextFont.MeasureString("   ").X;
             UI.ToggleObject dedicated = new UI.ToggleObject(Global.devData.DedicatedServers, start);
             dedicated.triggerFired += new EventHandler(CheckRegular);
             menuItems.Add(dedicated);
-            start.Y += Global.screenManager.TextFont.LineSpacing;
+            start.Y += ScreenManager.TextFont.LineSpacing;
             // X goes back to the column just past the label, matching the first toggle of the
             // previous row.
-            start.X = region.Left + 10 + Global.screenManager.TextFont.MeasureString(Global.m_UIText["ServerTypes"] + ":  ").X;
+            start.X = region.Left + 10 + ScreenManager.TextFont.MeasureString(Global.m_UIText["ServerTypes"] + ":  ").X;
             menuItems.Add(new UI.ToggleObject(Global.devData.FindPasswordServers, start));
 
             
 
             //gametypes
-            start.Y += Global.screenManager.TextFont.LineSpacing * 2;
+            start.Y += ScreenManager.TextFont.LineSpacing * 2;
             menuTitles.Add(new UI.TextObject(
                         Global.m_UIText["GameTypes"] + ": ",
                         new Vector2(region.Left + 10, start.Y),
-                        Global.screenManager.TextFont,
+                        ScreenManager.TextFont,
                         false));
             menuItems.Add(new UI.ToggleObject(Global.devData.Deathmatch, start));
-            start.X += menuItems[menuItems.Count - 1].Region.Width + Global.screenManager.TextFont.MeasureString("   ").X;
+            start.X += menuItems[menuItems.Count - 1].Region.Width + ScreenManager.TextFont.MeasureString("   ").X;
             menuItems.Add(new UI.ToggleObject(Global.devData.NinjaBotzilla, start));
-            start.Y += Global.screenManager.TextFont.LineSpacing;
+            start.Y += ScreenManager.TextFont.LineSpacing;
             // Count - 2 is the Deathmatch toggle, so LightenUp lines up under it.
             start.X = menuItems[menuItems.Count - 2].Region.X;
             menuItems.Add(new UI.ToggleObject(Global.devData.LightenUp, start));
@@ -76,16 +73,16 @@ namespace PlainSight
             menuItems.Add(new UI.ToggleObject(Global.devData.CaptureFlag, start));
 
             //servers not full/servers not empty
-            start.Y += Global.screenManager.TextFont.LineSpacing;
-            start.Y += Global.screenManager.TextFont.LineSpacing;
+            start.Y += ScreenManager.TextFont.LineSpacing;
+            start.Y += ScreenManager.TextFont.LineSpacing;
             // Count - 2 is LightenUp, so the fullness filters align with the first game-type
             // column.
             start.X = menuItems[menuItems.Count - 2].Region.X;
             menuItems.Add(new UI.ToggleObject(Global.devData.ServersNotFull, start));
-            start.Y += Global.screenManager.TextFont.LineSpacing;
+            start.Y += ScreenManager.TextFont.LineSpacing;
             menuItems.Add(new UI.ToggleObject(Global.devData.ServersNotEmpty, start));
-            start.Y += Global.screenManager.TextFont.LineSpacing;
-            start.X += menuItems[menuItems.Count - 1].Region.Width + Global.screenManager.TextFont.MeasureString(Global.devData.m_maxPing.name).X;
+            start.Y += ScreenManager.TextFont.LineSpacing;
+            start.X += menuItems[menuItems.Count - 1].Region.Width + ScreenManager.TextFont.MeasureString(Global.devData.m_maxPing.name).X;
         }
 
         /// <summary>

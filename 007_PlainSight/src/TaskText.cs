@@ -57,7 +57,7 @@ namespace PlainSight
                     // switches to Normal.
                     if (Colour.W < 1)
                         Colour.W = (Colour.W + fadeSpd *
-                        Global.screenManager.ElapsedTime);
+                        FenmeNia.ScreenSystem.ScreenManager.ElapsedTime);
                     else
                     {
                         Colour.W = 1;
@@ -67,7 +67,7 @@ namespace PlainSight
                 case TTState.FadeOut:
                     if (Colour.W > 0)
                         Colour.W = (Colour.W - fadeSpd *
-                        Global.screenManager.ElapsedTime);
+                        FenmeNia.ScreenSystem.ScreenManager.ElapsedTime);
                     else
                     {
                         Colour.W = 0;
@@ -86,9 +86,9 @@ namespace PlainSight
                     if (Colour.Y > 0)
                     {
                         Colour.Y = (Colour.Y - fadeSpd *
-                        Global.screenManager.ElapsedTime);
+                        FenmeNia.ScreenSystem.ScreenManager.ElapsedTime);
                         Colour.Z = (Colour.Z - fadeSpd *
-                        Global.screenManager.ElapsedTime);
+                        FenmeNia.ScreenSystem.ScreenManager.ElapsedTime);
                         Colour.W = 1f;
                     }
                     else
@@ -136,22 +136,22 @@ namespace PlainSight
             // The body is rebuilt from scratch, so the wrapped text replaces what the setter
             // stored.
             body = "";
-            region.Height = Global.screenManager.TitleFont.LineSpacing;
+            region.Height = FenmeNia.ScreenSystem.ScreenManager.TitleFont.LineSpacing;
             int width = 0; //biggest width
             int current_width = 0;
             int word_width = 0;
-            int space_width = (int)Global.screenManager.TitleFont.MeasureString(" ").X;
+            int space_width = (int)FenmeNia.ScreenSystem.ScreenManager.TitleFont.MeasureString(" ").X;
 
             foreach (string word in words)
             {
-                word_width = (int)Global.screenManager.TitleFont.MeasureString(word).X;
+                word_width = (int)FenmeNia.ScreenSystem.ScreenManager.TitleFont.MeasureString(word).X;
                 if (current_width > 0)
                 {
                     // A word wider than the screen still goes on its own line, so a line can
                     // exceed ScreenWidth.
-                    if (current_width+space_width+word_width > Global.screenManager.ScreenWidth)
+                    if (current_width+space_width+word_width > FenmeNia.ScreenSystem.ScreenManager.ScreenWidth)
                     {
-                        region.Height += Global.screenManager.TitleFont.LineSpacing;
+                        region.Height += FenmeNia.ScreenSystem.ScreenManager.TitleFont.LineSpacing;
                         body += "\n";
                         // The new line starts with this word's width; no leading space is added.
                         current_width = word_width;

@@ -246,12 +246,12 @@ namespace PlainSight
             PSCharacterState state = victim.StateStack.PeekState();
             // Invulnerable victims still give the attacker the score bonus, but they are not
             // knocked back.
-            if ((state.Actions & ActionStates.Invulnerable) == 0)
+            if ((state.Actions & ActionStates.Dead) == 0)
             {
                 // The knockback direction follows the attacker's velocity, scaled by the
                 // attacker's size. SafeNormalise is used because the velocity can be zero.
                 victim.SetVelocity(Global.SafeNormalise(attacker.CurrentFrameState.Velocity) * attacker.Character.Scale); //go in the direction of the attack
-                victim.SetActive(ActionStates.Knockback);
+                victim.SetActive(ActionStates.Jump);
             }
             // This flag is read and cleared by STCAttack and STCAttackMultiple to detect attacks.
             IsAttacked = true;
@@ -780,7 +780,7 @@ namespace PlainSight
             PSCharacterState state = CurrentGame.GameScreen.Characters[0].CurrentState;
             // Primer messages wait while the player is invulnerable or detonating, so a prompt is
             // not shown during respawn or an explosion.
-            if ((state.Actions & (ActionStates.Invulnerable | ActionStates.Detonating)) != 0)
+            if ((state.Actions & (ActionStates.Dead | ActionStates.Detonate)) != 0)
                 return 0;
             else
                 return base.Pending();
@@ -995,7 +995,7 @@ namespace PlainSight
         protected override bool IsSubTaskAccomplished()
         {
             PSCharacterState state = CurrentGame.GameScreen.Characters[0].CurrentState;
-            if ((state.Actions & ActionStates.Jumping) == ActionStates.Jumping) return true;
+            if ((state.Actions & ActionStates.Jump) == ActionStates.Jump) return true;
             return false;
         }
     }
@@ -1038,7 +1038,7 @@ namespace PlainSight
                     switch (dashState)
                     {
                         case DashCycle.OnDash:
-                            if (!GameplayScreen.Instance.Characters[0].TestActionState(ActionStates.Dashing))
+                            if (!GameplayScreen.Instance.Characters[0].TestActionState(ActionStates.Dash))
                                 dashState = DashCycle.OnIdle;
                             break;
                         case DashCycle.EnterDash:
@@ -1050,7 +1050,7 @@ namespace PlainSight
                             dashState = DashCycle.OnDash;
                             break;
                         case DashCycle.OnIdle:
-                            if (GameplayScreen.Instance.Characters[0].TestActionState(ActionStates.Dashing))
+                            if (GameplayScreen.Instance.Characters[0].TestActionState(ActionStates.Dash))
                             {
                                 dashState = DashCycle.EnterDash;
                             }
@@ -1092,7 +1092,7 @@ namespace PlainSight
         {
             // Requires exactly 60 block ticks, so the check must run on the frame where BlockTicks
             // equals 60.
-            if (setupFlag && CurrentGame.GameScreen.Characters[0].CurrentState.IsActive(ActionStates.Blocking) && CurrentGame.GameScreen.Characters[0].CurrentState.BlockTicks == 60)
+            if (setupFlag && CurrentGame.GameScreen.Characters[0].CurrentState.IsActive(ActionStates.Block) && CurrentGame.GameScreen.Characters[0].CurrentState.BlockTicks == 60)
             {
                 return true;
             }

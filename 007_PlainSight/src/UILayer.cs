@@ -1,25 +1,18 @@
 using System;
 using FenmeNia.Entities;
 using FenmeNia.Entities.GameEntities;
-using FenmeNia.Network;
 using FenmeNia.Physics;
 using FenmeNia.ScreenSystem;
 using FenmeNia;
-using FenmeNia.StorageSystem;
 using FenmeNia.Graphics;
 using MasterServerCommon;
 using Lidgren.Network;
 using Lidgren.Dynamics;
-using Lidgren.Dynamics.Collisions;
-using Lidgren.Dynamics.Joints;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Net;
-using Microsoft.Xna.Framework.Storage;
 
 namespace PlainSight
 {
@@ -100,16 +93,16 @@ namespace PlainSight
 		public void LoadTextures(ContentManager content)
 		{
 			// Power up icons
-			m_powerUpIcons = new Texture2D[9];
-			m_powerUpIcons[(int)PowerUpType.Shield] = content.Load<Texture2D>("Textures/UI/powerups/icon_shield");
-			m_powerUpIcons[(int)PowerUpType.Blaze] = content.Load<Texture2D>("Textures/UI/powerups/icon_flame");
+			m_powerUpIcons = new Texture2D[10];
+			m_powerUpIcons[(int)PowerUpType.ConstantShield] = content.Load<Texture2D>("Textures/UI/powerups/icon_shield");
+			m_powerUpIcons[(int)PowerUpType.PowerAttack] = content.Load<Texture2D>("Textures/UI/powerups/icon_flame");
 			m_powerUpIcons[(int)PowerUpType.Stealth] = content.Load<Texture2D>("Textures/UI/powerups/icon_stealth");
-			m_powerUpIcons[(int)PowerUpType.Disperse] = content.Load<Texture2D>("Textures/UI/powerups/icon_chain");
+			m_powerUpIcons[(int)PowerUpType.ChainDetonate] = content.Load<Texture2D>("Textures/UI/powerups/icon_chain");
 			m_powerUpIcons[(int)PowerUpType.Vacuum] = content.Load<Texture2D>("Textures/UI/powerups/icon_vacuumbomb");
 			m_powerUpIcons[(int)PowerUpType.VoidDome] = content.Load<Texture2D>("Textures/UI/powerups/icon_perkvoid");
-			m_powerUpIcons[(int)PowerUpType.TargetDecoy] = content.Load<Texture2D>("Textures/UI/powerups/icon_targetdecoy");
-			m_powerUpIcons[(int)PowerUpType.Bang] = content.Load<Texture2D>("Textures/UI/powerups/icon_bigbang");
-			m_powerUpIcons[(int)PowerUpType.PowerAttack] = content.Load<Texture2D>("Textures/UI/powerups/icon_breaklock");
+			m_powerUpIcons[(int)PowerUpType.Big] = content.Load<Texture2D>("Textures/UI/powerups/icon_targetdecoy");
+			m_powerUpIcons[(int)PowerUpType.DoubleExplosion] = content.Load<Texture2D>("Textures/UI/powerups/icon_bigbang");
+			m_powerUpIcons[(int)PowerUpType.Unlock] = content.Load<Texture2D>("Textures/UI/powerups/icon_breaklock");
 
 			// Targeting symbols
 			m_targetStatic = content.Load<Texture2D>("Textures/target01");
@@ -178,15 +171,15 @@ namespace PlainSight
 		/// </summary>
 		public void UnloadTextures()
 		{
-			m_powerUpIcons[(int)PowerUpType.Shield].Dispose();
-			m_powerUpIcons[(int)PowerUpType.Blaze].Dispose();
+			m_powerUpIcons[(int)PowerUpType.ConstantShield].Dispose();
+			m_powerUpIcons[(int)PowerUpType.PowerAttack].Dispose();
 			m_powerUpIcons[(int)PowerUpType.Stealth].Dispose();
-			m_powerUpIcons[(int)PowerUpType.Disperse].Dispose();
+			m_powerUpIcons[(int)PowerUpType.ChainDetonate].Dispose();
 			m_powerUpIcons[(int)PowerUpType.Vacuum].Dispose();
 			m_powerUpIcons[(int)PowerUpType.VoidDome].Dispose();
-			m_powerUpIcons[(int)PowerUpType.TargetDecoy].Dispose();
-			m_powerUpIcons[(int)PowerUpType.Bang].Dispose();
-			m_powerUpIcons[(int)PowerUpType.PowerAttack].Dispose();
+			m_powerUpIcons[(int)PowerUpType.Big].Dispose();
+			m_powerUpIcons[(int)PowerUpType.DoubleExplosion].Dispose();
+			m_powerUpIcons[(int)PowerUpType.Unlock].Dispose();
 			m_targetStatic.Dispose();
 			m_targetDynamic.Dispose();
 			m_targetLocking.Dispose();
@@ -457,7 +450,7 @@ namespace PlainSight
 		    PSCharacterState state = GameplayScreen.Instance.LocalPlayer.CurrentState;
 
 			// Don't draw while the player is respawning.
-			if ((state.Actions & (ActionStates.Respawning | ActionStates.AwaitingRespawn)) != 0)
+			if ((state.Actions & (ActionStates.Dead | ActionStates.Dead)) != 0)
 				return;
 
 			// Find the current target.

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Windows.Forms;
 using System.Diagnostics;
 
 using Microsoft.Xna.Framework;
@@ -49,13 +48,13 @@ namespace PlainSight
             menuTitles.Add(updaterTitle);
 
             currentPos.Y = updaterTitle.Region.Bottom + ScreenManager.TextFont.LineSpacing * 1.5f;
-            TriggerObject cancelButton = new TriggerObject(Global.m_UIText["Cancel"], currentPos, ButtonTypes.LIST_BUTTON);
+            TriggerObject cancelButton = new TriggerObject(Global.m_UIText["Cancel"], currentPos, ButtonTypes.Normal);
             cancelButton.triggerFired += Back;
             TriggerObject okButton=null;
             if (runUpdater)
             {
                 currentPos.X = currentPos.X + cancelButton.Region.Width + ScreenManager.TextFont.LineSpacing;
-                okButton = new TriggerObject(Global.m_UIText["OK"], currentPos, ButtonTypes.LIST_BUTTON);
+                okButton = new TriggerObject(Global.m_UIText["OK"], currentPos, ButtonTypes.Normal);
                 okButton.triggerFired += Updater;
                 menuItems.Add(okButton);
             }

@@ -9,7 +9,6 @@ using Lidgren.Network;
 using FenmeNia;
 using FenmeNia.Entities.GameEntities;
 using FenmeNia.ScreenSystem;
-using FenmeNia.Maths;
 
 
 namespace PlainSight
@@ -22,7 +21,7 @@ namespace PlainSight
     {
         #region Variables
         /// <summary>
-        /// Subtype byte written after PSMessageType.RuleUpdate; the numeric order is part of the
+        /// Subtype byte written after NetworkOperations.RuleUpdate; the numeric order is part of the
         /// wire format, so new values go at the end.
         /// </summary>
         private enum WLMessage : int
@@ -222,7 +221,7 @@ namespace PlainSight
             m_teams[currentTeam ^ 1].RemoveMember(playerIndex);
 
             NetBuffer answerMessage = NetManager.Instance.Peer.CreateBuffer();
-            answerMessage.Write((byte)PSMessageType.RuleUpdate);
+            answerMessage.Write((byte)NetworkOperations.RuleUpdate);
             answerMessage.Write((byte)WLMessage.TeamChange);
             answerMessage.Write(playerIndex);
             CurrentGame.GameScreen.Server.SendRuleUpdateToAll(answerMessage);
@@ -384,7 +383,7 @@ namespace PlainSight
             attacker.AttackSuccess(victim, 1f, true);
 
             NetBuffer message = NetManager.Instance.Peer.CreateBuffer(3);
-            message.Write((byte)PSMessageType.RuleUpdate);
+            message.Write((byte)NetworkOperations.RuleUpdate);
             message.Write((byte)WLMessage.LostPot_Died);
             message.Write(victim.PlayerIndex);
 
@@ -395,10 +394,10 @@ namespace PlainSight
             CurrentGame.GameScreen.Server.SendRuleUpdateToTeam(message, victim.TeamID);
 
             // Invincible victims still lose points but are not knocked back.
-            if (!victim.CurrentFrameState.Actions.Test(ActionStates.Invincible))
+            if (!victim.CurrentFrameState.Actions.Test(ActionStates.Dead))
             {
                 victim.SetVelocity(Global.SafeNormalise(attacker.CurrentFrameState.Velocity) * attacker.Character.Scale);
-                victim.SetActive(ActionStates.Launched);
+                victim.SetActive(ActionStates.Jump);
             }
         }
 
@@ -425,7 +424,7 @@ namespace PlainSight
             // Payout doubles per victim: 10 unbanked with 3 victims banks 10 * 2^3 = 80.
             m_teams[detonator.TeamID].BankedScore += m_teams[detonator.TeamID].UnbankedScore * (float)Math.Pow(2, detonator.DetonationVictims.Count);
 
-            message.Write((byte)PSMessageType.RuleUpdate);
+            message.Write((byte)NetworkOperations.RuleUpdate);
             message.Write((byte)WLMessage.BankedPot_Exploded);
             message.Write(detonator.PlayerIndex);
             // Clients set banked score to this absolute value rather than adding it, so repeated

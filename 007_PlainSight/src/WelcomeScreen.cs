@@ -3,7 +3,6 @@ using FenmeNia.ScreenSystem;
 using Microsoft.Xna.Framework;
 using FenmeNia.Graphics.UI;
 using Microsoft.Xna.Framework.Graphics;
-using FenmeNia.Input;
 using FenmeNia;
 using Lidgren.Network;
 
@@ -43,7 +42,7 @@ namespace PlainSight
             base.HandleInput();
 
             // Enter or Space works like the OK button.
-            if (Enter.TestSinglePress() || Space.TestSinglePress())
+            if (Input.Return.TestSinglePress() || Input.Space.TestSinglePress())
             {
                 confirmButton_triggerFired(this, null);
             }
@@ -100,7 +99,7 @@ namespace PlainSight
             menuPos.X -= (ScreenManager.ButtonDefault[0].Width * 2 + (int)ScreenManager.ButtonFont.MeasureString(Global.m_UIText["OK"]).X) / 2;
             // Overwrites the Y set two lines up, so the button sits 10 px above the panel bottom.
             menuPos.Y = m_region.Bottom - ScreenManager.ButtonDefault[0].Height - 10;
-            TriggerObject confirmButton = new TriggerObject(Global.m_UIText["OK"], menuPos, ButtonTypes.Default);
+            TriggerObject confirmButton = new TriggerObject(Global.m_UIText["OK"], menuPos, ButtonTypes.Normal);
             confirmButton.triggerFired += new EventHandler(confirmButton_triggerFired);
             menuItems.Add(confirmButton);
         }
@@ -279,7 +278,7 @@ namespace PlainSight
                 {
                     // Two bytes: the message type, then the local player index.
                     NetBuffer buf = NetManager.Instance.Peer.CreateBuffer(2);
-                    buf.Write((byte)InternalPlainSightMessageType.RequestToSpawn);
+                    buf.Write((byte)NetworkOperations.PlayerReady);
                     buf.Write(CurrentGame.GameScreen.LocalPlayerIndex);
                     NetManager.Instance.SendToHost(buf, NetChannel.ReliableUnordered);
                     CurrentGame.GameScreen.Local.WaitingToPlay = false;

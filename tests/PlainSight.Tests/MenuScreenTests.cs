@@ -1,0 +1,111 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using FenmeNia;
+using FenmeNia.IO;
+using FenmeNia.ScreenSystem;
+using MasterServerCommon;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
+using PlainSight;
+using Xunit;
+
+// The tests share the game's static settings and network manager.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// The menu screens on a hidden device with the game's built fonts and UI textures, driven by mouse clicks.
+public class MenuScreenTests
+{
+    [DllImport("libc")]
+    static extern int setenv(string name, string value, int overwrite);
+
+    static readonly ScreenManager g_manager = CreateManager();
+
+    public MenuScreenTests()
+    {
+        Assert.NotNull(g_manager);
+    }
+
+    static ScreenManager CreateManager()
+    {
+        Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+        DirectoryInfo output = new DirectoryInfo(AppContext.BaseDirectory);
+        string root = output.FullName;
+        while (!File.Exists(Path.Combine(root, "dotnet-tools.json")))
+            root = Path.GetDirectoryName(root);
+        // The content build writes into the game's own output folder.
+        string content = Path.Combine(root, "007_PlainSight", "bin", output.Parent.Name, output.Name, "Content");
+        foreach (string file in Directory.GetFiles(content, "*.xnb", SearchOption.AllDirectories))
+        {
+            string copy = Path.Combine("Content", Path.GetRelativePath(content, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            File.Copy(file, copy, true);
+        }
+        setenv("SDL_VIDEODRIVER", "offscreen", 1);
+        PSConstants.selfIP = "127.0.0.1";
+        Global.devData = new DevData();
+        Global.displayModes.Add(Global.devData.currentResolution);
+        Game game = new Game();
+        ((IGraphicsDeviceManager)new GraphicsDeviceManager(game)).CreateDevice();
+        ScreenManager manager = new ScreenManager(game);
+        manager.Initialize();
+        return manager;
+    }
+
+    class Options : OptionsScreen
+    {
+        public Options() : base(true) { }
+        public Rectangle TabRegion { get { return m_region; } }
+    }
+
+    class CreateGame : CreateGameScreen
+    {
+        public Rectangle TabRegion { get { return m_region; } }
+    }
+
+    static void Click(GameScreen screen, Vector2 at)
+    {
+        InputState.mousePos = at;
+        InputState.oldMouseButtonState = new MouseState((int)at.X, (int)at.Y, 0, ButtonState.Pressed, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
+        InputState.mouseButtonState = new MouseState((int)at.X, (int)at.Y, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
+        screen.HandleInput();
+    }
+
+    [Fact]
+    public void OptionsSaveWritesTheChangedSettings()
+    {
+        Global.devData.bloom.active = true;
+        Options options = new Options();
+        g_manager.AddScreen(options);
+        // The graphics tab's bloom toggle (second row), then Save.
+        Click(options, new Vector2(options.TabRegion.Left + 12, options.TabRegion.Top + 42 + ScreenManager.TextFont.LineSpacing));
+        Click(options, options.menuItems[3].Region.Center.ToVector2());
+
+        Assert.DoesNotContain(options, g_manager.Screens);
+        using (BinaryReader reader = new BinaryReader(File.OpenRead("Content/UserSettings.bin")))
+            Assert.False(DevData.LoadFromFile(reader).bloom.active);
+    }
+
+    [Fact]
+    public void CreateGameFillsGameInfoFromTheChosenOptions()
+    {
+        Global.devData.ruleSet.value = 4;
+        Global.devData.maxPlayers.value = 6;
+        Global.devData.numberOfBots.value = 8;
+        Global.devData.maxUnbankedScore.value = 30;
+        Global.devData.roundLength.value = 20;
+        NetManager.Instance.LocalPlayerName = "Host";
+        CreateGame create = new CreateGame();
+        g_manager.AddScreen(create);
+        // The first map offered for Capture The Flag.
+        Click(create, new Vector2(create.TabRegion.Left + 27, create.TabRegion.Top + 52));
+        create.SetupGame();
+
+        PSNetGameInfo info = NetManager.Instance.GameInfo;
+        Assert.Equal(new object[] { (byte)RuleSetTypes.CTF, false, (byte)6, (byte)6, 30u, "Escape", "Host's Game", 20 },
+            new object[] { info.RuleSetType, info.TeamPlay, info.MaxPlayers, info.MaxBots, info.MaxScore, info.CurrentMapName, info.ServerName, NetManager.Instance.StartingRoundTime });
+        Assert.True(NetManager.Instance.IsHosting);
+        g_manager.RemoveScreen(create, true);
+    }
+}
