@@ -5,7 +5,6 @@ using FenmeNia;
 using FenmeNia.Entities;
 using FenmeNia.ScreenSystem;
 using PlainSight.Network;
-using FenmeNia.Scripting.Entities;
 using FenmeNia.Entities.GameEntities;
 using PlainSight;
 using Lidgren.Network;
@@ -94,7 +93,7 @@ namespace PlainSightServer
 		{
             if(m_server != null)
             {
-                if(m_server.RoundStatus != GameRoundStatus.Ending)
+                if(m_server.RoundStatus != GameRoundStatus.GameOver)
                 {
                     Level.Instance.UpdatePowerUps((float)ScreenManager.ElapsedTime, CurrentGame.GameScreen.IsDedicatedServer);
                     for(int i = 0; i < m_server.Players.Length; ++i)
@@ -160,15 +159,15 @@ namespace PlainSightServer
 			case RuleSetTypes.WeakestLink:
 				m_ruleSet = new WeakestLinkRuleset();
 				break;
-			case RuleSetTypes.LastUnitStanding:
+			case RuleSetTypes.Horse:
 				m_ruleSet = new HorseRuleset();
 				break;
-			case RuleSetTypes.RedVsBlues:
+			case RuleSetTypes.RedVersusBlues:
 				m_ruleSet = new RedVsBluesRuleset();
 				NetManager.Instance.GameInfo.TeamPlay = true;
                 NetManager.Instance.GameInfo.NumberOfTeams = 2;
 				break;
-			case RuleSetTypes.CaptureTheFlag:
+			case RuleSetTypes.CTF:
 				m_ruleSet = new CTFRuleset();
 				Level.Instance.m_playerSpawnDistance = 0;
 				NetManager.Instance.GameInfo.TeamPlay = true;

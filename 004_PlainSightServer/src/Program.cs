@@ -12,8 +12,6 @@ using FenmeNia.Entities.GameEntities;
 using FenmeNia.Graphics;
 using FenmeNia.IO;
 using FenmeNia.ScreenSystem;
-using FenmeNia.Scripting.Entities;
-using FenmeNia.Util;
 using PlainSight;
 using PlainSight.Network;
 using MasterServerCommon;
@@ -64,9 +62,9 @@ namespace PlainSightServer
             if(String.IsNullOrEmpty(filename) || !File.Exists(filename))
             {
                 if(Environment.UserInteractive) // won't work under mono
-                    System.Windows.Forms.MessageBox.Show("Failed to find Config file: " + filename);
+                    Console.WriteLine("Failed to find Config file: " + filename);
                 else
-                    File.AppendAllText("C:\\PlainSightDedicatedServerErrors.txt", "Failed to find DedicatedConfig file: " + filename);
+                    File.AppendAllText(Path.Combine(Path.GetTempPath(), "PlainSightDedicatedServerErrors.txt"), "Failed to find DedicatedConfig file: " + filename);
 
                 return null;
             }
@@ -173,11 +171,11 @@ namespace PlainSightServer
                 case "TDM":
                     return (byte)RuleSetTypes.TeamDeathmatch;
                 case "LU":
-                    return (byte)RuleSetTypes.LastUnitStanding;
+                    return (byte)RuleSetTypes.Horse;
                 case "NNB":
-                    return (byte)RuleSetTypes.RedVsBlues;
+                    return (byte)RuleSetTypes.RedVersusBlues;
                 case "CTF":
-                    return (byte)RuleSetTypes.CaptureTheFlag;
+                    return (byte)RuleSetTypes.CTF;
                 default:
                     return (byte)RuleSetTypes.Deathmatch;
             }
@@ -199,10 +197,11 @@ namespace PlainSightServer
             Console.WriteLine("Configuring...");
 
             Global.devData = new DevData();
-            config = DedicatedConfig.Read(workingDir + "\\dediconfig.txt");
+            config = DedicatedConfig.Read(Path.Combine(workingDir, "dediconfig.txt"));
             if(config == null)
                 return;
 
+            PSConstants.ReadServiceAddresses(Path.Combine(workingDir, "services.txt"));
             PlainSight.PSConstants.selfIP = config.HostIP;
             PlainSight.PSConstants.hostingPort = config.HostPort;
             NetManager.Instance.MaxBots = config.MinPlayers;
@@ -275,7 +274,7 @@ namespace PlainSightServer
                         ScreenManager.SetTime(now, 1.0 / 60.0);
                         if(m_connectedToMaster)
                         {
-                            while(Console.KeyAvailable)
+                            while(!Console.IsInputRedirected && Console.KeyAvailable)
                             {
                                 ConsoleKeyInfo k = Console.ReadKey();
                                 if(k.Key == ConsoleKey.Enter)
@@ -299,7 +298,7 @@ namespace PlainSightServer
             }
             catch(Exception exc)
             {
-                File.WriteAllText(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\crashlog.txt", exc.ToString());
+                File.WriteAllText(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "crashlog.txt"), exc.ToString());
             }
         }
 
@@ -321,17 +320,17 @@ namespace PlainSightServer
                 case NetMasterClientStatus.NotConnected:
                     mc.Reconnect();
                     break;
-                case NetMasterClientStatus.LoginFailed:
+                case NetMasterClientStatus.AuthenticationFailed:
                 case NetMasterClientStatus.Disconnected:
                     Console.WriteLine("Connection To MS Failed");
                     m_keepRunning = false;
                     break;
-                case NetMasterClientStatus.Connected:
+                case NetMasterClientStatus.Authenticated:
                     m_connectedToMaster = true;
                     NetManager.Instance.MasterClient.GameInfo = NetManager.Instance.GameInfo;
                     NetManager.Instance.MasterClient.SendHostingUpdate();
                     break;
-                case NetMasterClientStatus.NeedToUpdate:
+                case NetMasterClientStatus.VersionCheckFailed:
                     m_launchUpdater = true;
                     break;
             }
