@@ -54,28 +54,28 @@ namespace AdvancedModelTests
 
     public class AdvancedModelTests
     {
-        static readonly Lazy<string> s_contentDir = new Lazy<string>(BuildContent);
+        static readonly Lazy<string> s_contentDir = new Lazy<string>(() => BuildContent("strip.strip", "StripImporter", "AdvancedModelProcessor"));
 
-        // Builds strip.strip with the real content builder (dotnet mgcb) through 001's processor and writer.
-        static string BuildContent()
+        // Builds a file with the real content builder (dotnet mgcb) through 001's processor and writer.
+        internal static string BuildContent(string file, string importer, string processor)
         {
             string root = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "dotnet-tools.json")))
                 root = Path.GetDirectoryName(root);
-            string dir = Path.Combine(AppContext.BaseDirectory, "StripContent");
+            string dir = Path.Combine(AppContext.BaseDirectory, file + "Content");
             Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "strip.strip"), "strip");
+            File.WriteAllText(Path.Combine(dir, file), file);
             ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = root, RedirectStandardOutput = true };
             foreach (string arg in new string[] { "mgcb", "/workingDir:" + dir, "/outputDir:" + dir + "/out", "/intermediateDir:" + dir + "/obj",
                 "/platform:DesktopGL", "/reference:" + typeof(AdvancedModelPipeline.AdvancedModelProcessor).Assembly.Location,
-                "/reference:" + typeof(StripImporter).Assembly.Location, "/importer:StripImporter", "/processor:AdvancedModelProcessor", "/rebuild", "/build:strip.strip" })
+                "/reference:" + typeof(StripImporter).Assembly.Location, "/importer:" + importer, "/processor:" + processor, "/rebuild", "/build:" + file })
                 start.ArgumentList.Add(arg);
             start.Environment["DOTNET_ROLL_FORWARD"] = "Major";
             using (Process process = Process.Start(start))
             {
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                Assert.True(process.ExitCode == 0 && File.Exists(Path.Combine(dir, "out", "strip.xnb")), output);
+                Assert.True(process.ExitCode == 0 && File.Exists(Path.Combine(dir, "out", Path.ChangeExtension(file, "xnb"))), output);
             }
             return Path.Combine(dir, "out");
         }
@@ -85,7 +85,7 @@ namespace AdvancedModelTests
             return new ContentManager(new GameServiceContainer(), s_contentDir.Value).Load<AdvancedModel>("strip");
         }
 
-        static void AssertNear(Vector3 expected, Vector3 actual)
+        internal static void AssertNear(Vector3 expected, Vector3 actual)
         {
             Assert.True(Vector3.Distance(expected, actual) < 1e-4f, expected + " != " + actual);
         }
