@@ -154,12 +154,9 @@ namespace PlainSight
             //show initial
             for (int i = 0; i < visibleRowCount; i++)
             {
-                // Guards against a file shorter than the visible area.
-                if (i < rows.Length)
-                {
-                    menuItems.Add(rows[i]);
-                    menuItems[i].IsEnabled = false;
-                }
+                // A file shorter than the visible area gets empty slots, as Update fills them.
+                menuItems.Add(i < rows.Length ? rows[i] : new TextObject("", new Rectangle(0, 0, 0, 0), false));
+                menuItems[i].IsEnabled = false;
             }
 
             //show scroll

@@ -149,17 +149,17 @@ namespace PlainSight
         {
             m_slotTexture = ContentManager.Load<Texture2D>("Content/Textures/UI/highres/bg/perkSlot");
 
-            m_pickedSlot1Tex = ContentManager.Load<Texture2D>("Content/Textures/UI/highres/bg/perkSlots/pickedSlot1");
-            m_pickedSlot2Tex = ContentManager.Load<Texture2D>("Content/Textures/UI/highres/bg/perkSlots/pickedSlot2");
-            m_pickedSlot3Tex = ContentManager.Load<Texture2D>("Content/Textures/UI/highres/bg/perkSlots/pickedSlot3"); 
+            m_pickedSlot1Tex = ContentManager.Load<Texture2D>("Content/Textures/UI/highres/bg/perkslots/pickedSlot1");
+            m_pickedSlot2Tex = ContentManager.Load<Texture2D>("Content/Textures/UI/highres/bg/perkslots/pickedSlot2");
+            m_pickedSlot3Tex = ContentManager.Load<Texture2D>("Content/Textures/UI/highres/bg/perkslots/pickedSlot3"); 
             
-            m_perkContainer = ContentManager.Load<Texture2D>("Content/Textures/UI/highres/bg/perkSlots/perk_container"); 
+            m_perkContainer = ContentManager.Load<Texture2D>("Content/Textures/UI/highres/bg/perkslots/perk_container"); 
 
 
-            m_cantBuyTexture = ContentManager.Load<Texture2D>("Content/Textures/UI/highres/bg/perkSlots/cantBuy");
-            m_mustBuyTexture = ContentManager.Load<Texture2D>("Content/Textures/UI/highres/bg/perkSlots/mustBuy");
-            m_unavailableTexture = ContentManager.Load<Texture2D>("Content/Textures/UI/highres/bg/perkSlots/cantUse");
-            m_goToShopTexture = ContentManager.Load<Texture2D>("Content/Textures/UI/highres/bg/perkSlots/shop");
+            m_cantBuyTexture = ContentManager.Load<Texture2D>("Content/Textures/UI/highres/bg/perkslots/cantBuy");
+            m_mustBuyTexture = ContentManager.Load<Texture2D>("Content/Textures/UI/highres/bg/perkslots/mustBuy");
+            m_unavailableTexture = ContentManager.Load<Texture2D>("Content/Textures/UI/highres/bg/perkslots/cantUse");
+            m_goToShopTexture = ContentManager.Load<Texture2D>("Content/Textures/UI/highres/bg/perkslots/shop");
             
             // The price list is loaded with the language set to "", and the caller's language is
             // put back straight after. That way one price file serves every locale and the setting
