@@ -1,3 +1,5 @@
+// Build tooling for the placeholder content (no art ships with the project): stands in for the importers and
+// the effect compiler that can't run here; see README.md, "Content".
 using System;
 using System.IO;
 using Microsoft.Xna.Framework.Content.Pipeline;
