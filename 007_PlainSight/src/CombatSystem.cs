@@ -164,9 +164,9 @@ namespace PlainSight
                 {
                     AttackBlocked(player2, player1, false);
                 }
-                else if (victimState.ActivePowerUp == PowerUpType.None)
+                else if (victimState.ActivePowerUp == PowerUpType.ConstantShield)
                 {
-                    // An unpowered victim cancels the attacker's power attack, and the power-up
+                    // A shielded victim cancels the attacker's power attack, and the power-up
                     // counter is reset.
                     player2.CurrentFrameState.ActivePowerUp = PowerUpType.None;
 
@@ -200,7 +200,7 @@ namespace PlainSight
                     }
                 }
             }
-            else if (victimState.ActivePowerUp == PowerUpType.None || (victimState.ActivePowerUp == PowerUpType.Big && player2.PowerUpCounter > 1200))
+            else if (victimState.ActivePowerUp == PowerUpType.ConstantShield || (victimState.ActivePowerUp == PowerUpType.Big && player2.PowerUpCounter > 1200))
             {
                 AttackBlocked(player2, player1, false);
             }

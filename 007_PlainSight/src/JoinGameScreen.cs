@@ -26,7 +26,7 @@ namespace PlainSight
         public override void Update()
         {
             // The browser's selection is GameInfo; the info tab has nothing to show before one.
-            if (m_page != 1 && NetManager.Instance.GameInfo != null)
+            if (m_page != 1 && NetManager.Instance.GameInfo != null && NetManager.Instance.GameInfo.ServerName != null)
                 ShowPage(1);
             base.Update();
         }

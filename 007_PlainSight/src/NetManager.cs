@@ -1245,6 +1245,7 @@ namespace PlainSight
                             if (CurrentGame.GameScreen.LocalPlayerIndex != i && CurrentGame.GameScreen.Characters[i].Name == kickName)
                             {
                                 m_currentKickVote = i;
+                                m_votesReceived = new bool[GameInfo.MaxPlayers];
                                 SendCommandResult("A vote has been initiated to kick " + kickName + ". Enter /y for yes or /n for no", 255);
                                 break;
                             }

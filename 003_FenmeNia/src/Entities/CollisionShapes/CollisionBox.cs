@@ -206,7 +206,7 @@ namespace FenmeNia.Entities.CollisionShapes
             };
 
             // The element type must match the int array passed to SetData.
-            iBuffer = new IndexBuffer(device, typeof(int), indices.Length, BufferUsage.WriteOnly);
+            iBuffer = new IndexBuffer(device, IndexElementSize.ThirtyTwoBits, indices.Length, BufferUsage.WriteOnly);
             iBuffer.SetData(indices);
             // 36 indices give 12 triangles, two per face.
             numTriangles = indices.Length / 3;

@@ -67,7 +67,7 @@ namespace FenmeNia.Entities.CollisionShapes
             }
             vertices = new VertexBuffer(device, typeof(VertexPositionNormalTexture), v.Length, BufferUsage.WriteOnly);
             vertices.SetData(v);
-            indices = new IndexBuffer(device, typeof(int), index.Length, BufferUsage.WriteOnly);
+            indices = new IndexBuffer(device, IndexElementSize.ThirtyTwoBits, index.Length, BufferUsage.WriteOnly);
             indices.SetData(index);
             numVertices = v.Length;
             numTriangles = index.Length / 3;
