@@ -17,7 +17,7 @@ namespace Lidgren.Network
 
 		internal readonly object m_lock = new object();
 		internal NetConfiguration m_config;
-		private Socket m_socket;
+		internal Socket m_socket;
 		private Thread m_thread;
 		private volatile bool m_running;
 		private readonly Queue<NetMessage> m_queue = new Queue<NetMessage>();
@@ -467,10 +467,14 @@ namespace Lidgren.Network
 			lock (m_lock)
 			{
 				m_discovered.Clear();
+				// a peer bound to one address of this machine also looks for hosts on that address
+				IPAddress bound = m_socket == null ? IPAddress.Any : ((IPEndPoint)m_socket.LocalEndPoint).Address;
 				for (int p = port; p <= Math.Max(port, m_config.MaxPort); p++)
 				{
 					SendRaw(packet, new IPEndPoint(IPAddress.Loopback, p));
 					SendRaw(packet, new IPEndPoint(IPAddress.Broadcast, p));
+					if (!bound.Equals(IPAddress.Any) && !bound.Equals(IPAddress.Loopback))
+						SendRaw(packet, new IPEndPoint(bound, p));
 				}
 			}
 		}
