@@ -188,14 +188,15 @@ namespace AdvancedModelSystem
         }
 
         /// <summary>
-        /// Draws the part with an effect the caller has set up. Applying the first pass commits the
-        /// parameters set since the last draw (XNA 3.1's CommitChanges).
+        /// Draws the part with an effect the caller has set up. Applying the caller's pass again (the
+        /// pass index in effect.Tag, else the first) commits the parameters set since the last draw
+        /// (XNA 3.1's CommitChanges).
         /// </summary>
         public void DrawPresetSinglePass(ref Effect effect)
         {
             if (m_vertexBuffer == null)
                 return;
-            effect.CurrentTechnique.Passes[0].Apply();
+            effect.CurrentTechnique.Passes[effect.Tag is int pass ? pass : 0].Apply();
             DrawBuffers(m_vertexBuffer.GraphicsDevice);
         }
     }

@@ -331,6 +331,13 @@ namespace PlainSight
 
             //Set the common camera parameters
             cameraViewProjection.SetValue(GameplayScreen.Instance.Camera.ViewProjection);
+            // XNA 3.1 shared this parameter through the effect pool; MonoGame has none, so the other
+            // effects that declare it (GameplayScreen's objectEffect, the sky's parts) get it here.
+            foreach (Effect effect in new Effect[] { characterEffect, pointLightEffect, shadowEffect, GameplayScreen.Instance.ContentManager.Load<Effect>("Effects/MRT_Transparency") })
+                effect.Parameters["CameraViewProjection"].SetValue(GameplayScreen.Instance.Camera.ViewProjection);
+            foreach (AdvancedModelMesh mesh in GameplayScreen.Instance.skySphere.Meshes)
+                foreach (AdvancedModelMeshPart part in mesh.MeshParts)
+                    part.Effect.Parameters["CameraViewProjection"].SetValue(GameplayScreen.Instance.Camera.ViewProjection);
 
             directionalLightEffect.Parameters["InvertViewProjection"].SetValue(Matrix.Invert(GameplayScreen.Instance.Camera.ViewProjection));
             pointLightEffect.Parameters["CameraView"].SetValue(GameplayScreen.Instance.Camera.View);
@@ -382,6 +389,8 @@ namespace PlainSight
         {
             // set up the colour map for the directional pass
             colourMapParameter.SetValue(mainRenderTargets[2]);
+            // The bloom extract read this shared parameter too (no effect pools in MonoGame).
+            GameplayScreen.Instance.ContentManager.Load<Effect>("Effects/BloomExtract").Parameters["colorMap"].SetValue(mainRenderTargets[2]);
         }
 
         public void DrawColourMap()
@@ -445,7 +454,7 @@ namespace PlainSight
                 levelEffect.CurrentTechnique.Passes[pass].Apply();
 
                 //Draw the map
-                GameplayScreen.Instance.Camera.BatchDrawSceneAmbient(ref levelEffect);
+                Level.Instance.BatchDrawAmbient(ref levelEffect, GameplayScreen.Instance.Camera);
 
                 // Draw all the active Robot pieces
                 RobotPieceController.Draw(ref levelEffect);
@@ -645,6 +654,7 @@ namespace PlainSight
 
             //Set the scene render target as the texture
             colourMapParameter.SetValue(sceneRenderTarget);
+            edgeEnhance.Parameters["colorMap"].SetValue(sceneRenderTarget);
 
             //Draw the full screen quad
             QuadRenderer.DrawFullscreen(ScreenManager.GraphicsDevice, ref edgeEnhance);

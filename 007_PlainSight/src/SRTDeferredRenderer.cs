@@ -333,6 +333,13 @@ namespace PlainSight
         {
             GameplayScreen.Instance.SetEnvironmentLights(directionalLightEffect);
             cameraViewProjection.SetValue(GameplayScreen.Instance.Camera.ViewProjection);
+            // XNA 3.1 shared this parameter through the effect pool; MonoGame has none, so the other
+            // effects that declare it (GameplayScreen's objectEffect, the sky's parts) get it here.
+            foreach (Effect effect in new Effect[] { characterEffect, pointLightEffect, shadowEffect, GameplayScreen.Instance.ContentManager.Load<Effect>("Effects/MRT_Transparency") })
+                effect.Parameters["CameraViewProjection"].SetValue(GameplayScreen.Instance.Camera.ViewProjection);
+            foreach (AdvancedModelMesh mesh in GameplayScreen.Instance.skySphere.Meshes)
+                foreach (AdvancedModelMeshPart part in mesh.MeshParts)
+                    part.Effect.Parameters["CameraViewProjection"].SetValue(GameplayScreen.Instance.Camera.ViewProjection);
             directionalLightEffect.Parameters["InvertViewProjection"].SetValue(Matrix.Invert(GameplayScreen.Instance.Camera.ViewProjection));
             pointLightEffect.Parameters["CameraView"].SetValue(GameplayScreen.Instance.Camera.View);
             directionalLightEffect.Parameters["FrustumCorners"].SetValue(GameplayScreen.Instance.Camera.CollisionFrustum.Corners);
@@ -378,6 +385,8 @@ namespace PlainSight
         public void SetColourMap()
         {
             colourMapParameter.SetValue(mainRenderTargets[2]);
+            // The bloom extract read this shared parameter too (no effect pools in MonoGame).
+            GameplayScreen.Instance.ContentManager.Load<Effect>("Effects/BloomExtract").Parameters["colorMap"].SetValue(mainRenderTargets[2]);
         }
 
         public void DrawColourMap()
@@ -417,6 +426,7 @@ namespace PlainSight
         {
             levelEffect.CurrentTechnique = levelEffect.Techniques["Phong"];
             levelEffect.CurrentTechnique.Passes[passNo].Apply();
+            levelEffect.Tag = passNo;
 
             Level.Instance.BatchDrawAmbient(ref levelEffect, GameplayScreen.Instance.Camera);
             RobotPieceController.Draw(ref levelEffect);
@@ -475,6 +485,7 @@ namespace PlainSight
         {
             characterEffect.CurrentTechnique = characterEffect.Techniques["Phong"];
             characterEffect.CurrentTechnique.Passes[passNo].Apply();
+            characterEffect.Tag = passNo;
                 
             // Color Mapping
             EffectParameterManager.SetParameter(ref characterEffect, EffectParameterName.DiffuseTexture, ref characterDiffuseMap);
@@ -560,6 +571,7 @@ namespace PlainSight
         {
             ScreenSystem.ScreenManager.GraphicsDevice.SetRenderTarget(mainRenderTargets[2]);
             colourMapParameter.SetValue(sceneRenderTarget);
+            edgeEnhance.Parameters["colorMap"].SetValue(sceneRenderTarget);
             QuadRenderer.DrawFullscreen(ScreenSystem.ScreenManager.GraphicsDevice, ref edgeEnhance);
         }
 
