@@ -739,7 +739,7 @@ namespace PlainSight
                         m_actions &= ~ActionStates.Boost;
                     }
                 }
-                if ((m_actions & (ActionStates.Charging | ActionStates.DetonateCharge)) == 0)
+                if ((m_actions & (ActionStates.Detonate | ActionStates.DetonateCharge)) == 0)
                 {
                     // since floating point operations are not fully deterministic, we need to reduce potential mispredictions
                     // by stopping all particles from moving when not involved in a collision.
@@ -818,7 +818,7 @@ namespace PlainSight
                 // The shared action timer only counts while one of these timed actions is active.
                 // CheckActionDurations reads it, so its start-of-action branches fire while it is
                 // still 0.
-                if ((m_actions & (ActionStates.Slam | ActionStates.Landing | ActionStates.DetonateCharge | ActionStates.Charging | ActionStates.Repelled | ActionStates.AttackFlourish | ActionStates.Attack | ActionStates.Dash | ActionStates.Jump)) != 0)
+                if ((m_actions & (ActionStates.Slam | ActionStates.Landing | ActionStates.DetonateCharge | ActionStates.Detonate | ActionStates.Repelled | ActionStates.AttackFlourish | ActionStates.Attack | ActionStates.Dash | ActionStates.Jump)) != 0)
                 {
                     m_actionDurationTicks++;
                 }
@@ -1014,13 +1014,13 @@ namespace PlainSight
             for (byte i = 0; i < CurrentGame.GameScreen.Characters.Length; i++)
             {
                 PSCharacter cube = CurrentGame.GameScreen.Characters[i];
-                // Only other active characters that have the offensive mega perk and are charging
-                // an attack pull this character.
+                // Only other active characters that have the offensive mega perk and are detonating
+                // pull this character.
                 if (cube.IsActive && cube.PlayerIndex != m_owner.PlayerIndex)
                 {
                     if (cube.m_perkSystem.HasPerk("MegaPerkOffensive"))
                     {
-                        if ((cube.CurrentState.Actions & ActionStates.Charging) != 0)
+                        if ((cube.CurrentState.Actions & ActionStates.Detonate) != 0)
                         {
                             // The pull radius grows with the puller's unbanked score scale, and
                             // the test compares squared lengths to avoid a square root. The pull

@@ -99,6 +99,15 @@ public class PlayTests
             guestNet.SendChatString("/n");
             Assert.True(Run(host, hostScreen, guestNet, guest, () => (byte)vote.GetValue(host) == 255));
             Assert.NotNull(hostScreen.Server.Players[1].Connection);
+
+            // With energy to spare the guest detonates: the host ends the blast after its 90 ticks and the guest's death screen comes up.
+            hostScreen.Server.Players[1].SetUnbankedScore(5);
+            Assert.True(Run(host, hostScreen, guestNet, guest, () => guest.Client.Self.CurrentFrameState.UnbankedScore > 1));
+            InputState.MousePositionLocked = true;
+            InputState.keyState = new KeyboardState(Keys.E);
+            Assert.True(Run(host, hostScreen, guestNet, guest, () => hostScreen.Server.Players[1].CurrentFrameState.IsActive(ActionStates.Detonate)));
+            InputState.keyState = new KeyboardState();
+            Assert.True(Run(host, hostScreen, guestNet, guest, () => guest.LocalPlayer.IsDead && manager.Screens.Exists(s => s.GetType().Name == "DeathScreen")));
         }
         finally
         {
