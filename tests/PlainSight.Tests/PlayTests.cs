@@ -100,6 +100,11 @@ public class PlayTests
             Assert.True(Run(host, hostScreen, guestNet, guest, () => (byte)vote.GetValue(host) == 255));
             Assert.NotNull(hostScreen.Server.Players[1].Connection);
 
+            // A power-up resting on the guest's robot is picked up by the host's rules: the guest gains a point of energy.
+            float energy = guest.Client.Self.CurrentFrameState.UnbankedScore;
+            Level.Instance.PowerUps[0].Reset(hostScreen.Characters[1].OuterCollisionSphere.actualState.Position, Vector3.Zero, 1, false);
+            Assert.True(Run(host, hostScreen, guestNet, guest, () => guest.Client.Self.CurrentFrameState.UnbankedScore == energy + 1));
+
             // With energy to spare the guest detonates: the host ends the blast after its 90 ticks and the guest's death screen comes up.
             hostScreen.Server.Players[1].SetUnbankedScore(5);
             Assert.True(Run(host, hostScreen, guestNet, guest, () => guest.Client.Self.CurrentFrameState.UnbankedScore > 1));
