@@ -2006,6 +2006,21 @@ namespace PlainSight
 			ScreenManager.GraphicsDevice.RasterizerState = RasterizerState.CullCounterClockwise;
 		}
 		
+		/// <summary>
+		/// XNA 3.1 shared CameraViewProjection through the effect pool; MonoGame has none, so the
+		/// renderer's effects, objectEffect and the sky's part effects each get the camera's value.
+		/// </summary>
+		public void SetSharedViewProjection(params Effect[] rendererEffects)
+		{
+			Matrix viewProjection = camera.ViewProjection;
+			foreach (Effect effect in rendererEffects)
+				effect.Parameters["CameraViewProjection"].SetValue(viewProjection);
+			objectEffect.Parameters["CameraViewProjection"].SetValue(viewProjection);
+			foreach (AdvancedModelMesh mesh in skySphere.Meshes)
+				foreach (AdvancedModelMeshPart part in mesh.MeshParts)
+					part.Effect.Parameters["CameraViewProjection"].SetValue(viewProjection);
+		}
+
 		public void SetEnvironmentLights(Effect effect)
 		{
 			// There must be exactly three environment lights, matching the shader's

@@ -333,13 +333,7 @@ namespace PlainSight
         {
             GameplayScreen.Instance.SetEnvironmentLights(directionalLightEffect);
             cameraViewProjection.SetValue(GameplayScreen.Instance.Camera.ViewProjection);
-            // XNA 3.1 shared this parameter through the effect pool; MonoGame has none, so the other
-            // effects that declare it (GameplayScreen's objectEffect, the sky's parts) get it here.
-            foreach (Effect effect in new Effect[] { characterEffect, pointLightEffect, shadowEffect, GameplayScreen.Instance.ContentManager.Load<Effect>("Effects/MRT_Transparency") })
-                effect.Parameters["CameraViewProjection"].SetValue(GameplayScreen.Instance.Camera.ViewProjection);
-            foreach (AdvancedModelMesh mesh in GameplayScreen.Instance.skySphere.Meshes)
-                foreach (AdvancedModelMeshPart part in mesh.MeshParts)
-                    part.Effect.Parameters["CameraViewProjection"].SetValue(GameplayScreen.Instance.Camera.ViewProjection);
+            GameplayScreen.Instance.SetSharedViewProjection(characterEffect, pointLightEffect, shadowEffect);
             directionalLightEffect.Parameters["InvertViewProjection"].SetValue(Matrix.Invert(GameplayScreen.Instance.Camera.ViewProjection));
             pointLightEffect.Parameters["CameraView"].SetValue(GameplayScreen.Instance.Camera.View);
             directionalLightEffect.Parameters["FrustumCorners"].SetValue(GameplayScreen.Instance.Camera.CollisionFrustum.Corners);
