@@ -81,9 +81,11 @@ namespace PlainSight
 
             NetManager net = NetManager.Instance;
             PSNetGameInfo info = net.GameInfo;
-            info.RuleSetType = (byte)g_gameTypes[m_gameType.index];
-            info.TeamPlay = g_gameTypes[m_gameType.index] == RuleSetTypes.TeamDeathmatch;
-            info.NumberOfTeams = Global.devData.numberOfTeams.value;
+            RuleSetTypes type = g_gameTypes[m_gameType.index];
+            info.RuleSetType = (byte)type;
+            // As the dedicated server's ChangeRules: Red versus Blues and CTF are two-team games.
+            info.TeamPlay = type == RuleSetTypes.TeamDeathmatch || type == RuleSetTypes.RedVersusBlues || type == RuleSetTypes.CTF;
+            info.NumberOfTeams = info.TeamPlay && type != RuleSetTypes.TeamDeathmatch ? (byte)2 : Global.devData.numberOfTeams.value;
             info.MaxPlayers = Global.devData.maxPlayers.value;
             info.MaxBots = (byte)net.MaxBots;
             info.MaxScore = Global.devData.maxUnbankedScore.value;

@@ -111,7 +111,6 @@ EXPORT uint64_t GetAppID(void)
 	return id ? strtoull(id, NULL, 10) : 0;
 }
 
-EXPORT char *GetPersonaName(void) { return ReturnString(UserName()); }
 EXPORT char *GetFriendName(uint64_t ulFriendID) { return ReturnString(ulFriendID == UserID() ? UserName() : "[unknown]"); }
 
 EXPORT void GetStatInt(const char *statName, int32_t *nValue)

@@ -92,6 +92,7 @@ public class MenuScreenTests
     {
         Global.devData.ruleSet.value = 4;
         Global.devData.maxPlayers.value = 6;
+        Global.devData.numberOfTeams.value = 3;
         Global.devData.numberOfBots.value = 8;
         Global.devData.maxUnbankedScore.value = 30;
         Global.devData.roundLength.value = 20;
@@ -103,8 +104,8 @@ public class MenuScreenTests
         create.SetupGame();
 
         PSNetGameInfo info = NetManager.Instance.GameInfo;
-        Assert.Equal(new object[] { (byte)RuleSetTypes.CTF, false, (byte)6, (byte)6, 30u, "Escape", "Host's Game", 20 },
-            new object[] { info.RuleSetType, info.TeamPlay, info.MaxPlayers, info.MaxBots, info.MaxScore, info.CurrentMapName, info.ServerName, NetManager.Instance.StartingRoundTime });
+        Assert.Equal(new object[] { (byte)RuleSetTypes.CTF, true, (byte)2, (byte)6, (byte)6, 30u, "Escape", "Host's Game", 20 },
+            new object[] { info.RuleSetType, info.TeamPlay, info.NumberOfTeams, info.MaxPlayers, info.MaxBots, info.MaxScore, info.CurrentMapName, info.ServerName, NetManager.Instance.StartingRoundTime });
         Assert.True(NetManager.Instance.IsHosting);
         g_manager.RemoveScreen(create, true);
     }
