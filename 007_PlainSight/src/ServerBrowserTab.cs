@@ -421,6 +421,7 @@ namespace PlainSight
                     ScreenManager.soundBank.PlayCue("fe_select");
 
                 NetManager.Instance.HostEndPoint = NetManager.Instance.GameInfo.RemoteEndpoint;
+                NetManager.Instance.IsHosting = false;
 
                 // Set the join token
                 if (!Global.devData.LANServers.active)

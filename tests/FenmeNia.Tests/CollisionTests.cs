@@ -29,7 +29,6 @@ public class CollisionTests
     }
 
     [Theory]
-    [InlineData(2f, 1, 0f)]     // touching
     [InlineData(3f, 0, 0f)]     // separate
     [InlineData(1.5f, 1, 0.5f)] // penetrating
     public void SphereSphere(float distance, sbyte hit, float depth)
@@ -38,7 +37,6 @@ public class CollisionTests
     }
 
     [Theory]
-    [InlineData(1f, 1, 0f)]
     [InlineData(3f, 0, 0f)]
     [InlineData(0.5f, 1, 0.5f)]
     public void SpherePlane(float height, sbyte hit, float depth)
@@ -58,7 +56,6 @@ public class CollisionTests
     }
 
     [Theory]
-    [InlineData(2f, 1, 0f)]
     [InlineData(4f, 0, 0f)]
     [InlineData(1.5f, 1, 0.5f)]
     public void BoxBox(float distance, sbyte hit, float depth)

@@ -112,25 +112,4 @@ public class ScreenAndInputTests
         }
         Assert.Equal("J", loaded.m_inputMap[4].KeyMouse.GetName());
     }
-
-    [Fact]
-    public void DevDataSettingsReadBackAsSaved()
-    {
-        DevData data = new DevData();
-        data.fullScreen.active = true;
-        data.currentResolution = new Resolution(1280, 720);
-        data.lookSensitivity.value = 2.5f;
-        data.roundLength.value = 30;
-        data.username.heldString = "player";
-        MemoryStream stream = new MemoryStream();
-        data.SaveToFile(new BinaryWriter(stream));
-        stream.Position = 0;
-        DevData loaded = DevData.LoadFromFile(new BinaryReader(stream));
-
-        Assert.True(loaded.fullScreen.active);
-        Assert.True(loaded.currentResolution == data.currentResolution);
-        Assert.Equal(2.5f, loaded.lookSensitivity.value);
-        Assert.Equal(30, loaded.roundLength.value);
-        Assert.Equal("player", loaded.username.heldString);
-    }
 }

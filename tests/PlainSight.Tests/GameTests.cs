@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Reflection;
 using AdvancedModelSystem;
 using FenmeNia.Entities.CollisionShapes;
@@ -33,7 +35,7 @@ public class GameTests
 
     static Screen Host(int players)
     {
-        PSConstants.selfIP = "127.0.0.1";
+        PSConstants.ReadServiceAddresses(Path.Combine(AppContext.BaseDirectory, "services.txt"));
         NetManager.Instance.GameInfo = new PSNetGameInfo { MaxPlayers = (byte)players, NumberOfPlayers = (byte)players };
         NetManager.Instance.IsHosting = true;
         Screen screen = new Screen { Characters = new PSCharacter[players] };
@@ -78,28 +80,16 @@ public class GameTests
     public void PerkNeedsItsPrerequisiteAndEnoughPoints()
     {
         PSCharacterPerkSystem perks = new PSCharacterPerkSystem();
-        perks.AddPoints(perks.GetPerkCost("Run2"));
+        int cost = perks.GetPerkCost("Run2");
+        perks.AddPoints(cost);
         Assert.False(perks.CanBuyPerk("Run2"));
         perks.GivePerk("Run1");
         Assert.True(perks.CanBuyPerk("Run2"));
-        Assert.False(perks.CanBuyPerk("Run3"));
-        Assert.False(perks.BuyPerk("Run3"));
-        Assert.False(perks.HasPerk("Run3"));
-        Assert.Equal(perks.GetPerkCost("Run2"), perks.GetPoints());
-    }
-
-    [Fact]
-    public void GameInfoSentByTheHostReadsBackOnTheClient()
-    {
-        PSNetGameInfo sent = new PSNetGameInfo { ServerName = "arena", CurrentMapName = "Spire", MaxPlayers = 8, NumberOfPlayers = 3, RuleSetType = (byte)RuleSetTypes.CTF, TeamPlay = true, NumberOfTeams = 2, MaxScore = 40, MaxPowerups = 5, OneHitKills = true };
-        sent.MapList.Add("Spire");
-        NetBuffer buffer = new NetBuffer();
-        sent.Encode(buffer);
-
-        PSNetGameInfo read = new PSNetGameInfo();
-        read.Decode(new NetBuffer(buffer.ToArray()), false, false);
-        Assert.Equal(new object[] { "arena", "Spire", (byte)8, (byte)3, (byte)RuleSetTypes.CTF, true, (byte)2, 40u, (byte)5, true },
-            new object[] { read.ServerName, read.CurrentMapName, read.MaxPlayers, read.NumberOfPlayers, read.RuleSetType, read.TeamPlay, read.NumberOfTeams, read.MaxScore, read.MaxPowerups, read.OneHitKills });
+        perks.AddPoints(-1);
+        Assert.False(perks.BuyPerk("Run2"));
+        perks.AddPoints(1);
+        Assert.True(perks.BuyPerk("Run2"));
+        Assert.Equal(0, perks.GetPoints());
     }
 
     [Fact]

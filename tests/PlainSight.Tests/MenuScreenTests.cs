@@ -43,7 +43,7 @@ public class MenuScreenTests
             File.Copy(file, copy, true);
         }
         setenv("SDL_VIDEODRIVER", "offscreen", 1);
-        PSConstants.selfIP = "127.0.0.1";
+        PSConstants.ReadServiceAddresses(Path.Combine(AppContext.BaseDirectory, "services.txt"));
         Global.devData = new DevData();
         Global.displayModes.Add(Global.devData.currentResolution);
         Game game = new Game();

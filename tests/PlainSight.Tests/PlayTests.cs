@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -9,6 +10,7 @@ using FenmeNia;
 using FenmeNia.Entities.CollisionShapes;
 using FenmeNia.Entities.GameEntities;
 using FenmeNia.IO;
+using FenmeNia.Graphics.UI;
 using FenmeNia.ScreenSystem;
 using MasterServerCommon;
 using Microsoft.Xna.Framework;
@@ -17,10 +19,26 @@ using PlainSight;
 using Xunit;
 
 // Playing: a hosted match joined by a second game over loopback, and the purchase server through NetManager.
-public class PlayTests
+public class PlayTests : IDisposable
 {
     static readonly FieldInfo g_netManager = typeof(NetManager).GetField("m_instance", BindingFlags.NonPublic | BindingFlags.Static);
-    double m_time = 1;
+    readonly ScreenManager m_manager = Manager();
+    // The program's clock runs on from test to test, as its network manager and screens do.
+    static double m_time = 1;
+    // The program's network manager, and the second game's that a test makes; each is the host or the guest.
+    readonly NetManager m_program;
+    NetManager m_second, m_host, m_guest;
+    GameplayScreen m_hostScreen;
+    GameScreen m_guestScreen;
+
+    public PlayTests()
+    {
+        PSAchievement.LoadAchievements();
+        InputState.LoadMappings();
+        // As at a start without the sound banks, which are not built.
+        Global.devData.soundEffects.active = Global.devData.music.active = false;
+        m_program = NetManager.Instance;
+    }
 
     // The menu tests' hidden device and screen manager, with the game's content beside the tests.
     static ScreenManager Manager()
@@ -28,116 +46,202 @@ public class PlayTests
         return (ScreenManager)typeof(MenuScreenTests).GetField("g_manager", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
     }
 
+    static void Click(GameScreen screen, Vector2 at)
+    {
+        typeof(MenuScreenTests).GetMethod("Click", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { screen, at });
+    }
+
+    GameplayScreen Guest { get { return (GameplayScreen)m_guestScreen; } }
+
     // One frame of one game: its network manager and screen are the program's current ones.
-    void Frame(NetManager net, GameplayScreen screen)
+    void Frame(NetManager net, GameScreen screen)
     {
         g_netManager.SetValue(null, net);
-        CurrentGame.GameScreen = GameplayScreen.Instance = screen;
+        if (screen is GameplayScreen gameplay)
+            CurrentGame.GameScreen = GameplayScreen.Instance = gameplay;
         ScreenManager.SetTime(m_time, 1.0 / 60.0);
         net.Heartbeat(m_time);
         screen.Update();
     }
 
-    bool Run(NetManager host, GameplayScreen hostScreen, NetManager guestNet, GameplayScreen guest, Func<bool> done)
+    bool Run(Func<bool> done)
     {
         for (int i = 0; i < 3000 && !done(); i++, m_time += 1.0 / 60.0)
         {
-            Frame(host, hostScreen);
-            Frame(guestNet, guest);
+            Frame(m_host, m_hostScreen);
+            Frame(m_guest, m_guestScreen);
             Thread.Sleep(1);
         }
         return done();
     }
 
+    // A Deathmatch on Arena with three bots, as the Host screen leaves it.
+    GameplayScreen Host(NetManager net, string name)
+    {
+        PSNetGameInfo info = new PSNetGameInfo { ServerName = name + "'s Game", RuleSetType = (byte)RuleSetTypes.Deathmatch, MaxPlayers = 4, MaxScore = 15, MaxPowerups = 2, CurrentMapName = "Arena" };
+        info.MapList.Add("Arena");
+        g_netManager.SetValue(null, net);
+        net.GameInfo = info;
+        net.MaxBots = 3;
+        net.StartingRoundTime = 5;
+        net.LocalPlayerName = name;
+        net.SetupHosting();
+        GameplayScreen screen = GameplayScreen.Instance = new GameplayScreen();
+        m_manager.AddScreen(screen);
+        return screen;
+    }
+
+    // The program hosts; a second game joins it and takes the first bot's slot, seeing the host and the other bot.
+    void JoinMatch()
+    {
+        m_hostScreen = Host(m_host = m_program, "Host");
+        m_guest = m_second = new NetManager(true);
+        m_guest.GameInfo.MaxPlayers = 4;
+        m_guest.LocalPlayerName = "Guest";
+        m_guest.HostEndPoint = new IPEndPoint(IPAddress.Parse(PSConstants.selfIP), m_host.Peer.Configuration.Port);
+        g_netManager.SetValue(null, m_guest);
+        m_manager.AddScreen(m_guestScreen = GameplayScreen.Instance = new GameplayScreen());
+        Assert.True(Run(() => Guest.LocalPlayerIndex != 255 && Guest.Characters[2].IsActive));
+    }
+
+    // Once the guest sees itself waiting to spawn, Space asks the host for a spawn; the host's state brings it to life.
+    void Spawn()
+    {
+        Assert.True(Run(() => Guest.LocalPlayer.IsDead));
+        InputState.isInputAllowed = true;
+        InputState.keyState = new KeyboardState(Keys.Space);
+        Guest.HandleInput();
+        InputState.keyState = new KeyboardState();
+        Assert.True(Run(() => !Guest.LocalPlayer.IsDead && !m_hostScreen.Characters[1].IsDead));
+    }
+
+    // A second game on this machine hosts; the program's Join a game screen looks for LAN games.
+    JoinGameScreen BrowseLan()
+    {
+        m_second = new NetManager(true);
+        m_hostScreen = Host(m_host = m_second, "Other");
+        // Held by its game, not the screen stack that the program's menus clear.
+        m_manager.RemoveScreen(m_hostScreen, false);
+        g_netManager.SetValue(null, m_guest = m_program);
+        Global.devData.LANServers.active = true;
+        Global.devData.firstGame = false;
+        JoinGameScreen join = new JoinGameScreen();
+        m_manager.AddScreen(m_guestScreen = join);
+        return join;
+    }
+
+    static ServerBrowserTab Browser(JoinGameScreen join)
+    {
+        foreach (object tab in (IList)typeof(TabMenuScreen).GetField("m_tabs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(join))
+            if (tab.GetType().GetField("screen").GetValue(tab) is ServerBrowserTab browser)
+                return browser;
+        return null;
+    }
+
+    public void Dispose()
+    {
+        if (m_second != null)
+        {
+            g_netManager.SetValue(null, m_second);
+            m_second.Peer.Shutdown("done");
+            m_manager.RemoveScreen(m_second == m_host ? m_hostScreen : m_guestScreen, false);
+        }
+        g_netManager.SetValue(null, m_program);
+        if ((m_program == m_host ? m_hostScreen : m_guestScreen) is GameplayScreen screen)
+            CurrentGame.GameScreen = GameplayScreen.Instance = screen;
+        m_program.QuitGameConnection();
+        m_manager.RemoveAllScreens(true);
+        // The program's menus keep its network running, and read the left match's last messages.
+        for (int i = 0; i < 3000 && m_program.Peer.Connections.Count > 0; i++, Thread.Sleep(1))
+            m_program.Heartbeat(m_time += 1.0 / 60.0);
+    }
+
     [Fact]
     public void ClientJoinsAHostedMatchAndSpawns()
     {
-        ScreenManager manager = Manager();
-        PSAchievement.LoadAchievements();
-        InputState.LoadMappings();
-        // As at a start without the sound banks, which are not built.
-        Global.devData.soundEffects.active = Global.devData.music.active = false;
-        NetManager host = NetManager.Instance;
-        PSNetGameInfo info = new PSNetGameInfo { ServerName = "Host's Game", RuleSetType = (byte)RuleSetTypes.Deathmatch, MaxPlayers = 4, MaxScore = 15, MaxPowerups = 2, CurrentMapName = "Arena" };
-        info.MapList.Add("Arena");
-        host.GameInfo = info;
-        host.MaxBots = 3;
-        host.StartingRoundTime = 5;
-        host.LocalPlayerName = "Host";
-        host.SetupHosting();
-        GameplayScreen hostScreen = GameplayScreen.Instance = new GameplayScreen();
-        manager.AddScreen(hostScreen);
+        JoinMatch();
+        Assert.Equal(new object[] { (byte)1, "Host", "Guest", GameRoundStatus.InProgress },
+            new object[] { Guest.LocalPlayerIndex, Guest.Characters[0].Name, m_hostScreen.Characters[1].Name, m_hostScreen.CurrentRoundStatus });
+        Spawn();
+    }
 
-        NetManager guestNet = new NetManager(true);
-        guestNet.GameInfo.MaxPlayers = 4;
-        guestNet.LocalPlayerName = "Guest";
-        guestNet.HostEndPoint = new IPEndPoint(IPAddress.Loopback, host.Peer.Configuration.Port);
-        g_netManager.SetValue(null, guestNet);
-        GameplayScreen guest = GameplayScreen.Instance = new GameplayScreen();
-        manager.AddScreen(guest);
-        try
-        {
-            // The initial state: the guest takes the first bot's slot and sees the host and the other bot.
-            Assert.True(Run(host, hostScreen, guestNet, guest, () => guest.LocalPlayerIndex != 255 && guest.Characters[2].IsActive));
-            Assert.Equal(new object[] { (byte)1, "Host", "Guest", GameRoundStatus.InProgress },
-                new object[] { guest.LocalPlayerIndex, guest.Characters[0].Name, hostScreen.Characters[1].Name, hostScreen.CurrentRoundStatus });
+    [Fact]
+    public void KickVoteWithoutAMajorityKeepsThePlayer()
+    {
+        JoinMatch();
+        // Started on the host: the host says yes, the guest no.
+        FieldInfo vote = typeof(NetManager).GetField("m_currentKickVote", BindingFlags.NonPublic | BindingFlags.Instance);
+        Frame(m_host, m_hostScreen);
+        m_host.SendChatString("/kick Guest");
+        m_host.SendChatString("/y");
+        Assert.Equal((byte)1, vote.GetValue(m_host));
+        Frame(m_guest, m_guestScreen);
+        m_guest.SendChatString("/n");
+        Assert.True(Run(() => (byte)vote.GetValue(m_host) == 255));
+        Assert.NotNull(m_hostScreen.Server.Players[1].Connection);
+    }
 
-            // Space asks the host for a spawn; the host's state brings the guest to life.
-            InputState.isInputAllowed = true;
-            InputState.keyState = new KeyboardState(Keys.Space);
-            guest.HandleInput();
-            InputState.keyState = new KeyboardState();
-            Assert.True(Run(host, hostScreen, guestNet, guest, () => !guest.LocalPlayer.IsDead && !hostScreen.Characters[1].IsDead));
+    [Fact]
+    public void PowerUpOnAGuestsRobotGivesItEnergy()
+    {
+        JoinMatch();
+        Spawn();
+        // Resting on the guest's robot, it is picked up by the host's rules.
+        float energy = Guest.Client.Self.CurrentFrameState.UnbankedScore;
+        Level.Instance.PowerUps[0].Reset(m_hostScreen.Characters[1].OuterCollisionSphere.actualState.Position, Vector3.Zero, 1, false);
+        Assert.True(Run(() => Guest.Client.Self.CurrentFrameState.UnbankedScore == energy + 1));
+    }
 
-            // A kick vote started on the host: the host says yes, the guest no; without a majority the guest stays.
-            FieldInfo vote = typeof(NetManager).GetField("m_currentKickVote", BindingFlags.NonPublic | BindingFlags.Instance);
-            Frame(host, hostScreen);
-            host.SendChatString("/kick Guest");
-            host.SendChatString("/y");
-            Assert.Equal((byte)1, vote.GetValue(host));
-            Frame(guestNet, guest);
-            guestNet.SendChatString("/n");
-            Assert.True(Run(host, hostScreen, guestNet, guest, () => (byte)vote.GetValue(host) == 255));
-            Assert.NotNull(hostScreen.Server.Players[1].Connection);
+    [Fact]
+    public void GuestDetonatesAndGetsItsDeathScreen()
+    {
+        JoinMatch();
+        Spawn();
+        // With energy to spare the guest detonates: the host ends the blast after its 90 ticks.
+        m_hostScreen.Server.Players[1].SetUnbankedScore(5);
+        Assert.True(Run(() => Guest.Client.Self.CurrentFrameState.UnbankedScore > 1));
+        InputState.MousePositionLocked = true;
+        InputState.keyState = new KeyboardState(Keys.E);
+        Assert.True(Run(() => m_hostScreen.Server.Players[1].CurrentFrameState.IsActive(ActionStates.Detonate)));
+        InputState.keyState = new KeyboardState();
+        Assert.True(Run(() => Guest.LocalPlayer.IsDead && m_manager.Screens.Exists(s => s.GetType().Name == "DeathScreen")));
+    }
 
-            // A power-up resting on the guest's robot is picked up by the host's rules: the guest gains a point of energy.
-            float energy = guest.Client.Self.CurrentFrameState.UnbankedScore;
-            Level.Instance.PowerUps[0].Reset(hostScreen.Characters[1].OuterCollisionSphere.actualState.Position, Vector3.Zero, 1, false);
-            Assert.True(Run(host, hostScreen, guestNet, guest, () => guest.Client.Self.CurrentFrameState.UnbankedScore == energy + 1));
+    [Fact]
+    public void LanBrowserListsAHostOnThisMachine()
+    {
+        ServerBrowserTab browser = Browser(BrowseLan());
+        Assert.True(Run(() => browser.menuItems[5] is TableRowObject));
+        Assert.Equal(new IPEndPoint(IPAddress.Parse(PSConstants.selfIP), m_host.Peer.Configuration.Port), m_program.LocalGames[0].RemoteEndpoint);
+    }
 
-            // With energy to spare the guest detonates: the host ends the blast after its 90 ticks and the guest's death screen comes up.
-            hostScreen.Server.Players[1].SetUnbankedScore(5);
-            Assert.True(Run(host, hostScreen, guestNet, guest, () => guest.Client.Self.CurrentFrameState.UnbankedScore > 1));
-            InputState.MousePositionLocked = true;
-            InputState.keyState = new KeyboardState(Keys.E);
-            Assert.True(Run(host, hostScreen, guestNet, guest, () => hostScreen.Server.Players[1].CurrentFrameState.IsActive(ActionStates.Detonate)));
-            InputState.keyState = new KeyboardState();
-            Assert.True(Run(host, hostScreen, guestNet, guest, () => guest.LocalPlayer.IsDead && manager.Screens.Exists(s => s.GetType().Name == "DeathScreen")));
-        }
-        finally
-        {
-            g_netManager.SetValue(null, guestNet);
-            guestNet.Peer.Shutdown("done");
-            manager.RemoveScreen(guest, false);
-            g_netManager.SetValue(null, host);
-            CurrentGame.GameScreen = GameplayScreen.Instance = hostScreen;
-            host.QuitGameConnection();
-            manager.RemoveScreen(hostScreen, true);
-        }
+    [Fact]
+    public void JoiningAListedGameAfterHostingConnectsAsAClient()
+    {
+        // The program hosts a match and leaves it, as the pause menu's Leave game does.
+        GameplayScreen hosted = Host(m_program, "Player");
+        hosted.Quit(false);
+        // The program's screen for its next game, made as the hosted one unloaded.
+        GameplayScreen next = GameplayScreen.Instance;
+        JoinGameScreen join = BrowseLan();
+        ServerBrowserTab browser = Browser(join);
+        Assert.True(Run(() => browser.menuItems[5] is TableRowObject));
+        GameplayScreen.Instance = next;
+        Click(join, browser.menuItems[5].Region.Center.ToVector2());
+        Click(join, browser.menuItems[browser.menuItems.Count - 2].Region.Center.ToVector2());
+        Assert.Contains(m_guestScreen = next, m_manager.Screens);
+        Assert.True(Run(() => m_hostScreen.Characters[1].Name == "Player" && Guest.LocalPlayerIndex == 1));
     }
 
     [Fact]
     public void PurchaseThroughNetManagerMarksThePerkOwned()
     {
-        // The built purchase server under mono-service against the MariaDB database pstest, on a free port.
+        // The built purchase server under mono-service against the MariaDB database pstest, on its port (2000).
         string dir = Path.Combine(Path.GetTempPath(), "ps" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "PurchaseServer")))
             File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
-        int port;
-        using (UdpClient probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-            port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
-        File.WriteAllText(Path.Combine(dir, "psconfig.txt"), "port " + port + "\ndbhost 127.0.0.1\ndbname pstest\ndbuser pstest\ndbpasswd pstest\nmaxcurrencychange 100\n");
+        File.WriteAllText(Path.Combine(dir, "psconfig.txt"), "port 2000\ndbhost 127.0.0.1\ndbname pstest\ndbuser pstest\ndbpasswd pstest\nmaxcurrencychange 100\n");
         ProcessStartInfo psi = new ProcessStartInfo("mono-service", "--no-daemon -l:ps.lock PurchaseServer.exe") { WorkingDirectory = dir, RedirectStandardOutput = true };
         psi.Environment["MONO_IOMAP"] = "all";
         Process server = Process.Start(psi);
@@ -146,10 +250,8 @@ public class PlayTests
         {
             // Up once its port is taken.
             for (int i = 0; i < 300; i++, Thread.Sleep(100))
-                try { new UdpClient(new IPEndPoint(IPAddress.Loopback, port)).Close(); } catch (SocketException) { break; }
-            PSConstants.selfIP = PSConstants.purchaseIP = "127.0.0.1";
+                try { new UdpClient(new IPEndPoint(IPAddress.Parse(PSConstants.purchaseIP), 2000)).Close(); } catch (SocketException) { break; }
             NetManager net = new NetManager(false);
-            typeof(NetManager).GetField("m_purchaseEndPoint", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(net, new IPEndPoint(IPAddress.Loopback, port));
             g_netManager.SetValue(null, net);
             net.LocalPlayerName = "p" + Guid.NewGuid().ToString("N").Substring(0, 15);
             Func<Func<bool>, bool> wait = done =>
@@ -161,14 +263,19 @@ public class PlayTests
                 }
                 return done();
             };
-            // An unknown player gets an account; the stars of a match are sent and the balance read back.
+            // An unknown player gets an account (told it has none, the game asks for one). The stars of a match
+            // count once it exists: they are sent again while the balance read back after them shows none.
             net.UserExistsRequest();
-            wait(() => false);
-            net.UpdatePurchaseCurrency(60);
-            Assert.True(wait(() => net.m_playerCurrency == 60));
+            for (int i = 0; i < 20 && net.m_playerCurrency != 60; i++)
+            {
+                net.m_playerCurrency = -1;
+                net.UpdatePurchaseCurrency(60);
+                net.GetPurchaseCurrency();
+                Assert.True(wait(() => net.m_playerCurrency >= 0));
+            }
+            Assert.Equal(60, net.m_playerCurrency);
             // Stealth is line 3 of pspurchaselist.txt (50 stars): its bit is set and the stars are spent.
             net.PurchaseRequest("Stealth");
-            wait(() => false);
             net.GetPurchaseStatus();
             net.GetPurchaseCurrency();
             Assert.True(wait(() => (net.m_purchasedPerks & (1ul << 3)) != 0 && net.m_playerCurrency == 10));

@@ -11,7 +11,7 @@ using Xunit;
 namespace PurchaseServer.Tests
 {
 	// Runs the built purchase server under mono-service against the MariaDB database "pstest"
-	// (user pstest, password pstest: 008_PurchaseServer/README-section.md, CI) on a loopback port.
+	// (user pstest, password pstest, made by .ci/run: see README.md, "Build and test") on a loopback port.
 	public sealed class ServerFixture : IDisposable
 	{
 		readonly Process m_server;
