@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Reflection;
 using AdvancedModelSystem;
 using FenmeNia.Entities.CollisionShapes;
@@ -35,7 +33,6 @@ public class GameTests
 
     static Screen Host(int players)
     {
-        PSConstants.ReadServiceAddresses(Path.Combine(AppContext.BaseDirectory, "services.txt"));
         NetManager.Instance.GameInfo = new PSNetGameInfo { MaxPlayers = (byte)players, NumberOfPlayers = (byte)players };
         NetManager.Instance.IsHosting = true;
         Screen screen = new Screen { Characters = new PSCharacter[players] };

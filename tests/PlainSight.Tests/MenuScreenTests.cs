@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using FenmeNia;
 using FenmeNia.IO;
@@ -22,6 +23,13 @@ public class MenuScreenTests
 
     static readonly ScreenManager g_manager = CreateManager();
 
+    // What Program.Main does first: the service addresses come from services.txt before any test makes a NetManager.
+    [ModuleInitializer]
+    internal static void ReadServiceAddresses()
+    {
+        PSConstants.ReadServiceAddresses(Path.Combine(AppContext.BaseDirectory, "services.txt"));
+    }
+
     public MenuScreenTests()
     {
         Assert.NotNull(g_manager);
@@ -43,7 +51,6 @@ public class MenuScreenTests
             File.Copy(file, copy, true);
         }
         setenv("SDL_VIDEODRIVER", "offscreen", 1);
-        PSConstants.ReadServiceAddresses(Path.Combine(AppContext.BaseDirectory, "services.txt"));
         Global.devData = new DevData();
         Global.displayModes.Add(Global.devData.currentResolution);
         Game game = new Game();

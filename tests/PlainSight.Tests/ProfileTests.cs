@@ -1,0 +1,159 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using FenmeNia;
+using FenmeNia.Graphics.UI;
+using FenmeNia.IO;
+using FenmeNia.ScreenSystem;
+using MasterServerCommon;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using PlainSight;
+using Xunit;
+
+// The player's profile through the menus on the menu tests' hidden device: the character, the persistent perks
+// against the purchase server's answer, and a won match on the leaderboard through the Steam stand-in.
+public class ProfileTests
+{
+    const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance;
+    static readonly ScreenManager g_manager = (ScreenManager)typeof(MenuScreenTests).GetField("g_manager", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+    public ProfileTests()
+    {
+        Assert.NotNull(g_manager);
+        // An empty screen stack and a fresh profile, started as the program starts: the Steam bridge, then the statistics.
+        g_manager.RemoveAllScreens(true);
+        File.Delete("Content/pss.bin");
+        File.Delete("Content/Ppfs.bin");
+        PSAchievement.LoadAchievements();
+        PSStatistics.LoadFromFile();
+        InputState.isInputAllowed = true;
+        InputState.keyState = InputState.oldkeyState = new KeyboardState();
+    }
+
+    static void Click(GameScreen screen, Vector2 at)
+    {
+        typeof(MenuScreenTests).GetMethod("Click", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { screen, at });
+    }
+
+    // The main menu's tab screens in the order it adds them: persistent perks, leaderboard choice, leaderboard.
+    static TabScreen Tab(MainMenuScreen menu, int index)
+    {
+        object tab = ((IList)typeof(TabMenuScreen).GetField("m_tabs", Hidden).GetValue(menu))[index];
+        return (TabScreen)tab.GetType().GetField("screen").GetValue(tab);
+    }
+
+    // The program's frames (network, Steam callbacks, update, draw) until done.
+    static bool Run(GameScreen screen, Func<bool> done)
+    {
+        for (int i = 0; i < 500 && !done(); i++, Thread.Sleep(10))
+        {
+            NetManager.Instance.Heartbeat(0);
+            CSteamAchievements.SteamCallbacks();
+            screen.Update();
+            g_manager.Draw(new GameTime());
+        }
+        return done();
+    }
+
+    [Fact]
+    public void CharacterOkKeepsTheChosenNameHatAndWeapon()
+    {
+        Global.devData.displayName.heldString = "";
+        Global.devData.OwnerHat = Global.devData.OwnerWeapon = 0;
+        CharacterScreen screen = new CharacterScreen();
+        g_manager.AddScreen(screen);
+        try
+        {
+            // Type a name into the focused entry, step hat and weapon on by their right arrows, then OK.
+            Click(screen, screen.menuItems[0].Region.Center.ToVector2());
+            foreach (Keys key in new[] { Keys.K, Keys.I, Keys.T })
+            {
+                InputState.oldkeyState = InputState.keyState;
+                InputState.keyState = new KeyboardState(key);
+                screen.HandleInput();
+            }
+            InputState.keyState = InputState.oldkeyState = new KeyboardState();
+            foreach (int selector in new[] { 1, 2 })
+            {
+                Rectangle r = screen.menuItems[selector].Region;
+                Click(screen, new Vector2(r.Right - Math.Min(r.Height, r.Width / 2) / 2, r.Center.Y));
+            }
+            Click(screen, screen.menuItems[3].Region.Center.ToVector2());
+
+            Assert.Equal(new object[] { "kit", (byte)1, (byte)1 }, new object[] { NetManager.Instance.LocalPlayerName, Global.devData.OwnerHat, Global.devData.OwnerWeapon });
+        }
+        finally
+        {
+            g_manager.RemoveAllScreens(true);
+        }
+    }
+
+    [Fact]
+    public void OnlyAnOwnedPersistentPerkIsPickedAndSaved()
+    {
+        MainMenuScreen menu = new MainMenuScreen();
+        g_manager.AddScreen(menu);
+        try
+        {
+            // Persistent perks: the page asks the purchase server what the player owns. Its answer for a player who bought
+            // Stealth (bit 3, which the game reads as perk slot 2) is kept as NetManager keeps it (PlayTests'
+            // PurchaseThroughNetManagerMarksThePerkOwned gets that answer); slots not owned are greyed when drawn.
+            Click(menu, menu.menuItems[4].Region.Center.ToVector2());
+            NetManager.Instance.m_purchasedPerks = 8;
+            PSPersistentPerkSystem.SaveVariables();
+            Func<UIObject[]> page = () => (UIObject[])Tab(menu, 0).GetType().GetField("m_perkSlots", Hidden).GetValue(Tab(menu, 0));
+            Assert.True(Run(menu, () => (bool)page()[0].GetType().GetField("m_grayedOut").GetValue(page()[0])));
+            UIObject[] slots = page();
+            Click(menu, slots[0].Region.Center.ToVector2());
+            Click(menu, slots[2].Region.Center.ToVector2());
+
+            // Read back as the page reads it: only the owned perk, in the first slot, with the owned bits.
+            using (BinaryReader reader = new BinaryReader(File.OpenRead("Content/Ppfs.bin")))
+                PSPersistentPerkSystem.LoadFromFile(reader);
+            Assert.Equal(new object[] { 2, -1, 8ul }, new object[] { PSPersistentPerkSystem.GetPerkSlotId(0), PSPersistentPerkSystem.GetPerkSlotId(1), PSPersistentPerkSystem.g_boughtPerks });
+        }
+        finally
+        {
+            g_manager.RemoveAllScreens(true);
+        }
+    }
+
+    [Fact]
+    public void AWonDeathmatchLeadsItsLeaderboard()
+    {
+        // A Deathmatch of two as GameplayScreen ranks it at the end: the local robot (index 1) banked the most.
+        NetManager.Instance.GameInfo = new PSNetGameInfo { RuleSetType = (byte)RuleSetTypes.Deathmatch, MaxPlayers = 2, NumberOfPlayers = 2 };
+        GameplayScreen game = new GameplayScreen { LocalPlayerIndex = 1 };
+        PSCharacter[] robots = { new PSCharacter { PlayerIndex = 0 }, new PSCharacter { PlayerIndex = 1, CurrentState = new PSCharacterState { BankedScore = 10 } } };
+        typeof(GameplayScreen).GetField("m_characters", Hidden).SetValue(game, robots);
+        CurrentGame.GameScreen = GameplayScreen.Instance = game;
+        game.Ranking = new PSRanking();
+        foreach (PSCharacter robot in robots)
+            game.Ranking.AddPlayer(robot);
+        game.Ranking.UpdateRankings();
+        PSStatistics.Instance.IncrementWinCount();
+
+        MainMenuScreen menu = new MainMenuScreen();
+        g_manager.AddScreen(menu);
+        try
+        {
+            // Leaderboards opens on the first board; once its entries came, the right arrow picks Deathmatch Victories.
+            Click(menu, menu.menuItems[6].Region.Center.ToVector2());
+            TabScreen board = Tab(menu, 2);
+            FieldInfo texts = typeof(TableRowObject).GetField("m_texts", Hidden);
+            Func<string[]> first = () => (string[])texts.GetValue(board.menuItems[3]);
+            Assert.True(Run(menu, () => LeaderboardTab.NoResults || first()[0] != ""));
+            Rectangle r = Tab(menu, 1).menuItems[0].Region;
+            Click(menu, new Vector2(r.Right - Math.Min(r.Height, r.Width / 2) / 2, r.Center.Y));
+            Assert.True(Run(menu, () => board.menuTitles[0].Text == PSConstants.g_leaderboards[1] && first()[0] != ""));
+            Assert.Equal(new[] { "1", Environment.UserName, "1" }, first());
+        }
+        finally
+        {
+            g_manager.RemoveAllScreens(true);
+        }
+    }
+}
