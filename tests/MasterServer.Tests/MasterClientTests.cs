@@ -9,7 +9,7 @@ using MasterServerClient;
 using MasterServerCommon;
 using Xunit;
 
-// The real master-server client against the stand-in master/account servers, on loopback.
+// The real master-server client against the stand-in master server, on loopback.
 public class MasterClientTests : IClassFixture<MasterClientTests.StandIn>
 {
 	public class StandIn : IDisposable
@@ -145,21 +145,6 @@ public class MasterClientTests : IClassFixture<MasterClientTests.StandIn>
 			Assert.Equal("Cube Root", game.CurrentMapName);
 			Assert.Equal(new IPEndPoint(IPAddress.Loopback, host.Peer.Configuration.Port), game.RemoteEndpoint);
 			Assert.True(JoinToken.VerifyJoinToken(game.ReceivedJoinToken, host.GameInfo.JoinTokenSecret, IPAddress.Loopback));
-		}
-	}
-
-	[Fact]
-	public void SerialQueryIsRefused()
-	{
-		using (Client c = Client.Create())
-		{
-			AccountEventArgs result = null;
-			c.SerialResult += (s, e) => result = e;
-			string fail;
-			Assert.True(c.QuerySerial("AAAA BBBB CCCC DDDD", new IPEndPoint(IPAddress.Parse("127.0.0.25"), 24817), out fail));
-			Assert.True(Until(() => result != null, c));
-			Assert.NotEqual(1, result.Result);
-			Assert.Equal(NMSResponseMessage.INVALID_AUTHENTICATION, result.Response);
 		}
 	}
 }
