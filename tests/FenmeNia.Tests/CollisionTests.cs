@@ -8,6 +8,9 @@ using FenmeNia.Entities.GameEntities;
 using Microsoft.Xna.Framework;
 using Xunit;
 
+// The engine runs on one thread: its collision searches share static state (kdTree's stack), so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class CollisionTests
 {
     // A 10 x 10 floor at y = 0 made of two triangles facing up, centred on x.
