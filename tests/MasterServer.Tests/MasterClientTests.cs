@@ -12,27 +12,13 @@ using Xunit;
 // The real master-server client against the stand-in master server, on loopback.
 public class MasterClientTests : IClassFixture<MasterClientTests.StandIn>
 {
-	public class StandIn : IDisposable
+	public class StandIn : MasterStandIn
 	{
-		private readonly MasterServerStandIn.MasterServer m_server;
-		private readonly Thread m_thread;
-
 		public StandIn()
+			: base("master: 127.0.0.23 14343\nmotd: 127.0.0.24 24818\naccount: 127.0.0.25 24817\n" +
+				"version: 1.2.0.0\nupdate: rsync://127.0.0.23/pub/ secret\nroles: player server\n",
+				"alice pw1 player\nbob pw2 player\ncarol pw3 player\ndave pw4 server\nerin pw5 player\n")
 		{
-			string dir = Directory.CreateTempSubdirectory().FullName;
-			File.WriteAllText(Path.Combine(dir, "masterserver.txt"), "master: 127.0.0.23 14343\nmotd: 127.0.0.24 24818\naccount: 127.0.0.25 24817\n" +
-				"version: 1.2.0.0\nupdate: rsync://127.0.0.23/pub/ secret\nroles: player server\n");
-			File.WriteAllText(Path.Combine(dir, "accounts.txt"), "alice pw1 player\nbob pw2 player\ncarol pw3 player\ndave pw4 server\nerin pw5 player\n");
-			m_server = new MasterServerStandIn.MasterServer(Path.Combine(dir, "masterserver.txt"));
-			m_server.Start();
-			m_thread = new Thread(m_server.Run);
-			m_thread.Start();
-		}
-
-		public void Dispose()
-		{
-			m_server.Stop();
-			m_thread.Join();
 		}
 	}
 

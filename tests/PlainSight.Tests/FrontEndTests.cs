@@ -17,33 +17,14 @@ using Xunit;
 // message-of-the-day and account stand-in listening on the game's service addresses (services.txt).
 public class FrontEndTests : IDisposable
 {
-    internal static readonly ScreenManager g_manager = (ScreenManager)typeof(MenuScreenTests).GetField("g_manager", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+    static readonly ScreenManager g_manager = MenuScreenTests.g_manager;
 
-    // The stand-in in a folder of its own: one account, a message of the day in two languages, the client version it asks for.
-    sealed class StandIn : IDisposable
+    // The stand-in with one account, a message of the day in two languages and the client version it asks for.
+    static MasterStandIn StandIn(string version = "1.2.0.0")
     {
-        readonly string m_dir = Directory.CreateTempSubdirectory().FullName;
-        readonly MasterServerStandIn.MasterServer m_server;
-        readonly Thread m_thread;
-
-        public StandIn(string version = "1.2.0.0")
-        {
-            File.WriteAllText(Path.Combine(m_dir, "masterserver.txt"), "master: 127.0.0.3 14343\nmotd: 127.0.0.4 24818\naccount: 127.0.0.5 24817\n" +
-                "version: " + version + "\nupdate: rsync://127.0.0.3/pub/ secret\nroles: player\n");
-            File.WriteAllText(Path.Combine(m_dir, "accounts.txt"), "tester secret player\n");
-            File.WriteAllText(Path.Combine(m_dir, "motd.txt"), "E: Hello from the test\nG: Hallo vom Test\n");
-            m_server = new MasterServerStandIn.MasterServer(Path.Combine(m_dir, "masterserver.txt"));
-            m_server.Start();
-            m_thread = new Thread(m_server.Run);
-            m_thread.Start();
-        }
-
-        public void Dispose()
-        {
-            m_server.Stop();
-            m_thread.Join();
-            Directory.Delete(m_dir, true);
-        }
+        return new MasterStandIn("master: 127.0.0.3 14343\nmotd: 127.0.0.4 24818\naccount: 127.0.0.5 24817\n" +
+            "version: " + version + "\nupdate: rsync://127.0.0.3/pub/ secret\nroles: player\n",
+            "tester secret player\n", "E: Hello from the test\nG: Hallo vom Test\n");
     }
 
     public FrontEndTests()
@@ -141,7 +122,7 @@ public class FrontEndTests : IDisposable
     [Fact]
     public void AWrongPasswordFailsAndTheRightOneReachesTheMainMenu()
     {
-        using (new StandIn())
+        using (StandIn())
         {
             LoginScreen login = Login();
             Type("wrong");
@@ -159,7 +140,7 @@ public class FrontEndTests : IDisposable
     [Fact]
     public void RegisteringRefusesTheSerial()
     {
-        using (new StandIn())
+        using (StandIn())
         {
             Click(Login().menuItems[5]);
             RegisterScreen register = Assert.IsType<RegisterScreen>(Top);
@@ -175,7 +156,7 @@ public class FrontEndTests : IDisposable
     [Fact]
     public void MessageOfTheDayComesInTheGamesLanguage()
     {
-        using (new StandIn())
+        using (StandIn())
         {
             Global.devData.language = "G";
             NetManager.Instance.GetMessageOfTheDay();
@@ -186,7 +167,7 @@ public class FrontEndTests : IDisposable
     [Fact]
     public void AnOutOfDateClientIsSentToTheUpdater()
     {
-        using (new StandIn("1.3.0.0"))
+        using (StandIn("1.3.0.0"))
         {
             LoginScreen login = Login();
             Type("secret");

@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.IO;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using FenmeNia;
@@ -21,7 +23,7 @@ public class MenuScreenTests
     [DllImport("libc")]
     static extern int setenv(string name, string value, int overwrite);
 
-    static readonly ScreenManager g_manager = CreateManager();
+    internal static readonly ScreenManager g_manager = CreateManager();
 
     // What Program.Main does first: the service addresses come from services.txt before any test makes a NetManager.
     [ModuleInitializer]
@@ -71,12 +73,19 @@ public class MenuScreenTests
         public Rectangle TabRegion { get { return m_region; } }
     }
 
-    static void Click(GameScreen screen, Vector2 at)
+    internal static void Click(GameScreen screen, Vector2 at)
     {
         InputState.mousePos = at;
         InputState.oldMouseButtonState = new MouseState((int)at.X, (int)at.Y, 0, ButtonState.Pressed, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
         InputState.mouseButtonState = new MouseState((int)at.X, (int)at.Y, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
         screen.HandleInput();
+    }
+
+    // A tab of a tabbed menu screen, in the order the screen adds them.
+    internal static TabScreen Tab(TabMenuScreen screen, int index)
+    {
+        object tab = ((IList)typeof(TabMenuScreen).GetField("m_tabs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(screen))[index];
+        return (TabScreen)tab.GetType().GetField("screen").GetValue(tab);
     }
 
     [Fact]

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -22,7 +21,7 @@ using Xunit;
 public class PlayTests : IDisposable
 {
     static readonly FieldInfo g_netManager = typeof(NetManager).GetField("m_instance", BindingFlags.NonPublic | BindingFlags.Static);
-    readonly ScreenManager m_manager = Manager();
+    readonly ScreenManager m_manager = MenuScreenTests.g_manager;
     // The program's clock runs on from test to test, as its network manager and screens do.
     static double m_time = 1;
     // The program's network manager, and the second game's that a test makes; each is the host or the guest.
@@ -38,17 +37,6 @@ public class PlayTests : IDisposable
         // As at a start without the sound banks, which are not built.
         Global.devData.soundEffects.active = Global.devData.music.active = false;
         m_program = NetManager.Instance;
-    }
-
-    // The menu tests' hidden device and screen manager, with the game's content beside the tests.
-    static ScreenManager Manager()
-    {
-        return (ScreenManager)typeof(MenuScreenTests).GetField("g_manager", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-    }
-
-    static void Click(GameScreen screen, Vector2 at)
-    {
-        typeof(MenuScreenTests).GetMethod("Click", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { screen, at });
     }
 
     GameplayScreen Guest { get { return (GameplayScreen)m_guestScreen; } }
@@ -130,14 +118,6 @@ public class PlayTests : IDisposable
         return join;
     }
 
-    static ServerBrowserTab Browser(JoinGameScreen join)
-    {
-        foreach (object tab in (IList)typeof(TabMenuScreen).GetField("m_tabs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(join))
-            if (tab.GetType().GetField("screen").GetValue(tab) is ServerBrowserTab browser)
-                return browser;
-        return null;
-    }
-
     public void Dispose()
     {
         if (m_second != null)
@@ -210,7 +190,7 @@ public class PlayTests : IDisposable
     [Fact]
     public void LanBrowserListsAHostOnThisMachine()
     {
-        ServerBrowserTab browser = Browser(BrowseLan());
+        ServerBrowserTab browser = (ServerBrowserTab)MenuScreenTests.Tab(BrowseLan(), 1);
         Assert.True(Run(() => browser.menuItems[5] is TableRowObject));
         Assert.Equal(new IPEndPoint(IPAddress.Parse(PSConstants.selfIP), m_host.Peer.Configuration.Port), m_program.LocalGames[0].RemoteEndpoint);
     }
@@ -224,11 +204,11 @@ public class PlayTests : IDisposable
         // The program's screen for its next game, made as the hosted one unloaded.
         GameplayScreen next = GameplayScreen.Instance;
         JoinGameScreen join = BrowseLan();
-        ServerBrowserTab browser = Browser(join);
+        ServerBrowserTab browser = (ServerBrowserTab)MenuScreenTests.Tab(join, 1);
         Assert.True(Run(() => browser.menuItems[5] is TableRowObject));
         GameplayScreen.Instance = next;
-        Click(join, browser.menuItems[5].Region.Center.ToVector2());
-        Click(join, browser.menuItems[browser.menuItems.Count - 2].Region.Center.ToVector2());
+        MenuScreenTests.Click(join, browser.menuItems[5].Region.Center.ToVector2());
+        MenuScreenTests.Click(join, browser.menuItems[browser.menuItems.Count - 2].Region.Center.ToVector2());
         Assert.Contains(m_guestScreen = next, m_manager.Screens);
         Assert.True(Run(() => m_hostScreen.Characters[1].Name == "Player" && Guest.LocalPlayerIndex == 1));
     }

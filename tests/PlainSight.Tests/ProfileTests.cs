@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -18,7 +17,7 @@ using Xunit;
 public class ProfileTests
 {
     const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance;
-    static readonly ScreenManager g_manager = (ScreenManager)typeof(MenuScreenTests).GetField("g_manager", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+    static readonly ScreenManager g_manager = MenuScreenTests.g_manager;
 
     public ProfileTests()
     {
@@ -31,18 +30,6 @@ public class ProfileTests
         PSStatistics.LoadFromFile();
         InputState.isInputAllowed = true;
         InputState.keyState = InputState.oldkeyState = new KeyboardState();
-    }
-
-    static void Click(GameScreen screen, Vector2 at)
-    {
-        typeof(MenuScreenTests).GetMethod("Click", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { screen, at });
-    }
-
-    // The main menu's tab screens in the order it adds them: persistent perks, leaderboard choice, leaderboard.
-    static TabScreen Tab(MainMenuScreen menu, int index)
-    {
-        object tab = ((IList)typeof(TabMenuScreen).GetField("m_tabs", Hidden).GetValue(menu))[index];
-        return (TabScreen)tab.GetType().GetField("screen").GetValue(tab);
     }
 
     // The program's frames (network, Steam callbacks, update, draw) until done.
@@ -68,7 +55,7 @@ public class ProfileTests
         try
         {
             // Type a name into the focused entry, step hat and weapon on by their right arrows, then OK.
-            Click(screen, screen.menuItems[0].Region.Center.ToVector2());
+            MenuScreenTests.Click(screen, screen.menuItems[0].Region.Center.ToVector2());
             foreach (Keys key in new[] { Keys.K, Keys.I, Keys.T })
             {
                 InputState.oldkeyState = InputState.keyState;
@@ -79,9 +66,9 @@ public class ProfileTests
             foreach (int selector in new[] { 1, 2 })
             {
                 Rectangle r = screen.menuItems[selector].Region;
-                Click(screen, new Vector2(r.Right - Math.Min(r.Height, r.Width / 2) / 2, r.Center.Y));
+                MenuScreenTests.Click(screen, new Vector2(r.Right - Math.Min(r.Height, r.Width / 2) / 2, r.Center.Y));
             }
-            Click(screen, screen.menuItems[3].Region.Center.ToVector2());
+            MenuScreenTests.Click(screen, screen.menuItems[3].Region.Center.ToVector2());
 
             Assert.Equal(new object[] { "kit", (byte)1, (byte)1 }, new object[] { NetManager.Instance.LocalPlayerName, Global.devData.OwnerHat, Global.devData.OwnerWeapon });
         }
@@ -101,14 +88,14 @@ public class ProfileTests
             // Persistent perks: the page asks the purchase server what the player owns. Its answer for a player who bought
             // Stealth (bit 3, which the game reads as perk slot 2) is kept as NetManager keeps it (PlayTests'
             // PurchaseThroughNetManagerMarksThePerkOwned gets that answer); slots not owned are greyed when drawn.
-            Click(menu, menu.menuItems[4].Region.Center.ToVector2());
+            MenuScreenTests.Click(menu, menu.menuItems[4].Region.Center.ToVector2());
             NetManager.Instance.m_purchasedPerks = 8;
             PSPersistentPerkSystem.SaveVariables();
-            Func<UIObject[]> page = () => (UIObject[])Tab(menu, 0).GetType().GetField("m_perkSlots", Hidden).GetValue(Tab(menu, 0));
+            Func<UIObject[]> page = () => (UIObject[])MenuScreenTests.Tab(menu, 0).GetType().GetField("m_perkSlots", Hidden).GetValue(MenuScreenTests.Tab(menu, 0));
             Assert.True(Run(menu, () => (bool)page()[0].GetType().GetField("m_grayedOut").GetValue(page()[0])));
             UIObject[] slots = page();
-            Click(menu, slots[0].Region.Center.ToVector2());
-            Click(menu, slots[2].Region.Center.ToVector2());
+            MenuScreenTests.Click(menu, slots[0].Region.Center.ToVector2());
+            MenuScreenTests.Click(menu, slots[2].Region.Center.ToVector2());
 
             // Read back as the page reads it: only the owned perk, in the first slot, with the owned bits.
             using (BinaryReader reader = new BinaryReader(File.OpenRead("Content/Ppfs.bin")))
@@ -141,13 +128,13 @@ public class ProfileTests
         try
         {
             // Leaderboards opens on the first board; once its entries came, the right arrow picks Deathmatch Victories.
-            Click(menu, menu.menuItems[6].Region.Center.ToVector2());
-            TabScreen board = Tab(menu, 2);
+            MenuScreenTests.Click(menu, menu.menuItems[6].Region.Center.ToVector2());
+            TabScreen board = MenuScreenTests.Tab(menu, 2);
             FieldInfo texts = typeof(TableRowObject).GetField("m_texts", Hidden);
             Func<string[]> first = () => (string[])texts.GetValue(board.menuItems[3]);
             Assert.True(Run(menu, () => LeaderboardTab.NoResults || first()[0] != ""));
-            Rectangle r = Tab(menu, 1).menuItems[0].Region;
-            Click(menu, new Vector2(r.Right - Math.Min(r.Height, r.Width / 2) / 2, r.Center.Y));
+            Rectangle r = MenuScreenTests.Tab(menu, 1).menuItems[0].Region;
+            MenuScreenTests.Click(menu, new Vector2(r.Right - Math.Min(r.Height, r.Width / 2) / 2, r.Center.Y));
             Assert.True(Run(menu, () => board.menuTitles[0].Text == PSConstants.g_leaderboards[1] && first()[0] != ""));
             Assert.Equal(new[] { "1", Environment.UserName, "1" }, first());
         }

@@ -21,7 +21,7 @@ public class StartTests
         Directory.CreateSymbolicLink(Path.Combine(dir, "Content", "Text"), Path.Combine(AppContext.BaseDirectory, "Content", "Text"));
         PlainSight.PlainSight game = (PlainSight.PlainSight)RuntimeHelpers.GetUninitializedObject(typeof(PlainSight.PlainSight));
         GC.SuppressFinalize(game);
-        Game shown = FrontEndTests.g_manager.Game;
+        Game shown = MenuScreenTests.g_manager.Game;
         bool quit = false;
         EventHandler<ExitingEventArgs> exiting = (s, e) => { quit = true; e.Cancel = true; };
         shown.Exiting += exiting;
@@ -57,7 +57,7 @@ public class StartTests
         game.LoadConfigs();
         Assert.False(Global.devData.acceptedEULA);
         FrontEndTests.Setup();
-        FrontEndTests.g_manager.AddScreen(FrontEndTests.Screen("LanguageSelectScreen"));
+        MenuScreenTests.g_manager.AddScreen(FrontEndTests.Screen("LanguageSelectScreen"));
         FrontEndTests.Frame(new Vector2(ScreenManager.ScreenWidth / 10, ScreenManager.ScreenHeight / 2));
         return Assert.IsType<EULA>(FrontEndTests.Top);
     }

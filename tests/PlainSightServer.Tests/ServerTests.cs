@@ -88,14 +88,8 @@ public class ServerTests
     [Fact]
     public void DedicatedServerSignsInAndItsGameIsListed()
     {
-        string settings = Directory.CreateTempSubdirectory().FullName;
-        File.WriteAllText(Path.Combine(settings, "masterserver.txt"), "master: 127.0.0.43 14343\nmotd: 127.0.0.44 24818\naccount: 127.0.0.45 24817\nversion: 1.2.0.0\nroles: player server\n");
-        File.WriteAllText(Path.Combine(settings, "accounts.txt"), "dedicatedserver MASTER_SERVER_PASSWORD_PLACEHOLDER server\nbrowser pw player\n");
-        File.WriteAllText(Path.Combine(settings, "motd.txt"), "E: hello\n");
-        MasterServerStandIn.MasterServer master = new MasterServerStandIn.MasterServer(Path.Combine(settings, "masterserver.txt"));
-        master.Start();
-        Thread masterThread = new Thread(master.Run);
-        masterThread.Start();
+        MasterStandIn master = new MasterStandIn("master: 127.0.0.43 14343\nmotd: 127.0.0.44 24818\naccount: 127.0.0.45 24817\nversion: 1.2.0.0\nroles: player server\n",
+            "dedicatedserver MASTER_SERVER_PASSWORD_PLACEHOLDER server\nbrowser pw player\n", "E: hello\n");
 
         // the server's output folder, copied (its platform libraries linked), with this test's settings
         string built = AppContext.BaseDirectory.Replace(Path.Combine("tests", "PlainSightServer.Tests"), "004_PlainSightServer");
@@ -157,8 +151,7 @@ public class ServerTests
             Directory.Delete(dir, true);
             browser.Disconnect();
             peer.Shutdown("done");
-            master.Stop();
-            masterThread.Join();
+            master.Dispose();
         }
     }
 }
