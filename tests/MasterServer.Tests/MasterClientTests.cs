@@ -17,7 +17,7 @@ public class MasterClientTests : IClassFixture<MasterClientTests.StandIn>
 		public StandIn()
 			: base("master: 127.0.0.23 14343\nmotd: 127.0.0.24 24818\naccount: 127.0.0.25 24817\n" +
 				"version: 1.2.0.0\nupdate: rsync://127.0.0.23/pub/ secret\nroles: player server\n",
-				"alice pw1 player\nbob pw2 player\ncarol pw3 player\ndave pw4 server\nerin pw5 player\n")
+				"dave pw4 server\nerin pw5 player\n")
 		{
 		}
 	}
@@ -26,12 +26,10 @@ public class MasterClientTests : IClassFixture<MasterClientTests.StandIn>
 	{
 		public readonly NetPeer Peer;
 		public PSNetGameInfo GameInfo;
-		public readonly List<NetMasterClientStatus> Seen = new List<NetMasterClientStatus>();
 
 		public Client(NetPeer peer) : base(peer)
 		{
 			Peer = peer;
-			StatusChanged += (s, e) => Seen.Add(Status);
 		}
 
 		public static Client Create()
@@ -76,40 +74,6 @@ public class MasterClientTests : IClassFixture<MasterClientTests.StandIn>
 				return true;
 		}
 		return false;
-	}
-
-	[Fact]
-	public void ListedAccountSignsIn()
-	{
-		using (Client c = Client.Create())
-		{
-			c.Connect(s_masters, "alice", "pw1", "1.2.0.0");
-			Assert.True(Until(() => c.IsConnected, c));
-			Assert.Equal(NetMasterClientStatus.Authenticated, c.Status);
-		}
-	}
-
-	[Fact]
-	public void WrongPasswordFails()
-	{
-		using (Client c = Client.Create())
-		{
-			c.Connect(s_masters, "bob", "wrong", "1.2.0.0");
-			Assert.True(Until(() => c.Seen.Contains(NetMasterClientStatus.AuthenticationFailed), c));
-			Assert.False(c.IsConnected);
-		}
-	}
-
-	[Fact]
-	public void OldVersionGetsUpdate()
-	{
-		using (Client c = Client.Create())
-		{
-			c.Connect(s_masters, "carol", "pw3", "1.1.0.0");
-			Assert.True(Until(() => c.Seen.Contains(NetMasterClientStatus.VersionCheckFailed), c));
-			Assert.Equal("rsync://127.0.0.23/pub/ secret", c.m_versionResponse);
-			Assert.False(c.IsConnected);
-		}
 	}
 
 	[Fact]

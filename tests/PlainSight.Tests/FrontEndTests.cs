@@ -173,6 +173,7 @@ public class FrontEndTests : IDisposable
             Type("secret");
             Click(login.menuItems[3]);
             Assert.True(Until(() => Top is UpdaterScreen));
+            Assert.Equal("rsync://127.0.0.3/pub/ secret", NetManager.Instance.MasterClient.m_versionResponse);
         }
     }
 }

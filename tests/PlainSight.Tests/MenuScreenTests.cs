@@ -26,10 +26,14 @@ public class MenuScreenTests
     internal static readonly ScreenManager g_manager = CreateManager();
 
     // What Program.Main does first: the service addresses come from services.txt before any test makes a NetManager.
+    // Without the file the game would use its outside addresses, so the tests stop there.
     [ModuleInitializer]
     internal static void ReadServiceAddresses()
     {
-        PSConstants.ReadServiceAddresses(Path.Combine(AppContext.BaseDirectory, "services.txt"));
+        string services = Path.Combine(AppContext.BaseDirectory, "services.txt");
+        if (!File.Exists(services))
+            throw new FileNotFoundException("The game's services.txt is not in the test output.", services);
+        PSConstants.ReadServiceAddresses(services);
     }
 
     public MenuScreenTests()

@@ -121,7 +121,8 @@ public class ProfileTests
         foreach (PSCharacter robot in robots)
             game.Ranking.AddPlayer(robot);
         game.Ranking.UpdateRankings();
-        PSStatistics.Instance.IncrementWinCount();
+        // Counted as GameplayScreen.GameOver counts a match's end.
+        PSStatistics.Instance.MatchEnd();
 
         MainMenuScreen menu = new MainMenuScreen();
         g_manager.AddScreen(menu);
