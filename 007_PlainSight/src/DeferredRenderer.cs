@@ -29,6 +29,8 @@ namespace PlainSight
         EffectParameter cameraViewProjection;
 
         EffectParameter colourMapParameter;
+        // The bloom extract's colour map, which XNA 3.1 shared with colourMapParameter through the effect pool.
+        EffectParameter bloomColourMapParameter;
         EffectParameter normalMapParameter;
         EffectParameter depthMapParameter;
 
@@ -77,6 +79,7 @@ namespace PlainSight
             colourMapParameter = directionalLightEffect.Parameters["colorMap"];
             normalMapParameter = directionalLightEffect.Parameters["normalMap"];
             depthMapParameter = directionalLightEffect.Parameters["depthMap"];
+            bloomColourMapParameter = content.Load<Effect>("Effects/BloomExtract").Parameters["colorMap"];
             directionalLightEffect.Parameters["AmbientColour"].SetValue(0.1f);
             // Uses ScreenManager's width and height while the targets use the back buffer size;
             // both must describe the same resolution for the filter sampling offsets to be
@@ -97,6 +100,7 @@ namespace PlainSight
             // Remove the effect parameters
             cameraViewProjection = null;
             colourMapParameter = null;
+            bloomColourMapParameter = null;
             normalMapParameter = null;
             depthMapParameter = null;
         }
@@ -383,8 +387,7 @@ namespace PlainSight
         {
             // set up the colour map for the directional pass
             colourMapParameter.SetValue(mainRenderTargets[2]);
-            // The bloom extract read this shared parameter too (no effect pools in MonoGame).
-            GameplayScreen.Instance.ContentManager.Load<Effect>("Effects/BloomExtract").Parameters["colorMap"].SetValue(mainRenderTargets[2]);
+            bloomColourMapParameter.SetValue(mainRenderTargets[2]);
         }
 
         public void DrawColourMap()

@@ -29,6 +29,8 @@ namespace PlainSight
         private Vector2 halfPixel;
         private EffectParameter cameraViewProjection;
         private EffectParameter colourMapParameter;
+        // The bloom extract's colour map, which XNA 3.1 shared with colourMapParameter through the effect pool.
+        private EffectParameter bloomColourMapParameter;
         private EffectParameter normalMapParameter;
         private EffectParameter depthMapParameter; 
 
@@ -69,6 +71,7 @@ namespace PlainSight
             colourMapParameter = directionalLightEffect.Parameters["colorMap"];
             normalMapParameter = directionalLightEffect.Parameters["normalMap"];
             depthMapParameter = directionalLightEffect.Parameters["depthMap"];
+            bloomColourMapParameter = content.Load<Effect>("Effects/BloomExtract").Parameters["colorMap"];
             
 
             directionalLightEffect.Parameters["AmbientColour"].SetValue(0.1f);
@@ -90,6 +93,7 @@ namespace PlainSight
             // Release parameters
             cameraViewProjection = null;
             colourMapParameter = null;
+            bloomColourMapParameter = null;
             normalMapParameter = null;
             depthMapParameter = null;
         }
@@ -379,8 +383,7 @@ namespace PlainSight
         public void SetColourMap()
         {
             colourMapParameter.SetValue(mainRenderTargets[2]);
-            // The bloom extract read this shared parameter too (no effect pools in MonoGame).
-            GameplayScreen.Instance.ContentManager.Load<Effect>("Effects/BloomExtract").Parameters["colorMap"].SetValue(mainRenderTargets[2]);
+            bloomColourMapParameter.SetValue(mainRenderTargets[2]);
         }
 
         public void DrawColourMap()
