@@ -34,7 +34,7 @@ namespace AdvancedModelPipeline
         /// <summary>
         /// Bone's parent Index.
         /// </summary>
-        [ContentSerializer(ElementName="Parent", SharedResource=true)]
+        [ContentSerializer(ElementName = "Parent")]
         int parent;
 
         /// <summary>
