@@ -15,11 +15,13 @@ namespace AdvancedModelPipeline
     public sealed class KeyframeContent
     {
         // one frame of animation: time, local transform
+        [ContentSerializer]
         private long time;
         /// <summary>
         /// Both values are set only by the constructor, so a keyframe cannot change after it is
         /// built.
         /// </summary>
+        [ContentSerializer]
         private Matrix transform;
 
         /// <summary>
