@@ -7,8 +7,8 @@ using FenmeNia.Entities.GameEntities;
 namespace FenmeNia.Collision.CollisionTests
 {
     /// <summary>
-    /// Handles the sphere as shape1 and the plane as shape2. The swapped registration passes shapes
-    /// in the other order, and then the casts here give null.
+    /// Handles the sphere as shape1 and the plane as shape2. Shapes given in the other order are
+    /// swapped back by CollisionTester.TestCollision.
     /// </summary>
     public sealed class SpherePlaneCollisionTester : CollisionTester
     {
@@ -32,9 +32,9 @@ namespace FenmeNia.Collision.CollisionTests
             {
                 shape1CollisionNormal = -plane.Normal;
                 shape2CollisionNormal = plane.Normal;
-                // The depth is worked out from the world-space centre, not the local point used in
+                // The depth is worked out from the same local point used in
                 // the hit test.
-                intersection = Vector3.Dot(plane.Normal, sphere.simulationState.Position - (sphere.Radius * plane.Normal)) + plane.D;
+                intersection = Vector3.Dot(plane.Normal, localWormPoint - (sphere.Radius * plane.Normal)) + plane.D;
                 return 1;
             }
             shape1CollisionNormal = Vector3.Zero;
