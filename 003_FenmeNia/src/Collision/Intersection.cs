@@ -351,9 +351,9 @@ namespace FenmeNia.Collision
                     if (t < 0 || t > 1 || t > oldDistance)
                         continue;
 
-                    // The earliest vertex hit wins. pt is not changed here, so it keeps the value
-                    // from the plane test.
+                    // The earliest vertex hit wins, and pt becomes the struck vertex.
                     oldDistance = t;
+                    pt = point;
                     Vector3 P = sphere.previousSimulationState.Position + t * delta;
                     N = P - point;
                     Global.SafeNormalise(ref N);
@@ -462,12 +462,12 @@ namespace FenmeNia.Collision
         public static bool SegmentAABoxIntersection(Segment segment,
             CollisionAxisAlignedBox box, out float fraction)
         {
-            // The interval starts as [0, segment.Length] and is narrowed by each axis slab in
+            // The interval starts as [0, 1] and is narrowed by each axis slab in
             // turn.
             fraction = 0.0f;
 
             // The interval we allow for the segment to be considered "intersecting".
-            float fIntervalMin = 0.0f, fIntervalMax = segment.Length;
+            float fIntervalMin = 0.0f, fIntervalMax = 1.0f;
 
             // X next.
             // If segment parallel to X face (because zero or near to zero), test if origin is out of the box.
