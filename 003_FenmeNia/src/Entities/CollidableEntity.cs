@@ -72,7 +72,7 @@ namespace FenmeNia.Entities
                 {
                     // Shapes are repositioned only when an outer sphere exists; a null outer
                     // sphere leaves all shapes at their old transforms.
-                    outerCollisionSphere.CurrentWorld = value * Matrix.CreateTranslation(Global.SafeTransform(outerCollisionSphere.Offset, value));
+                    outerCollisionSphere.CurrentWorld = value * Matrix.CreateTranslation(Global.SafeTransformNormal(outerCollisionSphere.Offset, value));
                     foreach (CollisionShape shape in collisionShapes)
                     {
                         shape.CurrentWorld = value * Matrix.CreateTranslation(Global.SafeTransformNormal(shape.Offset, value));
@@ -230,9 +230,9 @@ namespace FenmeNia.Entities
                 //convert the vector and the angle into a rotation quaternion.
                 Quaternion deltaRotation;
                 Quaternion identity = Quaternion.Identity;
-                // Acos needs a dot in -1..1; SafeNormalise on the input and unit basis vectors
-                // keep it there, but rounding above 1 is skipped by the dotProduct < 1 test.
-                Quaternion.CreateFromAxisAngle(ref rotationVector, (float)Math.Acos(dotProduct), out deltaRotation);
+                // Acos needs a dot in -1..1, so rounding below -1 is clamped; rounding above 1 is
+                // skipped by the dotProduct < 1 test.
+                Quaternion.CreateFromAxisAngle(ref rotationVector, (float)Math.Acos(MathHelper.Clamp(dotProduct, -1f, 1f)), out deltaRotation);
 
                 //with slerp, we interpolate between our 'would be' rotation and nothing (identity)
                 // therefore, we create  kind of halfway rotation - when the interpolationAmount is 0.5
@@ -273,8 +273,8 @@ namespace FenmeNia.Entities
 
             if (outerCollisionSphere != null)
             {
-                // Unlike the CurrentWorld setter, which uses SafeTransform for the outer sphere
-                // offset, this applies SafeTransformNormal, so the offset is rotated and scaled
+                // Like the CurrentWorld setter, this applies SafeTransformNormal to the outer sphere
+                // offset, so the offset is rotated and scaled
                 // but not translated by the world.
                 outerCollisionSphere.CurrentWorld = currentWorld * Matrix.CreateTranslation(Global.SafeTransformNormal(outerCollisionSphere.Offset, currentWorld));
                 UpdateShapes();

@@ -492,14 +492,13 @@ namespace FenmeNia.Entities.Cameras
         /// </summary>
         public void AdjustVerticalAngle(Vector3 newForward, float timeElapsed)
         {
-            float temp = Vector3.Dot(actualState.Forward, newForward);
+            float temp = MathHelper.Clamp(Vector3.Dot(actualState.Forward, newForward), -1f, 1f);
             float tempDot = Vector3.Dot(actualState.Up, newForward);
 
             if (tempDot < 0.0f)
             {
-                // If dot falls slightly outside [-1, 1], for example from unnormalised input, Acos
-                // returns NaN and desiredVerticalAngle becomes NaN. This method applies no clamp
-                // to the angle.
+                // The dot is clamped to [-1, 1], so rounding cannot make Acos return NaN. This
+                // method applies no clamp to the angle.
                 desiredVerticalAngle -= (float)Math.Acos(temp) * ((1.0f - temp) * timeElapsed * 4f);
             }
             else
