@@ -67,13 +67,13 @@ namespace FenmeNia.Entities.CollisionShapes
         private float m_halfDepth;
 
         /// <summary>
-        /// These buffers and counts are static, so every CollisionBox shares one mesh. That mesh
-        /// comes from the corners of whichever box generated it most recently.
+        /// These buffers and counts belong to each CollisionBox, so every box draws its own mesh
+        /// built from its own corners.
         /// </summary>
-        private static VertexBuffer vBuffer;
-        private static IndexBuffer iBuffer;
-        private static int numVertices;
-        private static int numTriangles;
+        private VertexBuffer vBuffer;
+        private IndexBuffer iBuffer;
+        private int numVertices;
+        private int numTriangles;
         #endregion
 
         #region Properties
