@@ -177,7 +177,7 @@ namespace FenmeNia.Entities.CollisionShapes
                 PlaneIntersectionType type = box.Intersects(plane);
                 switch(type)
                 {
-                    case PlaneIntersectionType.Back:
+                    case PlaneIntersectionType.Front:
                         return ContainmentType.Disjoint;
                     case PlaneIntersectionType.Intersecting:
                         intersects = true;
@@ -198,16 +198,15 @@ namespace FenmeNia.Entities.CollisionShapes
             bool intersects = false;
             foreach (CollisionPlane plane in planes)
             {
-                // A sphere is rejected only when its centre lies outside a plane, so a sphere
-                // whose centre is just outside but still overlaps the volume is reported Disjoint.
+                // A sphere is rejected only when its centre lies farther than the radius outside
+                // a plane.
                 float d = Vector3.Dot(plane.Normal, sphere.simulationState.Position) + plane.D;
-                if (d > 0f)
+                if (d > sphere.Radius)
                 {
                     return ContainmentType.Disjoint;
                 }
-                // A centre inside every plane but closer than the radius to one of them straddles
-                // that plane.
-                if (Math.Abs(d) < sphere.Radius)
+                // A centre within the radius of a plane straddles that plane.
+                if (d > -sphere.Radius)
                 {
                     intersects = true;
                 }
@@ -278,12 +277,12 @@ namespace FenmeNia.Entities.CollisionShapes
                 //w = v2-v1
                 Vector3.Subtract(ref cshapeSupport, ref v, out w);
 
-                // Dot of the search axis with the support difference; if not positive, no support
+                // Dot of the search axis with the support difference; if positive, no support
                 // point passes the origin along this axis and the shapes are separated.
                 float num1 = axis.X * w.X + axis.Y * w.Y + axis.Z * w.Z;
 
                 //projection = dot(v, w)/|v|
-                if (num1 > 0.0f)
+                if (num1 <= 0.0f)
                 {
                     this.gjk.AddSupportPoint(ref w);
                   
