@@ -93,8 +93,22 @@ namespace FenmeNia.Entities.CollisionShapes
         public ushort GetTrianglesIntersectingAABox(ref ushort[] triangles, ref CollisionAxisAlignedBox box)
         {
             // To compare an AABB against the mesh, take the union of the world space and model space boxes
-            Vector3 rotatedMin = Vector3.Transform(box.Min, Matrix.Invert(CurrentWorld));
-            Vector3 rotatedMax = Vector3.Transform(box.Max, Matrix.Invert(CurrentWorld));
+            Matrix inverseWorld = Matrix.Invert(CurrentWorld);
+            Vector3 rotatedMin = new Vector3(float.MaxValue);
+            Vector3 rotatedMax = new Vector3(float.MinValue);
+            for (int corner = 0; corner < 8; corner++)
+            {
+                Vector3 point = Vector3.Transform(new Vector3(
+                    (corner & 1) == 0 ? box.Min.X : box.Max.X,
+                    (corner & 2) == 0 ? box.Min.Y : box.Max.Y,
+                    (corner & 4) == 0 ? box.Min.Z : box.Max.Z), inverseWorld);
+                rotatedMin = Vector3.Min(rotatedMin, point);
+                rotatedMax = Vector3.Max(rotatedMax, point);
+            }
+            if (rotatedBox == null)
+            {
+                rotatedBox = new CollisionAxisAlignedBox(new Vector3(float.PositiveInfinity), new Vector3(float.NegativeInfinity));
+            }
             
             rotatedBox.Min = Vector3.Min(rotatedMin, box.Min);
             rotatedBox.Max = Vector3.Max(rotatedMax, box.Max);
@@ -320,8 +334,7 @@ namespace FenmeNia.Entities.CollisionShapes
         {
             octree.Unload();
             octree = null;
-            // The shared statics are cleared here, so any other mesh still in use would hit a null
-            // box on its next query.
+            // The shared statics are cleared here; the box is recreated on the next query.
             testTriangle = null;
             rotatedBox = null;
         }
