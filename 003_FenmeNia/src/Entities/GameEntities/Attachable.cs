@@ -109,20 +109,21 @@ namespace FenmeNia.Entities.GameEntities
             // It has no textures, or transparent textures, and so
             // it never gets drawn in the opaque pass.
             effect.Parameters["World"].SetValue(currentWorld);
-            // The texture cache is indexed by part index iP alone, so parts with the same index in
-            // different meshes share one slot.
+            // The texture cache is indexed by a running slot across all meshes, so every part has
+            // its own slot.
+            int slot = 0;
             for (int iM = 0; iM < m_model.Meshes.Count; ++iM)
             {
                 // Set its specularity.
-                for (int iP = 0; iP < m_model.Meshes[iM].MeshParts.Count; ++iP)
+                for (int iP = 0; iP < m_model.Meshes[iM].MeshParts.Count; ++iP, ++slot)
                 {
 
                     // Cache textures on first drawcall.
-                    if (textures[iP] == null)
+                    if (textures[slot] == null)
                     {
                         // The diffuse map is fetched only on the first call, and later calls reuse
                         // the cached texture.
-                        textures[iP] = m_model.Meshes[iM].MeshParts[iP].Effect.
+                        textures[slot] = m_model.Meshes[iM].MeshParts[iP].Effect.
                             Parameters["DiffuseMap"].GetValueTexture2D();
                     }
 
@@ -148,7 +149,7 @@ namespace FenmeNia.Entities.GameEntities
                     {
                         // Set textures.
                         EffectParameterManager.SetParameter(ref effect,
-                            EffectParameterName.DiffuseMap, ref textures[iP]);
+                            EffectParameterName.DiffuseMap, ref textures[slot]);
 
                         // Set world matrix and draw part.
                         m_model.Meshes[iM].MeshParts[iP].DrawPresetSinglePass(ref effect);
