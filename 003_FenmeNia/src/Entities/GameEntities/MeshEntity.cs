@@ -150,7 +150,7 @@ namespace FenmeNia.Entities.GameEntities
                 mesh.Triangles, Matrix.Identity, meshID));
 
             this.CurrentWorld = Matrix.Identity;
-            // Only this constructor allocates textures. BatchDrawAmbient indexes this array once
+            // Each mesh constructor allocates textures. BatchDrawAmbient indexes this array once
             // per mesh part.
             this.textures = new Texture2D[mesh.MeshParts.Count];
         }
@@ -161,6 +161,7 @@ namespace FenmeNia.Entities.GameEntities
         {
             this.mesh = mesh;
             this.CurrentWorld = Matrix.Identity;
+            this.textures = new Texture2D[mesh.MeshParts.Count];
         }
         #endregion
 
@@ -282,7 +283,7 @@ namespace FenmeNia.Entities.GameEntities
                 {
                     if (textures[i] != null)
                     {
-                        textures[i].Dispose();
+                        textures[i] = null;
                     }
                 }
             }
