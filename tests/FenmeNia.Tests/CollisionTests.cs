@@ -92,4 +92,25 @@ public class CollisionTests
         Assert.Equal(1, contactMeshPart);
         Assert.Equal(1f, pos.Y, 3);
     }
+
+    [Fact]
+    public void ClosestTriangleSearchCrossesTheRootSplit()
+    {
+        // Twenty 1 x 1 floor squares from x = -10 to 10, the left half at y = 0 and the right half at
+        // y = -10: forty triangles make a root split at x = 0.5 with one level of leaves below it.
+        Vector3[] v = new Vector3[80];
+        Triangle[] t = new Triangle[40];
+        for (int q = 0; q < 20; q++)
+        {
+            float x = q < 10 ? q - 10 : q - 9, y = q < 10 ? 0 : -10;
+            int b = q * 4;
+            v[b] = new Vector3(x, y, -0.5f); v[b + 1] = new Vector3(x + 1, y, -0.5f);
+            v[b + 2] = new Vector3(x + 1, y, 0.5f); v[b + 3] = new Vector3(x, y, 0.5f);
+            t[q * 2] = new Triangle((ushort)b, (ushort)(b + 2), (ushort)(b + 1), Vector3.Up, -y);
+            t[q * 2 + 1] = new Triangle((ushort)b, (ushort)(b + 3), (ushort)(b + 2), Vector3.Up, -y);
+        }
+        kdTree tree = new kdTree(v, t);
+        // The point lies on the lower floor's side of the split, one unit above the upper floor.
+        Assert.Equal(0f, tree.GetVertex(tree.GetClosestTriangle(new Vector3(0.9f, 1, 0), out _, out _).PointA).Y);
+    }
 }

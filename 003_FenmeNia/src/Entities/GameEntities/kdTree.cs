@@ -149,7 +149,7 @@ namespace FenmeNia.Entities.GameEntities
             float closestDistance = float.PositiveInfinity;
             // The descent follows the side holding the point. The climb back up revisits other
             // sides only where the current best distance may cross the split.
-            TraverseTreeDown(point, 0, ref triangleIndex, ref closestDistance, ref s, ref t);
+            TraverseTreeDown(point, -1, ref triangleIndex, ref closestDistance, ref s, ref t);
             return m_triangles[triangleIndex];
         }
         /// <summary>
@@ -232,7 +232,6 @@ namespace FenmeNia.Entities.GameEntities
                                 m_branchStack[curStackIndex] = m_branches[branchIndex].Children[0];
                             }
                             TraverseTreeDown(point, (short)(curStackIndex - 1), ref triangleIndex, ref closestDistance, ref s, ref t);
-                            curStackIndex--;
                             break;
                         default:
                             break;
