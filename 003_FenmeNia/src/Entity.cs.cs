@@ -206,17 +206,20 @@ namespace FenmeNia
                 CurrentWorld = w;
                 actualState.Position = w.Translation;
                 actualState.Velocity = Vector3.Zero;
-                actualState.Rotation = Quaternion.CreateFromRotationMatrix(w);
+                Vector3 wScale, wTranslation;
+                Quaternion wRotation;
+                w.Decompose(out wScale, out wRotation, out wTranslation);
+                actualState.Rotation = wRotation;
 
                 UpdatePreviousWorld();
 
                 simulationState.Position = w.Translation;
                 simulationState.Velocity = Vector3.Zero;
-                simulationState.Rotation = Quaternion.CreateFromRotationMatrix(w);
+                simulationState.Rotation = wRotation;
 
                 previousSimulationState.Position = w.Translation;
                 previousSimulationState.Velocity = Vector3.Zero;
-                previousSimulationState.Rotation = Quaternion.CreateFromRotationMatrix(w);
+                previousSimulationState.Rotation = wRotation;
                 
           
             }

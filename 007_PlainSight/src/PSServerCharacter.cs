@@ -236,7 +236,10 @@ namespace PlainSight
 
                 // Set the position and orientation from the spawn point
                 tempState.Position = spawnWorld.Translation;
-                tempState.Rotation = Quaternion.CreateFromRotationMatrix(spawnWorld);
+                Vector3 spawnScale, spawnTranslation;
+                Quaternion spawnRotation;
+                spawnWorld.Decompose(out spawnScale, out spawnRotation, out spawnTranslation);
+                tempState.Rotation = spawnRotation;
             }
             else
             {
