@@ -37,6 +37,9 @@ namespace FenmeNia.Graphics.Particles
 
         // Whether particles are emitted evenly around the circle.
         private bool m_emitEvenly;
+
+        // Current angle around the ring for even emission.
+        private float m_angle;
         #endregion
 
         #region Constructors
@@ -127,8 +130,17 @@ namespace FenmeNia.Graphics.Particles
                     // Get the perpendicular vector to the particle emit direction.
                     // Then use the vector to figure out our position along the circle.
                     Vector3 perpendicularVector = Global.CalculatePerpendicularVector(m_direction);
-                    // Every particle in this loop is placed at the same offset from the centre,
-                    // whatever m_emitEvenly says.
+                    // The offset is turned about the direction, stepping evenly or at random.
+                    float angle;
+                    if (m_emitEvenly)
+                    {
+                        m_angle = (m_angle + MathHelper.TwoPi * m_timeBetweenParticles) % MathHelper.TwoPi;
+                        angle = m_angle;
+                    }
+                    else
+                        angle = FastRandom.Instance.NextFloat() * MathHelper.TwoPi;
+                    perpendicularVector = Vector3.Transform(perpendicularVector,
+                        Matrix.CreateFromAxisAngle(Vector3.Normalize(m_direction), angle));
                     Vector3 position = m_centre + m_radius * perpendicularVector;
 
                     // The particles are spawned with zero velocity, so only gravity moves them.
