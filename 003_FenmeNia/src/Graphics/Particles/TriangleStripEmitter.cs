@@ -155,7 +155,7 @@ namespace FenmeNia.Graphics.Particles
 						// Moves the vertex along the line from its partner by vertexShrinkRate
 						// each call. The sign of the rate decides the direction.
 						swordTrailVertices[currentVertex].Position += shrink * this.vertexShrinkRate;
-						swordTrailVertices[oppositeVertex].Color = new Color(swordTrailVertices[oppositeVertex].Color.R, swordTrailVertices[oppositeVertex].Color.G, swordTrailVertices[oppositeVertex].Color.B, (byte)(swordTrailVertices[oppositeVertex].Color.A - alphaDimRate));
+						swordTrailVertices[oppositeVertex].Color = new Color(swordTrailVertices[oppositeVertex].Color.R, swordTrailVertices[oppositeVertex].Color.G, swordTrailVertices[oppositeVertex].Color.B, (byte)(swordTrailVertices[oppositeVertex].Color.A > alphaDimRate ? swordTrailVertices[oppositeVertex].Color.A - alphaDimRate : 0));
 
 						//Alpha blending sees old first vert as the background vert for the new seconds vert
 						//Therefore the alpha size depends on the distance between the verts, so we need to decrease the old vert's AlphaSize much more than the other vert
