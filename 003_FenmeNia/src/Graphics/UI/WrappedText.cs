@@ -97,7 +97,7 @@ namespace FenmeNia.Graphics.UI
                 string p = words[i];
                 // A word is added while the line plus that word measures less than maxWidth. A
                 // single word wider than maxWidth still gets its own line.
-                if (m_font.MeasureString(actual + p).X < maxWidth)
+                if (m_font.MeasureString(actual + p).X * m_scale < maxWidth)
                 {
                     // Each line keeps a trailing space, and that space counts in the measured
                     // widths.
