@@ -188,6 +188,18 @@ namespace FenmeNia
                 case PadButton.Back: value = InputState.padState[i].Buttons.Back == Microsoft.Xna.Framework.Input.ButtonState.Pressed
                     && InputState.oldPadState[i].Buttons.Back == Microsoft.Xna.Framework.Input.ButtonState.Released;
                     break;
+                case PadButton.DPadUp: value = InputState.padState[i].DPad.Up == Microsoft.Xna.Framework.Input.ButtonState.Pressed
+                    && InputState.oldPadState[i].DPad.Up == Microsoft.Xna.Framework.Input.ButtonState.Released;
+                    break;
+                case PadButton.DPadLeft: value = InputState.padState[i].DPad.Left == Microsoft.Xna.Framework.Input.ButtonState.Pressed
+                    && InputState.oldPadState[i].DPad.Left == Microsoft.Xna.Framework.Input.ButtonState.Released;
+                    break;
+                case PadButton.DPadRight: value = InputState.padState[i].DPad.Right == Microsoft.Xna.Framework.Input.ButtonState.Pressed
+                    && InputState.oldPadState[i].DPad.Right == Microsoft.Xna.Framework.Input.ButtonState.Released;
+                    break;
+                case PadButton.DPadDown: value = InputState.padState[i].DPad.Down == Microsoft.Xna.Framework.Input.ButtonState.Pressed
+                    && InputState.oldPadState[i].DPad.Down == Microsoft.Xna.Framework.Input.ButtonState.Released;
+                    break;
             }
 
             // The key's own single-press check is OR-ed in, so either device can trigger the
