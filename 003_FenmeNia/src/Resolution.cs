@@ -43,17 +43,19 @@ namespace FenmeNia
         }
 
         /// <summary>
-        /// Compares fields without a null check, so comparing with a null Resolution throws
-        /// NullReferenceException.
+        /// Compares fields; two null references are equal, and a null and a non-null
+        /// Resolution are not.
         /// </summary>
         public static bool operator ==(Resolution r1, Resolution r2)
         {
+            if (ReferenceEquals(r1, r2)) return true;
+            if (ReferenceEquals(r1, null) || ReferenceEquals(r2, null)) return false;
             return r1.Height == r2.Height && r1.Width == r2.Width && r1.RefreshRate == r2.RefreshRate;
         }
 
         public static bool operator !=(Resolution r1, Resolution r2)
         {
-            return r1.Height != r2.Height || r1.Width != r2.Width || r1.RefreshRate != r2.RefreshRate;
+            return !(r1 == r2);
         }
     }
 }
