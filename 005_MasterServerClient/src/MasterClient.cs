@@ -225,6 +225,9 @@ namespace MasterServerClient
 						outmsg.Write(hashedPassword);
 
 						m_network.SendOutOfBandMessage(outmsg, m_currentMasterServerEndpoint);
+						m_requestInitiated = NetTime.Now;
+						m_requestCount = 1;
+						SetStatus(NetMasterClientStatus.AwaitingAuthentication);
 						break;
 
                     case NMSMessageType.AuthenticationResult:
@@ -493,6 +496,7 @@ namespace MasterServerClient
 
         public void Reconnect()
         {
+            m_currentMasterServerEndpoint = null;
             m_requestInitiated = NetTime.Now;
             m_requestCount = 1;
             SetStatus(NetMasterClientStatus.AwaitingChallenge);

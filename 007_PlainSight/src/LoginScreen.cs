@@ -297,7 +297,8 @@ namespace PlainSight
         {
             if (!isActive) return;
 
-            if (timeoutTimer != null && timeoutTimer.Enabled)
+            // The challenge answered is only a step of the login, so the timeout keeps running.
+            if (timeoutTimer != null && timeoutTimer.Enabled && NetManager.Instance.MasterClient.Status != NetMasterClientStatus.AwaitingAuthentication)
             {
                 timeoutTimer.Stop();
             }

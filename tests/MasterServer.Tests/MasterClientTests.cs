@@ -97,4 +97,21 @@ public class MasterClientTests : IClassFixture<MasterClientTests.StandIn>
 			Assert.True(JoinToken.VerifyJoinToken(game.ReceivedJoinToken, host.GameInfo.JoinTokenSecret, IPAddress.Loopback));
 		}
 	}
+
+	[Fact]
+	public void ReconnectAfterARefusedSignInSignsIn()
+	{
+		using (Client first = Client.Create())
+		using (Client second = Client.Create())
+		{
+			first.Connect(s_masters, "dave", "pw4", "1.2.0.0");
+			Assert.True(Until(() => first.IsConnected, first));
+			second.Connect(s_masters, "dave", "pw4", "1.2.0.0");
+			Assert.True(Until(() => second.Status == NetMasterClientStatus.NotConnected, first, second));
+			first.Disconnect();
+			// as the dedicated server does whenever its client falls back to NotConnected
+			second.Reconnect();
+			Assert.True(Until(() => second.IsConnected, second));
+		}
+	}
 }
