@@ -432,20 +432,21 @@ namespace PlainSight
                 {
                     CurrentGame.GameScreen.Characters[victim.PlayerIndex].m_perkSystem.DeactivatePerks = false;
 
-                    m_flagHolders[detonator.TeamID] = 255;
-                    m_flags[detonator.TeamID].IsMoving = true;
+                    byte droppedFlagID = m_flagHolders[detonator.TeamID] == victim.PlayerIndex ? detonator.TeamID : (byte)(detonator.TeamID ^ 1);
+                    m_flagHolders[droppedFlagID] = 255;
+                    m_flags[droppedFlagID].IsMoving = true;
 
                     //Tell all other clients to remove the flag
                     NetBuffer message = NetManager.Instance.Peer.CreateBuffer(4);
                     message.Write((byte)13);
                     message.Write((byte)CTFMessage.FlagDrop);
                     message.Write(victim.PlayerIndex);
-                    message.Write(detonator.TeamID);
+                    message.Write(droppedFlagID);
                     CurrentGame.GameScreen.Server.SendRuleUpdateToAll(message);
 
                     if (!CurrentGame.GameScreen.IsDedicatedServer)
                     {
-                        InformationBling(CTFMessage.FlagDrop, victim.PlayerIndex, detonator.TeamID);
+                        InformationBling(CTFMessage.FlagDrop, victim.PlayerIndex, droppedFlagID);
                     }
                 }
                 
