@@ -15,6 +15,7 @@ namespace PlainSight
         #region Fields
 
         private TextEntryObject displayName;
+        private string originalName;
 
         private CollectionIndex hatIndex;
         private IndexSelectorObject hatSelector;
@@ -40,8 +41,8 @@ namespace PlainSight
             base.LoadContent();
 
             Vector2 SelectorPos = new Vector2(startPos.X, startPos.Y + ScreenManager.TitleFont.LineSpacing);
-            // The entry edits devData.displayName directly, so typed text is kept even after
-            // Cancel.
+            // The entry edits devData.displayName directly, so Cancel restores the original text.
+            originalName = Global.devData.displayName.heldString;
             displayName = new TextEntryObject(Global.devData.displayName, SelectorPos, ScreenManager.ScreenWidth / 4, false, true, InputType.All, TextEntryObject.TitlePosition.Left);
             menuItems.Add(displayName);
 
@@ -70,6 +71,8 @@ namespace PlainSight
 
         public override void BackScreen()
         {
+            // Cancel and Escape restore the name; OK has already made the typed name the original.
+            Global.devData.displayName.heldString = originalName;
             base.BackScreen();
 
             // Leaving always returns to the main menu. It does not restore the previous screen.
@@ -84,6 +87,7 @@ namespace PlainSight
 
         private void Confirm(object sender, EventArgs e)
         {
+            originalName = Global.devData.displayName.heldString;
             NetManager.Instance.LocalPlayerName = Global.devData.displayName.heldString;
             // The indices are narrowed to a byte, which assumes fewer than 256 hats and weapons.
             Global.devData.OwnerHat = (byte)hatIndex.index;
