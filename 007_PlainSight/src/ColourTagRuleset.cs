@@ -158,6 +158,9 @@ namespace PlainSight
         /// <param name="playerIndex">The player index which corresponds to the player's spec pack</param>
         public void PlayerQuit(byte playerIndex)
         {
+            // the quitter gives up the meshes they owned
+            litMeshes[playerIndex].Clear();
+
             //if only one player is left
             if (NetManager.Instance.ActiveCharacters <= 1)
             {
