@@ -401,6 +401,12 @@ namespace PlainSight
                 }
                 else
                 {
+                    for (byte i = 2; i < m_teams.Length; i++)
+                    {
+                        if (m_teams[i].TeamMembers.Contains(playerID))
+                            return i;
+                    }
+
                     int minValue = int.MaxValue;
                     byte index = 255;
                     for (byte i = 0; i < m_teams.Length; i++)

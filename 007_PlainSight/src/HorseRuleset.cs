@@ -763,7 +763,7 @@ namespace PlainSight
             }
             else
             {
-                // A player already on team 0 or 1 keeps that team instead of being added again.
+                // A player already on a team keeps that team instead of being added again.
                 if (Teams[0].TeamMembers.Contains(playerID))
                 {
                     return 0;
@@ -772,6 +772,12 @@ namespace PlainSight
                 if (Teams[1].TeamMembers.Contains(playerID))
                 {
                     return 1;
+                }
+
+                for (byte i = 2; i < teams.Length; i++)
+                {
+                    if (teams[i].TeamMembers.Contains(playerID))
+                        return i;
                 }
 
                 // A new team player joins the team with the fewest members. Ties go to the lowest
