@@ -732,14 +732,25 @@ namespace PlainSight
 
             if (ScreenManager.soundBank != null)
             {
-                // The emitter and cue arrays are sized on the first level only. A later level with
-                // more power-ups would index past their end.
-                if (m_powerupLocation == null)
+                // The emitter and cue arrays are sized again whenever a level has a different
+                // number of power-ups.
+                if (m_powerupLocation == null || m_powerupLocation.Length != Level.Instance.PowerUps.Length)
                 {
                     m_powerupLocation = new AudioEmitter[Level.Instance.PowerUps.Length];
                 }
-                if (m_powerUpLocator == null)
+                if (m_powerUpLocator == null || m_powerUpLocator.Length != Level.Instance.PowerUps.Length)
                 {
+                    if (m_powerUpLocator != null)
+                    {
+                        foreach (Cue oldCue in m_powerUpLocator)
+                        {
+                            if (oldCue != null && !oldCue.IsDisposed)
+                            {
+                                oldCue.Stop(AudioStopOptions.Immediate);
+                                oldCue.Dispose();
+                            }
+                        }
+                    }
                     m_powerUpLocator = new Cue[Level.Instance.PowerUps.Length];
                     for (int i = 0; i < Level.Instance.PowerUps.Length; i++)
                     {
@@ -1809,8 +1820,9 @@ namespace PlainSight
                 }
             }
 
-            foreach (TriggerPoint tp in Level.Instance.TriggerPoints)
-                tp.Draw(GraphicsDevice, ref objectEffect);
+            if (Level.Instance.TriggerPoints != null)
+                foreach (TriggerPoint tp in Level.Instance.TriggerPoints)
+                    tp.Draw(GraphicsDevice, ref objectEffect);
 		}
 
         private Matrix RotateToFace(Vector3 O, Vector3 P, Vector3 U)
