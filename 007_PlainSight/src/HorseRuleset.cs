@@ -212,7 +212,7 @@ namespace PlainSight
             // Send round information - round timer start, server time and tag position (tag id) / hi score
             // on round start, server sends update
             // probably easier to send "turn on object" command to client, which they can create from level data
-            if (!gameStarted)
+            if (!gameStarted || tagObjectIndex < 0)
             {
                 ServerStartNewRound();
                 gameStarted = true;
