@@ -28,6 +28,7 @@ namespace PlainSight
         private TextTickerObject m_messageTicker;
 
         private System.Timers.Timer timeoutTimer;
+        private volatile bool m_timedOut;
 
         private Rectangle m_flagsHitbox;
         private Rectangle m_flagsRenderbox;
@@ -210,6 +211,14 @@ namespace PlainSight
         {
             base.Update();
 
+            if (m_timedOut)
+            {
+                m_timedOut = false;
+                ParentScreenManager.RemoveScreensToCount(2, true);
+                ParentScreenManager.AddScreen(
+                        new MessageBox(Global.m_UIText["TimedOut"], true));
+            }
+
             if (FenmeNia.Input.MouseLeft.TestSingleRelease() && IsMouseWithinRegion(m_flagsHitbox))
             {
                 ParentScreenManager.RemoveScreensToCount(1, true);
@@ -256,12 +265,13 @@ namespace PlainSight
             BackScreen();
         }
 
+        /// <summary>
+        /// Raised on a thread-pool thread, so the screen stack is changed later, in Update.
+        /// </summary>
         private void Timeout(object sender, System.Timers.ElapsedEventArgs e)
         {
             timeoutTimer.Stop();
-            ParentScreenManager.RemoveScreensToCount(2, true);
-            ParentScreenManager.AddScreen(
-                    new MessageBox(Global.m_UIText["TimedOut"], true));
+            m_timedOut = true;
         }
 
         private void ConnectToMasterServer(object sender, EventArgs e)
@@ -280,7 +290,8 @@ namespace PlainSight
                 if (!timeoutTimer.Enabled)
                 {
                     timeoutTimer.Start();
-                    ParentScreenManager.AddScreen(new MessageBox(Global.m_UIText["Connecting"], false));
+                    // The box lets this screen update under it, so Update shows the timeout.
+                    ParentScreenManager.AddScreen(new MessageBox(Global.m_UIText["Connecting"], false) { BlockUpdate = false });
                 }
             }
         }

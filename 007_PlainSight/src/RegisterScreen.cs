@@ -65,6 +65,7 @@ namespace PlainSight
         private BEText registerText;
 
         private System.Timers.Timer timeOutTimer;
+        private volatile bool m_timedOut;
         private IPEndPoint acctServerEndpoint;
 
         public RegisterScreen()
@@ -463,6 +464,18 @@ namespace PlainSight
         /// A Backspace press is skipped for one update (inputGiven) so that rewriting CurrentString
         /// does not interfere with the deletion.
         /// </summary>
+        public override void Update()
+        {
+            base.Update();
+
+            if (m_timedOut)
+            {
+                m_timedOut = false;
+                ParentScreenManager.RemoveScreensToCount(2, true);
+                ParentScreenManager.AddScreen(new MessageBox(registerText["PROBLEM"]));
+            }
+        }
+
         public override void HandleInput()
         {
             base.HandleInput();
@@ -524,7 +537,7 @@ namespace PlainSight
             timeOutTimer.Start();
             // The false argument gives a box the player cannot close. It stays up until a response
             // handler or the timeout trims the screen stack.
-            ParentScreenManager.AddScreen(new MessageBox(registerText["CONNECTINGTO"], false));
+            ParentScreenManager.AddScreen(new MessageBox(registerText["CONNECTINGTO"], false) { BlockUpdate = false });
         }
 
         /// <summary>
@@ -588,16 +601,14 @@ namespace PlainSight
 
         /// <summary>
         /// System.Timers.Timer raises Elapsed on a thread-pool thread, not the game loop thread.
-        /// The screen stack is therefore changed from that thread.
+        /// The screen stack is therefore changed later, in Update.
         /// </summary>
         void TimeOutTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             // The timer is stopped first so the 5000 ms interval does not repeat and stack more
             // "PROBLEM" boxes.
             timeOutTimer.Stop();
-
-            ParentScreenManager.RemoveScreensToCount(2, true);
-            ParentScreenManager.AddScreen(new MessageBox(registerText["PROBLEM"]));
+            m_timedOut = true;
         }
 
         private void UsernameEntered(Object sender, EventArgs e)
@@ -616,7 +627,7 @@ namespace PlainSight
             }
             timeOutTimer.Start();
 
-            ParentScreenManager.AddScreen(new MessageBox(registerText["CONNECTINGTO"], false));
+            ParentScreenManager.AddScreen(new MessageBox(registerText["CONNECTINGTO"], false) { BlockUpdate = false });
         }
 
         /// <summary>
@@ -700,7 +711,7 @@ namespace PlainSight
                     return;
                 }
                 timeOutTimer.Start();
-                ParentScreenManager.AddScreen(new MessageBox(registerText["CONNECTINGTO"], false));
+                ParentScreenManager.AddScreen(new MessageBox(registerText["CONNECTINGTO"], false) { BlockUpdate = false });
 
                 return;
             }
@@ -747,7 +758,7 @@ namespace PlainSight
                 return;
             }
             timeOutTimer.Start();
-            ParentScreenManager.AddScreen(new MessageBox(registerText["CONNECTINGTO"], false));
+            ParentScreenManager.AddScreen(new MessageBox(registerText["CONNECTINGTO"], false) { BlockUpdate = false });
         }
 
         /// <summary>
