@@ -2582,7 +2582,7 @@ namespace PlainSight
             else if (TestActionState(ActionStates.Repelled))
             {
                 animationBlended = animationManager.BlendNewAnimation("repelled",
-                    PSConstants.combatAnimationSpeeds[4] * (RepelMaxTicks / 78),
+                    PSConstants.combatAnimationSpeeds[4] * (78.0f / RepelMaxTicks),
                     PSConstants.combatBlendRates[4], false, false, true,
                     ref currentFrame);
             }
