@@ -416,8 +416,8 @@ namespace PlainSight
             // Movement input is only taken over once the blend has fully reached nextState.
             if (t >= 1.0f)
             {
-                m_movementInput.X = nextState.m_movementInput.X;
-                m_movementInput.Y = nextState.m_movementInput.Y;
+                state.m_movementInput.X = nextState.m_movementInput.X;
+                state.m_movementInput.Y = nextState.m_movementInput.Y;
             }
             state.m_rotationInput = m_rotationInput;
             state.m_rotation.X = actualRotation.X;
@@ -459,8 +459,8 @@ namespace PlainSight
             interpolatedState.m_velocity.Z = actualVelocity.Z;
             if (t >= 1.0f)
             {
-                m_movementInput.X = nextState.m_movementInput.X;
-                m_movementInput.Y = nextState.m_movementInput.Y;
+                interpolatedState.m_movementInput.X = nextState.m_movementInput.X;
+                interpolatedState.m_movementInput.Y = nextState.m_movementInput.Y;
             }
             interpolatedState.m_rotation.X = actualRotation.X;
             interpolatedState.m_rotation.Y = actualRotation.Y;
@@ -582,7 +582,7 @@ namespace PlainSight
             extrapolatedState.LastExtrapolationAmount = t;
             // Runs the timed-action rules over the predicted span, so actions that would have
             // started or ended within it are applied to the prediction.
-            extrapolatedState.CheckActionDurations((float)(extrapolatedTime - this.m_timeTick));
+            extrapolatedState.CheckActionDurations((float)((extrapolatedTime - this.m_timeTick) * PSConstants.TickSpan));
             return extrapolatedState;
         }
 
@@ -645,7 +645,7 @@ namespace PlainSight
             extrapolatedState.m_boostTicks = extrapolatedBoostTicks;
             // Records how far ahead this state was predicted. Interpolation resets it to 0.
             extrapolatedState.LastExtrapolationAmount = t;
-            extrapolatedState.CheckActionDurations((float)(extrapolatedTime - this.m_timeTick));
+            extrapolatedState.CheckActionDurations((float)((extrapolatedTime - this.m_timeTick) * PSConstants.TickSpan));
         }
 
         /// <summary>
