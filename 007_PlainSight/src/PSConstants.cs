@@ -157,7 +157,7 @@ namespace PlainSight
             "Escape",
             "Facing Castles",            
             "Space Ships",        
-            "Unreeled Tournament"
+            "Unreeled Tournament Team"
         };
 
         /// <summary>
