@@ -95,13 +95,14 @@ namespace PlainSight
             {
                 // reset scan timer
                 ushort target = findNearest();
-                // findNearest returns 0 when nothing qualifies, so slot 0 can end up as the
-                // target.
-                if (currentTarget != CurrentGame.GameScreen.Characters[target])
+                // findNearest returns ushort.MaxValue when nothing qualifies, which keeps the
+                // current target.
+                PSCharacter nearest = target < CurrentGame.GameScreen.Characters.Length ? CurrentGame.GameScreen.Characters[target] : null;
+                if (nearest != null && currentTarget != nearest)
                 {
                     if (currentTarget == null || currentTargetTime > behaviour.maxTargetTrack)
                     {
-                        currentTarget = CurrentGame.GameScreen.Characters[target];
+                        currentTarget = nearest;
                         currentTargetTime = 0;
                     }
                     else
@@ -330,9 +331,34 @@ namespace PlainSight
             }
 
             doLook(isGrounded || isAirborne);
-            DefensiveAction();
+            if (currentTarget != null)
+            {
+                DefensiveAction();
+            }
+
+            if (m_block)
+            {
+                if (isElapsed(lastBlockStart, currentBlockDuration))
+                {
+                    m_block = false;
+                    m_evade = false;
+                    lastBlockEnd = timeNow;
+                }
+            }
+            else if (m_evade)
+            {
+                if (isElapsed(lastEvadeStart, behaviour.evadeDuration))
+                {
+                    doJump();
+                    m_evade = false;
+                }
+            }
+
             Jumping();
-            AttackTarget();
+            if (m_charge || currentTarget != null)
+            {
+                AttackTarget();
+            }
         }
 
 
@@ -473,7 +499,7 @@ namespace PlainSight
             {
                 return 0;
             }
-            ushort lowestIndex = 0;
+            ushort lowestIndex = ushort.MaxValue;
             // Only enemies closer than this, after scaling by their size, are considered.
             // Teammates are skipped.
             float lowest = 642.00006f;
@@ -522,16 +548,18 @@ namespace PlainSight
             Global.SafeNormalise(ref newPos);
 
             float cosAngle = Vector3.Dot(currentPos, newPos);
-            // Acos returns 0 to π and has no sign, so the turn is always positive about Up. Turns
-            // over about 45° stop movement and turn at once.
-            float angle = (float)Math.Acos(cosAngle);
+            // Acos returns 0 to π and has no sign, so the side is taken from the cross product
+            // with Up. Turns over about 45° stop movement and turn at once.
+            float angle = (float)Math.Acos(MathHelper.Clamp(cosAngle, -1f, 1f));
+            float signedAngle = Vector3.Dot(Vector3.Cross(currentPos, newPos), currentState.Up) < 0 ? -angle : angle;
 
             if (angle > 0.7853f)
             {
                 stop();
-                Quaternion angleChange = Quaternion.CreateFromAxisAngle(currentState.Up, angle);
+                Quaternion angleChange = Quaternion.CreateFromAxisAngle(currentState.Up, signedAngle);
                 change.RotationChange *= angleChange;
                 change.ActivateChange(PSCharacterStateChangeTypes.Rotation);
+                angle = 0;
             }
             else
             {
@@ -549,7 +577,8 @@ namespace PlainSight
             {
                 // The remaining turn is spread over frames at angle × granularity per second,
                 // until the running count reaches the angle.
-                Quaternion angleChange = Quaternion.CreateFromAxisAngle(currentState.Up, currentTargetAngle * rotationGranularity * elapsedTime);
+                float direction = Vector3.Dot(currentTargetAxis, currentState.Up) < 0 ? -1f : 1f;
+                Quaternion angleChange = Quaternion.CreateFromAxisAngle(currentState.Up, direction * currentTargetAngle * rotationGranularity * elapsedTime);
                 change.RotationChange *= angleChange;
                 change.ActivateChange(PSCharacterStateChangeTypes.Rotation);
                 currentTargetAngleCount += currentTargetAngle * rotationGranularity * elapsedTime;
@@ -610,9 +639,9 @@ namespace PlainSight
 
         private void doEvade(Vector3 threat)
         {
-            // lookAt aims at a point, so passing position minus threat makes the bot face roughly
-            // away from the threat only when the bot is near the origin.
-            lookAt(currentState.Position - threat, false);
+            // lookAt aims at a point, so passing a point beyond the bot on the far side from the
+            // threat makes the bot face away from the threat.
+            lookAt(currentState.Position + (currentState.Position - threat), false);
             m_evade = true;
             lastEvadeStart = timeNow;
             doJump();
