@@ -412,7 +412,7 @@ namespace PlainSight
 
             if (!NetManager.Instance.IsHosting)
             {
-                NetManager.Instance.HostConnection.SendMessage(buffer, NetChannel.UnreliableInOrder1);
+                NetManager.Instance.HostConnection.SendMessage(buffer, NetChannel.ReliableOrdered0);
                 return;
             }
             NetManager.Instance.ActivatePPerk(buffer);
