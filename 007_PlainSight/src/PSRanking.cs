@@ -107,6 +107,7 @@ namespace PlainSight
         {
             if (teamPlayers[fromTeam].Contains(playerIndex)) teamPlayers[fromTeam].Remove(playerIndex);
             if (!teamPlayers[toTeam].Contains(playerIndex)) teamPlayers[toTeam].Add(playerIndex);
+            if (!teams.Contains(toTeam)) teams.Add(toTeam);
         }
 
         #endregion
