@@ -244,7 +244,7 @@ namespace PlainSight
                 m_nextTick++;
 
                 //every 4 frames, send object state updates to players
-                if (ticks % 4 == 0)
+                if ((m_nextTick - 1) % 4 == 0)
                 {
                     foreach (PSServerCharacter receipient in Players)
                     {
@@ -270,7 +270,7 @@ namespace PlainSight
                 }
 
                 //and another one with how everyone sees everyone else...
-                if (ticks % 4 == 0)
+                if ((m_nextTick - 1) % 4 == 0)
                 {
                     foreach (PSServerCharacter b in Players)
                     {
