@@ -502,9 +502,9 @@ namespace PlainSight
             if (!HaveAllBeenRed())
             {
                 // Picks random blue members until one who has not been red is found. The loop only
-                // runs when such a member exists, so it ends; p starts at 0, so if index 0 has not
-                // been red it is chosen without a random pick.
-                while (m_hasBeenRed[p])
+                // runs when such a member exists, so it ends; p starts at 0, and index 0 is chosen
+                // without a random pick only if it is a blue member who has not been red.
+                while (m_hasBeenRed[p] || !m_teams[blueID].TeamMembers.Contains(p))
                 {
                     p = m_teams[blueID].TeamMembers[FastRandom.Instance.Next(m_teams[blueID].TeamMembers.Count)];
                 }
@@ -633,7 +633,7 @@ namespace PlainSight
             else
             {
                 // CHECK IF THIS IS THE RED PLAYER! 
-                if (detonator.PlayerIndex == Teams[redID].TeamMembers[0])
+                if (Teams[redID].TeamMembers.Count > 0 && detonator.PlayerIndex == Teams[redID].TeamMembers[0])
                 {
                     ServerRelegatePlayer(detonator.PlayerIndex);
 

@@ -48,8 +48,8 @@ public class ServerTests
         Assert.Null(DedicatedConfig.Read("missing.txt"));
     }
 
-    [Fact]
-    public void LoadContentBuildsLevelAndBots()
+    // The dedicated server's start on Cube Root with six slots, after its settings: the rule set and its bots.
+    static DedicatedServer Load(RuleSetTypes ruleSet, byte bots)
     {
         Directory.SetCurrentDirectory(AppContext.BaseDirectory);
         Global.devData = new DevData();
@@ -60,11 +60,20 @@ public class ServerTests
         info.MaxPlayers = 6;
         info.MaxPowerups = 3;
         info.MapList = new List<string> { "Cube Root" };
-        info.RuleSetType = (byte)RuleSetTypes.Deathmatch;
+        info.RuleSetType = (byte)ruleSet;
         NetManager.Instance.GameInfo = info;
-        NetManager.Instance.MaxBots = 2;
+        NetManager.Instance.MaxBots = bots;
+        NetManager.Instance.ActiveCharacters = 0;
         DedicatedServer server = new DedicatedServer();
         server.LoadContent();
+        return server;
+    }
+
+    [Fact]
+    public void LoadContentBuildsLevelAndBots()
+    {
+        DedicatedServer server = Load(RuleSetTypes.Deathmatch, 2);
+        PSNetGameInfo info = NetManager.Instance.GameInfo;
         Assert.Equal("Cube Root", info.CurrentMapName);
         Assert.Equal(3, Level.Instance.PowerUps.Length);
         Assert.Equal(6, server.Characters.Length);
@@ -83,6 +92,16 @@ public class ServerTests
             Assert.False(server.Server.Players[i].CurrentFrameState.IsActive(ActionStates.Dead));
             Assert.Equal(server.Server.Players[i].CurrentFrameState.Position, server.Characters[i].actualState.Position);
         }
+    }
+
+    [Fact]
+    public void ALoneNinjaDetonatesWithNoBotzillaInTheGame()
+    {
+        // One bot alone: no one is promoted to the red team, and its detonation ends as any other.
+        DedicatedServer server = Load(RuleSetTypes.RedVersusBlues, 1);
+        Assert.Empty(server.RuleSet.Teams[1].TeamMembers);
+        server.RuleSet.ExplosionCompleted(server.Server.Players[0]);
+        Assert.True(server.Server.Players[0].CurrentFrameState.IsActive(ActionStates.Dead));
     }
 
     [Fact]
