@@ -663,6 +663,8 @@ namespace PlainSight
                 // Start refreshing games
                 if (m_flashrefresh)
                 {
+                    if (NetManager.Instance.MasterClient == null || !NetManager.Instance.MasterClient.IsConnected)
+                        m_flashrefresh = false;
                     for (int g = 0; g < currentGames.Count; ++g)
                     {
                         if (m_refreshAll[g] == true && m_timetillnextrefresh < 0 &&
