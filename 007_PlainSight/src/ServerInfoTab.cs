@@ -8,7 +8,7 @@ namespace PlainSight
 {
     public class ServerInfoTab : TabScreen
     {
-        private string m_serverName, m_gameMode, m_currentMap, m_players;
+        private string m_serverName = "", m_gameMode = "", m_currentMap = "", m_players = "";
 
         public ServerInfoTab(ContentManager content) : base(content) { }
         
@@ -33,7 +33,7 @@ namespace PlainSight
         public override void Update()
         {
             base.Update();
-            // If GameInfo is missing, the last values are kept, and they stay null until the first
+            // If GameInfo is missing, the last values are kept, and they stay empty until the first
             // update that finds it.
             if (NetManager.Instance.GameInfo != null)
             {
