@@ -76,7 +76,7 @@ namespace PlainSight
                     TextWriter rSync;
                     rSync=new StreamWriter(stream);
                     rSync.WriteLine("@ECHO OFF");
-                    rSync.WriteLine("icacls.exe \""+directory+"\" /grant Users:(OI)(CI)F /T");
+                    rSync.WriteLine("icacls.exe \""+directory+"\" /grant \""+Environment.UserDomainName+"\\"+Environment.UserName+":(OI)(CI)F\" /T");
                     rSync.WriteLine("SETLOCAL");
                     rSync.WriteLine("SET RSYNC_PASSWORD=%2");
                     rSync.WriteLine("cd \""+directory+"\\Updater\\cwRsync\\BIN\"");
