@@ -270,6 +270,10 @@ namespace PlainSight
             {
                 ServerUpdate(elapsedTime);
             }
+            else
+            {
+                HandleRuleUpdates();
+            }
             {
                 for (byte i = 0; i < m_teams.Length; ++i)
                 {
@@ -483,8 +487,7 @@ namespace PlainSight
                     case WLMessage.TeamChange:
                         {
                             // TeamChange is written as subtype then player index with no filler,
-                            // so this second read consumes the byte after the player index.
-                            playerID = message.ReadByte();
+                            // so the player index read above is all it carries.
                             ClientChangeTeam(playerID);
                         }
                         break;
