@@ -86,6 +86,7 @@ namespace PurchaseServer
         {
             string sqlCommand = @"SELECT * FROM user_achievements WHERE username=@username";
             localOutputMessage = null;
+            MySqlDataReader reader = null;
 
             try
             {
@@ -93,7 +94,7 @@ namespace PurchaseServer
                 mysql1.Connection = sqlConnection;
                 mysql1.Parameters.AddWithValue("@username", username);
 
-                MySqlDataReader reader = mysql1.ExecuteReader();
+                reader = mysql1.ExecuteReader();
                 if (!reader.HasRows)
                 {
                     achievements = new ulong[] { };
@@ -116,6 +117,8 @@ namespace PurchaseServer
             catch (Exception ed)
             {
                 achievements = new ulong[] { };
+                if (reader != null && !reader.IsClosed)
+                    reader.Close();
                 localOutputMessage = "GetUserAchievements Ouch: " + ed;
                 return false;
             }
