@@ -271,7 +271,7 @@ namespace PlainSightServer
                     else if (NetTime.Now >= now)
                     {
                         NetManager.Instance.Heartbeat(now);
-                        ScreenManager.SetTime(now, 1.0 / 60.0);
+                        ScreenManager.SetTime(now, PSConstants.TickSpan);
                         if(m_connectedToMaster)
                         {
                             while(!Console.IsInputRedirected && Console.KeyAvailable)
@@ -291,7 +291,7 @@ namespace PlainSightServer
                             server.Update(now);
                             fps.Count();
                         }
-                        now += 1.0 / 60.0;
+                        now += PSConstants.TickSpan;
                     }
                     Thread.Sleep(1);
                 }

@@ -1200,7 +1200,7 @@ namespace PlainSight
             // this will hit in cases where the player is not moving, or not in a pattern.
             // but it will miss (predict poorly) if the player tries to avoid it or is moving in a pattern
             float impulse = 100.0f * TicksToCharge(m_owner.ReducedScale);
-            float distancePerTick = (float)(impulse * (1.0 / 60.0));
+            float distancePerTick = (float)(impulse * PSConstants.TickSpan);
             float distance;
             // count for cumulative estimations
             byte numEstimations = 0;
@@ -1291,7 +1291,7 @@ namespace PlainSight
             float duration = (float)m_owner.ShieldDurationTicks * (1.0f / 60.0f);
             // Cubic falloff of block time against shield duration. With a duration of 120 ticks (2
             // s) and 60 block ticks (1 s), the result is 1 − 1/8 = 0.875.
-            return 1.0f - (float)Math.Pow((float)m_blockTicks * (1.0 / 60.0), 3.0) / (duration * duration * duration);
+            return 1.0f - (float)Math.Pow((float)m_blockTicks * PSConstants.TickSpan, 3.0) / (duration * duration * duration);
         }
 
         /// <summary>

@@ -1110,7 +1110,7 @@ namespace PlainSight
         {
             float strength = 100f * CurrentFrameState.TicksToCharge(LocalChar.ReducedScale);
             // One sixtieth of the strength, the distance the attack covers per tick.
-            float interval = (float)(strength * 0.016666666666666666);
+            float interval = (float)(strength * PSConstants.TickSpan);
             float dist;
             Vector3 pos = victimStartPosition;
             Vector3 vel = victimState.Velocity * 0.016666668f;

@@ -51,7 +51,7 @@ namespace PlainSight
             m_character = character;
             PSCharacterStateChange noChangeAction = new PSCharacterStateChange(PSTime.NowTick, false, Vector3.Zero, Vector2.Zero, 0.0f, Quaternion.Identity, Vector3.Zero, 0xFF, 0xFF, ActionStates.None);
 
-            m_stack = new PredictionStack<PSCharacterState>(new PSCharacterState(character), noChangeAction, 64, 1.0 / 60.0, 0.1);
+            m_stack = new PredictionStack<PSCharacterState>(new PSCharacterState(character), noChangeAction, 64, PSConstants.TickSpan, 0.1);
         }
 
         public void Reset()

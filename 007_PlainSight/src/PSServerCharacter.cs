@@ -136,7 +136,7 @@ namespace PlainSight
             CurrentFrameState.UnbankedScore = 1.0f;
             CurrentFrameState.Actions = ActionStates.Dead;
             DetonationVictims = new List<PSServerCharacter>();
-            StateStack = new AuthoritativeStack<PSCharacterState>(CurrentFrameState, 32, 1.0 / 60.0);
+            StateStack = new AuthoritativeStack<PSCharacterState>(CurrentFrameState, 32, PSConstants.TickSpan);
 
             // Set recommended spawn - forces host to decide over all peers when characters respawn
             SpawnIndex = -1;

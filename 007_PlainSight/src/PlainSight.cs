@@ -131,7 +131,7 @@ namespace PlainSight
 
             IsFixedTimeStep = true;
             // The fixed step matches the 1/60 s delta that Update passes to ScreenManager.SetTime.
-            TargetElapsedTime = TimeSpan.FromSeconds(1.0 / 60.0);
+            TargetElapsedTime = TimeSpan.FromSeconds(PSConstants.TickSpan);
 
             // Load our stats and acheivements for this profile
             PSAchievement.LoadAchievements();
@@ -250,7 +250,7 @@ namespace PlainSight
             }
 
             //Manage game timing
-            ScreenManager.SetTime(gameTime.TotalGameTime.TotalSeconds, 1.0 / 60.0);
+            ScreenManager.SetTime(gameTime.TotalGameTime.TotalSeconds, PSConstants.TickSpan);
             // The heartbeat and Steam callbacks run every frame, even when the window is inactive.
             NetManager.Instance.Heartbeat(ScreenManager.TotalTime);
             CSteamAchievements.SteamCallbacks();
