@@ -1803,7 +1803,7 @@ namespace PlainSight
            
             // award achievement for many warnings
             // hack! Challengers get their medal for rules typeId 4
-            if (4 <= targetCount && 4 != NetManager.Instance.GameInfo.RuleSetType)
+            if (4 <= targetCount && (byte)RuleSetTypes.RedVersusBlues != NetManager.Instance.GameInfo.RuleSetType)
             {
                 PSAchievement.SetAchievement(EAchievements.ACH_MANY_WARNINGS);
             }

@@ -2120,7 +2120,7 @@ namespace PlainSight
             {
                 // Rule set 4 mutes the stealth loop. Its end sound still plays when the stealth
                 // power-up ends.
-                if (NetManager.Instance.GameInfo.RuleSetType != 4)
+                if (NetManager.Instance.GameInfo.RuleSetType != (byte)RuleSetTypes.RedVersusBlues)
                 {
                     if (!stealthLoop.IsPlaying)
                     {
@@ -2746,7 +2746,7 @@ namespace PlainSight
                         if (m_idleTime > 20.0f)
                         {
                             m_idleTime = 0.0f;
-                            if (NetManager.Instance.GameInfo.RuleSetType == 4 && this.teamID == 1)
+                            if (NetManager.Instance.GameInfo.RuleSetType == (byte)RuleSetTypes.RedVersusBlues && this.teamID == 1)
                             {
                                 currentIdleAnimation = "botzilla";
                             }

@@ -214,7 +214,7 @@ namespace PlainSight
         public void IncrementKillChainCombo()
         {
             // in combat training mode chain kills are turned off
-            if (NetManager.Instance.GameInfo.RuleSetType == 4)
+            if (NetManager.Instance.GameInfo.RuleSetType == (byte)RuleSetTypes.RedVersusBlues)
             {
                 return;
             }
@@ -705,7 +705,7 @@ namespace PlainSight
                             LocalChar.targetSegment.Length = LocalChar.targetSegment.Delta.Length();
                             LocalChar.targetSegment.ResetAABox();
                             // combat training mode has no such logic
-                            if (NetManager.Instance.GameInfo.RuleSetType != 4)
+                            if (NetManager.Instance.GameInfo.RuleSetType != (byte)RuleSetTypes.RedVersusBlues)
                             {
                                 // Distance is scaled so 1.0 is the lock range, which grows with
                                 // this character's unbanked score and the target's scale. Combat
@@ -759,7 +759,7 @@ namespace PlainSight
 
                             // The potential target is only sent to the host in combat training; in
                             // other modes it stays local.
-                            if (NetManager.Instance.GameInfo.RuleSetType == 4)
+                            if (NetManager.Instance.GameInfo.RuleSetType == (byte)RuleSetTypes.RedVersusBlues)
                             {
                                 change.PotentialLockOn = m_potentialTargetID;
                                 change.ActivateChange(PSCharacterStateChangeTypes.PotentialTarget);
@@ -770,7 +770,7 @@ namespace PlainSight
                     {
                         m_oldPotentialTargetID = m_potentialTargetID;
                         m_potentialTargetID = 255;
-                        if (NetManager.Instance.GameInfo.RuleSetType == 4)
+                        if (NetManager.Instance.GameInfo.RuleSetType == (byte)RuleSetTypes.RedVersusBlues)
                         {
                             change.PotentialLockOn = m_potentialTargetID;
                             change.ActivateChange(PSCharacterStateChangeTypes.PotentialTarget);
@@ -1008,7 +1008,7 @@ namespace PlainSight
                 else if (CurrentFrameState.ActivePowerUp == PowerUpType.Stealth)
                 {
                     // stealth mode in combat training doesn't make sense
-                    if (NetManager.Instance.GameInfo.RuleSetType != 4)
+                    if (NetManager.Instance.GameInfo.RuleSetType != (byte)RuleSetTypes.RedVersusBlues)
                     {
                         LocalChar.Camera.WidenViewAngle(2.0f, 6.0f * timeElapsed);
                         LocalChar.Camera.PullIn(1.0f);
