@@ -474,7 +474,7 @@ namespace PlainSight
             }
 
             // logic begin
-            if (0 == (change.Actions & (ActionStates.Slam | ActionStates.Detonate | ActionStates.DetonateCharge | ActionStates.Detonate | ActionStates.Dead | ActionStates.Attack | ActionStates.Dead)))
+            if (0 == (change.Actions & (ActionStates.Slam | ActionStates.Detonate | ActionStates.DetonateCharge | ActionStates.Dead | ActionStates.Attack)))
             {
                 // Character is able to act (not slamming, detonating, light attacking or respawning)
                 bool isMidJump = (0 != (change.Actions & ActionStates.Jump));
@@ -947,7 +947,7 @@ namespace PlainSight
             {
                 // Charging needs more than 1.0 unbanked score and replaces every other action
                 // flag.
-                if (CurrentFrameState.UnbankedScore > 1.0f && 0 == (change.Actions & (ActionStates.Detonate | ActionStates.DetonateCharge | ActionStates.Detonate)))
+                if (CurrentFrameState.UnbankedScore > 1.0f && 0 == (change.Actions & (ActionStates.Detonate | ActionStates.DetonateCharge)))
                 {
                     // Starting a detonation clears the kill list for this life.
                     LastKills.Clear();

@@ -450,7 +450,7 @@ namespace PlainSight
 		    PSCharacterState state = GameplayScreen.Instance.LocalPlayer.CurrentState;
 
 			// Don't draw while the player is respawning.
-			if ((state.Actions & (ActionStates.Dead | ActionStates.Dead)) != 0)
+			if ((state.Actions & ActionStates.Dead) != 0)
 				return;
 
 			// Find the current target.
