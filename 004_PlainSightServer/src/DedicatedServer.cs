@@ -95,7 +95,7 @@ namespace PlainSightServer
             {
                 if(m_server.RoundStatus != GameRoundStatus.GameOver)
                 {
-                    Level.Instance.UpdatePowerUps((float)ScreenManager.ElapsedTime, CurrentGame.GameScreen.IsDedicatedServer);
+                    Level.Instance.UpdatePowerUps(ScreenManager.ElapsedTime, CurrentGame.GameScreen.IsDedicatedServer);
                     for(int i = 0; i < m_server.Players.Length; ++i)
                     {
                         CheckVoidZones((byte)i);

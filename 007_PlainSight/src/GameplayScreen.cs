@@ -277,8 +277,8 @@ namespace PlainSight
                 foreach(string levelShortName in PSConstants.fullLevels)
                 {
                     string obj = PSConstants.levelNameMap[levelShortName];
-                    Level levelObj = ContentManager.Load<Level>("Levels/" + (string)obj);
-                    levelObj.SaveAsFile((string)obj);
+                    Level levelObj = ContentManager.Load<Level>("Levels/" + obj);
+                    levelObj.SaveAsFile(obj);
                 }
 
                 //Save default character info

@@ -28,7 +28,7 @@ namespace PlainSight
             outBuffer.Write((float)server.RoundLength);
             outBuffer.Write(NetManager.Instance.GameInfo.MaxScore);
             outBuffer.Write(NetManager.Instance.GameInfo.MaxPowerups);
-            outBuffer.Write((bool)NetManager.Instance.GameInfo.OneHitKills);
+            outBuffer.Write(NetManager.Instance.GameInfo.OneHitKills);
             NetManager.Instance.GameInfo.Encode(outBuffer);
 
             // Count up elegible players to join

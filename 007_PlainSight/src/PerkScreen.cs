@@ -608,7 +608,7 @@ namespace PlainSight
 			// Positions and sizes are recomputed before anything is drawn this frame.
 			SetupScreenElementPositions();
 			
-            float dTime = (float)ScreenManager.ElapsedTime;			
+            float dTime = ScreenManager.ElapsedTime;			
 
             PSCharacterPerkSystem perkSystem = GetPerkSystem();
 

@@ -227,7 +227,7 @@ namespace PlainSight
             CurrentGame.GameScreen.Server.SendRuleUpdateToAll(answerMessage);
             // Chat may be absent on the server, so it is checked before the notice is posted.
             if(CurrentGame.GameScreen.Chat != null)
-            CurrentGame.GameScreen.Chat.ReceiveChatMessage(255, (string)(CurrentGame.GameScreen.Characters[playerIndex].Name + " has switched teams"));
+            CurrentGame.GameScreen.Chat.ReceiveChatMessage(255, CurrentGame.GameScreen.Characters[playerIndex].Name + " has switched teams");
         }
         
         /// <summary>
@@ -241,7 +241,7 @@ namespace PlainSight
             CurrentGame.GameScreen.Characters[playerIndex].TeamID = currentTeam;
             m_teams[currentTeam].AddMember(playerIndex);
             m_teams[currentTeam ^ 1].RemoveMember(playerIndex);
-			CurrentGame.GameScreen.Chat.ReceiveChatMessage(255, (string)(CurrentGame.GameScreen.Characters[playerIndex].Name + " has switched teams"));
+			CurrentGame.GameScreen.Chat.ReceiveChatMessage(255, CurrentGame.GameScreen.Characters[playerIndex].Name + " has switched teams");
         }
 
         #region Updates

@@ -442,13 +442,13 @@ namespace FenmeNia.Graphics.Particles
 
             // Adds a random horizontal speed at a random angle in the XZ plane, then a random
             // vertical speed.
-            float horizontalVelocity = MathHelper.Lerp(m_settings.MinHorizontalVelocity, m_settings.MaxHorizontalVelocity, (float)FastRandom.Instance.NextDouble());
+            float horizontalVelocity = MathHelper.Lerp(m_settings.MinHorizontalVelocity, m_settings.MaxHorizontalVelocity, FastRandom.Instance.NextFloat());
             double horizontalAngle = FastRandom.Instance.NextDouble() * MathHelper.TwoPi;
 
             velocity.X += horizontalVelocity * (float)Math.Cos(horizontalAngle);
             velocity.Z += horizontalVelocity * (float)Math.Sin(horizontalAngle);
 
-            velocity.Y += MathHelper.Lerp(m_settings.MinVerticalVelocity, m_settings.MaxVerticalVelocity, (float)FastRandom.Instance.NextDouble());
+            velocity.Y += MathHelper.Lerp(m_settings.MinVerticalVelocity, m_settings.MaxVerticalVelocity, FastRandom.Instance.NextFloat());
 
             Color randomValues = new Color((byte)FastRandom.Instance.Next(255),
                                            (byte)FastRandom.Instance.Next(255),
