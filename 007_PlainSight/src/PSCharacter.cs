@@ -117,7 +117,7 @@ namespace PlainSight
                 // While perks are deactivated, every perk getter returns the base value. The
                 // stored perk field is left untouched, so reactivating restores it.
                 if (m_perkSystem.DeactivatePerks)
-                    return 60;
+                    return PSConstants.ShieldDurationTicks;
                 return m_ShieldDurationTicks;
             }
         }
@@ -141,7 +141,7 @@ namespace PlainSight
                 // 120 ticks matches 2.0 seconds in MaxChargeTime at 60 ticks per second. Keep the
                 // two fallbacks consistent.
                 if (m_perkSystem.DeactivatePerks)
-                    return 120;
+                    return PSConstants.MaxChargeTicks;
                 return m_MaxChargeTicks; 
             }
         }
@@ -150,7 +150,7 @@ namespace PlainSight
         {
             get {
                 if (m_perkSystem.DeactivatePerks)
-                    return 2.0f;
+                    return PSConstants.MaxChargeTime;
                 return m_MaxChargeTime;
             }
         }
@@ -175,7 +175,7 @@ namespace PlainSight
                 // 78 is also the divisor for the repelled animation speed in SelectAnimation, so
                 // the base value gives a ratio of 1.
                 if (m_perkSystem.DeactivatePerks)
-                    return 78;
+                    return PSConstants.RepelMaxTicks;
                 return m_RepelMaxTicks; 
             }
         }
@@ -184,7 +184,7 @@ namespace PlainSight
             get
             {
                 if (m_perkSystem.DeactivatePerks)
-                    return 80f;
+                    return PSConstants.DashVelocity;
                 return m_DashVelocity; 
             }
         }
@@ -195,7 +195,7 @@ namespace PlainSight
             get
             {
                 if (m_perkSystem.DeactivatePerks)
-                    return 60;
+                    return PSConstants.DetonateChargeTicks;
                 return m_DetonateChargeTicks; 
             }
         }
@@ -293,23 +293,23 @@ namespace PlainSight
 
         //powerups
         //power hav
-        int m_ShieldDurationTicks = ((int)(60.0f * 1.0f));
+        int m_ShieldDurationTicks = PSConstants.ShieldDurationTicks;
         //power hav run
         int m_ShieldRechargeRateTicks = 1;
         //det
-        int m_MaxChargeTicks = ((int)(60.0f * 2.0f));
+        int m_MaxChargeTicks = PSConstants.MaxChargeTicks;
         //det
-        float m_MaxChargeTime = 2.0f;
+        float m_MaxChargeTime = PSConstants.MaxChargeTime;
         //run
         float m_runAnimationModifier = 1.0f;
         //run
         float m_MovementAcceleration = 70f;
         //repel
-        byte m_RepelMaxTicks = 78;
+        byte m_RepelMaxTicks = PSConstants.RepelMaxTicks;
         //repel
-        float m_DashVelocity = 80f;
+        float m_DashVelocity = PSConstants.DashVelocity;
         //pre
-        byte m_DetonateChargeTicks = 60;
+        byte m_DetonateChargeTicks = PSConstants.DetonateChargeTicks;
 
         /// <summary>
         /// Growth of the repulsion shape's size per second. From 1 to the 5.0 cutoff takes about
@@ -398,15 +398,15 @@ namespace PlainSight
             // as the field initialisers and the DeactivatePerks getters.
             m_perkSystem.Reset();
 
-            m_ShieldDurationTicks = 60;
+            m_ShieldDurationTicks = PSConstants.ShieldDurationTicks;
             m_ShieldRechargeRateTicks = 1;
-            m_MaxChargeTicks = 120;
-            m_MaxChargeTime = 2.0f;
+            m_MaxChargeTicks = PSConstants.MaxChargeTicks;
+            m_MaxChargeTime = PSConstants.MaxChargeTime;
             m_runAnimationModifier = 1.0f;
             m_MovementAcceleration = 70f;
-            m_RepelMaxTicks = 78;
-            m_DashVelocity = 80f; 
-            m_DetonateChargeTicks = 60;
+            m_RepelMaxTicks = PSConstants.RepelMaxTicks;
+            m_DashVelocity = PSConstants.DashVelocity; 
+            m_DetonateChargeTicks = PSConstants.DetonateChargeTicks;
         }
 
         //sets correct perk variables
@@ -2582,7 +2582,7 @@ namespace PlainSight
             else if (TestActionState(ActionStates.Repelled))
             {
                 animationBlended = animationManager.BlendNewAnimation("repelled",
-                    PSConstants.combatAnimationSpeeds[4] * (78.0f / RepelMaxTicks),
+                    PSConstants.combatAnimationSpeeds[4] * ((float)PSConstants.RepelMaxTicks / RepelMaxTicks),
                     PSConstants.combatBlendRates[4], false, false, true,
                     ref currentFrame);
             }

@@ -203,7 +203,7 @@ namespace PlainSight
             m_activePowerUp = PowerUpType.None;
             m_blockTicks = 0;
             // Boost starts full at the cap of 96. 255 in the target fields means no target.
-            m_boostTicks = 96;
+            m_boostTicks = PSConstants.BoostTicks;
             m_lockTarget = 255;
             m_potentialTarget = 255;
             m_unbankedScore = 0;
@@ -233,7 +233,7 @@ namespace PlainSight
             m_changeTick = 0;
             m_activePowerUp = PowerUpType.None;
             m_blockTicks = 0;
-            m_boostTicks = 96;
+            m_boostTicks = PSConstants.BoostTicks;
             m_lockTarget = 255;
             m_potentialTarget = 255;
             m_unbankedScore = 0;
@@ -552,9 +552,9 @@ namespace PlainSight
             {
                 extrapolatedBoostTicks = 0;
             }
-            else if (extrapolatedBoostTicks > 96)
+            else if (extrapolatedBoostTicks > PSConstants.BoostTicks)
             {
-                extrapolatedBoostTicks = 96;
+                extrapolatedBoostTicks = PSConstants.BoostTicks;
             }
             int extrapolatedActionDurationTicks = (int)((float)m_actionDurationTicks + ((float)m_actionDurationTicks - previousState.m_actionDurationTicks) * t);
             if (extrapolatedActionDurationTicks < 0)
@@ -614,9 +614,9 @@ namespace PlainSight
             {
                 extrapolatedBoostTicks = 0;
             }
-            else if (extrapolatedBoostTicks > 96)
+            else if (extrapolatedBoostTicks > PSConstants.BoostTicks)
             {
-                extrapolatedBoostTicks = 96;
+                extrapolatedBoostTicks = PSConstants.BoostTicks;
             }
             int extrapolatedActionDurationTicks = (int)((float)m_actionDurationTicks + ((float)m_actionDurationTicks - previousState.m_actionDurationTicks) * t);
             if (extrapolatedActionDurationTicks < 0)
@@ -721,7 +721,7 @@ namespace PlainSight
                 {
                     // Boost only refills on the ground, one tick per step, up to the cap of 96
                     // that the constructors and Extrapolate also use.
-                    if (!IsAirborne && m_boostTicks < 96)
+                    if (!IsAirborne && m_boostTicks < PSConstants.BoostTicks)
                     {
                         m_boostTicks++;
                     }
@@ -895,7 +895,7 @@ namespace PlainSight
             {
                 // A jump lasts 24 ticks. After that it hands over to TerminateImmediately, which
                 // keeps IsAirborne true.
-                if (m_actionDurationTicks > 24)
+                if (m_actionDurationTicks > PSConstants.JumpMaxTicks)
                 {
                     m_actions ^= ActionStates.Jump;
                     m_actions |= ActionStates.Fall;
@@ -911,7 +911,7 @@ namespace PlainSight
                     }
                     // Launch direction is up blended with the stick input, normalised and scaled
                     // to 80 units per second.
-                    m_velocity += 80.0f * Global.SafeNormalise((Up + (Forward * m_movementInput.Y) + (Right * m_movementInput.X)) / 2.0f);
+                    m_velocity += PSConstants.InitialJumpVelocity * Global.SafeNormalise((Up + (Forward * m_movementInput.Y) + (Right * m_movementInput.X)) / 2.0f);
                 }
                 else
                 {
@@ -937,7 +937,7 @@ namespace PlainSight
                     // must be set before the dash starts.
                     m_velocity += (m_owner.DashVelocity * TicksToCharge(m_owner.ReducedScale)) * m_jumpDirection;
                 }
-                else if (m_actionDurationTicks > 20)
+                else if (m_actionDurationTicks > PSConstants.DashMaxTicks)
                 {
                     m_actions ^= ActionStates.Dash;
                     m_actions |= ActionStates.Fall;
@@ -961,7 +961,7 @@ namespace PlainSight
                 {
                     // Only the host ends attacks, detonations and repels. Clients keep the flag
                     // until a host state clears it.
-                    if (NetManager.Instance.IsHosting && m_actionDurationTicks > 30)
+                    if (NetManager.Instance.IsHosting && m_actionDurationTicks > PSConstants.AttackMaxTicks)
                     {
                         m_actions ^= ActionStates.Attack;
                         m_lockTarget = 255;
@@ -978,7 +978,7 @@ namespace PlainSight
                 {
                     m_velocity = Up * 75.0f;
                 }
-                if (NetManager.Instance.IsHosting && m_actionDurationTicks > 30)
+                if (NetManager.Instance.IsHosting && m_actionDurationTicks > PSConstants.FlourishMaxTicks)
                 {
                     m_actions ^= ActionStates.AttackFlourish;
                     m_rotation = m_owner.DummyRotation;

@@ -710,11 +710,11 @@ namespace PlainSight
                                 // Distance is scaled so 1.0 is the lock range, which grows with
                                 // this character's unbanked score and the target's scale. Combat
                                 // training (rule set 4) uses a fixed score of 2 instead.
-                                distance = LocalChar.targetSegment.Length / (107.00001f * PSScoring.GetScale(LocalChar.LastUnbankedScore) * psc.Scale);
+                                distance = LocalChar.targetSegment.Length / (PSConstants.LockOnDistance * PSScoring.GetScale(LocalChar.LastUnbankedScore) * psc.Scale);
                             }
                             else
                             {
-                                distance = LocalChar.targetSegment.Length / (107.00001f * PSScoring.GetScale(2f) * psc.Scale);
+                                distance = LocalChar.targetSegment.Length / (PSConstants.LockOnDistance * PSScoring.GetScale(2f) * psc.Scale);
                             }
 
                             if (distance <= 1)
@@ -785,7 +785,7 @@ namespace PlainSight
                     LocalChar.targetSegment.ResetAABox();
                     // The held lock is only checked for obstruction while in range; outside it
                     // m_isTargetObstructed keeps its last value.
-                    if (LocalChar.targetSegment.Length <= (107.00001f * PSScoring.GetScale(LocalChar.LastUnbankedScore) * CurrentGame.GameScreen.Characters[change.LockedOn].Scale))
+                    if (LocalChar.targetSegment.Length <= (PSConstants.LockOnDistance * PSScoring.GetScale(LocalChar.LastUnbankedScore) * CurrentGame.GameScreen.Characters[change.LockedOn].Scale))
                     {
                         ushort meshesMatched = FenmeNia.Entities.GameEntities.Level.Instance.MeshPartOctree.GetMeshesIntersectingAABox(ref obstacleMeshes, ref LocalChar.targetSegment.AABox);
                         m_isTargetObstructed = false;
