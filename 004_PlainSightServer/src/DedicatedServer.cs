@@ -125,9 +125,9 @@ namespace PlainSightServer
 			for(int i = 0; i < NetManager.Instance.GameInfo.MaxPowerups; ++i)
 				Level.Instance.PowerUps[i] = PlainSight.SerializationHelper.LoadPhysicalObject("powerup");
 			
-			float pSD;
-			LevelEnvironments.SetupLevelEnvironment(PSConstants.levelNameMap[mapName], out pSD);
-			Level.Instance.m_playerSpawnDistance = pSD;
+			float spawnHeight;
+			LevelEnvironments.SetupLevelEnvironment(PSConstants.levelNameMap[mapName], out spawnHeight);
+			Level.Instance.m_playerSpawnDistance = spawnHeight;
 			LevelEnvironments.SetGravityInfluences(PSConstants.levelNameMap[mapName]);
 			
 			if(Characters != null)

@@ -376,17 +376,17 @@ namespace FenmeNia.Collision
         /// <param name="mesh">The mesh containing the vertices.</param>
         /// <param name="triangle">The triangle to test with.</param>
         /// <param name="distance">The distance along line segment at which point of intersection was found.</param>
-        /// <param name="tT0">The tT0 texture coordinate.</param>
-        /// <param name="tT1">The tT1 texture coordinate.</param>
+        /// <param name="weightB">The barycentric weight of vertex B.</param>
+        /// <param name="weightC">The barycentric weight of vertex C.</param>
         /// <returns>Whether or not the segment intersects the triangle.</returns>
 		public static bool SegmentTriangleIntersection(Segment segment,
             Entities.GameEntities.IMeshPartition mesh, ref Triangle triangle,
-            out float distance, out float tT0, out float tT1)
+            out float distance, out float weightB, out float weightC)
         {
             // The outputs are zeroed so that every early rejection returns defined values.
             distance = 0.0f;
-            tT0 = 0.0f;
-            tT1 = 0.0f;
+            weightB = 0.0f;
+            weightC = 0.0f;
 
             // The vertices are fetched through IMeshPartition, so this works on any partition
             // exposing GetVertex.
@@ -443,10 +443,10 @@ namespace FenmeNia.Collision
             // We found no reason to reject, the triangle and segment collide!
             // Retrieve the answers and return.
             distance = t2;
-            // tT0 and tT1 are the barycentric weights for B and C, from which a caller can
+            // weightB and weightC are the barycentric weights for B and C, from which a caller can
             // interpolate vertex data such as texture coordinates.
-            tT0 = t0;
-            tT1 = t1;
+            weightB = t0;
+            weightC = t1;
 
             // Exactly parallel segments were rejected earlier by the determinant test.
             return true;

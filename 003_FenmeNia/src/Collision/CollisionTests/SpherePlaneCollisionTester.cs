@@ -24,9 +24,9 @@ namespace FenmeNia.Collision.CollisionTests
 
             // The hit test uses the sphere centre in the plane's local space, so a plane that has
             // moved is handled.
-            Vector3 localWormPoint = Global.SafeTransform(sphere.simulationState.Position, Matrix.Invert(plane.CurrentWorld));
+            Vector3 localSphereCentre = Global.SafeTransform(sphere.simulationState.Position, Matrix.Invert(plane.CurrentWorld));
 
-            float value = Vector3.Dot(plane.Normal, localWormPoint) + plane.D;
+            float value = Vector3.Dot(plane.Normal, localSphereCentre) + plane.D;
 
             if (value < (collisionTolerance + sphere.Radius))
             {
@@ -34,7 +34,7 @@ namespace FenmeNia.Collision.CollisionTests
                 shape2CollisionNormal = plane.Normal;
                 // The depth is worked out from the same local point used in
                 // the hit test.
-                intersection = Vector3.Dot(plane.Normal, localWormPoint - (sphere.Radius * plane.Normal)) + plane.D;
+                intersection = Vector3.Dot(plane.Normal, localSphereCentre - (sphere.Radius * plane.Normal)) + plane.D;
                 return 1;
             }
             shape1CollisionNormal = Vector3.Zero;
