@@ -893,7 +893,7 @@ namespace PlainSight
             }
             if ((m_actions & ActionStates.Jump) != 0)
             {
-                // A jump lasts 24 ticks. After that it hands over to TerminateImmediately, which
+                // A jump lasts 24 ticks. After that it hands over to Fall, which
                 // keeps IsAirborne true.
                 if (m_actionDurationTicks > PSConstants.JumpMaxTicks)
                 {

@@ -297,7 +297,7 @@ namespace PlainSight
                 if (!toState.IsActive(ActionStates.Charging)
                     && ( this.m_actions & ActionStates.Charging) == ActionStates.Charging)
                 {
-                    // A charge counter starts only on the tick BasicAttack turns on. If it is
+                    // A charge counter starts only on the tick Charging turns on. If it is
                     // already active, the counter keeps running instead of restarting at 10.
                     toState.ChargeTicks = 10;
                 }

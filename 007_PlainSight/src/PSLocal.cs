@@ -327,7 +327,7 @@ namespace PlainSight
             // 255 is used throughout as "no target" for byte player indexes.
             m_oldPotentialTargetID = 255;
             m_potentialTargetID = 255;
-            // The first change carries Invincible, so a newly created local character starts in
+            // The first change carries Dead, so a newly created local character starts in
             // the respawning state and the action logic in Update is skipped until that flag
             // clears.
             m_inProgressChange = new PSCharacterStateChange(ScreenManager.TotalTicks, false, Vector3.Zero, Vector2.Zero, 0, Quaternion.Identity, Vector3.Zero, 255, 255, ActionStates.Dead);
@@ -532,8 +532,8 @@ namespace PlainSight
 
 
                                     change.Actions |= (ActionStates.Jump);
-                                    // XOR clears Falling only because this branch is entered with
-                                    // Falling set; on a state without it, XOR would set it.
+                                    // XOR clears Fall only because this branch is entered with
+                                    // Fall set; on a state without it, XOR would set it.
                                     change.Actions ^= (ActionStates.Fall);
                                     change.ActivateChange(PSCharacterStateChangeTypes.Actions);
                                     m_hasTripleJumped = true;
@@ -581,7 +581,7 @@ namespace PlainSight
                 {
                     if (isMidJump == true)
                     {
-                        // Letting go of jump mid-jump turns the jump into a fall; Jumping is known
+                        // Letting go of jump mid-jump turns the jump into a fall; Jump is known
                         // to be set here, so XOR clears it.
                         change.Actions ^= ActionStates.Jump;
                         change.Actions |= ActionStates.Fall;
@@ -604,7 +604,7 @@ namespace PlainSight
                     InputState.TestActionSinglePress("Slam", 0) == true && PlayerIndex == CurrentGame.GameScreen.LocalPlayerIndex)
                 {
                     
-                    // AND with Attacking keeps only the Attacking bit, clearing every other action
+                    // AND with Charging keeps only the Charging bit, clearing every other action
                     // flag before the slam flags are set.
                     change.Actions &= ActionStates.Charging;
                     change.Actions |= ActionStates.Fall | ActionStates.Slam;
@@ -913,7 +913,7 @@ namespace PlainSight
                             change.Actions |= ActionStates.Dash;
                             change.Actions &= ~(ActionStates.Crouching | ActionStates.Sprinting | ActionStates.Charging | ActionStates.Jump);
                             change.ActivateChange(PSCharacterStateChangeTypes.Actions);
-                            // Sprinting was cleared just above, so only Falling or Jumping choose
+                            // Sprinting was cleared just above, so only Fall or Jump choose
                             // the camera forward as the heavy attack direction; on the ground it
                             // uses the body forward.
                             if (CurrentGame.GameScreen.Characters[PlayerIndex].Camera != null && 0 != (change.Actions & (ActionStates.Sprinting | ActionStates.Fall | ActionStates.Jump)))
