@@ -336,23 +336,7 @@ namespace PlainSight
                 DefensiveAction();
             }
 
-            if (m_block)
-            {
-                if (isElapsed(lastBlockStart, currentBlockDuration))
-                {
-                    m_block = false;
-                    m_evade = false;
-                    lastBlockEnd = timeNow;
-                }
-            }
-            else if (m_evade)
-            {
-                if (isElapsed(lastEvadeStart, behaviour.evadeDuration))
-                {
-                    doJump();
-                    m_evade = false;
-                }
-            }
+            EndBlockOrEvade();
 
             Jumping();
             if (m_charge || currentTarget != null)
@@ -422,6 +406,23 @@ namespace PlainSight
             }
             DefensiveAction();
 
+            EndBlockOrEvade();
+
+            if (AttackTarget())
+            {
+                return;
+            }
+
+
+            Jumping();
+        }
+
+        /// <summary>
+        /// A block ends, and with it any evade, once its duration has run; an evade on its own
+        /// ends with a jump once the behaviour's evade duration has run.
+        /// </summary>
+        private void EndBlockOrEvade()
+        {
             if (m_block)
             {
                 if (isElapsed(lastBlockStart, currentBlockDuration))
@@ -439,14 +440,6 @@ namespace PlainSight
                     m_evade = false;
                 }
             }
-
-            if (AttackTarget())
-            {
-                return;
-            }
-
-
-            Jumping();
         }
 
         private bool shouldDetonate()
