@@ -532,21 +532,20 @@ namespace FenmeNia.Entities.Cameras
         }
 
         /// <summary>
-        /// The step is 1 / gap, so each call moves one unit toward userCameraDistance. With a gap
-        /// under one unit the factor exceeds 1 and the value overshoots, then swings back on the
-        /// next call.
+        /// The step is 1 / gap, so each call moves one unit toward userCameraDistance. A gap under
+        /// one unit is closed in one call.
         /// </summary>
         public void NormaliseDistance()
         {
             if (this.desiredCameraDistance > this.userCameraDistance)
             {
                 this.desiredCameraDistance = MathHelper.Lerp(this.desiredCameraDistance,
-                    this.userCameraDistance, 1.0f / (this.desiredCameraDistance - this.userCameraDistance));
+                    this.userCameraDistance, Math.Min(1.0f, 1.0f / (this.desiredCameraDistance - this.userCameraDistance)));
             }
             else if (this.desiredCameraDistance < this.userCameraDistance)
             {
                 this.desiredCameraDistance = MathHelper.Lerp(this.desiredCameraDistance, 
-                    this.userCameraDistance, 1.0f / (this.userCameraDistance - this.desiredCameraDistance));
+                    this.userCameraDistance, Math.Min(1.0f, 1.0f / (this.userCameraDistance - this.desiredCameraDistance)));
             }
         }
 
@@ -976,13 +975,14 @@ namespace FenmeNia.Entities.Cameras
         {
             float dot = Vector3.Dot(Global.SafeNormalise(this.obstructionSegment.Delta), surface.Normal);
             // A dot near zero, when the segment runs along the wall, makes adjust very large or
-            // infinite. The clamp below then caps it at the segment end.
+            // infinite. The clamp below then caps it at the segment end. adjust is a distance, so
+            // it is compared as a fraction of the segment.
             float adjust = ((CollisionSphere)this.collisionShapes[0]).Radius / dot;
 
             // The camera is never placed past the segment end, which is minZoom from the target.
-            if (surface.SegmentFraction + adjust > 1.0f)
+            if (surface.SegmentFraction + adjust / this.obstructionSegment.Length > 1.0f)
             {
-                adjust = 1.0f - surface.SegmentFraction;
+                adjust = (1.0f - surface.SegmentFraction) * this.obstructionSegment.Length;
             }
 
             // The 0.001 fraction nudge keeps the point off the surface itself, so the next frame's
@@ -1197,9 +1197,10 @@ namespace FenmeNia.Entities.Cameras
             }
             else
             {
-                // Walks forward from the current target, wrapping around. If no player is active
-                // the loop never ends. An empty array makes the modulo throw.
-                for (int i = (this.targetID + 1) % players.Length; i < players.Length; i = (i + 1) % players.Length)
+                // Walks forward from the current target, wrapping around, and stops when it comes
+                // back to it, so with no other player active the target stays. An empty array
+                // makes the modulo throw.
+                for (int i = (this.targetID + 1) % players.Length; i != this.targetID; i = (i + 1) % players.Length)
                 {
                     if (players[i].IsActive)
                     {
