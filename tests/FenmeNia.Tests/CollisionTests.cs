@@ -113,4 +113,21 @@ public class CollisionTests
         // The point lies on the lower floor's side of the split, one unit above the upper floor.
         Assert.Equal(0f, tree.GetVertex(tree.GetClosestTriangle(new Vector3(0.9f, 1, 0), out _, out _).PointA).Y);
     }
+
+    [Fact]
+    public void AlternativeOctreeFindsTheTriangleUnderAPoint()
+    {
+        // Two floors 100 units apart; the point lies above the far one.
+        Vector3[] v = new Vector3[8];
+        Floor(0).RawVertexPositions.CopyTo(v, 0);
+        Floor(100).RawVertexPositions.CopyTo(v, 4);
+        Triangle[] t = { new Triangle(0, 2, 1, Vector3.Up, 0), new Triangle(0, 3, 2, Vector3.Up, 0), new Triangle(4, 6, 5, Vector3.Up, 0), new Triangle(4, 7, 6, Vector3.Up, 0) };
+        AlternativeOctree tree = new AlternativeOctree(v, t);
+
+        Triangle closest = tree.GetClosestTriangle(new Vector3(102, 1, 2), out float s, out float u);
+        Vector3 a = tree.GetVertex(closest.PointA);
+        Vector3 point = a + s * (tree.GetVertex(closest.PointB) - a) + u * (tree.GetVertex(closest.PointC) - a);
+        Assert.Equal(102f, point.X, 3);
+        Assert.Equal(2f, point.Z, 3);
+    }
 }

@@ -253,13 +253,27 @@ namespace FenmeNia.Entities.GameEntities
         public Triangle GetClosestTriangle(Vector3 point, out float s, out float t)
         {
             float closestDistance = float.PositiveInfinity;
-            ushort closestLeaf=0;
+            ushort closestTriangle = 0;
             s = t = 0;
 
 
-            GetClosestLeaf(point, ref closestDistance, 0);
+            ushort closestLeaf = GetClosestLeaf(point, ref closestDistance, 0);
 
-            return triangles[closestLeaf];
+            // The closest triangle is searched among the triangles of the nearest leaf only.
+            closestDistance = float.PositiveInfinity;
+            foreach (ushort triangle in nodes[closestLeaf].indices)
+            {
+                float distance = Collision.Distance.PointTriangleDistanceSq(this, point, triangles[triangle], out tempS, out tempT);
+                if (distance < closestDistance)
+                {
+                    closestDistance = distance;
+                    s = tempS;
+                    t = tempT;
+                    closestTriangle = triangle;
+                }
+            }
+
+            return triangles[closestTriangle];
         }
 
         ushort GetClosestLeaf(Vector3 point, ref float closestDistance, byte depth)
