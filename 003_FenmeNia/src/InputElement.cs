@@ -109,10 +109,10 @@ namespace FenmeNia
         /// <returns>True if the action is not held down, false otherwise. </returns>
         public bool TestUp(byte i)
         {
-            bool value = false;
+            bool value = true;
 
             // The D-pad directions have no case here, so an action bound to a D-pad direction
-            // reports up only through its key.
+            // reports up only through its key, as an unbound pad does.
             switch (pad)
             {
                 case PadButton.A: value = (InputState.padState[i].Buttons.A == Microsoft.Xna.Framework.Input.ButtonState.Released); break;
@@ -131,10 +131,9 @@ namespace FenmeNia
                 case PadButton.Back: value = InputState.padState[i].Buttons.Back == Microsoft.Xna.Framework.Input.ButtonState.Released; break;
             }
 
-            // A released key returns true here even if the bound pad button is still held, so
-            // TestUp is not simply the inverse of TestDown.
-            if (keyMouse.TestUp()) return true;
-            else return value;
+            // The action is up only when both its key and its pad button are up.
+            if (keyMouse.TestUp()) return value;
+            else return false;
         }
 
         /// <summary>

@@ -112,4 +112,18 @@ public class ScreenAndInputTests
         }
         Assert.Equal("J", loaded.m_inputMap[4].KeyMouse.GetName());
     }
+
+    [Fact]
+    public void AnActionIsUpOnlyWhenItsKeyAndPadButtonAreBothUp()
+    {
+        InputElement attack = new InputElement("Attack", new Input(Keys.J), PadButton.X);
+        InputState.keyState = new KeyboardState();
+        InputState.padState[0] = new GamePadState(new GamePadThumbSticks(), new GamePadTriggers(), new GamePadButtons(Buttons.X), new GamePadDPad());
+        Assert.False(attack.TestUp(0));
+
+        InputState.padState[0] = new GamePadState();
+        Assert.True(attack.TestUp(0));
+        InputState.keyState = new KeyboardState(Keys.J);
+        Assert.False(attack.TestUp(0));
+    }
 }
