@@ -94,11 +94,12 @@ namespace PlainSight
 
             ToggleObject pwToggle = new ToggleObject(passwordProtected, position);
             pwToggle.triggerFired += new EventHandler(TogglePassword);
+            menuItems.Add(pwToggle);
             position.X += pwToggle.Region.Width + 10;
-            // The password entry is not added to menuItems. It stays disabled until the password
-            // toggle flips it.
+            // The password entry stays disabled until the password toggle flips it.
             passwordEntry = new TextEntryObject(password, position, (int)(region.Width * 0.6f), false, true, InputType.All, TextEntryObject.TitlePosition.Right);
             passwordEntry.IsEnabled = false;
+            menuItems.Add(passwordEntry);
 
             position.X = region.Left + 10;
             position.Y = passwordEntry.Region.Bottom + 10;
@@ -153,7 +154,7 @@ namespace PlainSight
             // An empty game name becomes "<player>'s Game" for the session. The stored name keeps
             // the empty string, so the field shows empty next time.
             NetManager.Instance.GameInfo.ServerName = (gameName.heldString == "") ? NetManager.Instance.LocalPlayerName + "'s Game" : gameName.heldString;
-            NetManager.Instance.GameInfo.Password = password.heldString;
+            NetManager.Instance.GameInfo.Password = passwordProtected.active ? password.heldString : "";
             Global.devData.servername.heldString = gameName.heldString;
             Global.devData.roundLength.value = roundLength.value;
             NetManager.Instance.MaxBots = botCount.value;

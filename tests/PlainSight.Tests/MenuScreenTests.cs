@@ -129,4 +129,32 @@ public class MenuScreenTests
         Assert.True(NetManager.Instance.IsHosting);
         g_manager.RemoveScreen(create, true);
     }
+
+    [Fact]
+    public void AGamesPasswordIsKeptOnlyWhileProtectionIsOn()
+    {
+        CreateGame create = new CreateGame();
+        g_manager.AddScreen(create);
+        // The first map offered, then the Advanced Options page.
+        Click(create, new Vector2(create.TabRegion.Left + 27, create.TabRegion.Top + 52));
+        Click(create, create.menuItems[1].Region.Center.ToVector2());
+        TabScreen advanced = Tab(create, 1);
+        // The password toggle and its entry, on the second row, then type the password.
+        Click(advanced, advanced.menuItems[2].Region.Center.ToVector2());
+        Click(advanced, advanced.menuItems[3].Region.Center.ToVector2());
+        InputState.oldMouseButtonState = InputState.mouseButtonState;
+        InputState.isInputAllowed = true;
+        InputState.oldkeyState = new KeyboardState();
+        InputState.keyState = new KeyboardState(Keys.Z);
+        advanced.HandleInput();
+        InputState.keyState = InputState.oldkeyState;
+        create.SetupGame();
+        Assert.Equal("z", NetManager.Instance.GameInfo.Password);
+
+        // Protection off again: the typed password is not used.
+        Click(advanced, advanced.menuItems[2].Region.Center.ToVector2());
+        create.SetupGame();
+        Assert.Equal("", NetManager.Instance.GameInfo.Password);
+        g_manager.RemoveScreen(create, true);
+    }
 }
