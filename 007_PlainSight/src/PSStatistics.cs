@@ -43,8 +43,8 @@ namespace PlainSight
 		public PSStatistics()
 		{
 			m_trackingCounts = new int[(int)Counts.Total];
-			// Array.Initialize is also called on these buffers after each match; the fresh arrays
-			// already start at zero.
+			// These buffers are cleared again after each match; the fresh arrays already start at
+			// zero.
 			m_trackingCounts.Initialize();
 			m_maxTrackingCounts = new int[(int)Counts.Total];
 			m_maxTrackingCounts.Initialize();
@@ -165,9 +165,9 @@ namespace PlainSight
             // These per-match buffers are cleared only after SaveToFile has used them. The
             // averages in SetSteamStats read m_matchCounts, so clearing them earlier would send
             // zero rates.
-            m_trackingCounts.Initialize();
-            m_trackingDurations.Initialize();
-            m_matchCounts.Initialize();
+            System.Array.Clear(m_trackingCounts, 0, m_trackingCounts.Length);
+            System.Array.Clear(m_trackingDurations, 0, m_trackingDurations.Length);
+            System.Array.Clear(m_matchCounts, 0, m_matchCounts.Length);
         }
 
         /// <summary>
@@ -177,9 +177,9 @@ namespace PlainSight
         {
             CheckMatchMaximumCounts();
             SaveToFile();
-            m_trackingCounts.Initialize();
-            m_trackingDurations.Initialize();
-            m_matchCounts.Initialize();
+            System.Array.Clear(m_trackingCounts, 0, m_trackingCounts.Length);
+            System.Array.Clear(m_trackingDurations, 0, m_trackingDurations.Length);
+            System.Array.Clear(m_matchCounts, 0, m_matchCounts.Length);
         }
 
         public int GetTrackingCount(Counts countType)
@@ -265,8 +265,8 @@ namespace PlainSight
 			{
 				case RuleSetTypes.Deathmatch:
 				case RuleSetTypes.TeamDeathmatch:
-					// Team play takes the TDM branch only when the local team ranks first. In
-					// every other case the LocalRank check below decides.
+					// Team play counts a TDM win when the local team ranks first. Without team
+					// play the LocalRank check below decides.
 					if ( NetManager.Instance.GameInfo.TeamPlay && GameplayScreen.Instance.Ranking.LocalTeamRank == 1 )
 					{
                         IncrementCount(Counts.TDMWin);
@@ -275,7 +275,7 @@ namespace PlainSight
                         CSteamAchievements.UploadLeaderboardScore(PSConstants.g_leaderboards[4], m_counts[(int)Counts.TDMWin], null, 0);
                         WonAMatch();
                     }
-                    else if (GameplayScreen.Instance.Ranking.LocalRank == 1)
+                    else if (!NetManager.Instance.GameInfo.TeamPlay && GameplayScreen.Instance.Ranking.LocalRank == 1)
 					{
 						IncrementCount(Counts.DMWin);
                         CSteamAchievements.UploadLeaderboardScore(PSConstants.g_leaderboards[1], m_counts[(int)Counts.DMWin], null, 0);

@@ -108,19 +108,25 @@ public class ProfileTests
         }
     }
 
-    [Fact]
-    public void AWonDeathmatchLeadsItsLeaderboard()
+    // The robots ranked as GameplayScreen ranks them at a match's end; the local robot is index 1.
+    static void Rank(PSCharacter[] robots, IRuleSet rules)
     {
-        // A Deathmatch of two as GameplayScreen ranks it at the end: the local robot (index 1) banked the most.
-        NetManager.Instance.GameInfo = new PSNetGameInfo { RuleSetType = (byte)RuleSetTypes.Deathmatch, MaxPlayers = 2, NumberOfPlayers = 2 };
         GameplayScreen game = new GameplayScreen { LocalPlayerIndex = 1 };
-        PSCharacter[] robots = { new PSCharacter { PlayerIndex = 0 }, new PSCharacter { PlayerIndex = 1, CurrentState = new PSCharacterState { BankedScore = 10 } } };
         typeof(GameplayScreen).GetField("m_characters", Hidden).SetValue(game, robots);
+        typeof(GameplayScreen).GetField("m_ruleSet", Hidden).SetValue(game, rules);
         CurrentGame.GameScreen = GameplayScreen.Instance = game;
         game.Ranking = new PSRanking();
         foreach (PSCharacter robot in robots)
             game.Ranking.AddPlayer(robot);
         game.Ranking.UpdateRankings();
+    }
+
+    [Fact]
+    public void AWonDeathmatchLeadsItsLeaderboard()
+    {
+        // A Deathmatch of two as GameplayScreen ranks it at the end: the local robot (index 1) banked the most.
+        NetManager.Instance.GameInfo = new PSNetGameInfo { RuleSetType = (byte)RuleSetTypes.Deathmatch, MaxPlayers = 2, NumberOfPlayers = 2 };
+        Rank(new[] { new PSCharacter { PlayerIndex = 0 }, new PSCharacter { PlayerIndex = 1, CurrentState = new PSCharacterState { BankedScore = 10 } } }, null);
         // Counted as GameplayScreen.GameOver counts a match's end.
         PSStatistics.Instance.MatchEnd();
 
@@ -143,5 +149,19 @@ public class ProfileTests
         {
             g_manager.RemoveAllScreens(true);
         }
+    }
+
+    [Fact]
+    public void ALostTeamMatchCountsNoWinAndTheNextMatchCountsFromZero()
+    {
+        // A Team Deathmatch of two teams: the local robot (index 1) banked the most, but its team (0) banked less.
+        NetManager.Instance.GameInfo = new PSNetGameInfo { RuleSetType = (byte)RuleSetTypes.TeamDeathmatch, MaxPlayers = 2, NumberOfPlayers = 2, TeamPlay = true, NumberOfTeams = 2 };
+        DeathmatchRuleSet rules = new DeathmatchRuleSet();
+        rules.Teams[1].BankedScore = 20;
+        Rank(new[] { new PSCharacter { PlayerIndex = 0, TeamID = 1 }, new PSCharacter { PlayerIndex = 1, TeamID = 0, CurrentState = new PSCharacterState { BankedScore = 10 } } }, rules);
+        PSStatistics.Instance.IncrementCount(PSStatistics.Counts.Jump);
+        PSStatistics.Instance.MatchEnd();
+
+        Assert.Equal(new[] { 0, 0, 0 }, new[] { PSStatistics.Instance.GetCount(PSStatistics.Counts.DMWin), PSStatistics.Instance.GetCount(PSStatistics.Counts.TDMWin), PSStatistics.Instance.GetMatchCount(PSStatistics.Counts.Jump) });
     }
 }
