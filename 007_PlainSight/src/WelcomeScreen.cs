@@ -214,8 +214,11 @@ namespace PlainSight
                     case RuleSetTypes.WeakestLink:
                         m_title = m_welcomeText["WK"];
                         m_page = new WrappedText[3];
+                        // The three pages are stacked, each below the one before.
                         m_page[0] = new WrappedText(ScreenManager.TextFont, m_welcomeText["WK1"], textPos, textWidth, false, WrappedText.Alignment.Left);
+                        textPos.Y += m_page[0].GetHeight();
                         m_page[1] = new WrappedText(ScreenManager.TextFont, m_welcomeText["WK2"], textPos, textWidth, false, WrappedText.Alignment.Left);
+                        textPos.Y += m_page[1].GetHeight();
                         m_page[2] = new WrappedText(ScreenManager.TextFont, m_welcomeText["WK3"], textPos, textWidth, false, WrappedText.Alignment.Left);
                         break;
                     case RuleSetTypes.CTF:
