@@ -53,16 +53,15 @@ namespace FenmeNia
                     // and reading temp[1] then throws. A duplicate key also throws on Add.
                     temp = i.Split(delim, StringSplitOptions.RemoveEmptyEntries);
                     // Turns the two characters backslash and n written in the file into real
-                    // newlines.
-                    temp[1] = temp[1].Replace("\\n", "\n");
+                    // newlines, after the cleaning, which would turn them into '?'.
                     temp[1] = CleanText(temp[1]);
+                    temp[1] = temp[1].Replace("\\n", "\n");
                     dictionary.Add(temp[0], temp[1]);
                 }
             }
         }
         /// <summary>
-        /// Replaces control characters (below space) and characters above 255 with '?'. This also
-        /// turns the newlines just made back into '?'.
+        /// Replaces control characters (below space) and characters above 255 with '?'.
         /// </summary>
         public static string CleanText(string textToClean)
         {

@@ -69,5 +69,23 @@ namespace ContentTests
             }
             Assert.Empty(missing);
         }
+
+        // A table writes a line break as backslash and n.
+        [Fact]
+        public void AnEscapedNewlineInATextTableBreaksTheLine()
+        {
+            Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+            Directory.CreateDirectory("Content/Text/T");
+            File.WriteAllText("Content/Text/T/lines.txt", "TWO#first\\nsecond\n");
+            try
+            {
+                BEText.SetLanguage("T");
+                Assert.Equal("first\nsecond", new BEText("lines.txt")["TWO"]);
+            }
+            finally
+            {
+                BEText.SetLanguage("E");
+            }
+        }
     }
 }
