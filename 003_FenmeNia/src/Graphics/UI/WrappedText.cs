@@ -154,9 +154,8 @@ namespace FenmeNia.Graphics.UI
                         ScreenManager.SpriteBatch.DrawString(m_font, line, new Vector2(Position.X + (m_maxWidth / 2) - (m_font.MeasureString(line).X / 2), offset), Color.White, 0, Vector2.Zero, m_scale, SpriteEffects.None, 0);
                         break;
                 }
-                // Line spacing is not multiplied by m_scale, so scaled text keeps unscaled spacing
-                // between lines.
-                offset += m_font.LineSpacing;
+                // Line spacing is scaled with the text.
+                offset += m_font.LineSpacing * m_scale;
             }
         }
         public int GetAlignedX()
@@ -179,7 +178,7 @@ namespace FenmeNia.Graphics.UI
         }
         public int GetHeight()
         {
-            return m_text.Count * m_font.LineSpacing;
+            return (int)(m_text.Count * m_font.LineSpacing * m_scale);
         }
         public int GetWidth()
         {
