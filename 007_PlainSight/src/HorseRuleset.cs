@@ -406,7 +406,7 @@ namespace PlainSight
                             if (tagObjects[tagObjectIndex].GetTeam() != 255)
                             {
                                 // bingle got a point
-                                if (tagObjects[tagObjectIndex].GetTeam() == CurrentGame.GameScreen.LocalPlayerIndex)
+                                if (tagObjects[tagObjectIndex].GetTeam() == GameplayScreen.Instance.LocalPlayer.TeamID)
                                 {
                                     if (!CurrentGame.GameScreen.IsDedicatedServer)
                                     {
@@ -446,7 +446,7 @@ namespace PlainSight
                             bool changeBling = tagObjects[tagObjectIndex].SetHiScore(id, score);
                             if (changeBling)
                             {
-                                if (id == CurrentGame.GameScreen.LocalPlayerIndex)
+                                if (id == GameplayScreen.Instance.LocalPlayer.TeamID)
                                 {
                                     GameplayScreen.Instance.UI.Bling.TriggerBling(BlingType.kMessage, "ULEAD");
                                 }
@@ -667,7 +667,7 @@ namespace PlainSight
                     if (tagObjects[tagObjectIndex].GetTeam() != 255)
                     {
                         // bingle got a point
-                        if (tagObjects[tagObjectIndex].GetTeam() == CurrentGame.GameScreen.LocalPlayerIndex)
+                        if (tagObjects[tagObjectIndex].GetTeam() == GameplayScreen.Instance.LocalPlayer.TeamID)
                         {
                             GameplayScreen.Instance.UI.Bling.TriggerBling(BlingType.kMessage, "UWIN");
 
@@ -884,7 +884,7 @@ namespace PlainSight
 
                             if (!CurrentGame.GameScreen.IsDedicatedServer)
                             {
-                                if (detonator.Character.TeamID == CurrentGame.GameScreen.LocalPlayerIndex)
+                                if (detonator.Character.TeamID == GameplayScreen.Instance.LocalPlayer.TeamID)
                                 {
                                     GameplayScreen.Instance.UI.Bling.TriggerBling(BlingType.kMessage, "ULEAD");
                                 }
